@@ -1,0 +1,64 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
+
+namespace SelmeBex.Pages;
+
+public sealed partial class CostsEditorView : UserControl
+{
+    /// <summary>
+    /// XamlReader parses each string on its own, so every template root must declare the
+    /// presentation namespace itself, or loading fails.
+    /// </summary>
+    private const string TemplateNamespaces =
+        "xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" " +
+        "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"";
+
+    // Amount cell: a typed amount in a number box, or a computed amount shown as text.
+    private const string AmountCellXaml =
+        "<DataTemplate " + TemplateNamespaces + ">" +
+        "  <Grid Width=\"{Binding Width}\">" +
+        "    <NumberBox Value=\"{Binding Expense.Amount, Mode=TwoWay}\"" +
+        "               PlaceholderText=\"{Binding Expense.AmountHint}\"" +
+        "               Visibility=\"{Binding Expense.ManualAmountVisibility}\"/>" +
+        "    <TextBlock VerticalAlignment=\"Center\"" +
+        "               Text=\"{Binding Expense.AmountLabel}\"" +
+        "               Visibility=\"{Binding Expense.AutomaticAmountVisibility}\"/>" +
+        "  </Grid>" +
+        "</DataTemplate>";
+
+    // Stores cell: a button showing the chosen stores, enabled when stores can be chosen.
+    private const string StoresCellXaml =
+        "<DataTemplate " + TemplateNamespaces + ">" +
+        "  <Grid Width=\"{Binding Width}\">" +
+        "    <Button IsEnabled=\"{Binding Expense.CanChooseStores}\"" +
+        "            Content=\"{Binding Expense.StoresText}\"/>" +
+        "  </Grid>" +
+        "</DataTemplate>";
+
+    // Category cell: a combo box over the category options, writing the choice back.
+    private const string CategoryCellXaml =
+        "<DataTemplate " + TemplateNamespaces + ">" +
+        "  <Grid Width=\"{Binding Width}\">" +
+        "    <ComboBox ItemsSource=\"{Binding Expense.CategoryOptions}\"" +
+        "              SelectedItem=\"{Binding Expense.Category, Mode=TwoWay}\"/>" +
+        "  </Grid>" +
+        "</DataTemplate>";
+
+    /// <summary>
+    /// Each read parses the markup again and returns a new template, so cache the result if it is
+    /// read per cell.
+    /// </summary>
+    internal static DataTemplate AmountCellTemplate => LoadCellTemplate(AmountCellXaml);
+
+    internal static DataTemplate StoresCellTemplate => LoadCellTemplate(StoresCellXaml);
+
+    internal static DataTemplate CategoryCellTemplate => LoadCellTemplate(CategoryCellXaml);
+
+    private static DataTemplate LoadCellTemplate(string xaml)
+    {
+        // Markup loaded at run time can use only {Binding}, not x:Bind, which needs compile-time
+        // code generation. The cell's data context must expose Width and Expense.
+        return (DataTemplate)XamlReader.Load(xaml);
+    }
+}

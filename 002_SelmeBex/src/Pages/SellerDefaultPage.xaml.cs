@@ -1,0 +1,99 @@
+using System;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Data;
+using SelmeBex.Services;
+using SelmeBex.ViewModels.DataTable;
+using SelmeBex.ViewModels.SellerDefault;
+
+namespace SelmeBex.Pages;
+
+public sealed partial class CostsEditorView : UserControl
+{
+    private const string ProductPhotoConverterKey = "ProductPhotoImageSourceConverter";
+
+    private Grid CreateQuantityCell(CostsTableCell cell)
+    {
+        return CreateTextCell(cell, "SupplyGood.QuantityText");
+    }
+
+    private Grid CreateBarcodeCell(CostsTableCell cell)
+    {
+        return CreateTextCell(cell, "SupplyGood.Barcode");
+    }
+
+    private Grid CreateSizeCell(CostsTableCell cell)
+    {
+        return CreateTextCell(cell, "SupplyGood.SizeText");
+    }
+
+    private Grid CreateProductCell(CostsTableCell cell)
+    {
+        // The grid has no rows or columns, so children overlap and later ones draw on top.
+        var grid = CreateCellGrid(cell);
+
+        var nameText = new TextBlock();
+        nameText.SetBinding(TextBlock.TextProperty, CreateBinding(cell, "SupplyGood.DisplayName", BindingMode.OneTime));
+        grid.Children.Add(nameText);
+
+        var vendorCodeText = new TextBlock();
+        vendorCodeText.SetBinding(TextBlock.TextProperty, CreateBinding(cell, "SupplyGood.VendorCodeText", BindingMode.OneTime));
+        grid.Children.Add(vendorCodeText);
+
+        // One converter instance serves both image bindings.
+        var converter = FindConverter(ProductPhotoConverterKey);
+
+        var previewImage = new Image();
+        var previewBinding = CreateBinding(cell, "SupplyGood.PhotoUrl", BindingMode.OneWay);
+        previewBinding.Converter = converter;
+        // The parameter alone tells the preview binding apart from the full-photo binding below.
+        previewBinding.ConverterParameter = "preview";
+        previewImage.SetBinding(Image.SourceProperty, previewBinding);
+        grid.Children.Add(previewImage);
+
+        var photoImage = new Image();
+        var photoBinding = CreateBinding(cell, "SupplyGood.PhotoUrl", BindingMode.OneWay);
+        photoBinding.Converter = converter;
+        photoImage.SetBinding(Image.SourceProperty, photoBinding);
+        grid.Children.Add(photoImage);
+
+        return grid;
+    }
+
+    private static Grid CreateTextCell(CostsTableCell cell, string path)
+    {
+        var grid = CreateCellGrid(cell);
+        var text = new TextBlock();
+        // OneTime: the text is read once when bound and later changes to the value are not shown.
+        text.SetBinding(TextBlock.TextProperty, CreateBinding(cell, path, BindingMode.OneTime));
+        grid.Children.Add(text);
+        return grid;
+    }
+
+    private static Grid CreateCellGrid(CostsTableCell cell)
+    {
+        var grid = new Grid();
+        // OneWay so the cell follows later changes to its column width.
+        grid.SetBinding(FrameworkElement.WidthProperty, CreateBinding(cell, "Width", BindingMode.OneWay));
+        return grid;
+    }
+
+    private static Binding CreateBinding(CostsTableCell cell, string path, BindingMode mode)
+    {
+        // Source is the cell itself, so bindings never depend on the DataContext; paths resolve
+        // from the cell.
+        return new Binding
+        {
+            Source = cell,
+            Path = new PropertyPath(path),
+            Mode = mode
+        };
+    }
+
+    private IValueConverter FindConverter(string key)
+    {
+        // Control-level resources win over an application-wide entry with the same key; the result
+        // must be an IValueConverter or the cast throws.
+        return (IValueConverter)(Resources.ContainsKey(key) ? Resources[key] : Application.Current.Resources[key]);
+    }
+}

@@ -1,0 +1,47 @@
+using System.Threading.Tasks;
+using SelmeBex.ViewModels;
+
+namespace SelmeBex.Pages;
+
+public sealed partial class WbAdvertisingCampaignDetailsPage : Microsoft.UI.Xaml.Controls.UserControl
+{
+    private AutoAdsViewModel? _viewModel;
+
+    public WbAdvertisingCampaignDetailsPage()
+    {
+        InitializeComponent();
+    }
+
+    public void SetViewModels(AutoAdsViewModel viewModel, WbCampaignSettingsEditor editor)
+    {
+        _viewModel = viewModel;
+        DataContext = editor;
+        CampaignKeywordsControl.SetViewModel(viewModel);
+        UpdateStatusBadges(editor);
+    }
+
+    /// <summary>
+    /// Keeps exactly one of the two badges visible, read from IsPaused when this runs.
+    /// </summary>
+    private void UpdateStatusBadges(WbCampaignSettingsEditor editor)
+    {
+        ActiveStatusBadge.Visibility = editor.IsPaused
+            ? Microsoft.UI.Xaml.Visibility.Collapsed
+            : Microsoft.UI.Xaml.Visibility.Visible;
+        PausedStatusBadge.Visibility = editor.IsPaused
+            ? Microsoft.UI.Xaml.Visibility.Visible
+            : Microsoft.UI.Xaml.Visibility.Collapsed;
+    }
+
+    public async Task SaveCampaignRulesAsync()
+    {
+        // Does nothing until SetViewModels has run; the editor is read back from DataContext, so
+        // replacing DataContext skips the save.
+        if (_viewModel is null || DataContext is not WbCampaignSettingsEditor editor)
+        {
+            return;
+        }
+
+        await _viewModel.SaveCampaignAdvancedRulesAsync(editor.Metrics);
+    }
+}

@@ -1,0 +1,118 @@
+using SelmeBex.Domain.Promotion;
+using SelmeBex.Services.Advertising;
+
+namespace SelmeBex.Services.Api;
+
+public sealed partial class OzonPerformanceApiService : IDisposable
+{
+    /// <summary>
+    /// Loads campaigns and all report kinds for the inclusive period from–to. A non-null
+    /// knownCampaigns skips the campaign request. With an empty list, no report loads run, but the
+    /// queue cycle is still begun and completed.
+    /// </summary>
+    public async Task<OzonPerformanceData> LoadAsync(
+        string clientId,
+        string clientSecret,
+        DateOnly from,
+        DateOnly to,
+        IProgress<string>? progress,
+        CancellationToken cancellationToken,
+        OzonReportScope? reportScope,
+        IReadOnlyList<OzonAdCampaign>? knownCampaigns = null)
+    {
+        ValidateCredentials(clientId, clientSecret);
+        // Equal dates pass, giving a one-day period.
+        if (from > to) throw new ArgumentException("Начало периода позже конца.");
+
+        // Список кампаний загружается один раз, если он не передан заранее.
+        var campaigns = knownCampaigns ?? await GetCampaignsAsync(clientId, clientSecret, cancellationToken);
+
+        var productNow = new List<OzonAdProductStatistics>();
+        var dayNow = new List<OzonAdCampaignDay>();
+        var coverage = new List<AdvertisingHistoryCoverage>();
+        var productFresh = new List<OzonAdProductStatistics>();
+        var coverageFresh = new List<AdvertisingHistoryCoverage>();
+        decimal? percentFresh = null;
+
+        // freshAfter stays null unless both a queue and a scope are given. The same value goes to
+        // every report load in this run.
+        var freshAfter = _reportQueue is not null && reportScope is not null
+            ? await _reportQueue.BeginCycleAsync(reportScope, from, to, cancellationToken)
+            : (DateTimeOffset?)null;
+        // Ordering by ReportKind makes the groups load in a fixed order on every run.
+        foreach (var group in OzonOrganizationAdvertising.ReportingCampaigns(campaigns)
+            .Where(campaign => campaign.HasStatistics).GroupBy(c => c.ReportKind)
+            .OrderBy(group => group.Key))
+        {
+            // Группы, кроме sku_promo, загружаются, только если в них одна кампания.
+            if (group.Key != OzonAdvertisingReportKind.SkuPromo && group.Count() != 1)
+                continue;
+            // sku_promo загружается 62-дневными частями, остальные виды — 31-дневными.
+            var windowDays = group.Key == OzonAdvertisingReportKind.SkuPromo ? 62 : 31;
+            foreach (var period in SplitPeriods(from, to, windowDays))
+                foreach (var chunk in group.Chunk(10))
+                {
+                    var period0 = period;
+                    progress?.Report($"Загружаю рекламу Ozon: {period0.Start:dd.MM.yyyy}–{period0.End:dd.MM.yyyy}…");
+                    var report = await LoadCampaignReportAsync(
+                        clientId, clientSecret, chunk.Select(c => c.Id).ToArray(), period0.Start, period0.End,
+                        campaigns.Count(c => c.Enabled), cancellationToken, reportScope, freshAfter, group.Key);
+                    productNow.AddRange(report.Products);
+                    dayNow.AddRange(report.CampaignDays);
+                    // Coverage for a chunk is added only after its report has loaded.
+                    coverage.AddRange(chunk.Select(c => new AdvertisingHistoryCoverage(c.Id, period0.Start, period0.End)));
+                }
+        }
+
+        // Run-level percentage is derived only from the SKU PROMO report of a one-campaign organization.
+        var allSku = campaigns
+            .Where(campaign => campaign.HasStatistics && campaign.ReportKind == OzonAdvertisingReportKind.SkuPromo)
+            .ToArray();
+        // Matches exactly one campaign. With none or several, the all-SKU load is skipped and
+        // AllSkuBidPercent stays null.
+        if (allSku is [var skuCampaign])
+            foreach (var period in SplitPeriods(from, to, 31))
+            {
+                var report = await LoadCampaignReportAsync(
+                    clientId, clientSecret, new[] { skuCampaign.Id }, period.Start, period.End,
+                    campaigns.Count(c => c.Enabled), cancellationToken, reportScope, freshAfter,
+                    OzonAdvertisingReportKind.AllSkuOrders);
+                productFresh.AddRange(report.Products);
+                // A later window overwrites the percent from an earlier one, so the last window
+                // that reports a percent wins.
+                if (report.AllSkuBidPercent is { } reportPercent) percentFresh = reportPercent;
+                coverageFresh.Add(new AdvertisingHistoryCoverage(skuCampaign.Id, period.Start, period.End));
+            }
+
+        // История поисковых запросов загружается по одной кампании за запрос.
+        var queryDays = new List<PromotionKeywordDailyStatistic>();
+        foreach (var period in SplitPeriods(from, to, 62))
+            foreach (var chunk in campaigns.Where(c => c.HasStatistics &&
+                c.ReportKind != OzonAdvertisingReportKind.SkuPromo &&
+                c.ReportKind != OzonAdvertisingReportKind.SkuTraffic).Chunk(1))
+            {
+                var report = await LoadCampaignReportAsync(
+                    clientId, clientSecret, chunk.Select(c => c.Id).ToArray(), period.Start, period.End,
+                    campaigns.Count(c => c.Enabled), cancellationToken, reportScope, freshAfter,
+                    OzonAdvertisingReportKind.SearchQueries);
+                queryDays.AddRange(report.QueryDays);
+            }
+
+        // Reached only when every load above finishes. An exception or cancellation leaves the
+        // cycle begun but not completed.
+        if (_reportQueue is not null && reportScope is not null)
+            await _reportQueue.CompleteCycleAsync(reportScope, from, to, cancellationToken);
+
+        return new OzonPerformanceData
+        {
+            Campaigns = campaigns,
+            Products = productNow,
+            CampaignDays = dayNow,
+            Coverage = coverage,
+            AllSkuOrderProducts = productFresh,
+            ProductSpendCoverage = coverageFresh,
+            AllSkuBidPercent = percentFresh,
+            QueryDays = queryDays
+        };
+    }
+}

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 
 namespace SelmeBex.Domain.Updates;
@@ -132,3 +133,41 @@ public sealed class SignedUpdateVerifier
         }
     }
 }
+
+public sealed record SignedUpdateEnvelope([property: JsonPropertyName("payload")] string Payload,
+    [property: JsonPropertyName("signature")] string Signature);
+
+public sealed record UpdateFile(
+    [property: JsonPropertyName("path")] string Path,
+    [property: JsonPropertyName("size")] long Size,
+    [property: JsonPropertyName("sha256")] string SHA256);
+
+/// <summary>
+/// The signed description of one release: the package to download and the hash of the inventory it installs.
+/// </summary>
+public sealed record SignedRelease(
+    [property: JsonPropertyName("schema")] int Schema,
+    [property: JsonPropertyName("kind")] string Kind,
+    [property: JsonPropertyName("product")] string Product,
+    [property: JsonPropertyName("channel")] string Channel,
+    [property: JsonPropertyName("arch")] string Arch,
+    [property: JsonPropertyName("version")] string Version,
+    [property: JsonPropertyName("min_supported_version")] string MinSupportedVersion,
+    [property: JsonPropertyName("mandatory")] bool Mandatory,
+    [property: JsonPropertyName("released_at")] DateTimeOffset ReleasedAt,
+    [property: JsonPropertyName("package_file")] string PackageFile,
+    [property: JsonPropertyName("package_size")] long PackageSize,
+    [property: JsonPropertyName("package_sha256")] string PackageSHA256,
+    [property: JsonPropertyName("inventory_sha256")] string InventorySHA256);
+
+/// <summary>
+/// The signed list of every file of one installed version (installation.manifest.json).
+/// </summary>
+public sealed record InstallationInventory(
+    [property: JsonPropertyName("schema")] int Schema,
+    [property: JsonPropertyName("kind")] string Kind,
+    [property: JsonPropertyName("product")] string Product,
+    [property: JsonPropertyName("channel")] string Channel,
+    [property: JsonPropertyName("arch")] string Arch,
+    [property: JsonPropertyName("version")] string Version,
+    [property: JsonPropertyName("files")] IReadOnlyList<UpdateFile> Files);

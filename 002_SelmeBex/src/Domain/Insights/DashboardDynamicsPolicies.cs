@@ -87,3 +87,10 @@ public static class DashboardTrendGroupingPolicy
             : Select(periodDays);
     }
 }
+
+public enum DashboardMetricChangeTone
+{
+    Neutral,
+    Positive,
+    Negative
+}

@@ -24,3 +24,18 @@ public sealed record WbApiRefreshDefinition
     public int MinimumMinutes { get; init; } = 1;
     public int DefaultMinutes { get; init; }
 }
+
+/// <summary>Источник данных API Wildberries со своей периодичностью обновления.</summary>
+public enum WbApiDataSource
+{
+    Products,
+    Prices,
+    Stocks,
+    Sales,
+    SalesAnalytics,
+    Finance,
+    PaidStorage,
+    Advertising,
+    Supplies,
+    StockHistory
+}

@@ -9,7 +9,7 @@ public sealed record MarketplaceAdvertisingExpenseSnapshot
 {
     public required DateOnly Date { init; get; }
     public required long CampaignId { init; get; }
-    public required string ProductId { init; get; } = "";
+    public string ProductId { init; get; } = "";
     public decimal Amount { init; get; }
     public decimal BonusAmount { init; get; }
     /// <summary>

@@ -55,7 +55,7 @@ public static class WbProductReportCalculator
                 WbAdvertisingExpenses = []
             },
             profitability with { UseWbWorkbookRules = true },
-            includeOrders: false);
+            useWorkbookStorage: false);
         var products = ads.Select(product => product with
             {
                 Buyouts = Convert.ToInt32(product.SalesUnits + product.Returns),

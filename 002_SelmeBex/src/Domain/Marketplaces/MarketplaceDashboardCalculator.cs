@@ -29,12 +29,12 @@ public static class MarketplaceDashboardCalculator
         // valued differently for the current and previous periods.
         var retailCapitalization = inventoryRows.Sum(position => MarketplaceDashboardInventoryValuation.RetailValue(position, rows));
         var hasProfitability = rows.Any(row => row.HasProfitabilityData);
-        // The tax adjustment is always computed, but its expense tax is used only when some row
+        // The tax adjustment is always computed, but its tax is used only when some row
         // has profitability data; its Usn feeds the report either way.
         var adjustedTax = MarketplaceProductReportTax.Total(MarketplaceProductReportTax.Inputs(rows));
         // A single profitability row switches the whole period to the adjusted tax. Per-row Tax is
         // then ignored, even on rows without profitability data.
-        var tax = hasProfitability ? adjustedTax.ExpenseTax : rows.Sum(row => row.Tax);
+        var tax = hasProfitability ? adjustedTax.Tax : rows.Sum(row => row.Tax);
         var profit = rows.Where(row => !row.HasProfitabilityData).Sum(row => row.EffectiveProfit);
         if (hasProfitability)
         {

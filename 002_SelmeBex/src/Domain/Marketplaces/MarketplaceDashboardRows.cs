@@ -3,7 +3,14 @@ namespace SelmeBex.Domain.Marketplaces;
 public enum MarketplaceMetricBreakdownKind
 {
     Storage,
-    DeliveryRefusal
+    DeliveryRefusal,
+    Logistics,
+    Acceptance,
+    Deductions,
+    Penalties,
+    Commission,
+    Acquiring,
+    Advertising
 }
 
 /// <summary>

@@ -31,7 +31,7 @@ public static class MarketplaceRawAnalyticsCalculator
             profitability.ProductCatalog,
             profitability.ExternalExpenseAllocationBasis,
             useWorkbookStorage: false,
-            useWbWorkbookRules: profitability.UseWbWorkbookRules,
+            useWorkbookRules: profitability.UseWbWorkbookRules,
             wbSelfBuyoutTotals: profitability.WbSelfBuyoutTotals,
             wbSelfBuyoutQuantities: profitability.WbSelfBuyoutQuantities);
     }
@@ -67,7 +67,7 @@ public static class MarketplaceRawAnalyticsCalculator
                 ExternalExpenseAllocationPolicy.ForStore(profitability.ExternalExpenses, snapshot.StoreId).Where(expense => expense.IsWbSelfBuyout || expense.IsConfiguredSelfBuyout).ToArray(),
                 Array.Empty<PaidStorageRecord>(),
                 profitability.SettingsFor(snapshot.StoreId),
-                useWbWorkbookRules: profitability.UseWbWorkbookRules,
+                useWorkbookRules: profitability.UseWbWorkbookRules,
                 wbSelfBuyoutTotals: profitability.WbSelfBuyoutTotals,
                 wbSelfBuyoutQuantities: profitability.WbSelfBuyoutQuantities).ExternalExpenseAllocationBasis
                 .Select(row => row with { StoreId = snapshot.StoreId })

@@ -154,3 +154,14 @@ public static class OzonAccrualClassifier
                 .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
     }
 }
+
+public enum OzonAccrualBucket
+{
+    Other,
+    Commission,
+    Acquiring,
+    DeliveryLogistics,
+    ReturnLogistics,
+    Storage,
+    Advertising
+}

@@ -42,3 +42,12 @@ public static class StoreApiKeyStatusPolicy
                    : new(StoreApiKeyStatusKind.Valid, $"Ключ действителен до {date}.");
     }
 }
+
+public enum StoreApiKeyStatusKind
+{
+    Missing,
+    Valid,
+    ExpiringSoon,
+    Expired,
+    Invalid
+}

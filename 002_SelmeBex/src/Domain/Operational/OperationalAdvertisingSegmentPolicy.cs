@@ -5,17 +5,17 @@ public static class OperationalAdvertisingSegmentPolicy
     public static OperationalAdvertisingSegment ForWildberries(string bidType, string paymentType, bool hasSearchBids = false, bool hasRecommendationBids = false)
     {
         // Bid type is trimmed and compared case-insensitively; any value other than unified or
-        // manual stays Unknown, though the CPC flag below can still be added.
+        // manual stays None, though the CPC flag below can still be added.
         var segment = bidType.Trim().Equals("unified", StringComparison.OrdinalIgnoreCase)
             ? OperationalAdvertisingSegment.WbUnified
             : bidType.Trim().Equals("manual", StringComparison.OrdinalIgnoreCase)
                 ? OperationalAdvertisingSegment.WbManual
-                : OperationalAdvertisingSegment.Unknown;
+                : OperationalAdvertisingSegment.None;
         if (paymentType.Trim().Equals("cpc", StringComparison.OrdinalIgnoreCase)) segment |= OperationalAdvertisingSegment.WbCpc;
         // A channel flag is added only for manual bids with exactly one of search or
         // recommendation bids; both or neither add nothing.
         if (segment.HasFlag(OperationalAdvertisingSegment.WbManual) && hasSearchBids != hasRecommendationBids)
-            segment |= hasSearchBids ? OperationalAdvertisingSegment.Search : OperationalAdvertisingSegment.Recommendations;
+            segment |= hasSearchBids ? OperationalAdvertisingSegment.WbManualSearch : OperationalAdvertisingSegment.WbManualRecommendations;
         return segment;
     }
 

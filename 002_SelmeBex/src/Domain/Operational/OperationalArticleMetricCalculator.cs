@@ -164,8 +164,8 @@ public static class OperationalArticleMetricCalculator
             ActualOrders = Math.Max(0, product.Orders),
             ActualOrderAmount = orderAmount,
             ActualBuyouts = Math.Max(0, sales), ActualBuyoutAmount = Math.Max(0, amount),
-            HasActualSales = OperationalSalesAvailability.HasSales(product, amountOnly: false),
-            HasActualSalesAmount = OperationalSalesAvailability.HasSales(product, amountOnly: true),
+            HasActualSales = OperationalSalesAvailability.HasSales(product, amount: false),
+            HasActualSalesAmount = OperationalSalesAvailability.HasSales(product, amount: true),
             ActualReturns = days is { Length: > 0 } && days.All(static day => day.Returns.HasValue)
                 ? days.Sum(static day => day.Returns!.Value)
                 : null,

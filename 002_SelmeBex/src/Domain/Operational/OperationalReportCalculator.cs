@@ -269,18 +269,20 @@ public sealed class OperationalReportCalculator
                     .OrderBy(day => day.Key)
                     .Select(day =>
                     {
-                        var summary = new SalesFunnelDay { Date = day.Key };
-                        // A day counts as having funnel data when every row for that date flags
-                        // Funnel, or when any opens or carts were recorded.
-                        summary.HasFunnel = day.All(row => row.Availability.HasFlag(DailyMetricAvailability.Funnel))
-                                            || day.Sum(row => row.Opens) > 0
-                                            || day.Sum(row => row.Carts) > 0;
-                        summary.OpenCount = day.Sum(row => row.Opens);
-                        summary.CartCount = day.Sum(row => row.Carts);
-                        summary.OrderCount = day.Sum(row => row.Orders);
-                        summary.OrderSum = day.Sum(row => row.Revenue);
-                        summary.BuyoutCount = day.Sum(row => row.Buyouts);
-                        return summary;
+                        return new SalesFunnelDay
+                        {
+                            Date = day.Key,
+                            // A day counts as having funnel data when every row for that date flags
+                            // Funnel, or when any opens or carts were recorded.
+                            HasFunnel = day.All(row => row.Availability.HasFlag(DailyMetricAvailability.Funnel))
+                                        || day.Sum(row => row.Opens) > 0
+                                        || day.Sum(row => row.Carts) > 0,
+                            OpenCount = day.Sum(row => row.Opens),
+                            CartCount = day.Sum(row => row.Carts),
+                            OrderCount = day.Sum(row => row.Orders),
+                            OrderSum = day.Sum(row => row.Revenue),
+                            BuyoutCount = day.Sum(row => row.Buyouts)
+                        };
                     })
                     .ToArray(),
                 StringComparer.OrdinalIgnoreCase);
@@ -543,14 +545,14 @@ public sealed class OperationalReportCalculator
         OperationalAdvertisingMetric source)
     {
         // Explicit breakdowns are used as given. Without them, the metric's full totals are copied
-        // into every segment flagged in SegmentFlags except Unknown, so a metric flagged for two
+        // into every segment flagged in SegmentFlags except None, so a metric flagged for two
         // segments adds its whole spend to both. Segment sums can then exceed the product total.
         if (source.Breakdowns.Count > 0) return source.Breakdowns;
         var directOrders = source.HasOrderAttribution && source.DirectOrders + source.AssociatedOrders == 0
             ? source.Orders
             : source.DirectOrders;
         return Enum.GetValues<OperationalAdvertisingSegment>()
-            .Where(segment => segment != OperationalAdvertisingSegment.Unknown &&
+            .Where(segment => segment != OperationalAdvertisingSegment.None &&
                               source.SegmentFlags.HasFlag(segment))
             .Select(segment => new OperationalAdvertisingBreakdown
             {

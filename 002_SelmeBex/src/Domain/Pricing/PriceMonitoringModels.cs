@@ -15,7 +15,7 @@ public sealed record PriceMonitorObservation
     public decimal? CompetitorPrice { get; init; }
     public string CompetitorProductName { get; init; } = "";
     public int ProductCount { get; init; }
-    public PriceDistributionSnapshot Distribution { get; init; } = PriceDistributionSnapshot.Empty;
+    public PriceDistributionSnapshot Distribution { get; init; } = new();
     public int? HttpStatus { get; init; }
     public string Error { get; init; } = "";
 
@@ -106,7 +106,7 @@ public static partial class PriceMonitoringPolicy
 
         // Each mode clears the other mode's fields, so identity checks and stored targets never
         // carry stale values from a mode switch.
-        if (source.Mode == PriceMonitorMode.Keyword)
+        if (source.Mode == PriceMonitoringMode.Keyword)
         {
             if (keyword.Length < 2)
                 throw new InvalidOperationException("Ключевой запрос должен содержать минимум два символа.");
@@ -147,7 +147,7 @@ public static partial class PriceMonitoringPolicy
         ArgumentNullException.ThrowIfNull(state);
         var target = state.Targets.FirstOrDefault(target => string.Equals(target.Id, targetId, StringComparison.Ordinal))
             ?? throw new InvalidOperationException("Отслеживание не найдено.");
-        if (target.Mode != PriceMonitorMode.Keyword)
+        if (target.Mode != PriceMonitoringMode.Keyword)
             throw new InvalidOperationException("Запрос меняется только у отслеживания по ключевому запросу.");
 
         var updated = Validate(target with
@@ -193,7 +193,7 @@ public static partial class PriceMonitoringPolicy
 
         // Keywords match case-insensitively under the current culture. Store ids are compared
         // exactly.
-        return left.Mode == PriceMonitorMode.Keyword
+        return left.Mode == PriceMonitoringMode.Keyword
             ? string.Equals(left.Keyword, right.Keyword, StringComparison.CurrentCultureIgnoreCase)
             : left.CompetitorProductId == right.CompetitorProductId;
     }

@@ -36,7 +36,7 @@ internal static class OzonProfitAndLossMissingValues
                     or ProfitAndLossMetric.AverageProfitPerUnit
             || period.HasOzonTaxError && metric is
                 ProfitAndLossMetric.TaxBase
-                    or ProfitAndLossMetric.SimpleTax
+                    or ProfitAndLossMetric.Usn
                     or ProfitAndLossMetric.Vat
                     or ProfitAndLossMetric.TaxRate;
     }

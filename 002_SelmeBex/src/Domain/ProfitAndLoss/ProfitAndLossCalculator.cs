@@ -156,7 +156,7 @@ public static class ProfitAndLossCalculator
         // The reconciliation differences equal the UnreconciledDeductions row for each period.
         return new()
         {
-            Values = new(values),
+            Values = values,
             CurrentReconciliationDifference = UnreconciledDeductions(current),
             PreviousReconciliationDifference = UnreconciledDeductions(previous)
         };

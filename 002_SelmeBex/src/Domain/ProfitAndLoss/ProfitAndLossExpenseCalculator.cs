@@ -79,9 +79,9 @@ public static class ProfitAndLossExpenseCalculator
                 remaining -= ownerAmount;
                 // Day proration: a 3000 share with 10 of 30 days in the period gives 1000.
                 var amount = ownerAmount * overlapDays / daysInMonth;
-                // Ozon and All stores scale by period revenue against month revenue instead of by
+                // Ozon stores scale by period revenue against month revenue instead of by
                 // days.
-                if (owners[index].Marketplace is MarketplaceKind.Ozon or MarketplaceKind.All
+                if (owners[index].Marketplace is MarketplaceKind.Ozon
                     && periodRevenue is not null
                     && !ExternalExpenseCategories.IsSelfBuyout(expense.Category))
                 {

@@ -13,17 +13,17 @@ public static class ProfitAndLossTrendPolicy
             return ProfitAndLossTrend.Neutral;
         }
 
-        // Example: Current 120, Previous 100 gives Favorable for NetProfit but Unfavorable for any
+        // Example: Current 120, Previous 100 gives Improved for NetProfit but Worsened for any
         // metric in the default branch.
         var increased = value.Current > value.Previous;
         return Direction(value.Metric) switch
         {
             TrendDirection.HigherIsBetter => increased
-                ? ProfitAndLossTrend.Favorable
-                : ProfitAndLossTrend.Unfavorable,
+                ? ProfitAndLossTrend.Improved
+                : ProfitAndLossTrend.Worsened,
             TrendDirection.LowerIsBetter => increased
-                ? ProfitAndLossTrend.Unfavorable
-                : ProfitAndLossTrend.Favorable,
+                ? ProfitAndLossTrend.Worsened
+                : ProfitAndLossTrend.Improved,
             _ => ProfitAndLossTrend.Neutral
         };
     }

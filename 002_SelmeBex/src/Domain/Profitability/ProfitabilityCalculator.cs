@@ -1,5 +1,4 @@
 using System.Globalization;
-using SelmeBex.Domain.WbReportsV3;
 
 namespace SelmeBex.Domain.Profitability;
 

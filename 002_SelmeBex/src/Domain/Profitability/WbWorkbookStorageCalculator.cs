@@ -1,5 +1,4 @@
 using System.Globalization;
-using SelmeBex.Domain.Common;
 
 namespace SelmeBex.Domain.Profitability;
 

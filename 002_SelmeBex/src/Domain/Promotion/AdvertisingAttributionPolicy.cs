@@ -12,7 +12,7 @@ public static class AdvertisingAttributionPolicy
             : "Прямые и ассоциированные";
 
     /// <summary>
-    /// DirectAndAssociated returns the same report instance. DirectOnly drops associated-conversion
+    /// All returns the same report instance. DirectOnly drops associated-conversion
     /// products from every campaign and recomputes the totals from the rebuilt rows.
     /// </summary>
     public static AdvertisingProfitabilityReport Apply(
@@ -20,7 +20,7 @@ public static class AdvertisingAttributionPolicy
         AdvertisingAttributionMode mode)
     {
         ArgumentNullException.ThrowIfNull(report);
-        if (mode == AdvertisingAttributionMode.DirectAndAssociated) return report;
+        if (mode == AdvertisingAttributionMode.All) return report;
 
         // Re-sorted because rebuilding can lower a campaign's spend. Ties go by name, ignoring
         // case in the current culture.
@@ -69,12 +69,12 @@ public static class AdvertisingAttributionPolicy
                           DirectRevenue = revenue, AssociatedRevenue = 0m
                       };
         // Set on the copy made by `with`, so the source row keeps its own value.
-        updated.OrdersWithProfitData = products
+        updated = updated with { OrdersWithProfitData = products
             .Where(product => product.HasProfitData)
-            .Sum(product => product.Orders);
+            .Sum(product => product.Orders) };
         // After filtering, spend is only the sum of product spend, so no spend is left
         // unallocated.
-        updated.UnallocatedSpend = 0m;
+        updated = updated with { UnallocatedSpend = 0m };
         // Economics is computed last from the filtered sums and keeps the campaign's own target
         // profit share.
         updated = updated with

@@ -69,7 +69,7 @@ public static class AdvertisingEconomicsPolicy
         var required = RequiredClicks(conversionRate);
         // Reliable needs both ten orders and the required clicks. Three orders alone only make the
         // sample indicative.
-        var grade = clicks == 0 ? AdvertisingSampleGrade.NoData
+        var grade = clicks == 0 ? AdvertisingSampleGrade.Empty
             : orders >= ReliableOrders && clicks >= required ? AdvertisingSampleGrade.Reliable
             : orders >= IndicativeOrders ? AdvertisingSampleGrade.Indicative
             : AdvertisingSampleGrade.Insufficient;

@@ -150,9 +150,8 @@ public sealed class AdvertisingProfitabilityCalculator
             {
                 NmId = product.NmId,
                 Metrics = hasStatistics
-                    ? AdvertisingMetricAvailability.Views | AdvertisingMetricAvailability.Clicks |
-                      AdvertisingMetricAvailability.Baskets | AdvertisingMetricAvailability.Orders |
-                      AdvertisingMetricAvailability.Revenue | AdvertisingMetricAvailability.Spend
+                    ? AdvertisingMetricAvailability.Traffic | AdvertisingMetricAvailability.Baskets |
+                      AdvertisingMetricAvailability.Conversions | AdvertisingMetricAvailability.Spend
                     : AdvertisingMetricAvailability.None,
                 Name = product.Name,
                 VendorCode = profit?.VendorCode ?? "",
@@ -180,15 +179,15 @@ public sealed class AdvertisingProfitabilityCalculator
                 DailySalesRate = profit?.DailySalesRate ?? 0m,
                 CardFunnel = options.CardFunnelByNmId.GetValueOrDefault(product.NmId),
                 Economics = AdvertisingEconomicsPolicy.Calculate(
-                    adProfit: profitBeforeAds,
+                    profitBeforeAds: profitBeforeAds,
                     revenue: product.Revenue,
                     spend: allocatedSpend,
                     orders: product.Orders,
                     clicks: product.Clicks,
                     views: product.Views,
-                    hasCompleteEconomics: hasStatistics && (profit?.HasCompleteCost ?? false),
+                    hasEconomics: hasStatistics && (profit?.HasCompleteCost ?? false),
                     targetProfitShare: options.TargetProfitShare,
-                    baselineCr: baselineCr),
+                    baselineConversionRate: baselineCr),
                 IsAssociatedConversion = campaignNmIds.Count > 0 && !campaignNmIds.Contains(product.NmId)
             };
         }).OrderByDescending(x => x.Spend)
@@ -220,9 +219,8 @@ public sealed class AdvertisingProfitabilityCalculator
                     Date = day.Date,
                     HasBuyoutData = products.Length > 0 && products.All(product => product.HasBuyoutData),
                     Metrics = hasStatistics
-                        ? AdvertisingMetricAvailability.Views | AdvertisingMetricAvailability.Clicks |
-                          AdvertisingMetricAvailability.Baskets | AdvertisingMetricAvailability.Orders |
-                          AdvertisingMetricAvailability.Revenue | AdvertisingMetricAvailability.Spend
+                        ? AdvertisingMetricAvailability.Traffic | AdvertisingMetricAvailability.Baskets |
+                          AdvertisingMetricAvailability.Conversions | AdvertisingMetricAvailability.Spend
                         : AdvertisingMetricAvailability.None,
                     HasProfitData = hasStatistics && products.Any(p => p.HasProfitData) &&
                                     ordersWithProfit >= stats.Orders,
@@ -262,9 +260,8 @@ public sealed class AdvertisingProfitabilityCalculator
             CampaignId = campaignId,
             HasBuyoutData = products.Length > 0 && products.All(product => product.HasBuyoutData),
             Metrics = hasStatistics
-                ? AdvertisingMetricAvailability.Views | AdvertisingMetricAvailability.Clicks |
-                  AdvertisingMetricAvailability.Baskets | AdvertisingMetricAvailability.Orders |
-                  AdvertisingMetricAvailability.Revenue | AdvertisingMetricAvailability.Spend
+                ? AdvertisingMetricAvailability.Traffic | AdvertisingMetricAvailability.Baskets |
+                  AdvertisingMetricAvailability.Conversions | AdvertisingMetricAvailability.Spend
                 : AdvertisingMetricAvailability.None,
             CampaignName = string.IsNullOrWhiteSpace(campaign?.Name) ? $"Кампания {campaignId}" : campaign.Name,
             Status = campaign?.Status ?? 0,
@@ -294,16 +291,16 @@ public sealed class AdvertisingProfitabilityCalculator
             ForecastBuyoutRevenue = products.Sum(x => x.ForecastBuyoutRevenue),
             Cps = Divide(spend, products.Sum(x => x.ForecastSales)),
             Economics = AdvertisingEconomicsPolicy.Calculate(
-                adProfit: productProfit,
+                profitBeforeAds: productProfit,
                 revenue: stats.Revenue,
                 spend: spend,
                 orders: stats.Orders,
                 clicks: stats.Clicks,
                 views: stats.Views,
-                hasCompleteEconomics: hasStatistics && products.Any(x => x.HasProfitData) &&
+                hasEconomics: hasStatistics && products.Any(x => x.HasProfitData) &&
                                       ordersWithProfit >= stats.Orders,
                 targetProfitShare: options.TargetProfitShare,
-                baselineCr: 0m),
+                baselineConversionRate: 0m),
             AverageSearchBidRubles = AverageBid(campaign, true),
             AverageRecommendationsBidRubles = AverageBid(campaign, false),
             DirectOrders = products.Where(x => !x.IsAssociatedConversion).Sum(x => x.Orders),

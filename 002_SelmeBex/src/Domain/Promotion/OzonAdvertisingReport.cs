@@ -1,5 +1,4 @@
 using System.Globalization;
-using SelmeBex.Services.Ozon;
 
 namespace SelmeBex.Domain.Promotion;
 

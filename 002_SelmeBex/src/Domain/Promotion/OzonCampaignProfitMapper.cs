@@ -180,7 +180,7 @@ public static IReadOnlyList<PromotionCampaignProfitRow> Map(
                 StringComparer.Ordinal).Count(),
             Metrics = metrics | (hasConversions &&
                 campaign.AdvObjectType == "SEARCH_PROMO" ?
-                    AdvertisingMetricAvailability.RevenueCollected : 0),
+                    AdvertisingMetricAvailability.Conversions : 0),
             Views = views,
             Clicks = clicks,
             Baskets = baskets,
@@ -233,13 +233,13 @@ public static IReadOnlyList<PromotionCampaignProfitRow> Map(
     private static AdvertisingMetricAvailability Availability(
         bool detail, bool total, bool cpc, bool conversions)
         => (detail || total ?
-                AdvertisingMetricAvailability.TrafficCollected : 0) |
+                AdvertisingMetricAvailability.Traffic : 0) |
             (total || detail && cpc ?
-                AdvertisingMetricAvailability.SpendCollected : 0) |
+                AdvertisingMetricAvailability.Spend : 0) |
             (conversions ?
-                AdvertisingMetricAvailability.OrdersCollected : 0) |
-            (detail && cpc ? AdvertisingMetricAvailability.BasketsCollected |
-                AdvertisingMetricAvailability.RevenueCollected : 0);
+                AdvertisingMetricAvailability.Conversions : 0) |
+            (detail && cpc ? AdvertisingMetricAvailability.Baskets |
+                AdvertisingMetricAvailability.Conversions : 0);
     /// <summary>
     /// An unknown state is shown as is. A blank state gets the "not determined" text.
     /// </summary>

@@ -5,13 +5,6 @@ using System.Linq;
 
 namespace SelmeBex.Domain.Promotion;
 
-/// <summary>Доступность каждой независимой метрики WB-датасета.</summary>
-[Flags] public enum AdvertisingMetricAvailability
-{
-    None = 0, Traffic = 1, Baskets = 2, Conversions = 4, Spend = 8,
-    All = Traffic | Baskets | Conversions | Spend
-}
-
 /// <summary>Дневная строка рекламного датасета; metrics определяют, какие ячейки можно считать.</summary>
 public sealed record PromotionDailyProfitRow
 {

@@ -1,5 +1,3 @@
-using SelmeBex.Domain.Finance.Models;
-
 namespace SelmeBex.Domain.UnitEconomics;
 
 /// <summary>

@@ -1,18 +1,4 @@
-using SelmeBex.Domain.Finance.Models;
-
 namespace SelmeBex.Domain.UnitEconomics;
-
-/// <summary>
-/// Схема работы с Ozon: логистика по тарифам Ozon (FBS) или по собственной доставке (rFBS).
-/// </summary>
-public enum OzonCalculatorScheme
-{
-    /// <summary>
-    /// Zero is the default, so an input without an explicit scheme uses Ozon tariffs.
-    /// </summary>
-    Fbs = 0,
-    Rfbs = 1
-}
 
 /// <summary>
 /// All rates are fractions (0.25 = 25%), but BuyoutPercent is in percent (80 = 80%). Passing 0.8
@@ -20,7 +6,7 @@ public enum OzonCalculatorScheme
 /// issue fees are ignored; for FBS the own delivery and return costs are ignored. Tax systems other
 /// than the four USN/AUSN variants get a zero tax base.
 /// </summary>
-public sealed record OzonUnitEconomicsInput
+public sealed partial record OzonUnitEconomicsInput
 {
     /// <summary>Цена закупки единицы, ₽.</summary>
     public decimal PurchasePrice { get; init; }
@@ -52,9 +38,6 @@ public sealed record OzonUnitEconomicsInput
     /// <summary>Комиссия маркетплейса, доля (0,25 = 25%).</summary>
     public decimal CommissionRate { get; init; }
 
-    /// <summary>Интернет-эквайринг, доля от цены продажи.</summary>
-    public decimal AcquiringRate { get; init; }
-
     /// <summary>Другие услуги: хранение, операционные и др., доля (0,10 = 10%).</summary>
     public decimal OtherServicesRate { get; init; }
 
@@ -63,9 +46,6 @@ public sealed record OzonUnitEconomicsInput
 
     /// <summary>% выкупа: логистика = 100 / % выкупа × прямая логистика + (100 / % выкупа − 1) × обратная.</summary>
     public decimal BuyoutPercent { get; init; }
-
-    /// <summary>Обработка отправления, ₽ (только FBS, прибавляется к базовому тарифу).</summary>
-    public decimal FbsProcessingFee { get; init; }
 
     /// <summary>Выдача отправления, ₽ (только FBS, прибавляется к базовому тарифу).</summary>
     public decimal IssueFee { get; init; }

@@ -80,7 +80,7 @@ public static class WbUnitEconomicsCalculator
             ? 100m / input.BuyoutPercent * deliveryCost + (100m / input.BuyoutPercent - 1m) * returnLogistics
             : 0m;
         var advertising = input.AdvertisingRate * input.ListPrice;
-        var warehouseServices = input.Scheme == WbCalculatorScheme.Fbo ? input.StoragePerUnit + input.AcceptancePerUnit : 0m;
+        var warehouseServices = input.Scheme == WbCalculatorScheme.Fbw ? input.StoragePerUnit + input.AcceptancePerUnit : 0m;
         var totalWithholdings = advertising + totalLogistics + commission + acquiring + warehouseServices;
         var priceWithSpp = input.ListPrice * (1 - input.SppRate);
         // VAT is taken out of a VAT-inclusive price: 1200 at 0.2 gives 200.

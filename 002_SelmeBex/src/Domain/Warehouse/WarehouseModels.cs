@@ -12,7 +12,7 @@ public sealed record WarehouseProduct
 
     public string StoreId { get; init; } = "";
 
-    public string Marketplace { get; init; } = AppInsightsMarketplaces.Wildberries;
+    public string Marketplace { get; init; } = "Wildberries";
 
     public string MarketplaceProductId { get; init; } = "";
 

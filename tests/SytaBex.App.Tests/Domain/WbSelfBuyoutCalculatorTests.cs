@@ -1,8 +1,6 @@
-using SelmeBex.Domain.Expenses;
-using SelmeBex.Domain.Imports;
 using SelmeBex.Domain.Profitability;
 
-namespace SelmeBex.Tests.Domain;
+namespace SytaBex.App.Tests.Domain;
 
 public sealed class WbSelfBuyoutCalculatorTests
 {
@@ -20,10 +18,10 @@ public sealed class WbSelfBuyoutCalculatorTests
         };
         var expenses = new[]
         {
-            Expense("self-a", 150m, "SALE-A", ExpenseCategoryKeys.WbSelfBuyout),
-            Expense("self-b", 50m, "sale-b", ExpenseCategoryKeys.WbSelfBuyout),
-            Expense("manual", 25m, "sale-b"),
-            Expense("manual-without-link", 75m, string.Empty, link: WbSelfBuyoutLinkKind.Manual),
+            Expense("self-a", 150m, "SALE-A"),
+            Expense("self-b", 50m, "sale-b"),
+            Expense("manual", 25m, "sale-b", "Реклама"),
+            Expense("manual-without-link", 75m, string.Empty),
         };
 
         var totals = WbSelfBuyoutCalculator.Totals(records, expenses);
@@ -71,24 +69,23 @@ public sealed class WbSelfBuyoutCalculatorTests
         new() { Srid = srid, RetailAmount = retailAmount, DocTypeName = docType };
 
     /// <summary>
-    /// Defaults to an empty category with a Manual link. The return test's 750 shows such an entry
-    /// is still totalled.
+    /// Defaults to the self-buyout category of one WB store; the id only names the entry in the test.
     /// </summary>
     private static ExternalExpenseEntry Expense(
         string id,
         decimal amount,
         string srid,
-        string category = "",
-        WbSelfBuyoutLinkKind link = WbSelfBuyoutLinkKind.Manual)
+        string category = ExternalExpenseCategories.SelfBuyouts)
     {
+        _ = id;
         return new ExternalExpenseEntry
         {
-            Id = id,
-            Date = new DateOnly(2026, 4, 1),
+            Year = 2026,
+            Month = 4,
+            StoreIds = ["wb"],
             Amount = amount,
             Category = category,
             WbSelfBuyoutSrid = srid,
-            WbSelfBuyoutLinkKind = link,
         };
     }
 }

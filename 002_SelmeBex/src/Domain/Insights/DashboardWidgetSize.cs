@@ -1,0 +1,9 @@
+namespace SelmeBex.Domain.Insights;
+
+public enum DashboardWidgetSize
+{
+    Compact,
+    Standard,
+    Wide,
+    Full
+}

@@ -1,0 +1,8 @@
+namespace SelmeBex.Domain.Insights;
+
+public enum PeriodComparisonMode
+{
+    None,
+    PreviousPeriod,
+    CustomPeriod
+}

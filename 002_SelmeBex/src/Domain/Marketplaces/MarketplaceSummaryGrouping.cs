@@ -1,0 +1,8 @@
+namespace SelmeBex.Domain.Marketplaces;
+
+public enum MarketplaceSummaryGrouping
+{
+    Day,
+    Week,
+    Month
+}

@@ -1,0 +1,8 @@
+namespace SelmeBex.Domain.Operational;
+
+public enum OperationalBreakdownGrouping
+{
+    Day,
+    Week,
+    Month
+}

@@ -11,6 +11,8 @@ using SelmeBex.Services.Analytics;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 using SelmeBex.Services.Operational;
+using SelmeBex.Services.Persistence;
+using SelmeBex.Services.Security;
 using SelmeBex.Services.Synchronization;
 using System.Text.Json;
 
@@ -103,7 +105,7 @@ public sealed class OzonApiRefreshService : IDisposable
             // This stays null unless the callback reaches this assignment, and in that case
             // nothing is published below.
             refreshed = await RefreshOperationalAsync(store, key, period, now, ct);
-        }, token, exists: async ct => await _snapshots.LoadLatestReportAsync(store.Id, ct) is not null);
+        }, token, hasLocalData: async ct => await _snapshots.LoadLatestReportAsync(store.Id, ct) is not null);
         if (refreshed is not null)
             await NotifyAsync(refreshed);
         // Действительно доставленные заказы загружаем после основного отчёта,

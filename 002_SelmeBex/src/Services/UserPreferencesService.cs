@@ -60,7 +60,7 @@ public sealed record UserPreferences
 
     /// <summary>
     /// A parseable TaxSystem name wins, ignoring case. Otherwise TaxModeIndex maps 0–3, e.g. a null
-    /// TaxSystem with index 2 gives Npd, and any other index gives Simplified.
+    /// TaxSystem with index 2 gives AusnIncome, and any other index gives UsnIncome.
     /// </summary>
     public int ResolveTaxSystemIndex()
     {
@@ -71,11 +71,11 @@ public sealed record UserPreferences
 
         return TaxModeIndex switch
         {
-            0 => (int)TaxSystemOption.Simplified,
-            1 => (int)TaxSystemOption.SimplifiedIncomeMinusExpenses,
-            2 => (int)TaxSystemOption.Npd,
-            3 => (int)TaxSystemOption.Ip,
-            _ => (int)TaxSystemOption.Simplified
+            0 => (int)TaxSystemOption.UsnIncome,
+            1 => (int)TaxSystemOption.UsnIncomeMinusExpenses,
+            2 => (int)TaxSystemOption.AusnIncome,
+            3 => (int)TaxSystemOption.AusnIncomeMinusExpenses,
+            _ => (int)TaxSystemOption.UsnIncome
         };
     }
 }

@@ -4,6 +4,7 @@ using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.Domain.Warehouse;
 using SelmeBex.Services.Api;
 using SelmeBex.Services.MarketplaceReferences;
+using SelmeBex.Services.Security;
 using SelmeBex.Services.Warehouse;
 
 namespace SelmeBex.Services;
@@ -169,7 +170,7 @@ public sealed class WarehouseMarketplaceSyncService
                         cancellationToken),
                     _ => []
                 };
-                var synchronized = WarehouseMarketplaceSynchronizer.Apply(
+                var synchronized = MarketplaceWarehouseSynchronizer.Apply(
                     current,
                     new MarketplaceWarehouseSyncBatch
                     {

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using SelmeBex.Domain.Advertising;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Operational;
 using SelmeBex.Domain.Promotion;
@@ -10,6 +9,7 @@ using SelmeBex.Services.Analytics;
 using SelmeBex.Services.Api;
 using SelmeBex.Services.Security;
 using SelmeBex.Services.Synchronization;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Advertising;
 
@@ -55,9 +55,9 @@ public sealed class AdvertisingHistoryBackfillService(
             DateOnly earliestDate = MarketplaceHistoryPolicy.GetStoreEarliestDate(store, today);
             IReadOnlyList<AdvertisingHistoryCoverage> coverage = await history.CoverageAsync(
                 store.Id, store.Marketplace, token,
-                createdDays: 2).ConfigureAwait(false);
+                minimumVersion: 2).ConfigureAwait(false);
             AdvertisingHistoryBatch? batch;
-            if (store.Marketplace == MarketplaceKind.Wb)
+            if (store.Marketplace == MarketplaceKind.Wildberries)
             {
                 string apiKey = tokens.Load(store.Id);
                 if (string.IsNullOrWhiteSpace(apiKey)) return;
@@ -72,18 +72,18 @@ public sealed class AdvertisingHistoryBackfillService(
                     .Where(row => row.Status is 7 or 9 or 11)
                     .Select(row => row.Id.ToString(CultureInfo.InvariantCulture));
                 batch = AdvertisingHistoryPolicy.Next(
-                    store.Marketplace, today, observed, coverage, allowedDays: null,
-                    requestedEarliest: earliestDate);
+                    store.Marketplace, today, observed, coverage, maximumDays: null,
+                    earliest: earliestDate);
                 // When no chunk is missing from plain coverage, a second pass looks for chunks
-                // that still lack WB expenses, limited to 30 days.
+                // that still lack WB keywords, limited to 30 days.
                 if (batch is null)
                 {
                     IReadOnlyList<AdvertisingHistoryCoverage> expenseCoverage = await history.CoverageAsync(
-                        store.Id, store.Marketplace, token, createdDays: 0,
-                        requireWbExpenses: true).ConfigureAwait(false);
+                        store.Id, store.Marketplace, token, minimumVersion: 0,
+                        requireKeywords: true).ConfigureAwait(false);
                     batch = AdvertisingHistoryPolicy.Next(
-                        store.Marketplace, today, observed, expenseCoverage, allowedDays: 30,
-                        requestedEarliest: earliestDate);
+                        store.Marketplace, today, observed, expenseCoverage, maximumDays: 30,
+                        earliest: earliestDate);
                 }
                 if (batch is null) return;
                 statuses.MarkRunning(store, "История рекламы WB", now, $"Загружаю {batch.From:dd.MM.yyyy}–{batch.To:dd.MM.yyyy}…");
@@ -132,7 +132,7 @@ public sealed class AdvertisingHistoryBackfillService(
                         keywordCampaigns,
                         keywordFrom,
                         keywordTo,
-                        limitPerCampaign: null,
+                        progress: null,
                         token).ConfigureAwait(false);
                     keywordRows.AddRange(keywordResult.DailyStatistics);
                 }
@@ -157,11 +157,11 @@ public sealed class AdvertisingHistoryBackfillService(
                 {
                     IReadOnlyCollection<AdvertisingHistoryCoverage> shelfCoverage = await history.CoverageAsync(
                         store.Id, store.Marketplace, token,
-                        createdDays: 2,
-                        requireOzonShelf: true).ConfigureAwait(false);
+                        minimumVersion: 2,
+                        queries: true).ConfigureAwait(false);
                     IReadOnlyCollection<AdvertisingHistoryCoverage> unifiedCoverage = await history.CoverageAsync(
-                        store.Id, store.Marketplace, token, createdDays: 3,
-                        requireOzonUnified: true).ConfigureAwait(false);
+                        store.Id, store.Marketplace, token, minimumVersion: 3,
+                        productSpends: true).ConfigureAwait(false);
                     OzonAdvertisingBackfillSelection? selection = OzonAdvertisingBackfillPolicy.Next(
                         today, earliestDate, snapshot.Campaigns, coverage, shelfCoverage, unifiedCoverage);
                     batch = selection?.Batch;
@@ -169,16 +169,16 @@ public sealed class AdvertisingHistoryBackfillService(
                 }
                 if (batch is null) return;
                 statuses.MarkRunning(store, "История рекламы Ozon", now, $"Загружаю {batch.From:dd.MM.yyyy}–{batch.To:dd.MM.yyyy}…");
-                OzonAdvertisingDailyReport report = await ozon.LoadCampaignReportAsync(
+                OzonAdvertisingDailyReport report = await ozon.LoadAdvertisingReportAsync(
                     store.PerformanceClientId,
                     secret,
-                    batch.CampaignIds,
+                    kind,
                     batch.From,
                     batch.To,
-                    snapshot.Campaigns.Count(row => row.State == "CAMPAIGN_STATE_RUNNING"),
+                    batch.CampaignIds,
                     token,
                     new OzonReportScope(store.Id, string.IsNullOrWhiteSpace(store.ClientId) ? store.PerformanceClientId : store.ClientId),
-                    reportKind: kind).ConfigureAwait(false);
+                    snapshot.Campaigns.Count(row => row.State == "CAMPAIGN_STATE_RUNNING")).ConfigureAwait(false);
                 await history.SaveAsync(new AdvertisingHistoryChunk
                 {
                     StoreId = store.Id,

@@ -39,12 +39,12 @@ internal static class AdvertisingHistoryComposer
                         Platforms = (current.AdvertisingStatistics?.FirstOrDefault(old => old.AdvertId == row.AdvertId)?.Platforms) ?? []
                     })).ToArray(),
                 AdvertisingExpenses = (source.AdvertisingExpenses ?? []).Where(row => !ids.Contains(row.AdvertId)).Concat(merged.AdvertisingExpenses ?? []).ToArray(),
-                AdvertisingKeywordDailyStatistics = (source.AdvertisingKeywordDailyStatistics ?? []).Where(row => !ids.Contains(row.Statistic.CampaignId)).Concat(merged.AdvertisingKeywordDailyStatistics ?? []).ToArray()
+                AdvertisingKeywordDailyStatistics = (source.AdvertisingKeywordDailyStatistics ?? []).Where(row => !ids.Contains(row.Statistic.CampaignId)).Concat(merged.AdvertisingKeywordDailyStatistics ?? []).ToArray(),
+                // Coverage only widens: a stored start of the 10th and a chunk start of the 3rd give
+                // the 3rd.
+                AdvertisingHistoryFrom = Min(source.AdvertisingHistoryFrom ?? source.AdvertisingFrom, chunk.From),
+                AdvertisingHistoryTo = Max(source.AdvertisingHistoryTo ?? source.AdvertisingTo, chunk.To)
             };
-            // Coverage only widens: a stored start of the 10th and a chunk start of the 3rd give
-            // the 3rd.
-            outsideChunk.AdvertisingHistoryFrom = Min(source.AdvertisingHistoryFrom ?? source.AdvertisingFrom, chunk.From);
-            outsideChunk.AdvertisingHistoryTo = Max(source.AdvertisingHistoryTo ?? source.AdvertisingTo, chunk.To);
             source = outsideChunk;
         }
         return source;

@@ -1,6 +1,7 @@
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Api;
+using SelmeBex.Services.Security;
 
 namespace SelmeBex.Services.Advertising;
 

@@ -1,3 +1,5 @@
+using SelmeBex.Services.Security;
+
 namespace SelmeBex.Services.Advertising;
 
 /// <summary>

@@ -25,7 +25,7 @@ public sealed class OzonAdvertisingControlService(
         try
         {
             var campaign = await ReadCampaignAsync(FindStore(input.StoreId), input.CampaignId, CancellationToken.None);
-            if (input.Kind == Domain.Promotion.OzonAdvertisingControlKind.None) throw new InvalidOperationException("Выберите тип управления Ozon.");
+            if (input.Kind == Domain.Promotion.OzonAdvertisingControlKind.Unknown) throw new InvalidOperationException("Выберите тип управления Ozon.");
             if (!Enum.IsDefined(input.Kind)) throw new InvalidOperationException("Неизвестный тип управления Ozon.");
             EnsureMatchingKind(campaign, input.Kind);
             // Trims, drops blanks and removes duplicates. NumberStyles.None rejects signs and
@@ -177,7 +177,7 @@ public sealed class OzonAdvertisingControlService(
             CampaignId = campaign.Id,
             State = campaign.State
         };
-        return existing.Kind == Domain.Promotion.OzonAdvertisingControlKind.None ? existing with
+        return existing.Kind == Domain.Promotion.OzonAdvertisingControlKind.Unknown ? existing with
         {
             Kind = Domain.Promotion.OzonAdvertisingControlPolicy.ResolveKind(campaign)
         } : existing;
@@ -197,7 +197,7 @@ public sealed class OzonAdvertisingControlService(
 
     static void EnsureControllable(Domain.Promotion.OzonAdCampaign campaign, Domain.Promotion.OzonAdvertisingControlSetting setting)
     {
-        if (setting.Kind == Domain.Promotion.OzonAdvertisingControlKind.None) throw new InvalidOperationException("Откройте настройки кампании и выберите тип управления оплатой за заказ.");
+        if (setting.Kind == Domain.Promotion.OzonAdvertisingControlKind.Unknown) throw new InvalidOperationException("Откройте настройки кампании и выберите тип управления оплатой за заказ.");
         EnsureMatchingKind(campaign, setting.Kind);
         if (!Domain.Promotion.OzonAdvertisingControlPolicy.CanChangeState(campaign.State))
             throw new InvalidOperationException("Этот статус кампании не поддерживает запуск и остановку.");
@@ -208,7 +208,7 @@ public sealed class OzonAdvertisingControlService(
         var resolved = Domain.Promotion.OzonAdvertisingControlPolicy.ResolveKind(campaign);
         // When the policy resolves a kind, it must match exactly. Otherwise only CPO campaigns
         // accept the all-products or selected-products kinds.
-        if (resolved != Domain.Promotion.OzonAdvertisingControlKind.None
+        if (resolved != Domain.Promotion.OzonAdvertisingControlKind.Unknown
             ? kind != resolved
             : campaign.PaymentType != "CPO" || kind is not (Domain.Promotion.OzonAdvertisingControlKind.AllOrderProducts or Domain.Promotion.OzonAdvertisingControlKind.SelectedOrderProducts))
             throw new InvalidOperationException("Тип управления не соответствует кампании Ozon. Проверьте настройки кампании.");

@@ -1,6 +1,7 @@
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Analytics;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Advertising;
 

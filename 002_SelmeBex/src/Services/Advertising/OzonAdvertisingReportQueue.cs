@@ -86,7 +86,7 @@ public sealed class OzonAdvertisingReportQueue
                     to,
                     token,
                     queries: kind == OzonAdvertisingReportKind.SearchQueries,
-                    products: kind == OzonAdvertisingReportKind.AllSkuOrders))
+                    productSpends: kind == OzonAdvertisingReportKind.AllSkuOrders))
                 .Where(chunk => chunk.CapturedAt >= threshold
                                 && chunk.DataVersion >= OzonAdvertisingReportPolicy.RequiredVersion(kind)
                                 && chunk.OzonReportKind == kind)
@@ -98,8 +98,8 @@ public sealed class OzonAdvertisingReportQueue
                     from,
                     to,
                     saved.Where(chunk => chunk.CampaignIds.Contains(id))
-                        .Select(chunk => new MarketplaceHistoryPeriod(chunk.From, chunk.To)),
-                    chunkDays: 62).Count == 0))
+                        .Select(chunk => new MarketplaceHistoryPeriod(chunk.From, chunk.To)).ToArray(),
+                    maximumChunkDays: 62).Count == 0))
             {
                 // The stored data already satisfies the pending request, so its row is cleared
                 // without downloading.

@@ -1,8 +1,6 @@
-using SelmeBex.Domain.Advertising;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Api;
-using SelmeBex.Services.Marketplaces;
 using SelmeBex.Services.Security;
 
 namespace SelmeBex.Services.Advertising;
@@ -71,7 +69,7 @@ public sealed class WbAdvertisingAutomationService : IDisposable
     public async Task<WbAdvertisingAutomationRunResult> RunStoreNowAsync(
         string storeId,
         long? campaignId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // A manual run waits for the gate, so it starts only after the current run ends.
         await _runGate.WaitAsync(cancellationToken);
@@ -113,7 +111,7 @@ public sealed class WbAdvertisingAutomationService : IDisposable
             .FirstOrDefault(item => string.Equals(item.Id, storeId, StringComparison.Ordinal));
         // A null store also fails this check, so unknown ids and non-Wildberries stores get the
         // same error.
-        if (store?.Marketplace != Marketplace.WildberriesSeller)
+        if (store?.Marketplace != MarketplaceKind.Wildberries)
         {
             await SetGroupErrorAsync(settings, now, "Магазин Wildberries не найден.");
             return new WbAdvertisingAutomationRunResult { Status = "Магазин Wildberries не найден." };

@@ -6,6 +6,7 @@ using SelmeBex.Domain.Profitability;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.Services.Analytics;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Advertising;
 
@@ -179,7 +180,7 @@ public sealed class WbAdvertisingDatabaseService(
     /// </summary>
     private static IReadOnlyDictionary<long,int> BuildStockUnits(
         IReadOnlyList<SupplyStockRecord>? stocks) => stocks?.Where(stock=>stock.NmId>0)
-        .GroupBy(stock=>stock.NmId).ToDictionary(group=>group.Key,
+        .GroupBy(stock=>(long)stock.NmId).ToDictionary(group=>group.Key,
             group=>group.Sum(stock=>Math.Max(0,stock.Quantity))) ?? [];
 
     private async Task<ProfitabilityReport> ReadProfitabilityAsync(
@@ -227,14 +228,14 @@ public sealed class WbAdvertisingDatabaseService(
             Products=products,
             DailyProducts=dailyProducts,
             Days=days,
-            DailyPlatforms=source.DailyPlatforms.Where(row=>row.Date>=from && row.Date<=to).ToArray()
-        };
-        fee.Platforms=source.DailyPlatforms.Count>0 && days.Where(day=>day.Views!=0 || day.Clicks!=0 || day.Spend!=0 || day.Orders!=0)
+            DailyPlatforms=source.DailyPlatforms.Where(row=>row.Date>=from && row.Date<=to).ToArray(),
+            Platforms=source.DailyPlatforms.Count>0 && days.Where(day=>day.Views!=0 || day.Clicks!=0 || day.Spend!=0 || day.Orders!=0)
             .All(day=>source.DailyPlatforms.Any(platform=>platform.Date==day.Date))
             ? includePlatforms ? source.Platforms : []
             : PromotionPlatformHistory.Aggregate(
-                source.DailyPlatforms.Where(row=>row.Date>=from && row.Date<=to));
-        fee.Positions=source.Positions.Where(row=>row.Date>=from && row.Date<=to).ToArray();
+                source.DailyPlatforms.Where(row=>row.Date>=from && row.Date<=to)),
+            Positions=source.Positions.Where(row=>row.Date>=from && row.Date<=to).ToArray()
+        };
         return fee;
     }
 

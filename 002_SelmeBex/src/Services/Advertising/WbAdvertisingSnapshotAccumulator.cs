@@ -45,28 +45,27 @@ internal static class WbAdvertisingSnapshotAccumulator
             AdvertisingHistoryTo = Later(overallTo, sourceTo),
             AdvertisingStatisticsCoverage = OzonAdvertisingHistory.MergeCoverage(
                 Coverage(current),
-                Coverage(source, current.AdvertisingCampaigns))
-        };
-
-        merged.AdvertisingKeywordDailyStatistics = refreshedKeywords
+                Coverage(source, current.AdvertisingCampaigns)),
+            AdvertisingKeywordDailyStatistics = refreshedKeywords
             ? MergeKeywords(
                 current.AdvertisingKeywordDailyStatistics,
                 source.AdvertisingKeywordDailyStatistics,
                 source.AdvertisingKeywordFrom ?? sourceFrom,
                 source.AdvertisingKeywordTo ?? sourceTo)
-            : current.AdvertisingKeywordDailyStatistics;
-        merged.AdvertisingKeywordFrom = refreshedKeywords
+            : current.AdvertisingKeywordDailyStatistics,
+            AdvertisingKeywordFrom = refreshedKeywords
             ? Earlier(current.AdvertisingKeywordFrom, source.AdvertisingKeywordFrom ?? sourceFrom)
-            : current.AdvertisingKeywordFrom;
-        merged.AdvertisingKeywordTo = refreshedKeywords
+            : current.AdvertisingKeywordFrom,
+            AdvertisingKeywordTo = refreshedKeywords
             ? Later(current.AdvertisingKeywordTo, source.AdvertisingKeywordTo ?? sourceTo)
-            : current.AdvertisingKeywordTo;
-        merged.AdvertisingKeywordPeriodWasLimited = refreshedKeywords
+            : current.AdvertisingKeywordTo,
+            AdvertisingKeywordPeriodWasLimited = refreshedKeywords
             ? source.AdvertisingKeywordPeriodWasLimited
-            : current.AdvertisingKeywordPeriodWasLimited;
-        // The error is always taken from source, even when keywords were not refreshed. A
-        // successful run therefore clears an earlier error.
-        merged.AdvertisingKeywordError = source.AdvertisingKeywordError;
+            : current.AdvertisingKeywordPeriodWasLimited,
+            // The error is always taken from source, even when keywords were not refreshed. A
+            // successful run therefore clears an earlier error.
+            AdvertisingKeywordError = source.AdvertisingKeywordError
+        };
 
         return merged;
     }

@@ -1,7 +1,7 @@
 using SelmeBex.Domain.Promotion;
-using SelmeBex.Core;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Services.Api;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Advertising;
 

@@ -91,11 +91,11 @@ public sealed class WbKeywordDailyAnalyticsService
 
         var cpcCampaigns = campaigns.Where(c => c.PaymentType.Equals("cpc", StringComparison.OrdinalIgnoreCase))
             .Select(c => c.Id).ToHashSet();
-        // CPC campaigns lose the Cost flag here. Aggregate ANDs the flags together, so any merged
-        // group that contains such a row also reports no Cost.
+        // CPC campaigns lose the Spend flag here. Aggregate ANDs the flags together, so any merged
+        // group that contains such a row also reports no Spend.
         loaded = loaded.Select(row => !cpcCampaigns.Contains(row.Statistic.CampaignId)
             ? row
-            : row with { Statistic = row.Statistic with { Metrics = row.Statistic.Metrics & ~AdvertisingMetricAvailability.Cost } }
+            : row with { Statistic = row.Statistic with { Metrics = row.Statistic.Metrics & ~AdvertisingMetricAvailability.Spend } }
         ).ToList();
         var byCampaign = loaded
             .GroupBy(row => new { row.Statistic.CampaignId, row.Statistic.NmId, Query = row.Statistic.Query.Trim().ToUpperInvariant() })

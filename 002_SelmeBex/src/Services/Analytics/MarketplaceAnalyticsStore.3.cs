@@ -1,9 +1,6 @@
 using System.Data.Common;
 using System.Text;
 using System.Text.Json;
-using SelmeBex.Contracts.Analytics;
-using SelmeBex.Contracts.Wb;
-using SelmeBex.Domain.Analytics;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Services.Persistence;
 using Microsoft.Data.Sqlite;

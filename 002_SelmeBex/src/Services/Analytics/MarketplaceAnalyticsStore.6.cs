@@ -1,11 +1,6 @@
 using System.Threading;
-using SelmeBex.Domain.Advertising;
-using SelmeBex.Domain.Inventory;
-using SelmeBex.Domain.Finance;
 using SelmeBex.Domain.Marketplaces;
-using SelmeBex.Domain.Products;
 using SelmeBex.Domain.Profitability;
-using SelmeBex.Domain.Storage;
 using Microsoft.Data.Sqlite;
 
 namespace SelmeBex.Services.Analytics;

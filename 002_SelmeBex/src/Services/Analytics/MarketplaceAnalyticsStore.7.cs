@@ -8,11 +8,11 @@ namespace SelmeBex.Services.Analytics;
 
 public sealed partial class MarketplaceAnalyticsStore
 {
-    public async Task<MarketplaceRawAnalyticsSnapshot> LoadWbFinancialHistoryAsync(
+    public async Task<MarketplaceRawAnalyticsSnapshot> ReadWbFinancialHistoryAsync(
         StoreProfile store,
         CancellationToken cancellationToken)
     {
-        if (store.Marketplace != MarketplaceKind.WildberriesRussia)
+        if (store.Marketplace != MarketplaceKind.Wildberries)
         {
             throw new ArgumentException("Требуется магазин WB.", nameof(store));
         }

@@ -4,14 +4,11 @@ using System.Linq;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Operational;
 using SelmeBex.Domain.Profitability;
-using SelmeBex.Domain.Services;
 using SelmeBex.Domain.Supplies;
 
 
 using Microsoft.Data.Sqlite;
 
-using SelmeBex.Infrastructure;
-using SelmeBex.Domain.Inventory;
 
 namespace SelmeBex.Services.Analytics;
 
@@ -114,7 +111,7 @@ public sealed partial class MarketplaceAnalyticsStore
                       AND date_to = $date_to;
                     """;
                 AddPeriodParameters(update, period.StoreId, period.From, period.To);
-                update.Parameters.AddWithValue("$succeeded", (int)AnalyticsPeriodState.Succeeded);
+                update.Parameters.AddWithValue("$succeeded", (int)MarketplaceAnalyticsSyncState.Succeeded);
                 update.Parameters.AddWithValue("$completed_at", Format(completedAt));
                 await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -154,7 +151,7 @@ public sealed partial class MarketplaceAnalyticsStore
                 {
                     Snapshot = item,
                     RequestOrder = index,
-                    PayloadPresent = !string.IsNullOrWhiteSpace(item.Snapshot.RawSnapshotPayloadJson)
+                    PayloadPresent = !string.IsNullOrWhiteSpace(item.RawSnapshotPayloadJson)
                 })
                 .Where(item => item.PayloadPresent
                             && item.Snapshot.Period.Marketplace == MarketplaceKind.Wildberries
@@ -244,7 +241,7 @@ public sealed partial class MarketplaceAnalyticsStore
                       AND date_to = $date_to;
                     """;
                 AddPeriodParameters(update, period.StoreId, period.From, period.To);
-                update.Parameters.AddWithValue("$succeeded", (int)AnalyticsPeriodState.Succeeded);
+                update.Parameters.AddWithValue("$succeeded", (int)MarketplaceAnalyticsSyncState.Succeeded);
                 update.Parameters.AddWithValue("$completed_at", Format(completedAt));
                 await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -255,126 +252,5 @@ public sealed partial class MarketplaceAnalyticsStore
             _gate.Release();
         }
         PublishChanged(period);
-    }
-
-    /// <summary>
-    /// Task.Run moves the paged read off the calling thread.
-    /// </summary>
-    public Task<MarketplaceRawAnalyticsSnapshot> ReadWbFinancialHistoryAsync(
-        StoreProfile store,
-        CancellationToken cancellationToken = default)
-        => Task.Run(() => ReadWbFinancialHistoryCoreAsync(store, cancellationToken), cancellationToken);
-
-    private async Task<MarketplaceRawAnalyticsSnapshot> ReadWbFinancialHistoryCoreAsync(
-        StoreProfile store,
-        CancellationToken cancellationToken)
-    {
-        const int PageSize = 1000;
-        await _gate.WaitAsync(cancellationToken);
-        try
-        {
-            await using var connection = await OpenConnectionAsync(cancellationToken);
-            var history = new WbFinancialHistory();
-            for (var offset = 0; ; offset += PageSize)
-            {
-                // The inner join keeps, for each report date, only rows from that date's latest
-                // import (MAX imported_at), so older imports of the same day never appear.
-                // Ordering by report_date and nm_id keeps paging stable between pages.
-                const string SqlTemplate = """
-                    SELECT row.nm_id, row.report_date, row.total_price,
-                           row.discount_percent, row.spp_percent,
-                           row.buyer_price, row.forecast_buyer_price,
-                           row.average_spp, row.forecast_average_spp
-                    FROM wb_financial_catalog_daily_products row
-                    INNER JOIN (
-                        SELECT store_id, report_date, MAX(imported_at) AS imported_at
-                        FROM wb_financial_catalog_daily_products
-                        WHERE store_id = $store_id
-                              AND report_date >= $from AND report_date <= $to
-                        GROUP BY store_id, report_date
-                    ) latest
-                        ON latest.store_id = row.store_id
-                           AND latest.report_date = row.report_date
-                           AND latest.imported_at = row.imported_at
-                    WHERE row.store_id = $store_id
-                          AND (($product_filter = 0 AND row.nm_id = $product_nm_id)
-                               OR ($product_filter <> 0 AND row.category = $product_switch))
-                    ORDER BY row.report_date, row.nm_id
-                    LIMIT $limit OFFSET $offset;
-                    """;
-                await using var command = connection.CreateCommand();
-                command.CommandText = SqlTemplate;
-                command.Parameters.AddWithValue("$store_id", store.Id);
-                // The date range comes from WorkingRange of today's local date. Both ends are
-                // written as invariant yyyy-MM-dd text so the string comparison in SQL follows
-                // date order.
-                var summaryRange = WildberriesSalesFunnelSummaryTimeZone.WorkingRange(DateOnly.FromDateTime(DateTime.Now));
-                command.Parameters.AddWithValue("$from", summaryRange.From.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                command.Parameters.AddWithValue("$to", summaryRange.To.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                // These parameters select either a single nm_id ($product_filter = 0) or a
-                // category (any other value).
-                WildberriesSalesFunnelHistory.AddProductFilterParameters(command);
-                command.Parameters.AddWithValue("$limit", PageSize);
-                command.Parameters.AddWithValue("$offset", offset);
-                await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-                var count = 0;
-                while (await reader.ReadAsync(cancellationToken))
-                {
-                    count++;
-                    // A report date that cannot be parsed stops the whole read instead of skipping
-                    // the row.
-                    if (!DateOnly.TryParse(
-                        reader.GetString(1),
-                        CultureInfo.InvariantCulture,
-                        DateTimeStyles.None,
-                        out var date))
-                    {
-                        throw new InvalidDataException("Локальная история WB содержит некорректную дату отчета.");
-                    }
-                    // Arguments are taken by reader ordinal, not in SELECT order: ordinal 7 is
-                    // passed before 6. Keep the ordinals in step with the SELECT list when columns
-                    // change. NULL columns become null. Non-null REAL values are read as double
-                    // and then cast to decimal.
-                    history.Append(new WbFinancialCatalogDay(
-                        reader.GetInt32(0),
-                        date,
-                        reader.IsDBNull(2) ? null : (decimal)reader.GetDouble(2),
-                        null,
-                        reader.IsDBNull(3) ? null : (decimal)reader.GetDouble(3),
-                        SelmeBex.Domain.Marketplaces.WbSellerAnalyticsFinancialMath.FromListedPrice(
-                            reader.IsDBNull(4) ? null : (decimal)reader.GetDouble(4),
-                            reader.IsDBNull(2) ? null : (decimal)reader.GetDouble(2),
-                            reader.IsDBNull(3) ? null : (decimal)reader.GetDouble(3)),
-                        reader.IsDBNull(5) ? null : (decimal)reader.GetDouble(5),
-                        true,
-                        reader.IsDBNull(7) ? null : (decimal)reader.GetDouble(7),
-                        true,
-                        reader.IsDBNull(6) ? null : (decimal)reader.GetDouble(6),
-                        true,
-                        reader.IsDBNull(8) ? null : (decimal)reader.GetDouble(8),
-                        true));
-                }
-                // A short page ends paging. For example, 2500 matching rows are read as pages of
-                // 1000, 1000 and 500. Exactly 2000 rows cost one more query that returns nothing.
-                if (count < PageSize)
-                {
-                    break;
-                }
-            }
-
-            // The result carries only the financial history, no Ozon inputs, the current schema
-            // version and a UTC retrieval time.
-            return new MarketplaceRawAnalyticsSnapshot(
-                MarketplaceRawAnalyticsSnapshot.CurrentSchemaVersion,
-                MarketplaceKind.Wildberries,
-                store.Id,
-                Array.Empty<OzonProfitabilityInput>(),
-                WbFinancialHistory: history,
-                SourceRetrievedAt: DateTimeOffset.UtcNow);
-        }
-        finally
-        {
-            _gate.Release();
-        }
     }
 }

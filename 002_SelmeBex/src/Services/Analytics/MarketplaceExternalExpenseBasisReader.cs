@@ -29,7 +29,7 @@ public static class MarketplaceExternalExpenseBasisReader
             // Duplicate store ids would otherwise add the same basis twice.
             foreach (var store in stores.DistinctBy(store => store.Id))
             {
-                if (store.Marketplace == MarketplaceKind.WildberriesSeller)
+                if (store.Marketplace == MarketplaceKind.Wildberries)
                 {
                     if (!wbHistory.TryGetValue(store.Id, out var history))
                     {

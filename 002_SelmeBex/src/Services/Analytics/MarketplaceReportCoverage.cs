@@ -58,7 +58,7 @@ public sealed record MarketplaceSummaryReportData
 {
     public IReadOnlyList<MarketplaceSummaryPeriodData> Periods { get; init; } = Array.Empty<MarketplaceSummaryPeriodData>();
     public IReadOnlyCollection<StoreProfile> Stores { get; init; } = Array.Empty<StoreProfile>();
-    public MarketplaceProfitabilityContext OzonContext { get; init; } = MarketplaceProfitabilityContext.Empty;
+    public MarketplaceProfitabilityContext OzonContext { get; init; } = new();
     public int PendingStoreCount { get; init; }
     public int FailedStoreCount { get; init; }
 }

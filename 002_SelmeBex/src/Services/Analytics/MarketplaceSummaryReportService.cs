@@ -1,5 +1,6 @@
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Profitability;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Analytics;
 
@@ -224,11 +225,10 @@ public sealed class MarketplaceSummaryReportService
                                 read.RawSnapshot.StoreId)));
                 }
 
-                // Queued, Downloading and Processing count as pending, and Failed counts as
-                // failed. Any other state counts as neither.
-                if (read.State is MarketplaceAnalyticsSyncState.Queued
-                    or MarketplaceAnalyticsSyncState.Downloading
-                    or MarketplaceAnalyticsSyncState.Processing)
+                // Pending and Running count as pending, and Failed counts as failed. Any other
+                // state counts as neither.
+                if (read.State is MarketplaceAnalyticsSyncState.Pending
+                    or MarketplaceAnalyticsSyncState.Running)
                     pending++;
                 else if (read.State == MarketplaceAnalyticsSyncState.Failed)
                     failed++;

@@ -34,7 +34,7 @@ public sealed class OzonSupplyCostContextService
             var cards = await _cards.LoadAsync(store.Id, cancellationToken).ConfigureAwait(false);
             models = models.Concat(OzonCatalogModelMapper.ToModels(cards)).ToArray();
         }
-        var index = await _supplies.LoadIndexAsync(new DownloadedSupplyStore<StoreProfile>(store), cancellationToken).ConfigureAwait(false);
+        var index = await _supplies.LoadIndexAsync([store], cancellationToken).ConfigureAwait(false);
         return OzonSupplyCostContextCalculator.Apply(
             context with { OzonModels = models },
             store.Id,

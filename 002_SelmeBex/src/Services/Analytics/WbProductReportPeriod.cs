@@ -26,3 +26,8 @@ public sealed record WbProductReportPeriod(
     public IReadOnlyList<ExternalExpenseAllocationBasisRow> AllocationBasis { get; init; }
         = Array.Empty<ExternalExpenseAllocationBasisRow>();
 }
+
+/// <summary>One WB period snapshot to calculate, with the profitability settings to use.</summary>
+public sealed record WbProductReportRequest(
+    MarketplaceRawAnalyticsSnapshot Snapshot,
+    MarketplaceProfitabilityContext Profitability);

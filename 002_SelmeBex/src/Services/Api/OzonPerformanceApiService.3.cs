@@ -9,10 +9,8 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Collections.Concurrent;
 using System.Threading.Channels;
-using SelmeBex.Models;
 using SelmeBex.Services;
 using SelmeBex.Domain.Promotion;
-using SelmeBex.Services.Promotion;
 using SelmeBex.Services.Advertising;
 
 namespace SelmeBex.Services.Api;
@@ -63,8 +61,8 @@ public sealed partial class OzonPerformanceApiService : IDisposable
     public async Task<IReadOnlyList<OzonAdProductStatistics>> LoadDailyBatchAsync(string clientId, string clientSecret,
         IReadOnlyList<string> campaignIds, DateOnly from, DateOnly to, int activeCampaigns,
         CancellationToken cancellationToken, OzonReportScope? scope = null, DateTimeOffset? freshAfter = null) =>
-        (await LoadCampaignReportAsync(clientId, clientSecret, campaignIds, from, to, activeCampaigns, cancellationToken,
-            scope, freshAfter, OzonAdvertisingReportKind.CpcProducts)).Products;
+        (await LoadAdvertisingReportAsync(clientId, clientSecret, OzonAdvertisingReportKind.CpcProducts, from, to, campaignIds,
+            cancellationToken, scope, activeCampaigns, freshAfter)).Products;
 
         private static IReadOnlyList<OzonAdProductStatistics> ParseAllSkuOrderProducts(
             string campaignId, string[] headers, IReadOnlyList<string[]> rows)

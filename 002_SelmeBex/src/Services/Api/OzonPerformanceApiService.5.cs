@@ -3,16 +3,14 @@ using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
-using SelmeBex.Domain.Advertising;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Advertising;
-using SelmeBex.Services.Security;
 
 namespace SelmeBex.Services.Api;
 
 public sealed partial class OzonPerformanceApiService : IDisposable
 {
-    public async Task<OzonAdvertisingDailyReport> LoadReportAsync(PerformanceAccount account, string clientSecret, OzonPendingAdvertisingReport report, CancellationToken ct)
+    public async Task<OzonAdvertisingDailyReport> LoadReportAsync(string account, string clientSecret, OzonPendingAdvertisingReport report, CancellationToken ct)
     {
         var token = await GetTokenAsync(account, clientSecret.Trim(), ct);
         var uuid = await WaitForReportAsync(account, token, report.Uuid, ct, false);
@@ -23,7 +21,7 @@ public sealed partial class OzonPerformanceApiService : IDisposable
         // Conversion kinds take exactly one campaign id, and Single throws otherwise.
         if (report.Kind == OzonAdvertisingReportKind.SearchQueries)
             loaded = new OzonAdvertisingDailyReport { QueryDays = await DownloadQueriesAsync(account, token, uuid, report.CampaignIds, ct) };
-        else if (report.Kind == OzonAdvertisingReportKind.SearchSku)
+        else if (report.Kind == OzonAdvertisingReportKind.CpcProducts)
             loaded = new OzonAdvertisingDailyReport { Products = await DownloadReportAsync(account, token, uuid, report.CampaignIds, ct) };
         else
             loaded = ParseConversionReport(await DownloadCsvAsync(account, token, uuid, ct), report.CampaignIds.Single(), report.Kind);
@@ -40,7 +38,7 @@ public sealed partial class OzonPerformanceApiService : IDisposable
         var campaigns = report.CampaignIds.Select(id => new OzonAdCampaign
         {
             Id = id,
-            AdvObjectType = report.Kind == OzonAdvertisingReportKind.SearchSku ? "SKU"
+            AdvObjectType = report.Kind == OzonAdvertisingReportKind.CpcProducts ? "SKU"
                 : report.Kind == OzonAdvertisingReportKind.AllSku ? "ALL_SKU_PROMO" : "SEARCH_PROMO"
         }).ToArray();
         var calendarDays = await LoadCampaignDaysAsync(account, clientSecret, campaigns, report.From, report.To, ct);

@@ -41,60 +41,61 @@ public sealed partial class OzonPerformanceApiService : IDisposable
             : (DateTimeOffset?)null;
         // Ordering by ReportKind makes the groups load in a fixed order on every run.
         foreach (var group in OzonOrganizationAdvertising.ReportingCampaigns(campaigns)
-            .Where(campaign => campaign.HasStatistics).GroupBy(c => c.ReportKind)
+            .Where(campaign => OzonAdvertisingReportPolicy.Kind(campaign) is not null)
+            .GroupBy(c => OzonAdvertisingReportPolicy.Kind(c)!.Value)
             .OrderBy(group => group.Key))
         {
-            // Группы, кроме sku_promo, загружаются, только если в них одна кампания.
-            if (group.Key != OzonAdvertisingReportKind.SkuPromo && group.Count() != 1)
+            // Группы, кроме товарных CPC-кампаний, загружаются, только если в них одна кампания.
+            if (group.Key != OzonAdvertisingReportKind.CpcProducts && group.Count() != 1)
                 continue;
-            // sku_promo загружается 62-дневными частями, остальные виды — 31-дневными.
-            var windowDays = group.Key == OzonAdvertisingReportKind.SkuPromo ? 62 : 31;
+            // Товарные CPC-кампании загружаются 62-дневными частями, остальные виды — 31-дневными.
+            var windowDays = group.Key == OzonAdvertisingReportKind.CpcProducts ? 62 : 31;
             foreach (var period in SplitPeriods(from, to, windowDays))
                 foreach (var chunk in group.Chunk(10))
                 {
                     var period0 = period;
-                    progress?.Report($"Загружаю рекламу Ozon: {period0.Start:dd.MM.yyyy}–{period0.End:dd.MM.yyyy}…");
-                    var report = await LoadCampaignReportAsync(
-                        clientId, clientSecret, chunk.Select(c => c.Id).ToArray(), period0.Start, period0.End,
-                        campaigns.Count(c => c.Enabled), cancellationToken, reportScope, freshAfter, group.Key);
+                    progress?.Report($"Загружаю рекламу Ozon: {period0.From:dd.MM.yyyy}–{period0.To:dd.MM.yyyy}…");
+                    var report = await LoadAdvertisingReportAsync(
+                        clientId, clientSecret, group.Key, period0.From, period0.To, chunk.Select(c => c.Id).ToArray(),
+                        cancellationToken, reportScope, campaigns.Count(c => c.State == "CAMPAIGN_STATE_RUNNING"), freshAfter);
                     productNow.AddRange(report.Products);
                     dayNow.AddRange(report.CampaignDays);
                     // Coverage for a chunk is added only after its report has loaded.
-                    coverage.AddRange(chunk.Select(c => new AdvertisingHistoryCoverage(c.Id, period0.Start, period0.End)));
+                    coverage.AddRange(chunk.Select(c => new AdvertisingHistoryCoverage(c.Id, period0.From, period0.To)));
                 }
         }
 
-        // Run-level percentage is derived only from the SKU PROMO report of a one-campaign organization.
+        // Run-level percentage is derived only from the ALL_SKU_PROMO report of a one-campaign organization.
         var allSku = campaigns
-            .Where(campaign => campaign.HasStatistics && campaign.ReportKind == OzonAdvertisingReportKind.SkuPromo)
+            .Where(campaign => OzonAdvertisingReportPolicy.Kind(campaign) == OzonAdvertisingReportKind.AllSku)
             .ToArray();
         // Matches exactly one campaign. With none or several, the all-SKU load is skipped and
         // AllSkuBidPercent stays null.
         if (allSku is [var skuCampaign])
             foreach (var period in SplitPeriods(from, to, 31))
             {
-                var report = await LoadCampaignReportAsync(
-                    clientId, clientSecret, new[] { skuCampaign.Id }, period.Start, period.End,
-                    campaigns.Count(c => c.Enabled), cancellationToken, reportScope, freshAfter,
-                    OzonAdvertisingReportKind.AllSkuOrders);
+                var report = await LoadAdvertisingReportAsync(
+                    clientId, clientSecret, OzonAdvertisingReportKind.AllSkuOrders, period.From, period.To,
+                    new[] { skuCampaign.Id }, cancellationToken, reportScope,
+                    campaigns.Count(c => c.State == "CAMPAIGN_STATE_RUNNING"), freshAfter);
                 productFresh.AddRange(report.Products);
                 // A later window overwrites the percent from an earlier one, so the last window
                 // that reports a percent wins.
                 if (report.AllSkuBidPercent is { } reportPercent) percentFresh = reportPercent;
-                coverageFresh.Add(new AdvertisingHistoryCoverage(skuCampaign.Id, period.Start, period.End));
+                coverageFresh.Add(new AdvertisingHistoryCoverage(skuCampaign.Id, period.From, period.To));
             }
 
         // История поисковых запросов загружается по одной кампании за запрос.
         var queryDays = new List<PromotionKeywordDailyStatistic>();
         foreach (var period in SplitPeriods(from, to, 62))
-            foreach (var chunk in campaigns.Where(c => c.HasStatistics &&
-                c.ReportKind != OzonAdvertisingReportKind.SkuPromo &&
-                c.ReportKind != OzonAdvertisingReportKind.SkuTraffic).Chunk(1))
+            foreach (var chunk in campaigns.Where(c => OzonAdvertisingReportPolicy.Kind(c) is { } kind &&
+                kind != OzonAdvertisingReportKind.AllSku &&
+                kind != OzonAdvertisingReportKind.OrderPayment).Chunk(1))
             {
-                var report = await LoadCampaignReportAsync(
-                    clientId, clientSecret, chunk.Select(c => c.Id).ToArray(), period.Start, period.End,
-                    campaigns.Count(c => c.Enabled), cancellationToken, reportScope, freshAfter,
-                    OzonAdvertisingReportKind.SearchQueries);
+                var report = await LoadAdvertisingReportAsync(
+                    clientId, clientSecret, OzonAdvertisingReportKind.SearchQueries, period.From, period.To,
+                    chunk.Select(c => c.Id).ToArray(), cancellationToken, reportScope,
+                    campaigns.Count(c => c.State == "CAMPAIGN_STATE_RUNNING"), freshAfter);
                 queryDays.AddRange(report.QueryDays);
             }
 

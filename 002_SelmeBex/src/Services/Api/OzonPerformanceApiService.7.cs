@@ -14,12 +14,12 @@ public sealed partial class OzonPerformanceApiService : IDisposable
     public async Task<OzonAdvertisingDailyReport> LoadAdvertisingReportAsync(string clientId, string clientSecret, OzonAdvertisingReportKind kind, DateOnly from, DateOnly to, IReadOnlyList<string> campaignIds, CancellationToken cancellationToken = default, OzonReportScope? scope = null, int activeCampaigns = 0, DateTimeOffset? freshAfter = null)
     {
         ValidateCredentials(clientId, clientSecret);
-        var maximumDays = kind is OzonAdvertisingReportKind.Products or OzonAdvertisingReportKind.SearchQueries ? 62 : 31;
-        // Spans are inclusive, so Products and SearchQueries allow at most 62 days (from 1 Jan, to
+        var maximumDays = kind is OzonAdvertisingReportKind.CpcProducts or OzonAdvertisingReportKind.SearchQueries ? 62 : 31;
+        // Spans are inclusive, so CpcProducts and SearchQueries allow at most 62 days (from 1 Jan, to
         // may be 3 Mar: 61 days apart) and other kinds at most 31. Every kind needs 1 to 10
-        // campaigns. Kinds other than Products, CampaignTotals and Orders need exactly one; &&
+        // campaigns. Kinds other than CpcProducts, CampaignTotals and OrderPayment need exactly one; &&
         // binds tighter than ||, which keeps that clause grouped.
-        if (from > to || to.DayNumber - from.DayNumber >= maximumDays || campaignIds.Count is < 1 or > 10 || kind is not OzonAdvertisingReportKind.Products and not OzonAdvertisingReportKind.CampaignTotals and not OzonAdvertisingReportKind.Orders && campaignIds.Count != 1) throw new ArgumentException("Недопустимый период или набор кампаний рекламного отчёта Ozon.");
+        if (from > to || to.DayNumber - from.DayNumber >= maximumDays || campaignIds.Count is < 1 or > 10 || kind is not OzonAdvertisingReportKind.CpcProducts and not OzonAdvertisingReportKind.CampaignTotals and not OzonAdvertisingReportKind.OrderPayment && campaignIds.Count != 1) throw new ArgumentException("Недопустимый период или набор кампаний рекламного отчёта Ozon.");
         var account = clientId.Trim();
         if (kind == OzonAdvertisingReportKind.CampaignTotals)
         {
@@ -48,6 +48,20 @@ public sealed partial class OzonPerformanceApiService : IDisposable
             // request isn't blocked.
             gate.Release();
         }
+
+        async Task<string> SubmitReportAsync(OzonPendingAdvertisingReport report, CancellationToken ct)
+        {
+            var token = await GetTokenAsync(report.Account, clientSecret.Trim(), ct);
+            return report.Kind switch
+            {
+                OzonAdvertisingReportKind.CpcProducts => await GenerateReportAsync(report.Account, token, report.CampaignIds, report.From, report.To, "DATE", ct),
+                OzonAdvertisingReportKind.SearchQueries => await GenerateReportAsync(report.Account, token, report.CampaignIds, report.From, report.To, "DATE", ct, "api/client/statistics/phrases"),
+                _ => await GenerateConversionReportAsync(report.Account, token, report, ct)
+            };
+        }
+
+        Task<OzonAdvertisingDailyReport> RetrieveReportAsync(OzonPendingAdvertisingReport report, CancellationToken ct) =>
+            LoadReportAsync(report.Account, clientSecret, report, ct);
     }
 }
 

@@ -156,10 +156,10 @@ public sealed partial class OzonPerformanceApiService : IDisposable
             var csv = DailyCsv(text, "sku");
             // The rate column is found by a case-sensitive prefix together with a '%' anywhere in
             // the header.
-            var rate = Index(csv.Header, header => header.StartsWith("ставка", StringComparison.Ordinal) && header.Contains('%'));
+            var rate = Index(csv.Headers, header => header.StartsWith("ставка", StringComparison.Ordinal) && header.Contains('%'));
             if (rate < 0) return null;
             return OzonOrderBidPercent.Latest(csv.Rows
-                .Select(values => (RequireReportDate(values, csv.Header), Decimal(values, rate))).ToArray());
+                .Select(values => (RequireReportDate(values, csv.Headers), Decimal(values, rate))).ToArray());
         }
         catch (OzonAdvertisingReportFailedException)
         {

@@ -87,7 +87,7 @@ public static class OzonPlacementReportParser
         return records;
     }
 
-    private static XlsxTable ReadXlsx(byte[] content)
+    internal static XlsxTable ReadXlsx(byte[] content)
     {
         using MemoryStream stream = new(content, writable: false);
         return new SimpleXlsxTableReader().ReadFirstSheet(stream);
@@ -97,7 +97,7 @@ public static class OzonPlacementReportParser
     /// Читает тот же отчёт в виде CSV с разделителем ';' или ','.
     /// Разделитель выбирается по строке заголовков.
     /// </summary>
-    private static XlsxTable ReadCsv(string text)
+    internal static XlsxTable ReadCsv(string text)
     {
         string[] lines = text.Split('\n').Select(line => line.TrimEnd('\r')).Where(line => line.Trim().Length > 0).ToArray();
         if (lines.Length == 0)
@@ -182,7 +182,7 @@ public static class OzonPlacementReportParser
     }
 
     /// <summary>Находит столбец по одному из возможных заголовков Ozon.</summary>
-    private static string FindColumn(IReadOnlyList<string> headers, IReadOnlyList<string> candidates)
+    internal static string FindColumn(IReadOnlyList<string> headers, IReadOnlyList<string> candidates)
     {
         foreach (string candidate in candidates)
         {
@@ -201,12 +201,12 @@ public static class OzonPlacementReportParser
 
     private static string Normalize(string value) => SimpleXlsxTableReader.NormalizeHeader(value).ToUpperInvariant();
 
-    private static string Cell(IReadOnlyDictionary<string, string> row, string header) =>
+    internal static string Cell(IReadOnlyDictionary<string, string> row, string header) =>
         header.Length > 0 && row.TryGetValue(header, out string? value) ? value.Trim() : "";
 
     /// <summary>SKU бывает числом (1648191754), но в XLSX читается как "1648191754" или
     /// как Excel-дробь; здесь приводим к каноничному виду, чтобы ключ совпадал со SKU Ozon.</summary>
-    private static string NormalizeSku(string value)
+    internal static string NormalizeSku(string value)
     {
         string text = value.Trim();
         // A value like "1648191754.0" or "1.648191754E9" becomes "1648191754". Zero, negative,
@@ -221,7 +221,7 @@ public static class OzonPlacementReportParser
         return text.ToUpperInvariant();
     }
 
-    private static DateOnly? ParseDate(string value)
+    internal static DateOnly? ParseDate(string value)
     {
         if (value.Length == 0)
         {
@@ -258,7 +258,7 @@ public static class OzonPlacementReportParser
             : null;
     }
 
-    private static decimal ParseNumber(string value)
+    internal static decimal ParseNumber(string value)
     {
         // Spaces and non-breaking spaces are dropped, and a comma becomes the decimal point. For
         // example, "1 234,56" becomes 1234.56. Any text that still fails to parse gives 0, as does
@@ -273,9 +273,9 @@ public static class OzonPlacementReportParser
     /// Only the two-byte ZIP signature is checked, since XLSX is a ZIP container. Anything else,
     /// including a short ZIP-like prefix, is decoded as text.
     /// </summary>
-    private static bool IsZip(byte[] content) => content.Length > 3 && content[0] == 0x50 && content[1] == 0x4B;
+    internal static bool IsZip(byte[] content) => content.Length > 3 && content[0] == 0x50 && content[1] == 0x4B;
 
-    private static string DecodeText(byte[] content)
+    internal static string DecodeText(byte[] content)
     {
         // Отчёты Ozon бывают в UTF-8 (с BOM или без); старые выгрузки — в Windows-1251.
         UTF8Encoding strictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);

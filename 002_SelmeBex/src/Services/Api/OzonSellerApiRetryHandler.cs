@@ -195,6 +195,59 @@ public sealed partial class OzonSellerApiRetryHandler : DelegatingHandler
             : SerializedPaths.FirstOrDefault(candidate => path.AbsolutePath.EndsWith(candidate, StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>
+    /// Every attempt takes the account's next slot first. A 429 widens the account interval, and a
+    /// retriable status or a transport failure waits ResolveDelay before the next attempt. The last
+    /// response is returned whatever its status.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendWithRetriesAsync(
+        HttpRequestMessage request,
+        OzonSellerApiRateLimiter limiter,
+        RetryProfile profile,
+        CancellationToken cancellationToken)
+    {
+        // The body is buffered once so that every retry can replay it on a fresh message.
+        var body = request.Content is null ? null : await request.Content.ReadAsByteArrayAsync(cancellationToken);
+        var networkTimeout = request.Options.TryGetValue(NetworkTimeoutOption, out var timeout) ? timeout : DefaultNetworkTimeout;
+        request.Options.TryGetValue(DiagnosticOption, out var operation);
+        for (var attempt = 1; ; attempt++)
+        {
+            var pause = limiter.Reserve(_utcNow());
+            if (pause > TimeSpan.Zero)
+            {
+                await _delayAsync(pause, cancellationToken);
+                operation?.Wait(pause);
+            }
+
+            var message = attempt == 1 ? request : CopyRequest(request, body);
+            var started = System.Diagnostics.Stopwatch.GetTimestamp();
+            HttpResponseMessage response;
+            try
+            {
+                response = await SendOnceAsync(message, networkTimeout, cancellationToken);
+            }
+            catch (HttpRequestException) when (attempt < profile.Attempts)
+            {
+                operation?.Http(System.Diagnostics.Stopwatch.GetElapsedTime(started));
+                await _delayAsync(ResolveDelay(attempt, null, profile.MaximumDelay), cancellationToken);
+                continue;
+            }
+            operation?.Http(System.Diagnostics.Stopwatch.GetElapsedTime(started));
+
+            if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                limiter.RegisterThrottled(_utcNow());
+            else if (response.IsSuccessStatusCode)
+                limiter.RegisterSuccess();
+            if (!IsRetriable(response.StatusCode) || attempt >= profile.Attempts)
+                return response;
+
+            var delay = ResolveDelay(attempt, ReadRetryAfter(response), profile.MaximumDelay);
+            response.Dispose();
+            await _delayAsync(delay, cancellationToken);
+            operation?.Wait(delay);
+        }
+    }
+
     private const string SellerHost = "api-seller.ozon.ru";
     public const int PatientAttempts = 6;
     public static readonly TimeSpan PatientMaximumDelay = TimeSpan.FromSeconds(45);

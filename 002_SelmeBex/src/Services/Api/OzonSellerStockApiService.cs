@@ -39,7 +39,7 @@ public sealed class OzonSellerStockApiService : IDisposable
     {
         // Only a client created here is disposed. A client passed in by the caller stays open.
         _ownsClient = httpClient is null;
-        _httpClient = httpClient ?? OzonSellerApiHttp.Create(TimeSpan.FromMinutes(2), loadBalancingLimiter: null);
+        _httpClient = httpClient ?? OzonSellerApiHttp.Create(TimeSpan.FromMinutes(2));
     }
 
     public async Task<IReadOnlyDictionary<string, int>> GetAvailableStocksAsync(

@@ -4,7 +4,7 @@ namespace SelmeBex.Services.Api;
 
 public sealed partial class WbApiClient
 {
-    private sealed record StorageTaskResponse
+    private sealed partial record StorageTaskResponse
     {
         /// <summary>
         /// A reply without "data" keeps this empty object, so TaskId reads as "" instead of failing
@@ -76,7 +76,7 @@ public sealed partial class WbApiClient
         public List<InventoryMetricsReportStatus> Data { get; init; } = new();
     }
 
-    private sealed record InventoryMetricsReportStatus
+    private sealed partial record InventoryMetricsReportStatus
     {
         public string Id { get; init; } = "";
         public string Status { get; init; } = "";

@@ -4,11 +4,6 @@ using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SytaBex.App;
-using SytaBex.App.Services.Api.Models;
-using SytaBex.Application.Tariffs;
-using SytaBex.Domain.Rnp.Demand;
-using SytaBex.Logging;
 
 namespace SelmeBex.Services.Api;
 

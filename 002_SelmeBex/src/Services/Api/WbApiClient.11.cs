@@ -3,26 +3,11 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Linq;
-using SelmeBex.Helpers;
-using SelmeBex.Models;
-using SelmeBex.Services.Api.Dtos;
-using SelmeBex.Services.Analytics;
-using SelmeBex.Services.CardAnalyzer;
 
 namespace SelmeBex.Services.Api;
 
 public sealed partial class WbApiClient : IDisposable
 {
-    private sealed partial record PromotionBidsRequestDto
-    {
-        /// <summary>
-        /// Empty by default, so an unset collection serializes as [] rather than null; the other
-        /// collections here follow the same rule.
-        /// </summary>
-        [JsonPropertyName("bids")]
-        public IReadOnlyCollection<PromotionCampaignBidsDto> Bids { get; init; } = Array.Empty<PromotionCampaignBidsDto>();
-    }
-
     /// <summary>
     /// One entry per campaign, holding the bids for its products.
     /// </summary>

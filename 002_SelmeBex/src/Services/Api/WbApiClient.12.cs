@@ -2,13 +2,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using SelmeBex.Contracts;
-using SelmeBex.Contracts.Security;
-using SelmeBex.Models;
-using SelmeBex.Models.Market;
-using SelmeBex.Models.Security;
-using SelmeBex.Models.Geo;
-using SelmeBex.Models.Support;
 
 namespace SelmeBex.Services.Api;
 
@@ -142,11 +135,9 @@ public sealed partial class WbApiClient : IDisposable
     private sealed partial record PromotionExpenseDto
     {
         /// <summary>
-        /// There is no JsonPropertyName on this record, so its keys come from the serializer
+        /// There is no JsonPropertyName on these members, so their keys come from the serializer
         /// options in use. Renaming a property changes its key.
         /// </summary>
-        public long AdvertId { get; init; }
-
         public decimal UpdateSum { get; init; }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace SelmeBex.Services.Api;
 
 public sealed partial class WbApiClient : IDisposable
 {
-    private sealed record PromotionExpenseDto
+    private sealed partial record PromotionExpenseDto
     {
         [JsonPropertyName("advertId")]
         public long AdvertId { get; init; }
@@ -110,14 +110,5 @@ public sealed partial class WbApiClient : IDisposable
 
         [JsonPropertyName("avg_position")]
         public decimal AveragePosition { get; init; }
-    }
-
-    private sealed partial record PromotionStatProductDto
-    {
-        public long NmId { get; init; }
-
-        public string Name { get; init; } = string.Empty;
-
-        public int Views { get; init; }
     }
 }

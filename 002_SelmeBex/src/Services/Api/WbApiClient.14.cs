@@ -1,4 +1,3 @@
-using SelmeBex.Infrastructure;
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -11,7 +10,7 @@ namespace SelmeBex.Services.Api;
 
 public sealed partial class WbApiClient
 {
-    private sealed record PromotionStatProductDto
+    private sealed partial record PromotionStatProductDto
     {
         /// <summary>
         /// Only SumPrice has an explicit JSON name; the other properties bind by the naming rules
@@ -106,9 +105,4 @@ public sealed partial class WbApiClient
         [JsonPropertyName("items")]
         public IReadOnlyCollection<PromotionMinusQueryItemDto> Items { get; init; } = Array.Empty<PromotionMinusQueryItemDto>();
     }
-
-    private sealed record PromotionMinusQueryItemDto(
-        [property: JsonPropertyName("advert_id")] long CampaignId,
-        [property: JsonPropertyName("nm_id")] long NmId,
-        [property: JsonPropertyName("norm_queries")] IReadOnlyCollection<string> NormQueries);
 }

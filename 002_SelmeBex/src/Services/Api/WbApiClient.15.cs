@@ -111,13 +111,4 @@ public sealed partial class WbApiClient : IDisposable
         [JsonPropertyName("requiredLimit")]
         public long RequiredLimit { get; init; }
     }
-
-    private sealed record RenamePromotionCampaignDto
-    {
-        [JsonPropertyName("advertId")]
-        public long CampaignId { get; init; }
-
-        [JsonPropertyName("name")]
-        public string Name { get; init; }
-    }
 }

@@ -141,7 +141,7 @@ public sealed partial class WbApiClient : IDisposable
         public bool Ascending { get; init; }
     }
 
-    private sealed record ProductCardsCursorRequest
+    private sealed partial record ProductCardsCursorRequest
     {
         [JsonPropertyName("limit")]
         public int Limit { get; init; }

@@ -869,13 +869,6 @@ namespace SelmeBex.Services.Api
                 $"WB API вернул ошибку {(int)response.StatusCode} при создании карточки: {TrimForError(raw)}");
         }
 
-        public void Dispose()
-        {
-            // This disposes the shared HttpClient, so no method of this instance can be used
-            // afterwards.
-            _httpClient.Dispose();
-        }
-
         private async Task<IReadOnlyList<SellerStockDto>> GetRemainSellerStocksAsync(
             string normalizedToken,
             CancellationToken cancellationToken)

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
-using SelmeBex.Domain.Financial;
 using SelmeBex.Domain.Operational;
 using SelmeBex.Domain.Profitability;
 using SelmeBex.Domain.Security;
@@ -467,8 +466,8 @@ public sealed partial class WbApiClient : IDisposable
     /// <summary>Загружает цены и скидки по всему кабинету WB постранично через offset.</summary>
     public async Task<IReadOnlyList<ProductPriceInfo>> GetProductPricesAsync(
         string personalToken,
-        IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         ValidateToken(personalToken);
         var result = new List<ProductPriceInfo>();

@@ -6,12 +6,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SelmeBex.Diagnostics;
-using SelmeBex.Domain.Balance;
-using SelmeBex.Domain.Advertising;
-using SelmeBex.Domain.Financial;
 using SelmeBex.Domain.Promotion;
-using SelmeBex.Domain.Reputation;
 using SelmeBex.Domain.SupplyExcel;
 
 namespace SelmeBex.Services.Api;
@@ -36,7 +31,7 @@ public sealed partial class WbApiClient : IDisposable
     /// Any failure after the request may have reached the server becomes
     /// WbBudgetDepositUncertainException, because the deposit may or may not have been applied.
     /// </summary>
-    private async Task<PromotionBudgetDepositResult> DepositPromotionBudgetAsync(
+    public async Task<PromotionBudgetDepositResult> DepositPromotionCampaignBudgetAsync(
         string personalToken,
         long campaignId,
         PromotionBudgetDepositRequest request,
@@ -107,10 +102,10 @@ public sealed partial class WbApiClient : IDisposable
     }
 
 
-    public async Task<IReadOnlyList<SupplyProductCard>> GetProductCardsAsync(
+    public async Task<IReadOnlyList<SupplyProductCard>> GetSupplyProductsAsync(
         string personalToken,
-        IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         ValidateToken(personalToken);
 
@@ -145,7 +140,7 @@ public sealed partial class WbApiClient : IDisposable
             using var response = await SendWithRetryAsync(
                 () => CreateAuthorizedRequest(
                     HttpMethod.Post,
-                    $"{ContentApiBaseUrl}/content/v2/get/cards/list",
+                    ProductCardsUrl,
                     personalToken,
                     new StringContent(payload, Encoding.UTF8, "application/json")),
                 progress,

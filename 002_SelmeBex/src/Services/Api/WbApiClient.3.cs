@@ -216,18 +216,12 @@ public sealed partial class WbApiClient : IDisposable
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         var rows = await JsonSerializer.DeserializeAsync<List<PromotionExpenseDto>>(stream, _jsonOptions, cancellationToken) ?? [];
         // Rows without a date are dropped.
-        return rows.Where(x => x.Date != default).Select(x => new PromotionExpense
+        return rows.Where(x => x.UpdatedAt is not null).Select(x => new PromotionExpense
         {
-            ExpenseDate = x.Date,
+            Date = DateOnly.FromDateTime(x.UpdatedAt!.Value.DateTime),
             AdvertId = x.AdvertId,
-            CampaignName = x.CampaignName?.Trim() ?? "",
-            CampaignType = x.CampaignType?.Trim() ?? "",
-            PaymentKind = x.PaymentKind?.Trim() ?? "",
-            Amount = x.PaymentSum,
-            BudgetDeductedAmount = x.BudgetDeductedSum,
-            BalanceDeductedAmount = x.BalanceDeductedSum,
-            BonusDeductedAmount = x.BonusDeductedSum,
-            DocumentNumber = x.DocumentNumber
+            PaymentType = x.PaymentType?.Trim() ?? "",
+            Amount = x.Amount
         }).ToArray();
     }
 

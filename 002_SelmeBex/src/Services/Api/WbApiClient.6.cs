@@ -120,8 +120,8 @@ public sealed partial class WbApiClient : IDisposable
         string personalToken,
         DateOnly requestedFrom,
         DateOnly requestedTo,
-        IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         ValidateToken(personalToken);
         if (requestedFrom > requestedTo)
@@ -240,8 +240,8 @@ public sealed partial class WbApiClient : IDisposable
         string personalToken,
         DateOnly requestedFrom,
         DateOnly requestedTo,
-        IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         ValidateToken(personalToken);
         if (requestedFrom > requestedTo)

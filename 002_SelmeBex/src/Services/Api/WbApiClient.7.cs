@@ -4,14 +4,7 @@ namespace SelmeBex.Services.Api
 {
     public sealed partial class WbApiClient : IDisposable
     {
-        private sealed partial record StorageTaskResponse
-        {
-            /// <summary>
-            /// Stays null when the response has no data object, so callers must check it before
-            /// use.
-            /// </summary>
-            public StorageTaskData? Data { get; init; }
-        }
+        private sealed partial record StorageTaskResponse;
 
         /// <summary>
         /// One line of the detailed finance report. Money fields are decimal, so sums of amounts
@@ -137,7 +130,7 @@ namespace SelmeBex.Services.Api
             /// </summary>
             public FinanceDetailedRequest()
             {
-                xeo = "weekly";
+                Period = "weekly";
             }
         }
     }

@@ -7,11 +7,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
-using SelmeBex.Models;
-using SelmeBex.Services.ClusterTaxonomy;
-using SelmeBex.Services.ImageSimilarity;
-using SelmeBex.Services.MarketplaceReferences;
-using SelmeBex.Services.SupplySystem;
 
 namespace SelmeBex.Services.Api;
 

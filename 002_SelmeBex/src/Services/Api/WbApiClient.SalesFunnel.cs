@@ -208,7 +208,7 @@ public sealed partial class WbApiClient
             Days = (row.History ?? new List<SalesFunnelDayDto>())
                 .Select(day => new SalesFunnelDay
                 {
-                    Date = day.Date,
+                    Date = ParseDate(day.Date ?? "") ?? default,
                     OpenCount = day.OpenCount,
                     CartCount = day.CartCount,
                     OrderCount = day.OrderCount,

@@ -77,10 +77,10 @@ public sealed partial class WbApiClient
                 result.Add(new SalesFunnelProductHistory
                 {
                     NmId = id,
-                    Title = Text(product, "title"),
-                    VendorCode = Text(product, "vendorCode"),
-                    BrandName = Text(product, "brandName"),
-                    CurrencyCode = Text(data, "currency"),
+                    Title = GetStringProperty(product, "title"),
+                    VendorCode = GetStringProperty(product, "vendorCode"),
+                    BrandName = GetStringProperty(product, "brandName"),
+                    CurrencyCode = GetStringProperty(data, "currency"),
                     Days =
                     [
                         new SalesFunnelDay
@@ -302,5 +302,20 @@ public sealed partial class WbApiClient
         var rows = await JsonSerializer.DeserializeAsync<List<PaidStorageDto>>(stream, _jsonOptions,
             cancellationToken) ?? [];
         return rows.Select(FinanceReportMapping.MapStorage).ToArray();
+    }
+
+    private static class FinanceReportMapping
+    {
+        /// <summary>The row date falls back to rr_dt and ends at DateOnly.MinValue when none parses.</summary>
+        public static PaidStorageRecord MapStorage(PaidStorageDto row) => new()
+        {
+            Date = ParseDate(row.Date ?? "") ?? ParseDate(row.RrDt ?? "") ?? ParseDate(row.RrDtAlt ?? "") ?? DateOnly.MinValue,
+            SupplyId = row.GiId,
+            NmId = row.NmId,
+            VendorCode = row.VendorCode ?? "",
+            Size = row.Size ?? "",
+            Warehouse = row.Warehouse ?? "",
+            WarehousePrice = row.WarehousePrice
+        };
     }
 }

@@ -14,7 +14,7 @@ public sealed partial class WbApiClient : IDisposable
     /// whatever its status, and the caller must dispose it.
     /// </summary>
     private async Task<HttpResponseMessage> SendWithRetryAsync(Func<HttpRequestMessage> requestFactory,
-        IProgress<string>? progress, CancellationToken cancellationToken)
+        IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
         for (var attempt = 1; attempt <= 5; attempt++)
         {

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using SelmeBex.Domain.UnitEconomics;
-using SelmeBex.Exceptions;
 using System.Text.Json;
 namespace SelmeBex.Services.Api
 {

@@ -1,5 +1,3 @@
-using SelmeBex.Exceptions;
-using SelmeBex.Models;
 using System.Net.Http;
 using System.Text.Json;
 namespace SelmeBex.Services.Api

@@ -3,6 +3,7 @@ using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Operational;
 using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.Services.Api;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Catalog;
 

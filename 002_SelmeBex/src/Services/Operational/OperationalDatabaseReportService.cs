@@ -6,10 +6,10 @@ using SelmeBex.Domain.Supplies;
 using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Analytics;
+using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Advertising;
 using SelmeBex.Services.Catalog;
 using SelmeBex.Services.MarketplaceReferences;
-using SelmeBex.Services.Startup;
 using SelmeBex.Services.Supplies;
 using SelmeBex.Services.Warehouse;
 using System.Globalization;
@@ -44,13 +44,13 @@ public sealed class OperationalDatabaseReportService
         MarketplaceDailyMetricsStore? dailyMetricsStore = null,
         SupplyAcceptanceSqliteStore? acceptanceStore = null,
         WbPaidStorageHistoryStore? paidStorageStore = null,
-        OzonAdvertisingDatabaseService? ozonAdvertisingStore = null,
-        MarketplaceProductCatalogService? catalogService = null,
+        OzonAdvertisingDatabaseService? advertisingDatabaseService = null,
+        MarketplaceProductCatalogService? productCatalogService = null,
         MarketplaceReferenceDataStore? referenceStore = null,
-        WbDailyStockHistoryStore? wbStockHistory = null,
-        MarketplaceSellerPriceHistoryStore? priceHistory = null,
-        OzonSupplyCostContextService? ozonSupplyCosts = null,
-        OzonDeliveryStore? ozonDeliveries = null)
+        WbDailyStockHistoryStore? wbDailyStockHistoryStore = null,
+        MarketplaceSellerPriceHistoryStore? sellerPriceHistoryStore = null,
+        OzonSupplyCostContextService? supplyCostContextService = null,
+        OzonDeliveryStore? deliveryEvidenceStore = null)
     {
         _analyticsStore = analyticsStore;
         _snapshotStore = snapshotStore;
@@ -58,13 +58,13 @@ public sealed class OperationalDatabaseReportService
         _dailyMetricsStore = dailyMetricsStore;
         _acceptanceStore = acceptanceStore;
         _paidStorageStore = paidStorageStore;
-        _ozonAdvertisingStore = ozonAdvertisingStore;
-        _catalogService = catalogService;
+        _ozonAdvertisingStore = advertisingDatabaseService;
+        _catalogService = productCatalogService;
         _referenceStore = referenceStore;
-        _wbStockHistory = wbStockHistory;
-        _priceHistory = priceHistory;
-        _ozonSupplyCosts = ozonSupplyCosts;
-        _ozonDeliveries = ozonDeliveries;
+        _wbStockHistory = wbDailyStockHistoryStore;
+        _priceHistory = sellerPriceHistoryStore;
+        _ozonSupplyCosts = supplyCostContextService;
+        _ozonDeliveries = deliveryEvidenceStore;
     }
 
     public Task<OperationalStoredReport?> LoadLatestAsync(string storeId, CancellationToken cancellationToken = default)
@@ -115,7 +115,7 @@ public sealed class OperationalDatabaseReportService
             context = await _ozonSupplyCosts.ApplyAsync(store, context, cancellationToken).ConfigureAwait(false);
         }
 
-        IReadOnlyList<MarketplaceProductMetric> economics = MarketplaceRawAnalyticsCalculator.Calculate(raw, context, importCostRequired: false);
+        IReadOnlyList<MarketplaceProductMetric> economics = MarketplaceRawAnalyticsCalculator.Calculate(raw, context);
         IReadOnlyCollection<MarketplaceProductMetric> referenceEconomics = [];
         // The latest saved report, of any range, becomes the comparison snapshot and the fallback
         // for Ozon stocks.
@@ -637,7 +637,7 @@ public sealed class OperationalDatabaseReportService
             days.Select(day => day with { Orders = day.Units, Buyouts = 0 }).ToArray(),
             referenceEconomics,
             configuredTaxRate,
-            preservePositionLifecycle: true);
+            ordersAreOperational: true);
         // An end-date snapshot carries its own per-size stocks. Otherwise sizes are rebuilt from
         // the catalog grouping using the stocks before remapping, because sizes are keyed by
         // variant and not by model.

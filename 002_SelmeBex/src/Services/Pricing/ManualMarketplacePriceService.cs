@@ -2,6 +2,7 @@ using System.Globalization;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Pricing;
 using SelmeBex.Services.Api;
+using SelmeBex.Services.Security;
 
 namespace SelmeBex.Services.Pricing;
 
@@ -83,7 +84,7 @@ public sealed class ManualMarketplacePriceService : IDisposable
         PriceMonitorTarget target, decimal? basePrice, decimal? discountPercent, long? sizeId,
         string apiKey, CancellationToken cancellationToken)
     {
-        var prices = await _wbApi.GetProductPricesAsync(apiKey, cancellationToken: cancellationToken);
+        var prices = await _wbApi.GetProductPricesAsync(apiKey, progress: null, cancellationToken: cancellationToken);
         var rows = prices.Where(row => row.NmId == target.ProductId).ToArray();
         if (rows.Length == 0)
             throw new InvalidOperationException("WB не вернул настройки цены выбранного товара.");

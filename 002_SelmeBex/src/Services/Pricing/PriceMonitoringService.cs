@@ -43,7 +43,7 @@ public sealed class PriceMonitoringService : IDisposable
 
     public async Task<PriceMonitorTarget> AddTargetAsync(
         PriceMonitorTarget source,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var target = PriceMonitoringPolicy.Validate(source);
         // Validation runs before taking the gate. The duplicate check runs under it, so two
@@ -72,7 +72,7 @@ public sealed class PriceMonitoringService : IDisposable
     public async Task<PriceMonitorTarget> UpdateKeywordAsync(
         string targetId,
         string keyword,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         await _stateGate.WaitAsync(cancellationToken);
 
@@ -98,7 +98,7 @@ public sealed class PriceMonitoringService : IDisposable
         }
     }
 
-    public async Task DeleteTargetAsync(string targetId, CancellationToken cancellationToken)
+    public async Task DeleteTargetAsync(string targetId, CancellationToken cancellationToken = default)
     {
         await _stateGate.WaitAsync(cancellationToken);
 
@@ -126,12 +126,12 @@ public sealed class PriceMonitoringService : IDisposable
 
     public async Task<PriceMonitorObservation> CollectAsync(
         string targetId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var target = await FindTargetAsync(targetId, cancellationToken);
         // The timer starts after the lookup, so the lock wait is not counted.
         var started = Stopwatch.GetTimestamp();
-        var observation = target.Mode == PriceMonitorMode.KeywordPosition
+        var observation = target.Mode == PriceMonitoringMode.Keyword
             ? await CollectKeywordAsync(target, cancellationToken)
             : await CollectCompetitorAsync(target, cancellationToken);
         var timing = PriceCollectionTiming.Describe(

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using SelmeBex.Data.Repositories;
-using SelmeBex.Services.Wildberries;
 using Microsoft.Data.Sqlite;
 
 namespace SelmeBex.Services.Profitability
@@ -34,6 +32,23 @@ namespace SelmeBex.Services.Profitability
         string Stores = "",
         int SelfBuyoutUnits = 0,
         string WbSelfBuyoutSrid = "");
+
+    public sealed record CostsWorkbookAverageRow(long NmId, string Title, decimal UnitCost, decimal FulfillmentCost);
+
+    /// <summary>
+    /// Null costs mark a barcode still waiting for its costs.
+    /// </summary>
+    public sealed record CostsWorkbookBarcodeRow(
+        long NmId,
+        string Title,
+        string TechSize,
+        string Barcode,
+        decimal? UnitCost,
+        decimal? FulfillmentCost,
+        string Marketplace,
+        string Store);
+
+    public sealed record CostsWorkbookSupplyRow(long SupplyId, long NmId, string Barcode, decimal UnitCost, decimal FulfillmentCost);
 
     public sealed record CostsWorkbookData(
         IReadOnlyList<CostsWorkbookAverageRow> AverageCosts,

@@ -1,6 +1,7 @@
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Profitability;
 using SelmeBex.Services.Analytics;
+using SelmeBex.Services.Persistence;
 
 namespace SelmeBex.Services.Profitability;
 
@@ -31,7 +32,7 @@ public sealed class ProfitabilityDatabaseService
         // rejected.
         if (request.Store.Marketplace == MarketplaceKind.Ozon)
             return await CalculateOzonAsync(request, cancellationToken).ConfigureAwait(false);
-        if (request.Store.Marketplace != MarketplaceKind.WildberriesBasic)
+        if (request.Store.Marketplace != MarketplaceKind.Wildberries)
             throw new InvalidOperationException("Раздел прибыльности поддерживает данные Wildberries и Ozon.");
         var from = request.From;
         var to = request.To;
@@ -45,7 +46,6 @@ public sealed class ProfitabilityDatabaseService
                 from,
                 to,
                 DateTimeOffset.UtcNow,
-                configure: false,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         var analyticsTask = _analyticsStore.ReadAsync(request.Store, from, to, cancellationToken);
@@ -118,7 +118,6 @@ public sealed class ProfitabilityDatabaseService
                 from,
                 to,
                 DateTimeOffset.UtcNow,
-                configure: false,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         var analytics = await _analyticsStore.ReadAsync(request.Store, from, to, cancellationToken).ConfigureAwait(false);
@@ -340,7 +339,7 @@ public sealed class ProfitabilityDatabaseService
                    (analytics.CompletedAt is null ? "" : $" База обновлена {analytics.CompletedAt.Value.ToLocalTime():dd.MM.yyyy HH:mm}.");
         return analytics.State switch
         {
-            MarketplaceAnalyticsSyncState.Queued or MarketplaceAnalyticsSyncState.Syncing =>
+            MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running =>
                 "В SQLite пока нет финансов за выбранный период. Фоновая синхронизация уже поставила период в очередь.",
             MarketplaceAnalyticsSyncState.Failed =>
                 "В SQLite нет финансов за выбранный период. Последняя ошибка фоновой синхронизации: " + analytics.Error,

@@ -2,6 +2,7 @@ using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Security;
 using SelmeBex.Domain.Supplies;
 using SelmeBex.Services.Api;
+using SelmeBex.Services.Security;
 
 namespace SelmeBex.Services.Supplies;
 
@@ -182,7 +183,7 @@ public sealed class SupplyAcceptanceService
     {
         // The marketplace is checked before the key, so a non-Wildberries store fails even with a
         // saved key.
-        if (store.Marketplace != MarketplaceKind.WildBerries)
+        if (store.Marketplace != MarketplaceKind.Wildberries)
         {
             throw new InvalidOperationException("Приёмки поставок отдаёт только Wildberries.");
         }

@@ -4,6 +4,7 @@ using SelmeBex.Domain.Profitability;
 using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.Domain.Warehouse;
 using SelmeBex.Services.Analytics;
+using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Catalog;
 using SelmeBex.Domain.Integrations;
 using SelmeBex.Services.MarketplaceReferences;
@@ -196,8 +197,7 @@ public sealed class SupplyPlanningDataService
             ? Array.Empty<MarketplaceProductMetric>()
             : MarketplaceRawAnalyticsCalculator.Calculate(
                 period.RawSnapshot,
-                profitabilityContext,
-                includeExtendedCollections: false);
+                profitabilityContext);
         IReadOnlyList<OzonProductModel> catalog = catalogTask.Result;
         var warnings = new List<string>();
         if (catalog.Count == 0) warnings.Add("каталог товаров Ozon не прочитан");
@@ -540,7 +540,7 @@ public sealed class SupplyPlanningDataService
         string completed = period.CompletedAt is DateTimeOffset value ? $" · база обновлена {value.ToLocalTime():dd.MM.yyyy HH:mm}" : "";
         if (period.RawSnapshot is null)
         {
-            return period.State is MarketplaceAnalyticsSyncState.Queued or MarketplaceAnalyticsSyncState.Running
+            return period.State is MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running
                 ? "В локальной базе пока нет полного периода. Фоновая синхронизация продолжает загрузку."
                 : period.State == MarketplaceAnalyticsSyncState.Failed
                     ? "В локальной базе нет данных за период. Ошибка фоновой синхронизации: " + period.Error

@@ -28,7 +28,8 @@ public enum ApiSynchronizationState
     Queued,
     Cached,
     RetryScheduled,
-    NotConfigured
+    NotConfigured,
+    AdvertisingDataUnavailable
 }
 
 public interface ISyncJobExecutor

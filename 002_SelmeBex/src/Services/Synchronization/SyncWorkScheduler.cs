@@ -19,12 +19,12 @@ public sealed record SyncJob(string StoreId, string Key, int Priority, DateTimeO
 /// <summary>
 /// Долгоживущая очередь синхронизации без привязки к видимому экрану.
 /// </summary>
-public sealed class SyncWorkScheduler(ISyncJobExecutor executor, TimeProvider clock, int maximumStores = 2,
+public sealed class SyncWorkScheduler(ISyncJobExecutor executor, TimeProvider clock, int maximumConcurrentWork = 2,
     Func<bool>? canExecute = null)
 {
     private readonly ISyncJobExecutor _executor = executor;
     private readonly TimeProvider _clock = clock;
-    private readonly int _maximumStores = maximumStores;
+    private readonly int _maximumStores = maximumConcurrentWork;
     private readonly Func<bool>? _canExecute = canExecute;
     private readonly object _gate = new();
     private readonly Dictionary<(string StoreId, string Key), SyncJob> _pending = [];

@@ -61,7 +61,7 @@ public sealed class UnitEconomicsDatabaseService
         // calculator. Advertising is always excluded from these metrics.
         var metrics = period.RawSnapshot is null
             ? []
-            : MarketplaceRawAnalyticsCalculator.Calculate(period.RawSnapshot, profitability, includeAdvertising: false);
+            : MarketplaceRawAnalyticsCalculator.Calculate(period.RawSnapshot with { WbAdvertisingExpenses = [] }, profitability);
         return new UnitEconomicsDatabaseProducts
         {
             Metrics = metrics,
@@ -83,7 +83,7 @@ public sealed class UnitEconomicsDatabaseService
 
         return period.State switch
         {
-            MarketplaceAnalyticsSyncState.Queued or MarketplaceAnalyticsSyncState.Running
+            MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running
                 => "В SQLite пока нет товаров за период; фоновая синхронизация выполняется.",
             MarketplaceAnalyticsSyncState.Failed
                 => "В SQLite пока нет товаров. Ошибка фоновой синхронизации: " + period.Error,

@@ -324,7 +324,7 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 				// next run instead of launching again.
 				await _pending.SaveAsync(value, attempted: true, _stop.Token);
 				_attempted = true;
-				await _launcher.LaunchAsync(value, _available.Release, _version, silent: false, _stop.Token);
+				await _launcher.LaunchAsync(value, _available.Release, _version, startInTray: false, _stop.Token);
 				Set(Snapshot with
 				{
 					CanRunWork = false

@@ -1,6 +1,6 @@
-using SytaBex.App.Domain.Marketplaces;
+using SelmeBex.Domain.Marketplaces;
 
-namespace SytaBex.App.Services.Synchronization;
+namespace SelmeBex.Services.Synchronization;
 
 public sealed class InitialStoreSyncProgressChangedEventArgs : EventArgs
 {
@@ -188,9 +188,9 @@ private void Remember(ApiSynchronizationStatus status)
     _statuses[key] = status;
     // Only required sources count, compared ordinally. In-progress states never count as finished.
     if (StartupSyncPlan.RequiredSources(store).Contains(status.Source, StringComparer.Ordinal) &&
-        status.State is ApiSynchronizationState.Ready or ApiSynchronizationState.Error
-            or ApiSynchronizationState.AccessRequired or ApiSynchronizationState.ReviewRequired
-            or ApiSynchronizationState.Unsupported)
+        status.State is ApiSynchronizationState.Succeeded or ApiSynchronizationState.Cached
+            or ApiSynchronizationState.Failed or ApiSynchronizationState.RetryScheduled
+            or ApiSynchronizationState.NotConfigured)
     {
         _finished[key] = status;
     }

@@ -1,4 +1,4 @@
-namespace SytaBex.App.Services.Synchronization;
+namespace SelmeBex.Services.Synchronization;
 
 /// <summary>
 /// Progress across all tracked stores. Stores holds the per-store breakdown.

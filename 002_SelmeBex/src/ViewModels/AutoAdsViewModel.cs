@@ -8,6 +8,7 @@ using SelmeBex.Services.Api;
 using SelmeBex.Services.Advertising;
 using SelmeBex.Services.Catalog;
 using SelmeBex.Services.Tables;
+using SelmeBex.Services.Security;
 using SelmeBex.ViewModels.DataTable;
 using Microsoft.UI.Dispatching;
 using System.Collections.ObjectModel;
@@ -47,7 +48,7 @@ public sealed class AutoAdsViewModel : IDisposable, INotifyPropertyChanged, IDat
     private string _selectedKeywordDailyTitle = "Выберите кластер";
     private string _selectedKeywordDailyStatus = "Нажмите «По дням» у нужного поискового кластера.";
 
-    public DataTableModel AnalyticsTable { get; } = new(AdvertisingTableColumns.Campaigns, rowHeight: 44, showChrome: false);
+    public DataTableModel AnalyticsTable { get; } = new(AdvertisingTableColumns.Campaigns, chromeWidth: 0);
     public ObservableCollection<AdvertisingChartPoint> AnalyticsChartPoints { get; } = [];
     public string AnalyticsTableSummary { get => _analyticsTableSummary; private set => SetField(ref _analyticsTableSummary, value); }
     public string AnalyticsEmptyStateDescription => "Измените период или фильтры кампаний";
@@ -1447,7 +1448,7 @@ public Task ApplyAutomaticSnapshotAsync(WbApiRefreshSnapshot snapshot)
             {
                 var group = groups[index];
                 await _apiClient.SetPromotionMinusQueriesAsync(_token, row.CampaignId, group.Key,
-                    group.Select(item => item.Query).ToArray());
+                    group.Select(item => item.Query).ToArray(), CancellationToken.None);
                 // Consecutive requests are spaced one second apart, with no wait after the last
                 // one.
                 if (index + 1 < groups.Length) await Task.Delay(TimeSpan.FromSeconds(1));

@@ -129,9 +129,9 @@ public sealed class CostsTableSection : IDataTableHost
                 rowKey,
                 cells,
                 childCount: product.Barcodes.Count,
-                childrenFactory: () => BuildBarcodeRows(product, rowKey, visible),
+                childFactory: () => BuildBarcodeRows(product, rowKey, visible),
                 isExpanded: product.IsExpanded,
-                childLabel: "Размеры") { CanExpand = false };
+                childCaption: "Размеры") { CanExpand = false };
             // Rebuild creates new row objects every time, so the expanded state is copied back to
             // the product. That way it survives filtering, sorting and layout changes.
             row.PropertyChanged += (_, args) =>
@@ -239,7 +239,7 @@ public sealed class CostsTableSection : IDataTableHost
         // the automatic-amount text are such cells.
         return column.ValueKind switch
         {
-            TableColumnValueKind.Text =>
+            TableValueKind.Text =>
                 Table.Filters.MatchesText(columnKey, value),
             _ =>
                 TableNumericText.Parse(value, column.ValueKind)
@@ -262,7 +262,7 @@ public sealed class CostsTableSection : IDataTableHost
         // The ordering is stable, so ties keep the order they came in. Cells that do not parse as
         // numbers get MinValue when descending and MaxValue when ascending, so they end up last in
         // both directions.
-        return definition.ValueKind == TableColumnValueKind.Text
+        return definition.ValueKind == TableValueKind.Text
             ? sort.Descending
                 ? editors.OrderByDescending(
                     editor => CellText(editor, sort.ColumnKey),
@@ -453,7 +453,7 @@ public sealed class CostsTableSection : IDataTableHost
         TableColumnDefinition column = _catalog.Require(columnKey);
         // Only text columns offer a list of values. Numeric columns get an empty list and use the
         // numeric filter instead.
-        IReadOnlyList<string> values = column.ValueKind == TableColumnValueKind.Text
+        IReadOnlyList<string> values = column.ValueKind == TableValueKind.Text
             ? FilterValues(columnKey)
             : [];
         IReadOnlySet<string>? selectedText = Table.Filters.TextFilter(columnKey);

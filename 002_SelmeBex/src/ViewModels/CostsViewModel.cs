@@ -603,20 +603,17 @@ public sealed class CostsViewModel : INotifyPropertyChanged
 
     public CostsTableSection SupplyListTable { get; } = new(
         CostsTableColumns.SupplyList,
-        "costs.supply_list",
-        sortable: true);
+        "costs.supply_list");
 
     public CostsTableSection ProductTable { get; } = new(CostsTableColumns.Products, "costs.products");
 
     public CostsTableSection SupplyTable { get; } = new(
         CostsTableColumns.Supplies,
-        "costs.supplies",
-        sortable: true);
+        "costs.supplies");
 
     public CostsTableSection ExternalTable { get; } = new(
         CostsTableColumns.External,
-        "costs.external",
-        sortable: true);
+        "costs.external");
 
     public SupplyListEditorRow? OpenedSupply
     {

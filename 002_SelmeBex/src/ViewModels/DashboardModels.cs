@@ -1,6 +1,5 @@
 using Microsoft.UI;
 using Microsoft.UI.Xaml.Media;
-using SelmeBex.Domain.Formulas;
 using SelmeBex.Domain.Insights;
 using SelmeBex.Domain.Marketplaces;
 using System;

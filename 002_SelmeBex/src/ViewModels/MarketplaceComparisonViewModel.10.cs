@@ -1,12 +1,7 @@
-using SelmeBex.Domain.Copy;
 using SelmeBex.Domain.Marketplaces;
-using SelmeBex.Domain.Analytics;
 using SelmeBex.Domain.Insights;
 using SelmeBex.Domain.Tables;
 using SelmeBex.Services;
-using SelmeBex.Assets;
-using SelmeBex.Assets.MarketplaceImages;
-using SelmeBex.Views.Insights;
 using SelmeBex.ViewModels.DataTable;
 using DataTableColumnDefinition = SelmeBex.Domain.Tables.TableColumnDefinition;
 using DataTableColumnLayout = SelmeBex.Domain.Insights.DashboardTableColumnLayout;
@@ -37,7 +32,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 namespace SelmeBex.ViewModels;
 
-using static SelmeBex.Domain.Copy.UiCopy;
 
 
 public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPresetHost, INotifyPropertyChanged, IDisposable, IDataTableHost, IDataTableRowPinHost
@@ -49,7 +43,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
     private static object? ProductAnalyticsWorkbookValue(DashboardProductExportItem item, string key)
     {
         var product = item.Product;
-        if (IsProductReportValueMissing(product, key))
+        if (WbWorkbookReportValues.IsMissing(product, key))
             return null;
         // With financial data, units are sales plus returns (10 sold, 2 returned gives 12).
         // Without it, the Buyouts count is used as it is.
@@ -172,7 +166,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
             CostOfGoods = size.CostOfGoods,
             ExternalExpenses = size.ExternalExpenses
         };
-        if (IsProductReportValueMissing(unbuyoutValues, key))
+        if (WbWorkbookReportValues.IsMissing(unbuyoutValues, key))
             return null;
         var revenue = size.Revenue;
         var loyalty = size.AccruedCashback + size.LoyaltyParticipation;

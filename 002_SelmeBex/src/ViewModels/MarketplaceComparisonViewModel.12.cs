@@ -1,5 +1,3 @@
-using SelmeBex.Domain.AuditLog;
-using SelmeBex.Domain.General;
 using SelmeBex.Domain.Insights;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Tables;
@@ -451,39 +449,8 @@ public sealed partial class MarketplaceComparisonViewModel : DataTable.IDataTabl
     }
 
     /// <summary>
-    /// Products with no value for the metric are dropped; the rest are ranked from highest to
-    /// lowest and cut to 50. Keys not listed here fall back to net orders.
+    /// The drill-down of one KPI: the largest product values of the filtered current period.
     /// </summary>
-    public IReadOnlyList<DashboardDrilldownRow> GetKpiDrilldown(string key)
-    {
-        var values = FilteredCurrentProducts().Select(product => new
-        {
-            product,
-            value = key switch
-            {
-                "revenue" => product.EffectiveRevenue,
-                "cost" => product.PurchasePrice,
-                "profit" => product.Profit,
-                "roi" => product.Roi,
-                "margin" => product.Margin,
-                "costs" => product.ExternalCosts,
-                _ => product.NetOrders
-            }
-        }).Where(item => item.value.HasValue)
-          .Select(item => new { item.product, value = item.value!.Value })
-          .OrderByDescending(item => item.value)
-          .Take(50).ToArray();
-        // Total covers only the 50 rows shown, so each share is relative to that set. For example,
-        // values 300 and 100 give 75% and 25%. When the set has negative values, shares can exceed
-        // 100%.
-        var total = values.Sum(item => item.value);
-        var unit = DashboardMetricUnit(key);
-        // The note priority is: a negative value first, then buyout and returns for revenue,
-        // otherwise orders and payout.
-        return values.Select(item => new DashboardDrilldownRow(
-            item.product.SupplierArticle, item.product.Nomenclature, FormatDelta(unit, item.value), FormatDelta(unit, total),
-            total == 0 ? "Доля: —" : $"Доля: {item.value / total:P1}", item.value < 0 ? "Зона риска: отрицательное значение" :
-                key == "revenue" ? $"К. выкупа: {item.product.BuyoutRate?.ToString("P1") ?? "—"}; возвр.: {item.product.Returns:N0}" :
-                $"Заказ: {OptionalMoney(item.product.NetOrders)}; выплата: {OptionalMoney(item.product.Payout)}")).ToArray();
-    }
+    public IReadOnlyList<DashboardDrilldownRow> GetKpiDrilldown(string key) =>
+        BuildDashboardDrilldownRows(key, DashboardMetricUnit(key));
 }

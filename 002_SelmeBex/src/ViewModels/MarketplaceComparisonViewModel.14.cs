@@ -26,7 +26,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
     private static IReadOnlyDictionary<string, string> BuildAbcClasses(
         IReadOnlyCollection<MarketplaceProductMetric> products,
         Func<MarketplaceProductMetric, decimal> selector,
-        string nonPositiveLabel)
+        string nonPositiveLabel = "—")
     {
         // Rows with the same trimmed store and product id, compared case-insensitively, collapse
         // into one metric whose selected values are summed before classification.

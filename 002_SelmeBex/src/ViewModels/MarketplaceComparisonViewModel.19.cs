@@ -6,51 +6,14 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using SelmeBex.App_Infrastructure.Exports;
-using SelmeBex.Domain.Dashboard;
-using SelmeBex.Domain.Dashboard.Visuals;
-using SelmeBex.Domain.ReleaseNotes;
-using SelmeBex.Domain.Finance;
 using SelmeBex.Domain.Insights;
-using SelmeBex.Domain.MarketplaceInsights;
 using SelmeBex.Domain.Marketplaces;
-using SelmeBex.Domain.Ozon;
-using SelmeBex.Domain.Orders;
-using SelmeBex.Domain.Products;
 using SelmeBex.Domain.Supplies;
-using SelmeBex.Domain.WildberriesSupplies;
-using SelmeBex.Domain.Sales;
-using SelmeBex.Domain.MarketplaceAnalytics;
-using SelmeBex.Domain.NinetyDayDynamics;
-using SelmeBex.Domain.MorionOverview;
-using SelmeBex.Domain.ProfitTrend;
 using SelmeBex.Services;
-using SelmeBex.Services.MorionOverview;
-using SelmeBex.Services.ProfitTrend;
 using SelmeBex.Services.Dashboard;
-using SelmeBex.Services.Costs;
-using SelmeBex.Services.Search;
 using SelmeBex.Services.Analytics;
-using SelmeBex.Services.Audit;
-using SelmeBex.Services.Export;
-using SelmeBex.Services.Backup;
-using SelmeBex.Services.Startup;
-using SelmeBex.Services.MarketplaceInsights;
 using SelmeBex.Services.Updates;
-using SelmeBex.Services.Diagnostics;
-using SelmeBex.Services.Ozon;
-using SelmeBex.Services.Orders;
-using SelmeBex.Services.Print;
-using SelmeBex.Services.Products;
 using SelmeBex.Services.Supplies;
-using SelmeBex.Services.WildberriesSupplies;
-using SelmeBex.Services.Sales;
-using SelmeBex.Services.TodoModule;
-using SelmeBex.Services.NinetyDayDynamics;
-using SelmeBex.Services.WildberriesFeedback;
-using SelmeBex.Services.CustomColumns;
-using SelmeBex.Services.ColumnPresets;
-using SelmeBex.ViewModels.ColumnPresets;
 using SelmeBex.ViewModels.DataTable;
 
 namespace SelmeBex.ViewModels;
@@ -164,7 +127,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
                 IReadOnlyList<MarketplaceProductMetric> currentProducts;
                 if (currentPeriod.RawSnapshot is not null)
                 {
-                    currentProducts = await CalculateSnapshotAsync(currentPeriod.RawSnapshot, _profitabilityContext, stores, cancellationToken, dashboardCache);
+                    currentProducts = await CalculateMetricsForSnapshotAsync(currentPeriod.RawSnapshot, stores, _profitabilityContext, dashboardCache, cancellationToken);
                 }
                 else
                 {
@@ -216,7 +179,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
                     IReadOnlyList<MarketplaceProductMetric> previousProducts;
                     if (previousPeriod.RawSnapshot is not null)
                     {
-                        previousProducts = await CalculateSnapshotAsync(previousPeriod.RawSnapshot, _profitabilityContext, stores, cancellationToken, dashboardCache);
+                        previousProducts = await CalculateMetricsForSnapshotAsync(previousPeriod.RawSnapshot, stores, _profitabilityContext, dashboardCache, cancellationToken);
                     }
                     else
                     {
@@ -235,7 +198,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
                     var comparisonPeriod = await _summaryReportService.ReadPeriodAsync(store, productComparison.From, productComparison.To, cancellationToken);
                     if (comparisonPeriod.RawSnapshot is { } rawSnapshot)
                     {
-                        var products = await CalculateSnapshotAsync(rawSnapshot, _profitabilityContext, stores, cancellationToken, dashboardCache);
+                        var products = await CalculateMetricsForSnapshotAsync(rawSnapshot, stores, _profitabilityContext, dashboardCache, cancellationToken);
                         productAnalyticsComparisonProducts.AddRange(products);
                     }
                 }
@@ -294,10 +257,9 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
             // This is recomputed over the combined lists because the published figures were built
             // one store at a time.
             var missingPurchasePrices = MarketplaceDashboardCalculator.Calculate(productAnalyticsProducts, productAnalyticsPreviousProducts, _inventoryPositions, currentDays).Current.MissingCostProducts;
-            // This counts statuses in Completed, Partial or Failed state across both periods,
-            // including Completed ones.
+            // This counts periods, across both periods, that are still queued or being updated.
             var storesWithErrors = completedPeriods.Concat(completedPreviousPeriods)
-                .Count(snapshot => snapshot.State is MarketplaceAnalyticsSyncState.Completed or MarketplaceAnalyticsSyncState.Partial or MarketplaceAnalyticsSyncState.Failed);
+                .Count(snapshot => snapshot.State is MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running);
             // The first matching branch wins, so the earlier checks take priority over later ones
             // such as missing cost prices.
             if (hasPendingAnalyticsRefresh && _inventoryRefreshTask is { IsCompleted: false })

@@ -41,10 +41,9 @@ public sealed partial class MarketplaceComparisonViewModel : SelmeBex.ViewModels
         // a=0, b=1, c=2.
         return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Concat((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Select((System.Collections.Generic.IEnumerable<MarketplaceKpiCard>)this.KpiCards, (System.Func<MarketplaceKpiCard, string>)((MarketplaceKpiCard card) => card.Key)), (System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy((System.Collections.Generic.IEnumerable<SelmeBex.Domain.Insights.DashboardMetricLayout>)existing, (System.Func<SelmeBex.Domain.Insights.DashboardMetricLayout, int>)((SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Order)), (System.Func<SelmeBex.Domain.Insights.DashboardMetricLayout, string>)((SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Key))), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal)), delegate(string key, int index)
         {
-            // A known key keeps its visibility, size and custom formula, and the sixth argument is
-            // reset to default. A key with no saved layout is added as visible with the
-            // constructor's defaults.
-            return byKey.TryGetValue(key, out SelmeBex.Domain.Insights.DashboardMetricLayout value) ? new SelmeBex.Domain.Insights.DashboardMetricLayout(key, index, value.Visible, value.Width, value.Height, default, value.CustomFormula) : new SelmeBex.Domain.Insights.DashboardMetricLayout(key, index, true);
+            // A known key keeps its visibility, size and alert bounds. A key with no saved layout
+            // is added as visible with the record's defaults.
+            return byKey.TryGetValue(key, out SelmeBex.Domain.Insights.DashboardMetricLayout? value) ? value with { Order = index } : new SelmeBex.Domain.Insights.DashboardMetricLayout { Key = key, Order = index, IsVisible = true };
         }));
     }
 

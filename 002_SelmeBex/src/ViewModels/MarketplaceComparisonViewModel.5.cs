@@ -10,19 +10,6 @@ namespace SelmeBex.ViewModels;
 
 public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPresetHost, INotifyPropertyChanged, IDisposable, IDataTableHost, IDataTableRowPinHost
 {
-    /// <summary>
-    /// These are the keys whose second number is described to the user as a share of sales. Lookup
-    /// is ordinal and case-sensitive.
-    /// </summary>
-    private static readonly HashSet<string> SalesShareKeys = new(StringComparer.Ordinal)
-    {
-        "revenue", "buyouts", "returns", "cost", "total_operating_expenses", "total_deductions",
-        "commission", "nominal_commission", "acquiring", "logistics", "delivery_logistics",
-        "return_logistics", "other_deductions", "penalties", "reward_corrections", "compensation_points",
-        "loyalty_payment", "wb_promotion", "marketing", "storage", "acceptance", "jam", "review_writeoff",
-        "transit", "supply_change", "utilization", "other_wb_deductions", "payment_schedule", "vat", "usn", "taxes"
-    };
-
     private void RebuildKpiCards(MarketplaceDashboardReport? report)
     {
         // The list is cleared before the null check, so a null report leaves no cards rather than
@@ -33,8 +20,8 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
             return;
         }
 
-        MarketplacePeriodSummary current = report.Current;
-        MarketplacePeriodSummary previous = report.Previous;
+        MarketplaceDashboardMetrics current = report.Current;
+        MarketplaceDashboardMetrics previous = report.Previous;
         // Computed once because it decides both the "—" value of the buyer_cashback card and
         // whether that card gets breakdown rows.
         bool buyerCashbackMissing = MarketplaceBuyerCashbackAvailability.IsDashboardValueMissing(current, previous, SelectedMarketplace());
@@ -114,27 +101,19 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
         // sizing rules as the core cards.
         MarketplaceKpiCard[] allCards = [.. coreCards, .. BuildStockKpiCards(current, previous),
             .. BuildSummarySourceCards(current, previous), .. BuildCustomKpiCards(report)];
-        // ToDictionary throws if two layout entries share a MetricKey, so keys in the active view
-        // must be unique. Matching is ordinal, so the case must match exactly.
+        // ToDictionary throws if two layout entries share a Key, so keys in the active view must
+        // be unique. Matching is ordinal, so the case must match exactly.
         Dictionary<string, DashboardMetricLayout> layout = ActiveDashboardView().Metrics
-            .ToDictionary(metric => metric.MetricKey, StringComparer.Ordinal);
+            .ToDictionary(metric => metric.Key, StringComparer.Ordinal);
         var loadState = DashboardLoadState();
 
-        // Mandatory cards are shown whatever the layout says. Any other card is shown unless its
-        // layout entry sets IsVisible to false, so a metric missing from the layout is visible by
-        // default.
+        // A card is shown unless its layout entry sets IsVisible to false, so a metric missing
+        // from the layout is visible by default. Cards follow the layout order; cards without an
+        // entry come last, by name.
         foreach (MarketplaceKpiCard card in allCards
-                     .Where(card => MandatoryCards.Contains(card.Key) || !layout.TryGetValue(card.Key, out DashboardMetricLayout? customisation)
+                     .Where(card => !layout.TryGetValue(card.Key, out DashboardMetricLayout? customisation)
                                     || customisation.IsVisible)
-                     .Select(card => card with { Source = CardSource(card.Key) })
-                     .Select(card => card with
-                     {
-                         Category = CategoryFor(card.Key, card.Source), IsPinned = LayoutMatches(layoutPins, card.Key),
-                         HasOptionalSupport = optionalSupport.TryGetValue(card.Key, out bool optionalSupported) ? optionalSupported : !CatalogKeys.Contains(card.Key),
-                         IsCustom = card.Source == DashboardMetricSource.CustomUserMetric
-                     })
-                     .ToArray()
-                     .OrderBy(card => card.IsCustom ? int.MaxValue : KpiOrder.TryGetValue(card.Key, out int order) ? order : int.MaxValue)
+                     .OrderBy(card => layout.TryGetValue(card.Key, out DashboardMetricLayout? customisation) ? customisation.Order : int.MaxValue)
                      .ThenBy(card => card.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             // A card without a layout entry gets the Standard size.

@@ -1,14 +1,7 @@
 using SelmeBex.Domain.Insights;
-using SelmeBex.Domain.Normalization;
-using SelmeBex.Domain.Scheduling;
 using SelmeBex.Domain.Security;
 using SelmeBex.Domain.Marketplaces;
-using SelmeBex.Services.Application;
 using SelmeBex.Services.Catalog;
-using SelmeBex.Services.Marketplaces;
-using SelmeBex.Services.Persistence;
-using SelmeBex.Services.Runtime;
-using SelmeBex.Services.Security;
 using SelmeBex.ViewModels.DataTable;
 using System;
 using System.Collections.Generic;

@@ -1,19 +1,9 @@
-using SelmeBex.Data;
-using SelmeBex.Domain.Abc;
-using SelmeBex.Domain.Analytics;
-using SelmeBex.Domain.Common;
 using SelmeBex.Domain.Insights;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Tables;
-using SelmeBex.Formatting;
 using SelmeBex.Services.Catalog;
-using SelmeBex.Services.DataTransfer;
-using SelmeBex.Services.Ozon;
-using SelmeBex.Services.Dialogs;
 using SelmeBex.Services.Pricing;
-using SelmeBex.Services.Wildberries;
 using SelmeBex.Services;
-using SelmeBex.ViewModels.Actions;
 using SelmeBex.ViewModels.DataTable;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -23,8 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.Storage.Pickers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DColors = SelmeBex.Formatting.AppColors;
-using MIcons = SelmeBex.Formatting.SymbolIcons;
 using WinRT.Interop;
 
 namespace SelmeBex.ViewModels;

@@ -145,7 +145,7 @@ public sealed partial class MarketplaceComparisonViewModel
 
         var items = BuildProductExportItems(
             FilteredProductAnalyticsComparisonProducts(),
-            includeSizes: false);
+            includeDashboardDetails: false);
         Dictionary<string, DashboardProductExportItem> indexed =
             new(StringComparer.Ordinal);
         foreach (var item in items)
@@ -174,9 +174,7 @@ public sealed partial class MarketplaceComparisonViewModel
             .GroupBy(ProductAnalyticsGroupName, StringComparer.CurrentCultureIgnoreCase)
             .OrderBy(group => group.Key, StringComparer.CurrentCultureIgnoreCase)
             .Select(group => new DataTableRow(
-                OperationalKeys.Combine(
-                    DataTableRowIdentity.DashboardProductGroupNamespace,
-                    StableOperationalKey(group.Key)),
+                ProductAnalyticsGroupRowKey(group.Key),
                 [
                     .. definitions.Select((definition, index) =>
                         ProductAnalyticsWorkbookCell(
@@ -220,7 +218,7 @@ public sealed partial class MarketplaceComparisonViewModel
                         DrawsScrollingCells = true
                     })
                     .ToArray(),
-                expandedRowKeys.Contains(group.Key),
+                expandedRowKeys.Contains(ProductAnalyticsGroupRowKey(group.Key)),
                 "В разрезе товаров, размеров и кабинетов",
                 ProductTableExpanderChromeWidth)
             {
@@ -359,7 +357,7 @@ public sealed partial class MarketplaceComparisonViewModel
         if (previousItem is null
             || value is null
             || definition.ValueKind == TableValueKind.Text
-            || IsProductReportValueMissing(previousItem.Product, definition.Key))
+            || WbWorkbookReportValues.IsMissing(previousItem.Product, definition.Key))
         {
             return ("", TableValueSignal.Neutral);
         }

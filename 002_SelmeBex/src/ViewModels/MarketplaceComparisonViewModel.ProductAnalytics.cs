@@ -77,7 +77,7 @@ public sealed partial class MarketplaceComparisonViewModel
                 completed.ToLocalTime().ToString("dd.MM HH:mm", CultureInfo.CurrentCulture))
             : "Нет времени обновления";
 
-        return status.State is MarketplaceAnalyticsSyncState.Queued or MarketplaceAnalyticsSyncState.Running
+        return status.State is MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running
             ? "Обновляется · " + updatedText
             : updatedText;
     }
@@ -111,7 +111,7 @@ public sealed partial class MarketplaceComparisonViewModel
         }
 
         if (storeIds.Any(id => _dashboardStorePeriods.GetValueOrDefault(id)?.State is
-            MarketplaceAnalyticsSyncState.Queued or MarketplaceAnalyticsSyncState.Running))
+            MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running))
         {
             parts.Add("идёт обновление данных");
         }

@@ -243,7 +243,7 @@ public sealed partial class MarketplaceComparisonViewModel :
     public DataTableModel ProductTable { get; } = new(
         ProductAnalyticsWorkbookColumns.Catalog,
         ProductTableExpanderChromeWidth,
-        absoluteResizing: false);
+        fitsViewport: false);
     public ObservableCollection<DashboardSummaryHeader> SummaryReportHeaders { get; } = [];
     public ObservableCollection<DashboardSummaryRow> SummaryReportRows { get; } = [];
     public ObservableCollection<DashboardChartRow> ChartRows { get; } = [];
@@ -434,14 +434,12 @@ public sealed partial class MarketplaceComparisonViewModel :
     }
 
     /// <summary>
-    /// A full load replaces the data, publishes the final state, and clears filters once it
-    /// succeeds.
+    /// A full user load that replaces the data and publishes the final state.
     /// </summary>
-    public Task LoadAsync(bool forceRefresh = false) => LoadCoreAsync(
-        forceRefresh,
-        replaceData: true,
-        publishFinalState: true,
-        clearFiltersOnSuccess: true);
+    public Task LoadAsync(bool forceRefresh = false) => LoadAsync(
+        userInitiated: true,
+        requestSynchronization: true,
+        forceRefresh: forceRefresh);
 
     /// <summary>
     /// Filters are cleared even when a load is running. In that case the load is cancelled, the
@@ -458,10 +456,9 @@ public sealed partial class MarketplaceComparisonViewModel :
             return Task.CompletedTask;
         }
 
-        return LoadCoreAsync(
-            forceRefresh: false,
-            replaceData: true,
-            publishFinalState: true,
-            clearFiltersOnSuccess: true);
+        return LoadAsync(
+            userInitiated: true,
+            requestSynchronization: true,
+            forceRefresh: false);
     }
 }

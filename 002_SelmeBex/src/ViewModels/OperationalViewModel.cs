@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using SelmeBex.Controls;
-using SelmeBex.Domain.Awareness;
 using SelmeBex.Domain.Insights;
 using SelmeBex.Services;
 using SelmeBex.Services.Analytics;
@@ -423,7 +422,7 @@ public sealed class OperationalViewModel : IDataTableColumnPresetHost, INotifyPr
             foreach (var store in stores)
             {
                 var report = await _databaseReportService.LoadAsync(
-                    store, from, to, requireCompletePeriod: true, _cancellation.Token);
+                    store, from, to, cancellationToken: _cancellation.Token);
                 // A store without a stored report is skipped. The load succeeds as long as at
                 // least one store returned data.
                 if (report is null)

@@ -45,22 +45,24 @@ public sealed class OzonAdvertisingControlEditor
     public OzonAdvertisingControlSetting Build()
     {
         // A record copy, so the stored setting keeps its values until the caller saves the result.
-        var result = setting with { };
-        // Other campaigns keep their stored kind whatever the index is. An index outside 0..1
-        // gives Unknown.
-        result.Kind = IsOrderPromotion
-            ? OrderKindIndex switch
-            {
-                0 => OzonAdvertisingControlKind.SelectedOrderProducts,
-                1 => OzonAdvertisingControlKind.AllOrderProducts,
-                _ => OzonAdvertisingControlKind.Unknown
-            }
-            : setting.Kind;
-        // Commas, semicolons, spaces and line breaks all separate SKUs. For example, "12, 34;\n56"
-        // gives 12, 34 and 56. Duplicates are kept.
-        result.ControlledSkus = SkusText.Split(
-            [',', ';', ' ', '\r', '\n'],
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var result = setting with
+        {
+            // Other campaigns keep their stored kind whatever the index is. An index outside 0..1
+            // gives Unknown.
+            Kind = IsOrderPromotion
+                ? OrderKindIndex switch
+                {
+                    0 => OzonAdvertisingControlKind.SelectedOrderProducts,
+                    1 => OzonAdvertisingControlKind.AllOrderProducts,
+                    _ => OzonAdvertisingControlKind.Unknown
+                }
+                : setting.Kind,
+            // Commas, semicolons, spaces and line breaks all separate SKUs. For example, "12, 34;\n56"
+            // gives 12, 34 and 56. Duplicates are kept.
+            ControlledSkus = SkusText.Split(
+                [',', ';', ' ', '\r', '\n'],
+                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        };
         return result;
     }
 }

@@ -161,10 +161,10 @@ public static class OzonSupplyRowBuilder
                     HasMeasuredBuyoutRate = plan.HasMeasuredBuyoutRate || useMeasured,
                     MeasuredBuyoutRate = useMeasured ? measuredCounter.Rate : plan.MeasuredBuyoutRate,
                     BuyoutSource = plan.HasMeasuredBuyoutRate
-                        ? Domain.SupplyExcel.SupplyBuyoutSource.Measured
+                        ? Domain.SupplyExcel.SupplyBuyoutSource.Size
                         : useMeasured
-                            ? Domain.SupplyExcel.SupplyBuyoutSource.Finance
-                            : Domain.SupplyExcel.SupplyBuyoutSource.Fallback,
+                            ? Domain.SupplyExcel.SupplyBuyoutSource.FinanceSize
+                            : Domain.SupplyExcel.SupplyBuyoutSource.None,
                     BuyoutOrderCount = plan.HasMeasuredBuyoutRate
                         ? financeCounter.Denominator
                         : finance.Denominator,

@@ -1,9 +1,5 @@
-using SelmeBex.Domain.Inventory;
 using SelmeBex.Domain.Marketplaces;
-using SelmeBex.Domain.Products;
-using SelmeBex.Domain.Supply;
 using SelmeBex.Domain.SupplyExcel;
-using SelmeBex.Domain.Utilities;
 
 namespace SelmeBex.ViewModels;
 

@@ -898,7 +898,7 @@ public sealed class PriceMonitoringViewModel :
             }).ToArray();
         // Size rows are built only when the factory is invoked, not on every rebuild. Their
         // navigation key joins the parent key and the size index with a unit-separator character.
-        var sizeRows = target.HasSizes
+        Func<IReadOnlyList<DataTableRow>>? sizeRows = target.HasSizes
             ? () => target.Sizes
                 .Select((size, sizeIndex) => (DataTableRow)new DataTableRow(
                     "",
@@ -915,7 +915,7 @@ public sealed class PriceMonitoringViewModel :
                             Size = size
                         })
                         .ToArray(),
-                    nativeGridRowHeight: 0)
+                    chromeWidth: 0)
                 {
                     DrawsScrollingCells = true
                 })
@@ -930,7 +930,7 @@ public sealed class PriceMonitoringViewModel :
             sizeRows,
             expanded,
             "Размеры",
-            nativeGridRowHeight: 0)
+            chromeWidth: 0)
         {
             CanExpand = false,
             Model = target,
@@ -1034,7 +1034,7 @@ public sealed class PriceMonitoringViewModel :
     {
         var definition = PriceMonitoringTableColumns.Catalog.Require(columnKey);
         // Only text columns offer a value list; numeric columns get an empty one.
-        var values = definition.ValueKind == TableColumnValueKind.Text
+        var values = definition.ValueKind == TableValueKind.Text
             ? ColumnFilterValues(columnKey) : Array.Empty<string>();
         return new TableColumnFilterState(
             definition.Key, definition.DisplayName, definition.ValueKind, values,
@@ -1100,7 +1100,7 @@ public sealed class PriceMonitoringViewModel :
             var text = CellText(target, key);
             // In non-text columns a value that does not parse never matches, so an active numeric
             // filter hides such rows.
-            var matched = definition.ValueKind != TableColumnValueKind.Text
+            var matched = definition.ValueKind != TableValueKind.Text
                 ? TableNumericText.Parse(text, definition.ValueKind) is { } value &&
                   Table.Filters.MatchesNumeric(key, value)
                 : Table.Filters.MatchesText(key, text);
@@ -1123,7 +1123,7 @@ public sealed class PriceMonitoringViewModel :
             return targets;
         }
 
-        if (definition.ValueKind == TableColumnValueKind.Text)
+        if (definition.ValueKind == TableValueKind.Text)
         {
             return sort.Descending
                 ? targets.OrderByDescending(target => CellText(target, sort.Key), StringComparer.CurrentCultureIgnoreCase)

@@ -1,11 +1,5 @@
-using CommunityToolkit.WinUI;
-using CommunityToolkit.WinUI.Helpers;
 using Microsoft.UI.Xaml;
-using SelmeBex.Assets;
-using SelmeBex.Abstractions;
-using SelmeBex.Domain.FinancialAnalysis;
 using SelmeBex.Domain.Tables;
-using SelmeBex.Infrastructure;
 using SelmeBex.Services;
 using Windows.Storage.Pickers;
 

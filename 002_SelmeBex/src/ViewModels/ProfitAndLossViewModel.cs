@@ -485,7 +485,7 @@ public sealed class ProfitAndLossViewModel : INotifyPropertyChanged, IDisposable
             .Select(row => Row(statement[row.Metric], row)));
         // Extra rows always come after the defined rows and are never filtered by IsVisible.
         sectionRows.AddRange(extraRows);
-        section.Rows = sectionRows;
+        section = section with { Rows = sectionRows };
         return section;
     }
 

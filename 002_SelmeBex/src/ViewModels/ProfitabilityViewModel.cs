@@ -13,6 +13,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using SelmeBex.Services.Profitability;
+using SelmeBex.Services.Security;
 
 namespace SelmeBex.ViewModels;
 
@@ -342,7 +343,7 @@ public sealed class ProfitabilityViewModel : INotifyPropertyChanged, IDisposable
             StoreProfile? activeStore = StoreCatalogService.GetActiveStore();
             // A null store also fails this pattern, so past this check activeStore is a
             // Wildberries or Ozon store.
-            if (activeStore?.Marketplace is not (MarketplaceKind.WildberriesSellerNew or MarketplaceKind.Ozon))
+            if (activeStore?.Marketplace is not (MarketplaceKind.Wildberries or MarketplaceKind.Ozon))
                 throw new InvalidOperationException("Выберите магазин Wildberries или Ozon для расчёта прибыльности.");
             // On success TryClamp overwrites from and to with the period narrowed to the store's
             // available history. A false result means the whole period lies before that history.

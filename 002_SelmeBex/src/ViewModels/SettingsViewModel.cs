@@ -7,6 +7,7 @@ using SelmeBex.Domain.Profitability;
 using SelmeBex.Domain.Security;
 using SelmeBex.Services;
 using SelmeBex.Services.Synchronization;
+using SelmeBex.Services.Security;
 
 namespace SelmeBex.ViewModels;
 

@@ -11,6 +11,7 @@ using SelmeBex.Services;
 using SelmeBex.Services.Analytics;
 using SelmeBex.Services.SupplyExcel;
 using SelmeBex.Services.Tables;
+using SelmeBex.Services.Security;
 using SelmeBex.ViewModels.DataTable;
 
 namespace SelmeBex.ViewModels;
@@ -668,7 +669,7 @@ public sealed class SupplyExcelViewModel : IDataTableColumnPresetHost, INotifyPr
                 // Both reads run concurrently. Awaiting the finished tasks afterwards returns
                 // their results and rethrows the first failure into the catch blocks below.
                 await Task.WhenAll(planningTask, availabilityTask);
-                WbPlanningDataResult planning = await planningTask;
+                SupplyPlanningDataResult planning = await planningTask;
                 IReadOnlyDictionary<string, IReadOnlyCollection<DateOnly>> outOfStockDates = await availabilityTask;
                 // Checked again because a loader may finish after cancellation was requested.
                 // Stale data must not replace the rows.

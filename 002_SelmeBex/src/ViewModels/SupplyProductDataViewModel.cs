@@ -640,7 +640,7 @@ public sealed class SupplyProductDataViewModel : INotifyPropertyChanged
                     savedMetadata,
                     CatalogPreview(product, previews.GetValueOrDefault(VariantKey(identity.MarketplaceProductId, variant.Name)), marketplace),
                     groupKey: identity.GroupKey,
-                    needsMarking: product.NeedsMarking)
+                    cardNeedsMarking: product.NeedsMarking)
                 {
                     StoreName = storeName,
                 });

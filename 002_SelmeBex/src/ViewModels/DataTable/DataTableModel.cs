@@ -338,7 +338,7 @@ public sealed class DataTableModel : INotifyPropertyChanged
             20
             + (column.SortActionVisibility == Visibility.Visible ? 18 : 0)
             + (column.FilterActionVisibility == Visibility.Visible ? 20 : 0)
-            + (column.ValueKind == TableValueKind.Number ? 40 : 0);
+            + (column.ValueKind != TableValueKind.Text ? 40 : 0);
 
         // About 7.4 px per character plus room for controls. Example: 10 characters, with sort,
         // filter and number all on, gives 74 + 98 = 172.

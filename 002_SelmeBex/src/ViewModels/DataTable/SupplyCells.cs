@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using SelmeBex.Domain.Supply;
 using SelmeBex.Domain.SupplyExcel;
 
 namespace SelmeBex.ViewModels.DataTable;

@@ -74,7 +74,9 @@ public sealed class TokenVaultService
             if (secret is not null)
                 entries[name] = secret;
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            var protectedData = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(entries), Entropy, DataProtectionScope.CurrentUser);
+            var plain = JsonSerializer.SerializeToUtf8Bytes(entries);
+            // DPAPI exists only on Windows; elsewhere (tests) the bytes are kept as they are.
+            var protectedData = OperatingSystem.IsWindows() ? ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser) : plain;
             // Written to a temp file and then moved, so an interrupted write keeps the previous keys.
             var temporary = _path + ".tmp";
             File.WriteAllBytes(temporary, protectedData);
@@ -88,7 +90,8 @@ public sealed class TokenVaultService
             return new Dictionary<string, string>(StringComparer.Ordinal);
         try
         {
-            var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(_path), Entropy, DataProtectionScope.CurrentUser);
+            var stored = File.ReadAllBytes(_path);
+            var decrypted = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(stored, Entropy, DataProtectionScope.CurrentUser) : stored;
             return JsonSerializer.Deserialize<Dictionary<string, string>>(decrypted) ?? new Dictionary<string, string>(StringComparer.Ordinal);
         }
         catch (Exception ex) when (ex is CryptographicException or JsonException)

@@ -58,7 +58,7 @@ internal static class ExcelExportResultDialog
 
         // The continuation stays on the UI thread, and Explorer starts only after the dialog has
         // closed.
-        var result = await dialog.ShowAsync().ConfigureAwait(true);
+        var result = await dialog.ShowAsync().AsTask().ConfigureAwait(true);
         if (result == ContentDialogResult.Secondary)
             RevealInExplorer(filePath);
     }
@@ -77,7 +77,7 @@ internal static class ExcelExportResultDialog
             CloseButtonText = "Понятно"
         };
 
-        await dialog.ShowAsync().ConfigureAwait(true);
+        await dialog.ShowAsync().AsTask().ConfigureAwait(true);
     }
 
     private static void RevealInExplorer(string filePath)

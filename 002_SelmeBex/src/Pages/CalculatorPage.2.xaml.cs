@@ -1,6 +1,5 @@
 using SelmeBex.Controls;
 using SelmeBex.Domain.Help;
-using SelmeBex.Domain.Update;
 using SelmeBex.Services;
 using SelmeBex.ViewModels;
 using Microsoft.UI.Xaml;
@@ -17,12 +16,6 @@ namespace SelmeBex.Pages;
 
 public sealed partial class CalculatorPage : Page, IDisposable
 {
-    public OzonUnitCalculatorViewModel Ozon { get; }
-
-    public WbUnitCalculatorViewModel Wb { get; }
-
-    public CalculatorHistoryViewModel History { get; }
-
     /// <summary>
     /// The three view models are taken from the aggregate before InitializeComponent, so bindings
     /// created while loading the markup already find non-null sources.

@@ -1,5 +1,6 @@
 using SelmeBex.Controls;
 using SelmeBex.Domain;
+using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Profitability;
 using SelmeBex.Domain.UnitEconomics;
 using SelmeBex.ViewModels;
@@ -102,16 +103,16 @@ public sealed partial class CalculatorPage : Page, IDisposable
         string initialName;
         string initialDescription;
         // An opened entry seeds the dialog with its own marketplace, name and description.
-        // Otherwise Ozon is used if its radio is checked, and Wildberries FBW in all other cases.
+        // Otherwise Ozon is used if its radio is checked, and Wildberries in all other cases.
         if (History.OpenedCalculation is { } opened)
         {
-            initialMarketplace = MarketplaceCalculatorCloneMapping.ParseMarketplace(opened.MarketplaceKind);
+            initialMarketplace = opened.MarketplaceKind;
             initialName = opened.Name;
             initialDescription = opened.Description;
         }
         else
         {
-            initialMarketplace = preferOzon ? MarketplaceKind.Ozon : MarketplaceKind.WildberriesFbw;
+            initialMarketplace = preferOzon ? MarketplaceKind.Ozon : MarketplaceKind.Wildberries;
             initialName = string.Empty;
             initialDescription = string.Empty;
         }
@@ -123,11 +124,10 @@ public sealed partial class CalculatorPage : Page, IDisposable
         {
             var cloned = MarketplaceCalculatorCloneMapping.CloneForMarketplace(
                 kind,
-                Wb.CreateSaveSnapshot(),
-                Ozon.CreateSaveSnapshot(),
+                CreateSaveSnapshot(),
                 WbCategorySearch.Text,
                 OzonCategorySearch.Text);
-            History.SetDraftForm(MarketplaceCalculatorCloneMapping.CreateSavePayload(cloned, kind), kind);
+            History.SetDraftForm(cloned);
         };
 
         try
@@ -136,7 +136,6 @@ public sealed partial class CalculatorPage : Page, IDisposable
                 XamlRoot,
                 initialName,
                 initialDescription,
-                History.Entries,
                 initialMarketplace,
                 marketplaceChanged).ConfigureAwait(true);
             if (result is null)
@@ -154,10 +153,7 @@ public sealed partial class CalculatorPage : Page, IDisposable
                     (result.Description ?? string.Empty).Trim(),
                     (History.OpenedCalculation.Description ?? string.Empty).Trim(),
                     StringComparison.Ordinal)
-                && string.Equals(
-                    result.Marketplace.ToDatabaseValue(),
-                    History.OpenedCalculation.MarketplaceKind,
-                    StringComparison.Ordinal);
+                && result.Marketplace == History.OpenedCalculation.MarketplaceKind;
 
             if (unchanged)
             {
@@ -167,17 +163,16 @@ public sealed partial class CalculatorPage : Page, IDisposable
             {
                 var cloned = MarketplaceCalculatorCloneMapping.CloneForMarketplace(
                     result.Marketplace,
-                    Wb.CreateSaveSnapshot(),
-                    Ozon.CreateSaveSnapshot(),
+                    CreateSaveSnapshot(),
                     WbCategorySearch.Text,
                     OzonCategorySearch.Text);
                 // A null editingEntryId saves a new entry.
-                await History.SaveAsync(
-                    result.Name,
-                    result.Description,
-                    cloned,
-                    result.Marketplace,
-                    editingEntryId).ConfigureAwait(true);
+                await History.SaveAsync(cloned with
+                {
+                    Id = editingEntryId ?? cloned.Id,
+                    Name = result.Name.Trim(),
+                    Description = result.Description.Trim(),
+                }).ConfigureAwait(true);
             }
         }
         finally
@@ -185,6 +180,12 @@ public sealed partial class CalculatorPage : Page, IDisposable
             _isSaveDialogOpen = false;
         }
     }
+
+    /// <summary>
+    /// Both calculators' current inputs in one entry.
+    /// </summary>
+    private CalculatorSavedCalculation CreateSaveSnapshot() =>
+        Ozon.CaptureState(Wb.CaptureState(new CalculatorSavedCalculation()));
 
     private void HistoryEntry_Click(object sender, RoutedEventArgs e)
     {

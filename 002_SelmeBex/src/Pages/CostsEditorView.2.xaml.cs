@@ -10,11 +10,6 @@ public sealed partial class CostsEditorView : UserControl
 {
     private GridCostsVm gridCostsVm;
 
-    public CostsEditorView()
-    {
-        this.InitializeComponent();
-    }
-
     /// <summary>
     /// Shared by all four cell templates; fires whenever a cell's Grid gets a new data context.
     /// </summary>

@@ -1,10 +1,8 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
-using SelmeBex.Resources;
 using SelmeBex.Services;
 using SelmeBex.ViewModels.DataTable;
-using NavigationViewHeaderMode = Microsoft.UI.Xaml.Controls.NavigationViewHeaderMode;
 using PointerRoutedEventArgs = Microsoft.UI.Xaml.Input.PointerRoutedEventArgs;
 using Windows.Foundation;
 
@@ -12,16 +10,6 @@ namespace SelmeBex.Pages;
 
 public sealed partial class CostsEditorView : UserControl
 {
-    #region Constructor
-
-    public CostsEditorView()
-    {
-        // Loads the view's markup and must run before any element it declares is used.
-        this.InitializeComponent();
-    }
-
-    #endregion
-
     #region Cell templates
 
     /// <summary>

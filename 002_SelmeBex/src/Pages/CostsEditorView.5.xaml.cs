@@ -22,13 +22,6 @@ public sealed partial class CostsEditorView : UserControl
     private bool isLoaded;
     private CostsViewModel? viewModel;
 
-    public CostsEditorView()
-    {
-        this.InitializeComponent();
-        this.Loaded += this.OnLoaded;
-        this.Unloaded += this.OnUnloaded;
-    }
-
     public Task RefreshAsync() => this.ViewModel.RefreshAsync();
 
     private async void OnLoaded(object sender, RoutedEventArgs e)

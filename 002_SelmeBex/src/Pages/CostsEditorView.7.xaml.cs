@@ -44,10 +44,10 @@ public sealed partial class CostsEditorView : UserControl
         // Clears the previous file and status so each opening starts empty.
         SetImportFile(null);
         ShowImportStatus("");
-        SelmeBex.XamlRoot = XamlRoot;
-        SelmeBex.RequestedTheme = ActualTheme;
+        ImportCostsDialog.XamlRoot = XamlRoot;
+        ImportCostsDialog.RequestedTheme = ActualTheme;
         _saveTemplate = false;
-        var r = await SelmeBex.ShowAsync();
+        var r = await ImportCostsDialog.ShowAsync();
         // A template request wins over the dialog result, and the save picker opens only after the
         // dialog has closed.
         if (_saveTemplate)

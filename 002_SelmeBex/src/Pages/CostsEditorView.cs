@@ -49,13 +49,13 @@ public sealed partial class CostsEditorView : UserControl
     /// Each read parses the markup again and returns a new template, so cache the result if it is
     /// read per cell.
     /// </summary>
-    internal static DataTemplate AmountCellTemplate => LoadCellTemplate(AmountCellXaml);
+    internal static DataTemplate AmountCellTemplate => LoadTemplate(AmountCellXaml);
 
-    internal static DataTemplate StoresCellTemplate => LoadCellTemplate(StoresCellXaml);
+    internal static DataTemplate StoresCellTemplate => LoadTemplate(StoresCellXaml);
 
-    internal static DataTemplate CategoryCellTemplate => LoadCellTemplate(CategoryCellXaml);
+    internal static DataTemplate CategoryCellTemplate => LoadTemplate(CategoryCellXaml);
 
-    private static DataTemplate LoadCellTemplate(string xaml)
+    private static DataTemplate LoadTemplate(string xaml)
     {
         // Markup loaded at run time can use only {Binding}, not x:Bind, which needs compile-time
         // code generation. The cell's data context must expose Width and Expense.

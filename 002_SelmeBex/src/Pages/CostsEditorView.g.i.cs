@@ -878,3 +878,68 @@ namespace SelmeBex.Pages
 }
 
 #pragma warning restore 1591
+
+namespace SelmeBex.Pages
+{
+    public sealed partial class CostsEditorView
+    {
+        private global::Microsoft.UI.Xaml.Controls.TextBlock StoreExpenseSectionLabel;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock ArticleSectionLabel;
+        private global::Microsoft.UI.Xaml.Controls.TextBox ExpenseArticleSearchBox;
+        private global::Microsoft.UI.Xaml.Controls.RadioButton ProductCostsTab;
+        private global::Microsoft.UI.Xaml.Controls.RadioButton SupplyCostsTab;
+        private global::Microsoft.UI.Xaml.Controls.RadioButton ExternalExpensesTab;
+        private global::Microsoft.UI.Xaml.Controls.ComboBox MarketplaceFilter;
+        private global::Microsoft.UI.Xaml.Controls.ComboBox StoreFilter;
+        private global::SelmeBex.Pages.CostsSupplyHint SupplyHint;
+        private global::SelmeBex.Controls.DataTable.DataTableView CostsTable;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog ImportCostsDialog;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock ImportFileNameText;
+        private global::Microsoft.UI.Xaml.Controls.Button ImportPickFileButton;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock ImportDialogStatusText;
+        private global::Microsoft.UI.Xaml.Controls.ComboBox ImportMarketplaceFilter;
+        private global::Microsoft.UI.Xaml.Controls.ComboBox ImportStoreFilter;
+        private global::Microsoft.UI.Xaml.Controls.ComboBox ImportModeCombo;
+        private global::Microsoft.UI.Xaml.Controls.TextBox ImportTextBox;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock ImportTemplateHintText;
+        private global::Microsoft.UI.Xaml.Controls.Button ImportTemplateCopyButton;
+        private global::Microsoft.UI.Xaml.Controls.Button ExportXlsxButton;
+        private global::Microsoft.UI.Xaml.Controls.Button RefreshSupplyButton;
+        private global::Microsoft.UI.Xaml.Controls.Button ImportButton;
+        private global::Microsoft.UI.Xaml.Controls.Button AddExpenseButton;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock Status;
+        private global::Microsoft.UI.Xaml.Controls.Border SaveToast;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock SaveToastText;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog ImportWarningDialog;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock ImportWarningText;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog ExpenseArticlesDialog;
+        private global::Microsoft.UI.Xaml.Controls.TextBox ExpenseArticlesSearchBox;
+        private global::Microsoft.UI.Xaml.Controls.ListView ExpenseArticlesList;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog ExpenseStoresDialog;
+        private global::Microsoft.UI.Xaml.Controls.ListView ExpenseStoresList;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog RemoveExpenseDialog;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock RemoveExpenseText;
+
+        private global::SelmeBex.Controls.ComponentBindings _xBind;
+
+        private global::SelmeBex.Controls.ComponentBindings XBind => _xBind ??= new global::SelmeBex.Controls.ComponentBindings(this);
+
+        private bool _contentLoaded;
+
+        /// <summary>
+        /// InitializeComponent()
+        /// </summary>
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+
+            _contentLoaded = true;
+            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Pages/CostsEditorView.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+        }
+
+        private global::SelmeBex.Controls.ComponentBindings Bindings => XBind;
+    }
+}

@@ -34,6 +34,14 @@ public sealed partial class CostsEditorView : UserControl
     public CostsEditorView()
     {
         InitializeComponent();
+        // The templates built in code join the keyed cell templates of the markup.
+        var cellTemplates = CostsTable.CellTemplates ??= new ResourceDictionary();
+        cellTemplates[CostsTableColumns.BarcodeBlankKey] = CreateCostCellTemplate();
+        cellTemplates[CostsTableColumns.BarcodeFulfillmentKey] = CreateFulfillmentCostCellTemplate();
+        cellTemplates[CostsTableColumns.ExpenseAmountKey] = AmountCellTemplate;
+        cellTemplates[CostsTableColumns.ExpenseCategoryKey] = CategoryCellTemplate;
+        ExpenseStoresList.ItemTemplate = CreateStoreOptionTemplate();
+        ExpenseArticlesList.ItemTemplate = CreateArticleOptionTemplate();
         _saveToastTimer.Tick += SaveToastTimer_Tick;
         Loaded += CostsEditorView_Loaded;
         Unloaded += CostsEditorView_Unloaded;
@@ -146,7 +154,7 @@ public sealed partial class CostsEditorView : UserControl
         // Resets the dialog to its clean state so an earlier error or file does not carry over.
         ShowImportStatus(string.Empty);
         SetImportFile(null);
-        var result = await SelmeBex.ShowAsync();
+        var result = await ImportCostsDialog.ShowAsync();
         // Checked before the dialog result because the template button closes the dialog with
         // Hide, so ShowAsync returns without a primary result. The save picker runs only after the
         // dialog is closed.
@@ -159,18 +167,6 @@ public sealed partial class CostsEditorView : UserControl
         if (result is not ContentDialogResult.Primary)
             return;
         await ShowImportWarningAsync();
-    }
-
-    private async Task ShowImportWarningAsync()
-    {
-        ImportWarningText.Text = ViewModel?.ImportWarningMessage ??
-                                 "Текущая таблица затрат будет заменена данными из выбранного файла.";
-        // Re-shows the warning each time the user confirms while the view model still reports
-        // protected entities; any other button, or no protected entities, ends the loop.
-        while (await ImportWarningDialog.ShowAsync() is ContentDialogResult.Primary &&
-               ViewModel?.ImportHasProtectedEntities == true)
-        {
-        }
     }
 
     private async void ImportCostsDialog_PrimaryButtonClick(ContentDialog sender,
@@ -206,13 +202,13 @@ public sealed partial class CostsEditorView : UserControl
     private void DownloadCostsTemplateButton_Click(object sender, RoutedEventArgs e)
     {
         _saveTemplate = true;
-        SelmeBex.Hide();
+        ImportCostsDialog.Hide();
     }
 
     private async Task SaveTemplateAsync()
     {
         var viewModel = RequireViewModel();
-        var file = await PickTemplateFileAsync(viewModel.TemplateFileName);
+        var file = await PickSaveFileAsync(viewModel.TemplateFileName);
         if (file is null)
             return;
 
@@ -235,7 +231,7 @@ public sealed partial class CostsEditorView : UserControl
         };
         picker.FileTypeChoices.Add("Excel", new[] { ".xlsx" });
         // A desktop WinUI picker needs the owner window handle, or it fails to show.
-        InitializeWithWindow.Initialize(picker, SelmeBexContext.MainWindowHandle);
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow));
         return await picker.PickSaveFileAsync();
     }
 
@@ -292,30 +288,19 @@ public sealed partial class CostsEditorView : UserControl
             string.Equals(file.FileType, ".xlsx", StringComparison.OrdinalIgnoreCase)));
     }
 
-    private async Task<StorageFile> PickWorkbookAsync()
-    {
-        var picker = new FileOpenPicker
-        {
-            SuggestedStartLocation = PickerLocationId.DocumentsLibrary
-        };
-        picker.FileTypeFilter.Add(".xlsx");
-        InitializeWithWindow.Initialize(picker, SelmeBexContext.MainWindowHandle);
-        return await picker.PickSingleFileAsync();
-    }
-
     private void SetImportFile(StorageFile file)
     {
         // When nothing is selected and nothing was selected before, only the button is disabled
         // and the file name text is left as it is.
         if (file is null && _importFile is null)
         {
-            SelmeBex.IsPrimaryButtonEnabled = false;
+            ImportCostsDialog.IsPrimaryButtonEnabled = false;
             return;
         }
 
         _importFile = file;
         ImportFileNameText.Text = file?.Name ?? "или перетащите XLSX сюда";
-        SelmeBex.IsPrimaryButtonEnabled = file is not null;
+        ImportCostsDialog.IsPrimaryButtonEnabled = file is not null;
     }
 
     private void ShowImportStatus(string text, bool isError = false)
@@ -376,14 +361,14 @@ public sealed partial class CostsEditorView : UserControl
 
     private async void RemoveExternalExpenseButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement { DataContext: CostsTableCell { ExpenseRow: { } row } })
+        if (sender is not FrameworkElement { DataContext: CostsTableCell { Expense: { } row } })
             return;
 
         var viewModel = RequireViewModel();
         RemoveExpenseText.Text = ExpenseSummary(row);
         var result = await RemoveExpenseDialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
-            await viewModel.DeleteExternalExpensePermanentlyAsync(row);
+            await viewModel.RemoveExternalExpenseAsync(row);
     }
 
     private static string ExpenseSummary(ExternalExpenseEditorRow row)
@@ -403,21 +388,18 @@ public sealed partial class CostsEditorView : UserControl
 
     private async void ExpenseArticlesButton_Click(object sender, RoutedEventArgs e)
     {
-        // Article options and totals load in parallel and must both finish before the dialog
-        // opens.
-        await Task.WhenAll(ViewModel.ExternalExpenses.LoadArticleOptionsAsync(), ViewModel.ExternalExpenses.LoadArticleTotalsAsync());
-        ExpenseArticlesSearchBox.Text = ViewModel.ArticleSearchText;
+        // Article options come from the catalogs ReloadAsync loaded; BeginArticleSelection builds them.
+        ExpenseArticlesSearchBox.Text = ViewModel.ExpenseArticleSearch;
         ExpenseArticlesDialog.PrimaryButtonText = ViewModel.HasArticleSelection
-            ? $"Применить · {ViewModel.ArticleSelectionSummary}"
+            ? $"Применить · {ViewModel.ExpenseArticleSummary}"
             : "Применить";
         await ExpenseArticlesDialog.ShowAsync();
     }
 
     private async void ExpenseStoresButton_Click(object sender, RoutedEventArgs e)
     {
-        ViewModel.FilterStoreOptionsBySearch();
         ExpenseStoresDialog.PrimaryButtonText = ViewModel.HasStoreSelection
-            ? $"Применить · {ViewModel.StoreSelectionSummary}"
+            ? $"Применить · {ViewModel.ExpenseStoreSummary}"
             : "Применить";
         await ExpenseStoresDialog.ShowAsync();
     }

@@ -205,7 +205,6 @@ namespace SelmeBex.Pages
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2607")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_MainWindowWinRTTypeDetails))]
         private partial class PricePromotionPage_obj1_Bindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, IPricePromotionPage_Bindings
         {
             private global::Microsoft.UI.Xaml.Controls.ContentDialog obj49;
@@ -722,3 +721,606 @@ namespace SelmeBex.Pages
 
 #pragma warning restore 108 // new keyword hiding
 #pragma warning restore 114 // new keyword hiding
+
+namespace SelmeBex.Pages
+{
+    public sealed partial class PricePromotionPage
+    {
+        private partial class PricePromotionPage_obj60_Bindings
+        {
+            private global::SelmeBex.ViewModels.WbSearchProductOption dataRoot;
+            private bool initialized = false;
+            private const int NOT_PHASED = (1 << 31);
+            private const int DATA_CHANGED = (1 << 30);
+            private bool removedDataContextHandler = false;
+            private global::System.WeakReference obj60;
+            private global::Microsoft.UI.Xaml.Controls.FontIcon obj61;
+            private global::Microsoft.UI.Xaml.Controls.Border obj62;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj63;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj64;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj65;
+            private global::Microsoft.UI.Xaml.Controls.StackPanel obj66;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj67;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj68;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj69;
+            private global::Microsoft.UI.Xaml.Controls.Image obj70;
+            private PricePromotionPage_obj60_BindingsTracking bindingsTracking;
+
+            public PricePromotionPage_obj60_Bindings()
+            {
+                bindingsTracking = new PricePromotionPage_obj60_BindingsTracking(this);
+            }
+
+            public void Connect(int connectionId, object target)
+            {
+                switch (connectionId)
+                {
+                    case 60:
+                        this.obj60 = new global::System.WeakReference(global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target));
+                        break;
+                    case 61:
+                        this.obj61 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.FontIcon>(target);
+                        break;
+                    case 62:
+                        this.obj62 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
+                        break;
+                    case 63:
+                        this.obj63 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        break;
+                    case 64:
+                        this.obj64 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        break;
+                    case 65:
+                        this.obj65 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        break;
+                    case 66:
+                        this.obj66 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.StackPanel>(target);
+                        break;
+                    case 67:
+                        this.obj67 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        break;
+                    case 68:
+                        this.obj68 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        break;
+                    case 69:
+                        this.obj69 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        break;
+                    case 70:
+                        this.obj70 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Image>(target);
+                        break;
+                    default:
+                        break;
+                }
+            }
+
+            public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
+            {
+                return null;
+            }
+
+            public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
+            {
+                if (SetDataRoot(args.NewValue))
+                {
+                    Update();
+                }
+            }
+
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotImplementedException();
+            }
+
+            public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
+            {
+                int nextPhase = -1;
+                ProcessBindings(args.Item, args.ItemIndex, (int)args.Phase, out nextPhase);
+                return nextPhase;
+            }
+
+            public void ResetTemplate()
+            {
+                Recycle();
+            }
+
+            public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
+            {
+                nextPhase = -1;
+                if (phase == 0)
+                {
+                    SetDataRoot(item);
+                    if (!removedDataContextHandler)
+                    {
+                        removedDataContextHandler = true;
+                        if (obj60.Target is global::Microsoft.UI.Xaml.Controls.Grid element)
+                        {
+                            element.DataContextChanged -= DataContextChangedHandler;
+                        }
+                    }
+                    initialized = true;
+                }
+                Update_(global::WinRT.CastExtensions.As<global::SelmeBex.ViewModels.WbSearchProductOption>(item), 1 << phase);
+            }
+
+            public void Recycle()
+            {
+                bindingsTracking.ReleaseAllListeners();
+            }
+
+            public void Initialize()
+            {
+                if (!initialized)
+                {
+                    Update();
+                }
+            }
+
+            public void Update()
+            {
+                Update_(dataRoot, NOT_PHASED);
+                initialized = true;
+            }
+
+            public void StopTracking()
+            {
+                bindingsTracking.ReleaseAllListeners();
+                initialized = false;
+            }
+
+            public void DisconnectUnloadedObject(int connectionId)
+            {
+                throw new global::System.ArgumentException("No unloadable elements to disconnect.");
+            }
+
+            public bool SetDataRoot(object newDataRoot)
+            {
+                bindingsTracking.ReleaseAllListeners();
+                if (newDataRoot != null)
+                {
+                    dataRoot = global::WinRT.CastExtensions.As<global::SelmeBex.ViewModels.WbSearchProductOption>(newDataRoot);
+                    return true;
+                }
+                return false;
+            }
+        }
+
+        private partial class PricePromotionPage_obj1_Bindings
+        {
+            private void UpdateTwoWay_51()
+            {
+                if (initialized && dataRoot.ViewModel?.Editor is { } source)
+                {
+                    source.Keyword = this.obj51.Text;
+                }
+            }
+
+            private void UpdateTwoWay_57()
+            {
+                if (initialized && dataRoot.ViewModel?.Editor is { } source && this.obj57.SelectedItem as global::SelmeBex.ViewModels.WbSearchProductOption is { } value)
+                {
+                    source.SelectedProduct = value;
+                }
+            }
+
+            private void UpdateTwoWay_71()
+            {
+                if (initialized && dataRoot.ViewModel?.Editor is { } source && this.obj71.SelectedItem as global::SelmeBex.ViewModels.WbSearchStoreOption is { } value)
+                {
+                    source.SelectedStore = value;
+                }
+            }
+
+            private void UpdateTwoWay_72()
+            {
+                if (initialized && dataRoot.ViewModel?.Editor is { } source)
+                {
+                    source.ProductSearch = this.obj72.Text;
+                }
+            }
+
+            private void UpdateTwoWay_74()
+            {
+                if (initialized && dataRoot.ViewModel is { } source)
+                {
+                    source.SearchText = this.obj74.SearchText;
+                }
+            }
+
+            private void UpdateTwoWay_75()
+            {
+                if (initialized && dataRoot.ViewModel is { } source && this.obj75.SelectedItem as global::SelmeBex.ViewModels.PriceMonitoringMarketplaceFilterOption is { } value)
+                {
+                    source.SelectedMarketplaceFilter = value;
+                }
+            }
+
+            private void UpdateTwoWay_76()
+            {
+                if (initialized && dataRoot.ViewModel is { } source && this.obj76.SelectedItem as global::SelmeBex.ViewModels.MarketplaceStoreFilterOption is { } value)
+                {
+                    source.SelectedStoreFilter = value;
+                }
+            }
+
+            [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+            private class PricePromotionPage_obj1_BindingsTracking
+            {
+                private global::System.WeakReference<PricePromotionPage_obj1_Bindings> weakRefToBindingObj;
+                private global::SelmeBex.ViewModels.PriceMonitoringViewModel cache_ViewModel;
+                private global::SelmeBex.ViewModels.PriceMonitoringEditor cache_ViewModel_Editor;
+
+                public PricePromotionPage_obj1_BindingsTracking(PricePromotionPage_obj1_Bindings obj)
+                {
+                    weakRefToBindingObj = new global::System.WeakReference<PricePromotionPage_obj1_Bindings>(obj);
+                }
+
+                public PricePromotionPage_obj1_Bindings TryGetBindingObject()
+                {
+                    PricePromotionPage_obj1_Bindings bindings = null;
+                    if (weakRefToBindingObj != null)
+                    {
+                        weakRefToBindingObj.TryGetTarget(out bindings);
+                        if (bindings == null)
+                        {
+                            weakRefToBindingObj = null;
+                            ReleaseAllListeners();
+                        }
+                    }
+                    return bindings;
+                }
+
+                public void ReleaseAllListeners()
+                {
+                    UpdateChildListeners_ViewModel(null);
+                    UpdateChildListeners_ViewModel_Editor(null);
+                    UpdateChildListeners_ViewModel_Editor_SelectedProduct(null);
+                    UpdateChildListeners_ViewModel_StoreFilters(null);
+                }
+
+                private global::SelmeBex.ViewModels.WbSearchProductOption cache_ViewModel_Editor_SelectedProduct;
+
+                public void UpdateChildListeners_ViewModel_Editor_SelectedProduct(global::SelmeBex.ViewModels.WbSearchProductOption obj)
+                {
+                    if (obj != cache_ViewModel_Editor_SelectedProduct)
+                    {
+                        if (cache_ViewModel_Editor_SelectedProduct != null)
+                        {
+                            ((global::System.ComponentModel.INotifyPropertyChanged)cache_ViewModel_Editor_SelectedProduct).PropertyChanged -= PropertyChanged_ViewModel_Editor_SelectedProduct;
+                            cache_ViewModel_Editor_SelectedProduct = null;
+                        }
+                        if (obj != null)
+                        {
+                            cache_ViewModel_Editor_SelectedProduct = obj;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)obj).PropertyChanged += PropertyChanged_ViewModel_Editor_SelectedProduct;
+                        }
+                    }
+                }
+
+                // A change of the whole object pushes it to its target again.
+                public void PropertyChanged_ViewModel_Editor_SelectedProduct(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    if (string.IsNullOrEmpty(e.PropertyName) && TryGetBindingObject() is { } bindings && sender is global::SelmeBex.ViewModels.WbSearchProductOption obj)
+                    {
+                        bindings.Update_ViewModel_Editor_SelectedProduct(obj, DATA_CHANGED);
+                    }
+                }
+
+                private global::System.Collections.ObjectModel.ObservableCollection<global::SelmeBex.ViewModels.MarketplaceStoreFilterOption> cache_ViewModel_StoreFilters;
+
+                public void UpdateChildListeners_ViewModel_StoreFilters(global::System.Collections.ObjectModel.ObservableCollection<global::SelmeBex.ViewModels.MarketplaceStoreFilterOption> obj)
+                {
+                    if (obj != cache_ViewModel_StoreFilters)
+                    {
+                        if (cache_ViewModel_StoreFilters != null)
+                        {
+                            ((global::System.ComponentModel.INotifyPropertyChanged)cache_ViewModel_StoreFilters).PropertyChanged -= PropertyChanged_ViewModel_StoreFilters;
+                            cache_ViewModel_StoreFilters = null;
+                        }
+                        if (obj != null)
+                        {
+                            cache_ViewModel_StoreFilters = obj;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)obj).PropertyChanged += PropertyChanged_ViewModel_StoreFilters;
+                        }
+                    }
+                }
+
+                // A change of the whole object pushes it to its target again.
+                public void PropertyChanged_ViewModel_StoreFilters(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    if (string.IsNullOrEmpty(e.PropertyName) && TryGetBindingObject() is { } bindings && sender is global::System.Collections.ObjectModel.ObservableCollection<global::SelmeBex.ViewModels.MarketplaceStoreFilterOption> obj)
+                    {
+                        bindings.Update_ViewModel_StoreFilters(obj, DATA_CHANGED);
+                    }
+                }
+
+                public void PropertyChanged_ViewModel(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    PricePromotionPage_obj1_Bindings bindings = TryGetBindingObject();
+                    if (bindings != null && sender is global::SelmeBex.ViewModels.PriceMonitoringViewModel obj)
+                    {
+                        if (string.IsNullOrEmpty(e.PropertyName))
+                        {
+                                bindings.Update_ViewModel_Editor(obj.Editor, DATA_CHANGED);
+                                bindings.Update_ViewModel_IsBusy(obj.IsBusy, DATA_CHANGED);
+                                bindings.Update_ViewModel_SearchText(obj.SearchText, DATA_CHANGED);
+                                bindings.Update_ViewModel_SelectedMarketplaceFilter(obj.SelectedMarketplaceFilter, DATA_CHANGED);
+                                bindings.Update_ViewModel_StoreFilters(obj.StoreFilters, DATA_CHANGED);
+                                bindings.Update_ViewModel_SelectedStoreFilter(obj.SelectedStoreFilter, DATA_CHANGED);
+                                bindings.Update_ViewModel_CanStartRefresh(obj.CanStartRefresh, DATA_CHANGED);
+                                bindings.Update_ViewModel_CanRun(obj.CanRun, DATA_CHANGED);
+                                bindings.Update_ViewModel_RefreshButtonText(obj.RefreshButtonText, DATA_CHANGED);
+                                bindings.Update_ViewModel_LastUpdatedText(obj.LastUpdatedText, DATA_CHANGED);
+                        }
+                        else
+                        {
+                            switch (e.PropertyName)
+                            {
+                                case "Editor":
+                                    bindings.Update_ViewModel_Editor(obj.Editor, DATA_CHANGED);
+                                    break;
+                                case "IsBusy":
+                                    bindings.Update_ViewModel_IsBusy(obj.IsBusy, DATA_CHANGED);
+                                    break;
+                                case "SearchText":
+                                    bindings.Update_ViewModel_SearchText(obj.SearchText, DATA_CHANGED);
+                                    break;
+                                case "SelectedMarketplaceFilter":
+                                    bindings.Update_ViewModel_SelectedMarketplaceFilter(obj.SelectedMarketplaceFilter, DATA_CHANGED);
+                                    break;
+                                case "StoreFilters":
+                                    bindings.Update_ViewModel_StoreFilters(obj.StoreFilters, DATA_CHANGED);
+                                    break;
+                                case "SelectedStoreFilter":
+                                    bindings.Update_ViewModel_SelectedStoreFilter(obj.SelectedStoreFilter, DATA_CHANGED);
+                                    break;
+                                case "CanStartRefresh":
+                                    bindings.Update_ViewModel_CanStartRefresh(obj.CanStartRefresh, DATA_CHANGED);
+                                    break;
+                                case "CanRun":
+                                    bindings.Update_ViewModel_CanRun(obj.CanRun, DATA_CHANGED);
+                                    break;
+                                case "RefreshButtonText":
+                                    bindings.Update_ViewModel_RefreshButtonText(obj.RefreshButtonText, DATA_CHANGED);
+                                    break;
+                                case "LastUpdatedText":
+                                    bindings.Update_ViewModel_LastUpdatedText(obj.LastUpdatedText, DATA_CHANGED);
+                                    break;
+                            }
+                        }
+                    }
+                }
+
+                public void UpdateChildListeners_ViewModel(global::SelmeBex.ViewModels.PriceMonitoringViewModel obj)
+                {
+                    if (obj != cache_ViewModel)
+                    {
+                        if (cache_ViewModel != null)
+                        {
+                            ((global::System.ComponentModel.INotifyPropertyChanged)cache_ViewModel).PropertyChanged -= PropertyChanged_ViewModel;
+                            cache_ViewModel = null;
+                        }
+                        if (obj != null)
+                        {
+                            cache_ViewModel = obj;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)obj).PropertyChanged += PropertyChanged_ViewModel;
+                        }
+                    }
+                }
+
+                public void PropertyChanged_ViewModel_Editor(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    PricePromotionPage_obj1_Bindings bindings = TryGetBindingObject();
+                    if (bindings != null && sender is global::SelmeBex.ViewModels.PriceMonitoringEditor obj)
+                    {
+                        if (string.IsNullOrEmpty(e.PropertyName))
+                        {
+                                bindings.Update_ViewModel_Editor_IsProductSelected(obj.IsProductSelected, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_CanSubmit(obj.CanSubmit, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_KeywordPlaceholderText(obj.KeywordPlaceholderText, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_Keyword(obj.Keyword, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_SelectedProductName(obj.SelectedProductName, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_SelectedProductDetailsText(obj.SelectedProductDetailsText, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_SelectedProductImageUrl(obj.SelectedProductImageUrl, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_SelectedProduct(obj.SelectedProduct, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_ProductListPlaceholderText(obj.ProductListPlaceholderText, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_IsProductListEmpty(obj.IsProductListEmpty, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_SelectedStore(obj.SelectedStore, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_ProductSearch(obj.ProductSearch, DATA_CHANGED);
+                                bindings.Update_ViewModel_Editor_ProductCatalogStatusText(obj.ProductCatalogStatusText, DATA_CHANGED);
+                        }
+                        else
+                        {
+                            switch (e.PropertyName)
+                            {
+                                case "IsProductSelected":
+                                    bindings.Update_ViewModel_Editor_IsProductSelected(obj.IsProductSelected, DATA_CHANGED);
+                                    break;
+                                case "CanSubmit":
+                                    bindings.Update_ViewModel_Editor_CanSubmit(obj.CanSubmit, DATA_CHANGED);
+                                    break;
+                                case "KeywordPlaceholderText":
+                                    bindings.Update_ViewModel_Editor_KeywordPlaceholderText(obj.KeywordPlaceholderText, DATA_CHANGED);
+                                    break;
+                                case "Keyword":
+                                    bindings.Update_ViewModel_Editor_Keyword(obj.Keyword, DATA_CHANGED);
+                                    break;
+                                case "SelectedProductName":
+                                    bindings.Update_ViewModel_Editor_SelectedProductName(obj.SelectedProductName, DATA_CHANGED);
+                                    break;
+                                case "SelectedProductDetailsText":
+                                    bindings.Update_ViewModel_Editor_SelectedProductDetailsText(obj.SelectedProductDetailsText, DATA_CHANGED);
+                                    break;
+                                case "SelectedProductImageUrl":
+                                    bindings.Update_ViewModel_Editor_SelectedProductImageUrl(obj.SelectedProductImageUrl, DATA_CHANGED);
+                                    break;
+                                case "SelectedProduct":
+                                    bindings.Update_ViewModel_Editor_SelectedProduct(obj.SelectedProduct, DATA_CHANGED);
+                                    break;
+                                case "ProductListPlaceholderText":
+                                    bindings.Update_ViewModel_Editor_ProductListPlaceholderText(obj.ProductListPlaceholderText, DATA_CHANGED);
+                                    break;
+                                case "IsProductListEmpty":
+                                    bindings.Update_ViewModel_Editor_IsProductListEmpty(obj.IsProductListEmpty, DATA_CHANGED);
+                                    break;
+                                case "SelectedStore":
+                                    bindings.Update_ViewModel_Editor_SelectedStore(obj.SelectedStore, DATA_CHANGED);
+                                    break;
+                                case "ProductSearch":
+                                    bindings.Update_ViewModel_Editor_ProductSearch(obj.ProductSearch, DATA_CHANGED);
+                                    break;
+                                case "ProductCatalogStatusText":
+                                    bindings.Update_ViewModel_Editor_ProductCatalogStatusText(obj.ProductCatalogStatusText, DATA_CHANGED);
+                                    break;
+                            }
+                        }
+                    }
+                }
+
+                public void UpdateChildListeners_ViewModel_Editor(global::SelmeBex.ViewModels.PriceMonitoringEditor obj)
+                {
+                    if (obj != cache_ViewModel_Editor)
+                    {
+                        if (cache_ViewModel_Editor != null)
+                        {
+                            ((global::System.ComponentModel.INotifyPropertyChanged)cache_ViewModel_Editor).PropertyChanged -= PropertyChanged_ViewModel_Editor;
+                            cache_ViewModel_Editor = null;
+                        }
+                        if (obj != null)
+                        {
+                            cache_ViewModel_Editor = obj;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)obj).PropertyChanged += PropertyChanged_ViewModel_Editor;
+                        }
+                    }
+                }
+
+                public void RegisterTwoWayListener_51(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_51());
+                }
+                public void RegisterTwoWayListener_57(global::Microsoft.UI.Xaml.Controls.ListView sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_57());
+                }
+                public void RegisterTwoWayListener_71(global::Microsoft.UI.Xaml.Controls.ComboBox sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_71());
+                }
+                public void RegisterTwoWayListener_72(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_72());
+                }
+                public void RegisterTwoWayListener_74(global::SelmeBex.Controls.DataTable.DataTableView sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::SelmeBex.Controls.DataTable.DataTableView.SearchTextProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_74());
+                }
+                public void RegisterTwoWayListener_75(global::Microsoft.UI.Xaml.Controls.ComboBox sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_75());
+                }
+                public void RegisterTwoWayListener_76(global::Microsoft.UI.Xaml.Controls.ComboBox sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedItemProperty, (sender, prop) => TryGetBindingObject()?.UpdateTwoWay_76());
+                }
+            }
+        }
+    }
+}
+
+namespace SelmeBex.Pages
+{
+    public sealed partial class PricePromotionPage
+    {
+        // Ids 1-81 belong to the compiled bindings of PricePromotionPage.xaml (obj1: the page,
+        // obj60: the product option template); 90 and up number its named elements and events in
+        // document order.
+        private interface IPricePromotionPage_Bindings
+        {
+            void Initialize();
+            void Update();
+            void StopTracking();
+            void DisconnectUnloadedObject(int connectionId);
+        }
+
+        private abstract class XamlBindingSetters : global::SelmeBex.Controls.CompiledBindingSetters
+        {
+        }
+
+        private IPricePromotionPage_Bindings Bindings;
+
+        private global::SelmeBex.Controls.DataTable.DataTableView PriceTable;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog AddPriceTargetDialog;
+        private global::Microsoft.UI.Xaml.Controls.ContentDialog AddPriceKeywordDialog;
+
+        private bool _contentLoaded;
+
+        /// <summary>
+        /// InitializeComponent()
+        /// </summary>
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+
+            _contentLoaded = true;
+            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///Pages/PricePromotionPage.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+        }
+
+        /// <summary>
+        /// Connect()
+        /// </summary>
+        public void Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 90:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.OnAddButtonClick;
+                    break;
+                case 91:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.OnRefreshButtonClick;
+                    break;
+                case 92: // PriceTable
+                    this.PriceTable = global::WinRT.CastExtensions.As<global::SelmeBex.Controls.DataTable.DataTableView>(target);
+                    break;
+                case 93: // AddPriceTargetDialog
+                    this.AddPriceTargetDialog = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ContentDialog>(target);
+                    break;
+                case 94: // AddPriceKeywordDialog
+                    this.AddPriceKeywordDialog = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ContentDialog>(target);
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// GetBindingConnector(int connectionId, object target)
+        /// </summary>
+        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
+        {
+            var element = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.FrameworkElement>(target);
+            switch (connectionId)
+            {
+                case 1: // PricePromotionPage
+                    {
+                        var bindings = new PricePromotionPage_obj1_Bindings();
+                        bindings.SetDataRoot(this);
+                        this.Bindings = bindings;
+                        element.Loading += bindings.Loading;
+                        return bindings;
+                    }
+                case 60: // product option template of AddPriceTargetDialog
+                    {
+                        var bindings = new PricePromotionPage_obj60_Bindings();
+                        element.DataContextChanged += bindings.DataContextChangedHandler;
+                        global::Microsoft.UI.Xaml.DataTemplate.SetExtensionInstance(element, bindings);
+                        return bindings;
+                    }
+                default:
+                    return null;
+            }
+        }
+    }
+}

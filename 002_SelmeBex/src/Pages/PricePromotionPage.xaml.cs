@@ -2,11 +2,33 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
+using SelmeBex.ViewModels;
 
 namespace SelmeBex.Pages;
 
 public sealed partial class PricePromotionPage : Page
 {
+    private bool _isPreparingEditor;
+    private bool _initialized;
+
+    public PricePromotionPage(PriceMonitoringViewModel viewModel)
+    {
+        ViewModel = viewModel;
+        InitializeComponent();
+        Loaded += async (_, _) =>
+        {
+            // Loaded can fire again when the page comes back; the targets are loaded once.
+            if (_initialized) return;
+            _initialized = true;
+            await ViewModel.LoadTableLayoutAsync();
+            await ViewModel.InitializeAsync();
+        };
+    }
+
+    public PriceMonitoringViewModel ViewModel { get; }
+
+    private async void OnRefreshButtonClick(object sender, RoutedEventArgs e) => await ViewModel.CollectAllAsync();
+
     /// <summary>
     /// The converter is stateless, so one instance is shared by all cells.
     /// </summary>

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
 using SelmeBex.Services;
 using SelmeBex.ViewModels.DataTable;
-using SelmeBex.ViewModels.SellerDefault;
 
 namespace SelmeBex.Pages;
 

@@ -193,8 +193,7 @@ namespace SelmeBex.Pages
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
-        private class SupplyExcelPage_obj85_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::SelmeBex.Pages.SupplyExcelPage.ISupplyExcelPage_Bindings
+        private partial class SupplyExcelPage_obj85_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::SelmeBex.Pages.SupplyExcelPage.ISupplyExcelPage_Bindings
         {
             public SupplyExcelPage_obj85_Bindings()
             {
@@ -598,8 +597,7 @@ namespace SelmeBex.Pages
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
-        private class SupplyExcelPage_obj116_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::SelmeBex.Pages.SupplyExcelPage.ISupplyExcelPage_Bindings
+        private partial class SupplyExcelPage_obj116_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::SelmeBex.Pages.SupplyExcelPage.ISupplyExcelPage_Bindings
         {
             /// <summary>
             /// Connect()
@@ -817,7 +815,6 @@ namespace SelmeBex.Pages
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
         private partial class SupplyExcelPage_obj136_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::SelmeBex.Pages.SupplyExcelPage.ISupplyExcelPage_Bindings
         {
             public SupplyExcelPage_obj136_Bindings()
@@ -1055,3 +1052,70 @@ namespace SelmeBex.Pages
 }
 
 #pragma warning restore 1591
+
+namespace SelmeBex.Pages
+{
+    public sealed partial class SupplyExcelPage
+    {
+        private partial class SupplyExcelPage_obj136_Bindings
+        {
+            private partial class SupplyExcelPage_obj136_BindingsTracking
+            {
+                public global::SelmeBex.Pages.SupplyExcelPage.SupplyExcelPage_obj136_Bindings TryGetBindingObject()
+                {
+                    global::SelmeBex.Pages.SupplyExcelPage.SupplyExcelPage_obj136_Bindings bindings = null;
+                    if (weakRefToBindingObj != null)
+                    {
+                        weakRefToBindingObj.TryGetTarget(out bindings);
+                        if (bindings == null)
+                        {
+                            weakRefToBindingObj = null;
+                            ReleaseAllListeners();
+                        }
+                    }
+                    return bindings;
+                }
+
+                public void ReleaseAllListeners()
+                {
+                    UpdateChildListeners_(null);
+                }
+
+                public void PropertyChanged_(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    global::SelmeBex.Pages.SupplyExcelPage.SupplyExcelPage_obj136_Bindings bindings = TryGetBindingObject();
+                    if (bindings != null && sender is global::SelmeBex.ViewModels.SupplySheetOption option
+                        && (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == "IsSelected"))
+                    {
+                        bindings.Update_IsSelected(option.IsSelected, DATA_CHANGED);
+                    }
+                }
+
+                public void UpdateChildListeners_(global::SelmeBex.ViewModels.SupplySheetOption obj)
+                {
+                    global::SelmeBex.Pages.SupplyExcelPage.SupplyExcelPage_obj136_Bindings bindings = TryGetBindingObject();
+                    if (bindings != null)
+                    {
+                        if (bindings.dataRoot != null)
+                        {
+                            ((global::System.ComponentModel.INotifyPropertyChanged)bindings.dataRoot).PropertyChanged -= PropertyChanged_;
+                        }
+                        if (obj != null)
+                        {
+                            bindings.dataRoot = obj;
+                            ((global::System.ComponentModel.INotifyPropertyChanged)obj).PropertyChanged += PropertyChanged_;
+                        }
+                    }
+                }
+
+                public void RegisterTwoWayListener_136(global::Microsoft.UI.Xaml.Controls.CheckBox sourceObject)
+                {
+                    sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton.IsCheckedProperty, (sender, prop) =>
+                    {
+                        TryGetBindingObject()?.UpdateTwoWay_136_IsChecked();
+                    });
+                }
+            }
+        }
+    }
+}

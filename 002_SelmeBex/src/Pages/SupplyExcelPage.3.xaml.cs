@@ -71,19 +71,6 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
         _ = NativeOperationLogger.WriteAsync("SupplyExcelPage.ctor.Exit");
     }
 
-    public void Dispose()
-    {
-        // Makes Dispose safe to call more than once; the grid is disposed only on the first call.
-        if (_isDisposed)
-        {
-            return;
-        }
-
-        _isDisposed = true;
-        _grid.Dispose();
-        DetachAppWindow();
-    }
-
     // ---------- Navigation ----------
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
@@ -237,13 +224,4 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
     private static DataTemplate CreateInWayToClientCellTemplate() =>
         LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayToClientText, Mode=OneTime}\"/>");
 
-    /// <summary>
-    /// The default XAML namespace is required for XamlReader to resolve TextBlock and Grid; each
-    /// cell's data context must expose Width and Row.
-    /// </summary>
-    private static DataTemplate LoadCellTemplate(string cellContent) =>
-        (DataTemplate)XamlReader.Load(
-            "<DataTemplate " + CellTemplateXmlns + ">" +
-            "<Grid Width=\"{Binding Width}\">" + cellContent + "</Grid>" +
-            "</DataTemplate>");
 }

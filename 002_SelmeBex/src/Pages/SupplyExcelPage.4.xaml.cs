@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.RegularExpressions;
-using SelmeBex.Interfaces;
 using SelmeBex.Services;
 using SelmeBex.ViewModels;
 using SelmeBex.ViewModels.DataTable;

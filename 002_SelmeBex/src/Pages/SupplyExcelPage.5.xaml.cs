@@ -8,14 +8,8 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
-using SytaBex.Application.Contracts.SupplyProductTable;
 using SelmeBex.ViewModels.DataTable;
-using SelmeBex.Services.SupplyProductTable;
 using SelmeBex.Services;
-using SelmeBex.Services.BarcodeHistory;
-using SelmeBex.ViewModels.BarcodeHistory;
-using SelmeBex.Views.Flyouts;
-using CommunityToolkit.WinUI.Controls;
 
 namespace SelmeBex.Pages;
 
@@ -25,8 +19,6 @@ public sealed partial class SupplyExcelPage : Page
     internal DataTemplate SupplyCostTotalCellTemplate { get; } = CreateGroupTotalCellTemplate("SupplyCostTotalText");
 
     internal DataTemplate InWayFromClientCellTemplate { get; } = CreateGroupTotalCellTemplate("InWayFromClientText");
-
-    internal DataTemplate InWayToClientCellTemplate { get; } = CreateGroupTotalCellTemplate("InWayToClientText");
 
     /// <summary>
     /// The argument becomes the binding path Group.&lt;name&gt;, so it must name a property on the

@@ -13,19 +13,6 @@ namespace SelmeBex.Pages;
 
 public sealed partial class SupplyExcelPage : Page, IDisposable
 {
-    /// <summary>
-    /// Resolved from App on every access, so the view model outlives this page and is null when the
-    /// running application object is not App.
-    /// </summary>
-    private SupplyExcelViewModel? ViewModel => (Application.Current as App)?.SupplyViewModel;
-
-    public SupplyExcelPage()
-    {
-        InitializeComponent();
-        Loaded += OnPageLoaded;
-        Unloaded += OnPageUnloaded;
-    }
-
     private void OnPageLoaded(object sender, RoutedEventArgs e)
     {
         if (ViewModel is { } viewModel)

@@ -72,17 +72,4 @@ public sealed partial class SupplyExcelPage : Page
         var file = await picker.PickSaveFileAsync();
         return file?.Path;
     }
-
-    private async Task ShowMessageAsync(string title, string message)
-    {
-        var dialog = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            RequestedTheme = ActualTheme,
-            Title = title,
-            Content = message,
-            CloseButtonText = "Понятно"
-        };
-        await dialog.ShowAsync();
-    }
 }

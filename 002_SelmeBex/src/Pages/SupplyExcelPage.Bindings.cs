@@ -318,9 +318,8 @@ partial class SupplyExcelPage
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-    private class SupplyExcelPage_obj73_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, ISupplyExcelPage_Bindings
+    private partial class SupplyExcelPage_obj73_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, ISupplyExcelPage_Bindings
     {
         private global::SelmeBex.ViewModels.DataTable.SupplyTableCell dataRoot;
         private bool initialized = false;
@@ -671,7 +670,6 @@ partial class SupplyExcelPage
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
     private partial class SupplyExcelPage_obj76_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, ISupplyExcelPage_Bindings
     {
@@ -1013,6 +1011,71 @@ partial class SupplyExcelPage
                 this.converterLookupRoot = null;
             }
             return (global::Microsoft.UI.Xaml.Data.IValueConverter) (this.localResources.ContainsKey(key) ? this.localResources[key] : global::Microsoft.UI.Xaml.Application.Current.Resources[key]);
+        }
+    }
+}
+
+partial class SupplyExcelPage
+{
+    private partial class SupplyExcelPage_obj70_Bindings
+    {
+        private global::SelmeBex.ViewModels.DataTable.SupplyTableCell dataRoot;
+        private bool initialized = false;
+        private const int NOT_PHASED = (1 << 31);
+        private const int DATA_CHANGED = (1 << 30);
+        private bool removedDataContextHandler = false;
+        private global::System.WeakReference obj70;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock obj71;
+        private SupplyExcelPage_obj70_BindingsTracking bindingsTracking;
+
+        public SupplyExcelPage_obj70_Bindings()
+        {
+            bindingsTracking = new SupplyExcelPage_obj70_BindingsTracking(this);
+        }
+
+        public void Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 70:
+                    this.obj70 = new global::System.WeakReference(global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target));
+                    break;
+                case 71:
+                    this.obj71 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
+        {
+            return null;
+        }
+
+        public void DataContextChangedHandler(global::Microsoft.UI.Xaml.FrameworkElement sender, global::Microsoft.UI.Xaml.DataContextChangedEventArgs args)
+        {
+            if (SetDataRoot(args.NewValue))
+            {
+                Update();
+            }
+        }
+
+        public bool ProcessBinding(uint phase)
+        {
+            throw new global::System.NotImplementedException();
+        }
+
+        public int ProcessBindings(global::Microsoft.UI.Xaml.Controls.ContainerContentChangingEventArgs args)
+        {
+            int nextPhase = -1;
+            ProcessBindings(args.Item, args.ItemIndex, (int)args.Phase, out nextPhase);
+            return nextPhase;
+        }
+
+        public void ResetTemplate()
+        {
+            Recycle();
         }
     }
 }

@@ -49,6 +49,21 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
         ViewModel = viewModel;
         ProductDataViewModel = productDataViewModel;
         InitializeComponent();
+        AttachLayoutEventHandlers();
+        // The templates built in code join the keyed cell templates of the markup.
+        var cellTemplates = ProductsTable.CellTemplates ??= new ResourceDictionary();
+        cellTemplates[SupplyTableColumns.QuantityKey] = CreateQuantityCellTemplate();
+        cellTemplates[SupplyTableColumns.SupplyCostKey] = SupplyCostTotalCellTemplate;
+        cellTemplates[SupplyTableColumns.InWayFromClientKey] = InWayFromClientCellTemplate;
+        cellTemplates[SupplyTableColumns.InWayToClientKey] = InWayToClientCellTemplate;
+        cellTemplates[SupplyTableColumns.DaysOfStockKey] = DaysOfStockCellTemplate;
+        cellTemplates[SupplyTableColumns.StockKey] = StockQuantityCellTemplate;
+        cellTemplates[SupplyTableColumns.BuyoutKey] = BuyoutRateCellTemplate;
+        cellTemplates[SupplyTableColumns.SelectKey + "_size"] = CreateSelectionCellTemplate();
+        cellTemplates[SupplyTableColumns.ProductKey + "_size"] = CreateSizeCellTemplate();
+        cellTemplates[SupplyTableColumns.DaysOfStockKey + "_size"] = CreateDaysOfStockCellTemplate();
+        cellTemplates[SupplyTableColumns.StockKey + "_size"] = CreateStockQuantityCellTemplate();
+        cellTemplates[SupplyTableColumns.BuyoutKey + "_size"] = CreateBuyoutRateCellTemplate();
         OutsideClickCommit.Attach(this);
         ProductsTable.Host = viewModel;
         viewModel.StoreFilterChanged += ViewModel_StoreFilterChanged;
@@ -276,7 +291,7 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
     {
         // Rows marked "—" have no calculated quantity and are skipped.
         var selectedRows = ViewModel.Items
-            .Where(row => row.IsSelected && row.QuantityToSupplyText != "—")
+            .Where(row => row.IsSelected && row.RecommendationText != "—")
             .ToArray();
         if (selectedRows.Length == 0)
         {
@@ -389,6 +404,12 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
             }
         });
     }
+
+    /// <summary>
+    /// The row's quantity in whole pieces, the unit the adjustment works in.
+    /// </summary>
+    private static int CurrentQuantity(SupplyProductRow row) =>
+        (int)Math.Round(row.QuantityToSupply, MidpointRounding.AwayFromZero);
 
     private void BulkQuantityMode_Checked(object sender, RoutedEventArgs e) => UpdateBulkQuantityDialog();
 

@@ -801,6 +801,146 @@ namespace SelmeBex.SelmeBex_XamlTypeInfo
         {
             return ((global::SelmeBex.Controls.DataTable.DataTableView)instance).ColumnSettingsTitle;
         }
+
+        private global::System.Collections.Generic.Dictionary<string, (global::System.Func<object, object> Get, global::System.Action<object, object> Set)> _accessors;
+
+        // Members with a generated accessor use it; any other member of a listed type is reached
+        // through reflection: a CLR property, or an attached property's static Get/Set pair.
+        private IXamlMember CreateXamlMember(string longMemberName)
+        {
+            int split = longMemberName.LastIndexOf('.');
+            if (split <= 0 || GetXamlTypeByName(longMemberName.Substring(0, split)) is not XamlUserType userType)
+            {
+                return null;
+            }
+            string name = longMemberName.Substring(split + 1);
+            Type type = userType.UnderlyingType;
+            const global::System.Reflection.BindingFlags Static = global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Static | global::System.Reflection.BindingFlags.FlattenHierarchy;
+            var property = type.GetProperty(name, global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Instance);
+            var field = property == null ? type.GetField(name, global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Instance) : null;
+            var attachedGetter = property == null && field == null ? type.GetMethod("Get" + name, Static) : null;
+            if (property == null && field == null && attachedGetter == null)
+            {
+                return null;
+            }
+            var attachedSetter = attachedGetter != null ? type.GetMethod("Set" + name, Static) : null;
+            var member = new XamlMember(this, name, XamlTypeName(property?.PropertyType ?? field?.FieldType ?? attachedGetter.ReturnType))
+            {
+                IsAttachable = attachedGetter != null,
+                IsDependencyProperty = type.GetProperty(name + "Property", Static) != null || type.GetField(name + "Property", Static) != null,
+                TargetTypeName = attachedGetter != null ? XamlTypeName(attachedGetter.GetParameters()[0].ParameterType) : userType.FullName,
+            };
+            _accessors ??= new global::System.Collections.Generic.Dictionary<string, (global::System.Func<object, object> Get, global::System.Action<object, object> Set)>
+            {
+                ["Microsoft.UI.Xaml.Controls.XamlControlsResources.UseCompactResources"] = (get_0_XamlControlsResources_UseCompactResources, set_0_XamlControlsResources_UseCompactResources),
+                ["Windows.UI.Color.A"] = (get_1_Color_A, set_1_Color_A),
+                ["Windows.UI.Color.R"] = (get_2_Color_R, set_2_Color_R),
+                ["Windows.UI.Color.G"] = (get_3_Color_G, set_3_Color_G),
+                ["Windows.UI.Color.B"] = (get_4_Color_B, set_4_Color_B),
+                ["Microsoft.UI.Xaml.Controls.ProgressBar.IsIndeterminate"] = (get_5_ProgressBar_IsIndeterminate, set_5_ProgressBar_IsIndeterminate),
+                ["Microsoft.UI.Xaml.Controls.ProgressBar.ShowError"] = (get_6_ProgressBar_ShowError, set_6_ProgressBar_ShowError),
+                ["Microsoft.UI.Xaml.Controls.ProgressBar.ShowPaused"] = (get_7_ProgressBar_ShowPaused, set_7_ProgressBar_ShowPaused),
+                ["Microsoft.UI.Xaml.Controls.ProgressBar.TemplateSettings"] = (get_8_ProgressBar_TemplateSettings, null),
+                ["SelmeBex.Controls.AppUpdateDialog.ViewModel"] = (get_9_AppUpdateDialog_ViewModel, null),
+                ["SelmeBex.Controls.AppUpdateDialog.InstallerStarted"] = (get_10_AppUpdateDialog_InstallerStarted, null),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.ItemTemplate"] = (get_11_ItemsRepeater_ItemTemplate, set_11_ItemsRepeater_ItemTemplate),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.Background"] = (get_12_ItemsRepeater_Background, set_12_ItemsRepeater_Background),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.HorizontalCacheLength"] = (get_13_ItemsRepeater_HorizontalCacheLength, set_13_ItemsRepeater_HorizontalCacheLength),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.ItemTransitionProvider"] = (get_14_ItemsRepeater_ItemTransitionProvider, set_14_ItemsRepeater_ItemTransitionProvider),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.ItemsSource"] = (get_15_ItemsRepeater_ItemsSource, set_15_ItemsRepeater_ItemsSource),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.ItemsSourceView"] = (get_16_ItemsRepeater_ItemsSourceView, null),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.Layout"] = (get_17_ItemsRepeater_Layout, set_17_ItemsRepeater_Layout),
+                ["Microsoft.UI.Xaml.Controls.ItemsRepeater.VerticalCacheLength"] = (get_18_ItemsRepeater_VerticalCacheLength, set_18_ItemsRepeater_VerticalCacheLength),
+                ["SelmeBex.Controls.DashboardFacetFilterControl.Facet"] = (get_19_DashboardFacetFilterControl_Facet, set_19_DashboardFacetFilterControl_Facet),
+                ["Microsoft.UI.Xaml.Controls.StackLayout.Orientation"] = (get_20_StackLayout_Orientation, set_20_StackLayout_Orientation),
+                ["Microsoft.UI.Xaml.Controls.StackLayout.Spacing"] = (get_21_StackLayout_Spacing, set_21_StackLayout_Spacing),
+                ["Microsoft.UI.Xaml.Controls.Layout.IndexBasedLayoutOrientation"] = (get_22_Layout_IndexBasedLayoutOrientation, null),
+                ["SelmeBex.Controls.HandCursorPanel.HoverBackground"] = (get_23_HandCursorPanel_HoverBackground, set_23_HandCursorPanel_HoverBackground),
+                ["SelmeBex.Controls.DashboardWidgetSettingsControl.Rows"] = (get_24_DashboardWidgetSettingsControl_Rows, null),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.Key"] = (get_25_DashboardMetricEditorRow_Key, set_25_DashboardMetricEditorRow_Key),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.Name"] = (get_26_DashboardMetricEditorRow_Name, set_26_DashboardMetricEditorRow_Name),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.IsCustom"] = (get_27_DashboardMetricEditorRow_IsCustom, set_27_DashboardMetricEditorRow_IsCustom),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.Order"] = (get_28_DashboardMetricEditorRow_Order, set_28_DashboardMetricEditorRow_Order),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.IsVisible"] = (get_29_DashboardMetricEditorRow_IsVisible, set_29_DashboardMetricEditorRow_IsVisible),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.SizeIndex"] = (get_30_DashboardMetricEditorRow_SizeIndex, set_30_DashboardMetricEditorRow_SizeIndex),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.AlertBelow"] = (get_31_DashboardMetricEditorRow_AlertBelow, set_31_DashboardMetricEditorRow_AlertBelow),
+                ["SelmeBex.ViewModels.DashboardMetricEditorRow.AlertAbove"] = (get_32_DashboardMetricEditorRow_AlertAbove, set_32_DashboardMetricEditorRow_AlertAbove),
+                ["SelmeBex.Controls.DataTable.DataTableColumnEditControl.Title"] = (get_33_DataTableColumnEditControl_Title, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnFilterControl.SelectedValues"] = (get_34_DataTableColumnFilterControl_SelectedValues, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnFilterControl.NumericFilter"] = (get_35_DataTableColumnFilterControl_NumericFilter, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnFilterControl.IsNumeric"] = (get_36_DataTableColumnFilterControl_IsNumeric, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnSettingsControl.ApplyButtonText"] = (get_37_DataTableColumnSettingsControl_ApplyButtonText, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnSettingsControl.SelectedPresetId"] = (get_38_DataTableColumnSettingsControl_SelectedPresetId, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnSettingsControl.ListCaption"] = (get_39_DataTableColumnSettingsControl_ListCaption, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnSettingsControl.SearchPlaceholder"] = (get_40_DataTableColumnSettingsControl_SearchPlaceholder, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnSettingsControl.ResetCaption"] = (get_41_DataTableColumnSettingsControl_ResetCaption, null),
+                ["SelmeBex.Controls.DataTable.DataTableColumnSettingsControl.FilterVisibility"] = (get_42_DataTableColumnSettingsControl_FilterVisibility, null),
+                ["SelmeBex.Controls.DataTable.DataTableCellTemplateSelector.Frozen"] = (get_43_DataTableCellTemplateSelector_Frozen, set_43_DataTableCellTemplateSelector_Frozen),
+                ["SelmeBex.Controls.DataTable.DataTableCellTemplateSelector.Owner"] = (get_44_DataTableCellTemplateSelector_Owner, set_44_DataTableCellTemplateSelector_Owner),
+                ["SelmeBex.Controls.DataTable.DataTableRowDetailTemplateSelector.Owner"] = (get_45_DataTableRowDetailTemplateSelector_Owner, set_45_DataTableRowDetailTemplateSelector_Owner),
+                ["SelmeBex.Controls.ColumnResizeHandle.ActiveGuideBrush"] = (get_46_ColumnResizeHandle_ActiveGuideBrush, set_46_ColumnResizeHandle_ActiveGuideBrush),
+                ["Microsoft.UI.Xaml.Controls.ProgressRing.IsActive"] = (get_47_ProgressRing_IsActive, set_47_ProgressRing_IsActive),
+                ["Microsoft.UI.Xaml.Controls.ProgressRing.IsIndeterminate"] = (get_48_ProgressRing_IsIndeterminate, set_48_ProgressRing_IsIndeterminate),
+                ["Microsoft.UI.Xaml.Controls.ProgressRing.Maximum"] = (get_49_ProgressRing_Maximum, set_49_ProgressRing_Maximum),
+                ["Microsoft.UI.Xaml.Controls.ProgressRing.Minimum"] = (get_50_ProgressRing_Minimum, set_50_ProgressRing_Minimum),
+                ["Microsoft.UI.Xaml.Controls.ProgressRing.TemplateSettings"] = (get_51_ProgressRing_TemplateSettings, null),
+                ["Microsoft.UI.Xaml.Controls.ProgressRing.Value"] = (get_52_ProgressRing_Value, set_52_ProgressRing_Value),
+                ["SelmeBex.Controls.DataTable.DataTableRowHost.FrozenPaneName"] = (get_53_DataTableRowHost_FrozenPaneName, set_53_DataTableRowHost_FrozenPaneName),
+                ["SelmeBex.Controls.DataTable.DataTableCellsCanvas.Cells"] = (get_54_DataTableCellsCanvas_Cells, set_54_DataTableCellsCanvas_Cells),
+                ["SelmeBex.Controls.DataTable.DataTableCellsCanvas.CellTemplateSelector"] = (get_55_DataTableCellsCanvas_CellTemplateSelector, set_55_DataTableCellsCanvas_CellTemplateSelector),
+                ["SelmeBex.Controls.DataTable.DataTableCellsCanvas.HorizontalOffset"] = (get_56_DataTableCellsCanvas_HorizontalOffset, set_56_DataTableCellsCanvas_HorizontalOffset),
+                ["SelmeBex.Controls.PeriodRangePicker.ComparisonDateFrom"] = (get_57_PeriodRangePicker_ComparisonDateFrom, set_57_PeriodRangePicker_ComparisonDateFrom),
+                ["SelmeBex.Controls.PeriodRangePicker.ComparisonDateTo"] = (get_58_PeriodRangePicker_ComparisonDateTo, set_58_PeriodRangePicker_ComparisonDateTo),
+                ["SelmeBex.Controls.PeriodRangePicker.ComparisonMode"] = (get_59_PeriodRangePicker_ComparisonMode, set_59_PeriodRangePicker_ComparisonMode),
+                ["SelmeBex.Controls.PeriodRangePicker.DateFrom"] = (get_60_PeriodRangePicker_DateFrom, set_60_PeriodRangePicker_DateFrom),
+                ["SelmeBex.Controls.PeriodRangePicker.DateTo"] = (get_61_PeriodRangePicker_DateTo, set_61_PeriodRangePicker_DateTo),
+                ["SelmeBex.Controls.PeriodRangePicker.ShowComparisonToggle"] = (get_62_PeriodRangePicker_ShowComparisonToggle, set_62_PeriodRangePicker_ShowComparisonToggle),
+                ["SelmeBex.Controls.PeriodRangePicker.MinDate"] = (get_63_PeriodRangePicker_MinDate, set_63_PeriodRangePicker_MinDate),
+                ["SelmeBex.Controls.PeriodRangePicker.MaxDate"] = (get_64_PeriodRangePicker_MaxDate, set_64_PeriodRangePicker_MaxDate),
+                ["SelmeBex.Controls.PeriodRangePicker.PresetKind"] = (get_65_PeriodRangePicker_PresetKind, set_65_PeriodRangePicker_PresetKind),
+                ["SelmeBex.Controls.PeriodRangePicker.LabelText"] = (get_66_PeriodRangePicker_LabelText, set_66_PeriodRangePicker_LabelText),
+                ["SelmeBex.Controls.DataTable.DataTableView.ShowFilterBar"] = (get_67_DataTableView_ShowFilterBar, set_67_DataTableView_ShowFilterBar),
+                ["SelmeBex.Controls.DataTable.DataTableView.ShowPeriodPicker"] = (get_68_DataTableView_ShowPeriodPicker, set_68_DataTableView_ShowPeriodPicker),
+                ["SelmeBex.Controls.DataTable.DataTableView.DateFrom"] = (get_69_DataTableView_DateFrom, set_69_DataTableView_DateFrom),
+                ["SelmeBex.Controls.DataTable.DataTableView.DateTo"] = (get_70_DataTableView_DateTo, set_70_DataTableView_DateTo),
+                ["SelmeBex.Controls.DataTable.DataTableView.ComparisonDateFrom"] = (get_71_DataTableView_ComparisonDateFrom, set_71_DataTableView_ComparisonDateFrom),
+                ["SelmeBex.Controls.DataTable.DataTableView.ComparisonDateTo"] = (get_72_DataTableView_ComparisonDateTo, set_72_DataTableView_ComparisonDateTo),
+                ["SelmeBex.Controls.DataTable.DataTableView.ComparisonMode"] = (get_73_DataTableView_ComparisonMode, set_73_DataTableView_ComparisonMode),
+                ["SelmeBex.Controls.DataTable.DataTableView.ShowComparisonToggle"] = (get_74_DataTableView_ShowComparisonToggle, set_74_DataTableView_ShowComparisonToggle),
+                ["SelmeBex.Controls.DataTable.DataTableView.FilterContent"] = (get_75_DataTableView_FilterContent, set_75_DataTableView_FilterContent),
+                ["SelmeBex.Controls.DataTable.DataTableView.FilterBarVisibility"] = (get_76_DataTableView_FilterBarVisibility, null),
+                ["SelmeBex.Controls.DataTable.DataTableView.PeriodPickerVisibility"] = (get_77_DataTableView_PeriodPickerVisibility, null),
+                ["SelmeBex.Controls.DataTable.DataTableView.ShowSearch"] = (get_78_DataTableView_ShowSearch, set_78_DataTableView_ShowSearch),
+                ["SelmeBex.Controls.DataTable.DataTableView.SearchText"] = (get_79_DataTableView_SearchText, set_79_DataTableView_SearchText),
+                ["SelmeBex.Controls.DataTable.DataTableView.SearchPlaceholderText"] = (get_80_DataTableView_SearchPlaceholderText, set_80_DataTableView_SearchPlaceholderText),
+                ["SelmeBex.Controls.DataTable.DataTableView.SearchAutomationName"] = (get_81_DataTableView_SearchAutomationName, set_81_DataTableView_SearchAutomationName),
+                ["SelmeBex.Controls.DataTable.DataTableView.GroupingOptions"] = (get_82_DataTableView_GroupingOptions, set_82_DataTableView_GroupingOptions),
+                ["SelmeBex.Controls.DataTable.DataTableView.GroupingIndex"] = (get_83_DataTableView_GroupingIndex, set_83_DataTableView_GroupingIndex),
+                ["SelmeBex.Controls.DataTable.DataTableView.LeadingToolbarContent"] = (get_84_DataTableView_LeadingToolbarContent, set_84_DataTableView_LeadingToolbarContent),
+                ["SelmeBex.Controls.DataTable.DataTableView.ToolbarActions"] = (get_85_DataTableView_ToolbarActions, set_85_DataTableView_ToolbarActions),
+                ["SelmeBex.Controls.DataTable.DataTableView.HeaderCornerContent"] = (get_86_DataTableView_HeaderCornerContent, set_86_DataTableView_HeaderCornerContent),
+                ["SelmeBex.Controls.DataTable.DataTableView.ShowColumnSettings"] = (get_87_DataTableView_ShowColumnSettings, set_87_DataTableView_ShowColumnSettings),
+                ["SelmeBex.Controls.DataTable.DataTableView.ColumnSettingsTitle"] = (get_88_DataTableView_ColumnSettingsTitle, null),
+            };
+            _accessors.TryGetValue(longMemberName, out var accessor);
+            if (attachedGetter != null)
+            {
+                member.Getter = instance => attachedGetter.Invoke(null, new[] { instance });
+                member.Setter = attachedSetter == null ? null : (instance, value) => attachedSetter.Invoke(null, new[] { instance, value });
+            }
+            else if (property != null)
+            {
+                member.Getter = accessor.Get ?? property.GetValue;
+                member.Setter = accessor.Set ?? (property.SetMethod?.IsPublic == true ? property.SetValue : null);
+            }
+            else
+            {
+                member.Getter = accessor.Get ?? field.GetValue;
+                member.Setter = accessor.Set ?? (field.IsInitOnly ? null : field.SetValue);
+            }
+            member.IsReadOnly = member.Setter == null;
+            return member;
+        }
     }
 }
 #pragma warning restore 1591

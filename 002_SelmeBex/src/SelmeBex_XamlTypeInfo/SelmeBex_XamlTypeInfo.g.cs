@@ -505,10 +505,536 @@ namespace SelmeBex.SelmeBex_XamlTypeInfo{
             global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.ImageIcon).TypeHandle);
         }
         private void StaticInitializer_126_MainWindow() {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::MainWindow).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::SelmeBex.MainWindow).TypeHandle);
         }
         private void StaticInitializer_128_LicenseAccessViewModel() {
             global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::SelmeBex.ViewModels.LicenseAccessViewModel).TypeHandle);
+        }
+
+        private global::System.Collections.Generic.Dictionary<string, global::Microsoft.UI.Xaml.Markup.IXamlType> _xamlTypeCacheByName = new global::System.Collections.Generic.Dictionary<string, global::Microsoft.UI.Xaml.Markup.IXamlType>();
+        private global::System.Collections.Generic.Dictionary<global::System.Type, global::Microsoft.UI.Xaml.Markup.IXamlType> _xamlTypeCacheByType = new global::System.Collections.Generic.Dictionary<global::System.Type, global::Microsoft.UI.Xaml.Markup.IXamlType>();
+        private global::System.Collections.Generic.Dictionary<string, global::Microsoft.UI.Xaml.Markup.IXamlMember> _xamlMembers = new global::System.Collections.Generic.Dictionary<string, global::Microsoft.UI.Xaml.Markup.IXamlMember>();
+        private global::System.Collections.Generic.List<global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider> _otherProviders;
+        private string[] _typeNameTable = null;
+        private global::System.Type[] _typeTable = null;
+
+        public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlTypeByType(global::System.Type type)
+        {
+            global::Microsoft.UI.Xaml.Markup.IXamlType xamlType;
+            lock (_xamlTypeCacheByType)
+            {
+                if (_xamlTypeCacheByType.TryGetValue(type, out xamlType))
+                {
+                    return xamlType;
+                }
+                int typeIndex = LookupTypeIndexByType(type);
+                if (typeIndex != -1)
+                {
+                    xamlType = CreateXamlType(typeIndex);
+                }
+                var userXamlType = xamlType as XamlUserType;
+                if (xamlType == null || (userXamlType != null && userXamlType.IsReturnTypeStub && !userXamlType.IsLocalType))
+                {
+                    var libXamlType = CheckOtherMetadataProvidersForType(type);
+                    if (libXamlType != null && (libXamlType.IsConstructible || xamlType == null))
+                    {
+                        xamlType = libXamlType;
+                    }
+                }
+                if (xamlType != null)
+                {
+                    _xamlTypeCacheByName[xamlType.FullName] = xamlType;
+                    _xamlTypeCacheByType[xamlType.UnderlyingType] = xamlType;
+                }
+            }
+            return xamlType;
+        }
+
+        public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlTypeByName(string typeName)
+        {
+            if (string.IsNullOrEmpty(typeName))
+            {
+                return null;
+            }
+            global::Microsoft.UI.Xaml.Markup.IXamlType xamlType;
+            lock (_xamlTypeCacheByType)
+            {
+                if (_xamlTypeCacheByName.TryGetValue(typeName, out xamlType))
+                {
+                    return xamlType;
+                }
+                int typeIndex = LookupTypeIndexByName(typeName);
+                if (typeIndex != -1)
+                {
+                    xamlType = CreateXamlType(typeIndex);
+                }
+                var userXamlType = xamlType as XamlUserType;
+                if (xamlType == null || (userXamlType != null && userXamlType.IsReturnTypeStub && !userXamlType.IsLocalType))
+                {
+                    var libXamlType = CheckOtherMetadataProvidersForName(typeName);
+                    if (libXamlType != null && (libXamlType.IsConstructible || xamlType == null))
+                    {
+                        xamlType = libXamlType;
+                    }
+                }
+                if (xamlType != null)
+                {
+                    _xamlTypeCacheByName[xamlType.FullName] = xamlType;
+                    _xamlTypeCacheByType[xamlType.UnderlyingType] = xamlType;
+                }
+            }
+            return xamlType;
+        }
+
+        public global::Microsoft.UI.Xaml.Markup.IXamlMember GetMemberByLongName(string longMemberName)
+        {
+            if (string.IsNullOrEmpty(longMemberName))
+            {
+                return null;
+            }
+            global::Microsoft.UI.Xaml.Markup.IXamlMember xamlMember;
+            lock (_xamlMembers)
+            {
+                if (_xamlMembers.TryGetValue(longMemberName, out xamlMember))
+                {
+                    return xamlMember;
+                }
+                xamlMember = CreateXamlMember(longMemberName);
+                if (xamlMember != null)
+                {
+                    _xamlMembers.Add(longMemberName, xamlMember);
+                }
+            }
+            return xamlMember;
+        }
+
+        // The XAML names follow the types: the XAML intrinsics by their short name, the rest by
+        // full name, generic arguments in angle brackets.
+        private void InitTypeTables()
+        {
+            _typeTable = new global::System.Type[] {
+                typeof(global::Microsoft.UI.Xaml.Controls.XamlControlsResources),
+                typeof(global::Microsoft.UI.Xaml.ResourceDictionary),
+                typeof(global::System.Object),
+                typeof(global::System.Boolean),
+                typeof(global::Windows.UI.Color),
+                typeof(global::System.ValueType),
+                typeof(global::System.Byte),
+                typeof(global::Microsoft.UI.Xaml.Controls.ProgressBar),
+                typeof(global::Microsoft.UI.Xaml.Controls.Primitives.RangeBase),
+                typeof(global::Microsoft.UI.Xaml.Controls.ProgressBarTemplateSettings),
+                typeof(global::Microsoft.UI.Xaml.DependencyObject),
+                typeof(global::SelmeBex.Controls.AppUpdateDialog),
+                typeof(global::Microsoft.UI.Xaml.Controls.ContentDialog),
+                typeof(global::Microsoft.UI.Xaml.Controls.ContentControl),
+                typeof(global::SelmeBex.ViewModels.AppUpdateViewModel),
+                typeof(global::SelmeBex.Controls.BooleanVisibilityConverter),
+                typeof(global::SelmeBex.Pages.ProductPhotoImageSourceConverter),
+                typeof(global::Microsoft.UI.Xaml.Controls.ItemsRepeater),
+                typeof(global::Microsoft.UI.Xaml.FrameworkElement),
+                typeof(global::Microsoft.UI.Xaml.Media.Brush),
+                typeof(global::System.Double),
+                typeof(global::Microsoft.UI.Xaml.Controls.ItemCollectionTransitionProvider),
+                typeof(global::Microsoft.UI.Xaml.Controls.ItemsSourceView),
+                typeof(global::Microsoft.UI.Xaml.Controls.Layout),
+                typeof(global::SelmeBex.Controls.DashboardFacetFilterControl),
+                typeof(global::Microsoft.UI.Xaml.Controls.UserControl),
+                typeof(global::SelmeBex.ViewModels.DashboardFacetFilter),
+                typeof(global::Microsoft.UI.Xaml.Controls.StackLayout),
+                typeof(global::Microsoft.UI.Xaml.Controls.VirtualizingLayout),
+                typeof(global::Microsoft.UI.Xaml.Controls.Orientation),
+                typeof(global::Microsoft.UI.Xaml.Controls.IndexBasedLayoutOrientation),
+                typeof(global::System.Enum),
+                typeof(global::SelmeBex.Controls.DashboardMetricTrendChartControl),
+                typeof(global::SelmeBex.Controls.DashboardTrendMetricPickerControl),
+                typeof(global::SelmeBex.Controls.HandCursorPanel),
+                typeof(global::Microsoft.UI.Xaml.Controls.Grid),
+                typeof(global::Microsoft.UI.Xaml.Controls.Panel),
+                typeof(global::SelmeBex.Controls.DashboardWidgetSettingsControl),
+                typeof(global::System.Collections.ObjectModel.ObservableCollection<global::SelmeBex.ViewModels.DashboardMetricEditorRow>),
+                typeof(global::System.Collections.ObjectModel.Collection<global::SelmeBex.ViewModels.DashboardMetricEditorRow>),
+                typeof(global::SelmeBex.ViewModels.DashboardMetricEditorRow),
+                typeof(global::System.String),
+                typeof(global::System.Int32),
+                typeof(global::System.Nullable<global::System.Decimal>),
+                typeof(global::System.Decimal),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableColumnEditControl),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableColumnFilterControl),
+                typeof(global::System.Collections.Generic.IReadOnlyList<global::System.String>),
+                typeof(global::SelmeBex.Domain.Tables.TableNumericFilter),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableColumnSettingsControl),
+                typeof(global::Microsoft.UI.Xaml.Visibility),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableCellTemplateSelector),
+                typeof(global::Microsoft.UI.Xaml.Controls.DataTemplateSelector),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableView),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableRowDetailTemplateSelector),
+                typeof(global::SelmeBex.Controls.ColumnResizeHandle),
+                typeof(global::SelmeBex.Controls.DataTable.ColumnGripPanel),
+                typeof(global::Microsoft.UI.Xaml.Controls.ScrollViewer),
+                typeof(global::Microsoft.UI.Xaml.Controls.ProgressRing),
+                typeof(global::Microsoft.UI.Xaml.Controls.Control),
+                typeof(global::Microsoft.UI.Xaml.Controls.ProgressRingTemplateSettings),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableRowHost),
+                typeof(global::SelmeBex.Controls.DataTable.DataTableCellsCanvas),
+                typeof(global::SelmeBex.Controls.PeriodRangePicker),
+                typeof(global::System.Nullable<global::System.DateTimeOffset>),
+                typeof(global::System.DateTimeOffset),
+                typeof(global::SelmeBex.Domain.Insights.PeriodComparisonMode),
+                typeof(global::SelmeBex.Controls.PeriodRangePresetKind),
+                typeof(global::Microsoft.UI.Xaml.DataTemplate),
+                typeof(global::SelmeBex.ViewModels.DataTable.DataTableModel),
+                typeof(global::SelmeBex.ViewModels.DataTable.IDataTableHost),
+                typeof(global::Microsoft.UI.Xaml.GridLength),
+                typeof(global::SelmeBex.ViewModels.DataTable.DataTableRow),
+                typeof(global::Microsoft.UI.Xaml.Controls.InfoBar),
+                typeof(global::Microsoft.UI.Xaml.Controls.InfoBarSeverity),
+                typeof(global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase),
+                typeof(global::System.Windows.Input.ICommand),
+                typeof(global::Microsoft.UI.Xaml.Style),
+                typeof(global::Microsoft.UI.Xaml.Controls.IconSource),
+                typeof(global::Microsoft.UI.Xaml.Controls.InfoBarTemplateSettings),
+                typeof(global::SelmeBex.Controls.FeedbackDialog),
+                typeof(global::SelmeBex.ViewModels.FeedbackViewModel),
+                typeof(global::SelmeBex.Controls.HandCursorGrid),
+                typeof(global::SelmeBex.Controls.InitialStoreSyncProgressControl),
+                typeof(global::Microsoft.UI.Xaml.Controls.WebView2),
+                typeof(global::Microsoft.Web.WebView2.Core.CoreWebView2),
+                typeof(global::System.Uri),
+                typeof(global::Microsoft.UI.Xaml.Controls.Expander),
+                typeof(global::Microsoft.UI.Xaml.Controls.ExpandDirection),
+                typeof(global::Microsoft.UI.Xaml.Controls.ExpanderTemplateSettings),
+                typeof(global::SelmeBex.Controls.LicenseDialog),
+                typeof(global::SelmeBex.ViewModels.LicenseViewModel),
+                typeof(global::SelmeBex.Controls.Operational.OperationalMetricHelpButton),
+                typeof(global::Microsoft.UI.Xaml.Controls.ToolTipService),
+                typeof(global::Microsoft.UI.Xaml.Controls.Button),
+                typeof(global::Microsoft.UI.Xaml.Controls.Flyout),
+                typeof(global::SelmeBex.Controls.FieldHintHeader),
+                typeof(global::Microsoft.UI.Xaml.Controls.StackPanel),
+                typeof(global::Microsoft.UI.Xaml.Controls.TextBlock),
+                typeof(global::SelmeBex.Controls.InteractiveCellPanel),
+                typeof(global::SelmeBex.Controls.SupplyProductDataControl),
+                typeof(global::SelmeBex.ViewModels.SupplyProductDataViewModel),
+                typeof(global::Microsoft.UI.Xaml.Media.MicaBackdrop),
+                typeof(global::Microsoft.UI.Xaml.Media.SystemBackdrop),
+                typeof(global::Microsoft.UI.Composition.SystemBackdrops.MicaKind),
+                typeof(global::Microsoft.UI.Xaml.Controls.TitleBar),
+                typeof(global::Microsoft.UI.Xaml.UIElement),
+                typeof(global::Microsoft.UI.Xaml.Controls.TitleBarTemplateSettings),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationView),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewBackButtonVisible),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewPaneDisplayMode),
+                typeof(global::System.Collections.Generic.IList<global::System.Object>),
+                typeof(global::Microsoft.UI.Xaml.Controls.AutoSuggestBox),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewDisplayMode),
+                typeof(global::Microsoft.UI.Xaml.Controls.StyleSelector),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewOverflowLabelMode),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewSelectionFollowsFocus),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewShoulderNavigationEnabled),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewTemplateSettings),
+                typeof(global::Microsoft.UI.Xaml.Thickness),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewItem),
+                typeof(global::Microsoft.UI.Xaml.Controls.NavigationViewItemBase),
+                typeof(global::Microsoft.UI.Xaml.Controls.IconElement),
+                typeof(global::Microsoft.UI.Xaml.Controls.InfoBadge),
+                typeof(global::Microsoft.UI.Xaml.Controls.ImageIcon),
+                typeof(global::Microsoft.UI.Xaml.Media.ImageSource),
+                typeof(global::SelmeBex.MainWindow),
+                typeof(global::Microsoft.UI.Xaml.Window),
+                typeof(global::SelmeBex.ViewModels.LicenseAccessViewModel),
+                typeof(global::SelmeBex.ViewModels.OnboardingViewModel),
+                typeof(global::SelmeBex.ViewModels.InitialStoreSyncProgressViewModel),
+                typeof(global::SelmeBex.Pages.AdvertisingStoreFilterControl),
+                typeof(global::SelmeBex.Pages.WbAdvertisingCampaignsWorkspaceControl),
+                typeof(global::SelmeBex.ViewModels.AutoAdsViewModel),
+                typeof(global::SelmeBex.Pages.AutoAdsPage),
+                typeof(global::Microsoft.UI.Xaml.Controls.Page),
+                typeof(global::SelmeBex.ViewModels.WbCampaignBulkOperationsViewModel),
+                typeof(global::SelmeBex.ViewModels.WbAdvertisingInsightsViewModel),
+                typeof(global::SelmeBex.Pages.DashboardSummaryReportControl),
+                typeof(global::Microsoft.UI.Xaml.Controls.UniformGridLayout),
+                typeof(global::Microsoft.UI.Xaml.Controls.UniformGridLayoutItemsJustification),
+                typeof(global::Microsoft.UI.Xaml.Controls.UniformGridLayoutItemsStretch),
+                typeof(global::SelmeBex.Controls.ThemeBrush),
+                typeof(global::SelmeBex.Pages.BusinessDashboardPage),
+                typeof(global::SelmeBex.ViewModels.MarketplaceComparisonViewModel),
+                typeof(global::Microsoft.UI.Xaml.Controls.NumberBox),
+                typeof(global::Windows.Globalization.NumberFormatting.INumberFormatter2),
+                typeof(global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase),
+                typeof(global::Microsoft.UI.Xaml.Media.SolidColorBrush),
+                typeof(global::Microsoft.UI.Xaml.Controls.NumberBoxSpinButtonPlacementMode),
+                typeof(global::Microsoft.UI.Xaml.TextReadingOrder),
+                typeof(global::Microsoft.UI.Xaml.Controls.NumberBoxValidationMode),
+                typeof(global::SelmeBex.Pages.CalculatorPage),
+                typeof(global::SelmeBex.ViewModels.WbUnitCalculatorViewModel),
+                typeof(global::SelmeBex.ViewModels.OzonUnitCalculatorViewModel),
+                typeof(global::SelmeBex.ViewModels.CalculatorHistoryViewModel),
+                typeof(global::Windows.Globalization.NumberFormatting.DecimalFormatter),
+                typeof(global::Windows.Globalization.NumberFormatting.INumberRounder),
+                typeof(global::Windows.Globalization.NumberFormatting.IncrementNumberRounder),
+                typeof(global::Windows.Globalization.NumberFormatting.RoundingAlgorithm),
+                typeof(global::SelmeBex.Pages.CostsSupplyHint),
+                typeof(global::SelmeBex.Pages.CostsEditorView),
+                typeof(global::SelmeBex.ViewModels.CostsViewModel),
+                typeof(global::SelmeBex.Pages.CostsPage),
+                typeof(global::SelmeBex.Pages.OperationalPage),
+                typeof(global::SelmeBex.ViewModels.OperationalViewModel),
+                typeof(global::SelmeBex.ViewModels.InsightsViewModel),
+                typeof(global::SelmeBex.Pages.OzonAdvertisingCampaignSettingsControl),
+                typeof(global::SelmeBex.Pages.ProductAnalyticsValueSignalConverter),
+                typeof(global::SelmeBex.Pages.PricePromotionPage),
+                typeof(global::SelmeBex.ViewModels.PriceMonitoringViewModel),
+                typeof(global::SelmeBex.Pages.ProfitabilityPage),
+                typeof(global::SelmeBex.Pages.ProfitAndLossPage),
+                typeof(global::SelmeBex.ViewModels.ProfitAndLossViewModel),
+                typeof(global::Microsoft.UI.Xaml.Controls.TabView),
+                typeof(global::Microsoft.UI.Xaml.Controls.TabViewWidthMode),
+                typeof(global::Microsoft.UI.Xaml.Controls.TabViewCloseButtonOverlayMode),
+                typeof(global::Microsoft.UI.Xaml.Controls.TabViewItem),
+                typeof(global::Microsoft.UI.Xaml.Controls.ListViewItem),
+                typeof(global::Microsoft.UI.Xaml.Controls.TabViewItemTemplateSettings),
+                typeof(global::Microsoft.UI.Xaml.Controls.RadioButtons),
+                typeof(global::SelmeBex.Pages.SettingsPage),
+                typeof(global::SelmeBex.ViewModels.SettingsViewModel),
+                typeof(global::SelmeBex.ViewModels.WindowsStartupSettingsViewModel),
+                typeof(global::SelmeBex.ViewModels.NavigationMenuSettingsViewModel),
+                typeof(global::SelmeBex.Controls.WrapPanel),
+                typeof(global::Microsoft.UI.Xaml.VerticalAlignment),
+                typeof(global::SelmeBex.Pages.SupplyExcelPage),
+                typeof(global::SelmeBex.ViewModels.SupplyExcelViewModel),
+                typeof(global::SelmeBex.Pages.SupplyReferencePage),
+                typeof(global::SelmeBex.Pages.WbCampaignKeywordsControl),
+                typeof(global::System.Collections.ObjectModel.ObservableCollection<global::System.Object>),
+                typeof(global::System.Collections.ObjectModel.Collection<global::System.Object>),
+                typeof(global::SelmeBex.Pages.WbAdvertisingCampaignDetailsPage),
+                typeof(global::SelmeBex.Pages.WbAdvertisingInsightsControl),
+                typeof(global::Microsoft.UI.Xaml.Controls.TreeViewNode),
+                typeof(global::System.Collections.Generic.IList<global::Microsoft.UI.Xaml.Controls.TreeViewNode>),
+            };
+            _typeNameTable = global::System.Array.ConvertAll(_typeTable, XamlTypeName);
+        }
+
+        internal static string XamlTypeName(global::System.Type type)
+        {
+            if (type == typeof(object) || type == typeof(string) || (type.IsPrimitive && type.Namespace == "System"))
+            {
+                return type.Name;
+            }
+            if (!type.IsGenericType)
+            {
+                return type.FullName;
+            }
+            var definition = type.GetGenericTypeDefinition().FullName;
+            return definition + "<" + string.Join(", ", global::System.Array.ConvertAll(type.GetGenericArguments(), XamlTypeName)) + ">";
+        }
+
+        private static void RunClassConstructor(global::System.Type type) => global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+        private void StaticInitializer_129_OnboardingViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.OnboardingViewModel));
+        private void StaticInitializer_130_InitialStoreSyncProgressViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.InitialStoreSyncProgressViewModel));
+        private void StaticInitializer_131_AdvertisingStoreFilterControl() => RunClassConstructor(typeof(global::SelmeBex.Pages.AdvertisingStoreFilterControl));
+        private void StaticInitializer_132_WbAdvertisingCampaignsWorkspaceControl() => RunClassConstructor(typeof(global::SelmeBex.Pages.WbAdvertisingCampaignsWorkspaceControl));
+        private void StaticInitializer_133_AutoAdsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.AutoAdsViewModel));
+        private void StaticInitializer_134_AutoAdsPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.AutoAdsPage));
+        private void StaticInitializer_136_WbCampaignBulkOperationsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.WbCampaignBulkOperationsViewModel));
+        private void StaticInitializer_137_WbAdvertisingInsightsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.WbAdvertisingInsightsViewModel));
+        private void StaticInitializer_138_DashboardSummaryReportControl() => RunClassConstructor(typeof(global::SelmeBex.Pages.DashboardSummaryReportControl));
+        private void StaticInitializer_139_UniformGridLayout() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.UniformGridLayout));
+        private void StaticInitializer_140_UniformGridLayoutItemsJustification() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.UniformGridLayoutItemsJustification));
+        private void StaticInitializer_141_UniformGridLayoutItemsStretch() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.UniformGridLayoutItemsStretch));
+        private void StaticInitializer_142_ThemeBrush() => RunClassConstructor(typeof(global::SelmeBex.Controls.ThemeBrush));
+        private void StaticInitializer_143_BusinessDashboardPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.BusinessDashboardPage));
+        private void StaticInitializer_144_MarketplaceComparisonViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.MarketplaceComparisonViewModel));
+        private void StaticInitializer_145_NumberBox() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.NumberBox));
+        private void StaticInitializer_146_INumberFormatter2() => RunClassConstructor(typeof(global::Windows.Globalization.NumberFormatting.INumberFormatter2));
+        private void StaticInitializer_149_NumberBoxSpinButtonPlacementMode() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.NumberBoxSpinButtonPlacementMode));
+        private void StaticInitializer_151_NumberBoxValidationMode() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.NumberBoxValidationMode));
+        private void StaticInitializer_152_CalculatorPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.CalculatorPage));
+        private void StaticInitializer_153_WbUnitCalculatorViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.WbUnitCalculatorViewModel));
+        private void StaticInitializer_154_OzonUnitCalculatorViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.OzonUnitCalculatorViewModel));
+        private void StaticInitializer_155_CalculatorHistoryViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.CalculatorHistoryViewModel));
+        private void StaticInitializer_156_DecimalFormatter() => RunClassConstructor(typeof(global::Windows.Globalization.NumberFormatting.DecimalFormatter));
+        private void StaticInitializer_157_INumberRounder() => RunClassConstructor(typeof(global::Windows.Globalization.NumberFormatting.INumberRounder));
+        private void StaticInitializer_158_IncrementNumberRounder() => RunClassConstructor(typeof(global::Windows.Globalization.NumberFormatting.IncrementNumberRounder));
+        private void StaticInitializer_159_RoundingAlgorithm() => RunClassConstructor(typeof(global::Windows.Globalization.NumberFormatting.RoundingAlgorithm));
+        private void StaticInitializer_160_CostsSupplyHint() => RunClassConstructor(typeof(global::SelmeBex.Pages.CostsSupplyHint));
+        private void StaticInitializer_161_CostsEditorView() => RunClassConstructor(typeof(global::SelmeBex.Pages.CostsEditorView));
+        private void StaticInitializer_162_CostsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.CostsViewModel));
+        private void StaticInitializer_163_CostsPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.CostsPage));
+        private void StaticInitializer_164_OperationalPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.OperationalPage));
+        private void StaticInitializer_165_OperationalViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.OperationalViewModel));
+        private void StaticInitializer_166_InsightsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.InsightsViewModel));
+        private void StaticInitializer_167_OzonAdvertisingCampaignSettingsControl() => RunClassConstructor(typeof(global::SelmeBex.Pages.OzonAdvertisingCampaignSettingsControl));
+        private void StaticInitializer_168_ProductAnalyticsValueSignalConverter() => RunClassConstructor(typeof(global::SelmeBex.Pages.ProductAnalyticsValueSignalConverter));
+        private void StaticInitializer_169_PricePromotionPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.PricePromotionPage));
+        private void StaticInitializer_170_PriceMonitoringViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.PriceMonitoringViewModel));
+        private void StaticInitializer_171_ProfitabilityPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.ProfitabilityPage));
+        private void StaticInitializer_172_ProfitAndLossPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.ProfitAndLossPage));
+        private void StaticInitializer_173_ProfitAndLossViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.ProfitAndLossViewModel));
+        private void StaticInitializer_174_TabView() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.TabView));
+        private void StaticInitializer_175_TabViewWidthMode() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.TabViewWidthMode));
+        private void StaticInitializer_176_TabViewCloseButtonOverlayMode() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.TabViewCloseButtonOverlayMode));
+        private void StaticInitializer_177_TabViewItem() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.TabViewItem));
+        private void StaticInitializer_179_TabViewItemTemplateSettings() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.TabViewItemTemplateSettings));
+        private void StaticInitializer_180_RadioButtons() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.RadioButtons));
+        private void StaticInitializer_181_SettingsPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.SettingsPage));
+        private void StaticInitializer_182_SettingsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.SettingsViewModel));
+        private void StaticInitializer_183_WindowsStartupSettingsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.WindowsStartupSettingsViewModel));
+        private void StaticInitializer_184_NavigationMenuSettingsViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.NavigationMenuSettingsViewModel));
+        private void StaticInitializer_185_WrapPanel() => RunClassConstructor(typeof(global::SelmeBex.Controls.WrapPanel));
+        private void StaticInitializer_187_SupplyExcelPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.SupplyExcelPage));
+        private void StaticInitializer_188_SupplyExcelViewModel() => RunClassConstructor(typeof(global::SelmeBex.ViewModels.SupplyExcelViewModel));
+        private void StaticInitializer_189_SupplyReferencePage() => RunClassConstructor(typeof(global::SelmeBex.Pages.SupplyReferencePage));
+        private void StaticInitializer_190_WbCampaignKeywordsControl() => RunClassConstructor(typeof(global::SelmeBex.Pages.WbCampaignKeywordsControl));
+        private void StaticInitializer_191_ObservableCollection() => RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::System.Object>));
+        private void StaticInitializer_192_Collection() => RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::System.Object>));
+        private void StaticInitializer_193_WbAdvertisingCampaignDetailsPage() => RunClassConstructor(typeof(global::SelmeBex.Pages.WbAdvertisingCampaignDetailsPage));
+        private void StaticInitializer_194_WbAdvertisingInsightsControl() => RunClassConstructor(typeof(global::SelmeBex.Pages.WbAdvertisingInsightsControl));
+        private void StaticInitializer_195_TreeViewNode() => RunClassConstructor(typeof(global::Microsoft.UI.Xaml.Controls.TreeViewNode));
+        private void StaticInitializer_196_IList() => RunClassConstructor(typeof(global::System.Collections.Generic.IList<global::Microsoft.UI.Xaml.Controls.TreeViewNode>));
+        private void MapAdd_0_XamlControlsResources(object instance, object key, object item) => ((global::System.Collections.Generic.IDictionary<object, object>)instance).Add(key, item);
+        private void VectorAdd_38_ObservableCollection(object instance, object item) => ((global::System.Collections.Generic.ICollection<global::SelmeBex.ViewModels.DashboardMetricEditorRow>)instance).Add((global::SelmeBex.ViewModels.DashboardMetricEditorRow)item);
+        private void VectorAdd_39_Collection(object instance, object item) => ((global::System.Collections.Generic.ICollection<global::SelmeBex.ViewModels.DashboardMetricEditorRow>)instance).Add((global::SelmeBex.ViewModels.DashboardMetricEditorRow)item);
+        private void VectorAdd_111_IList(object instance, object item) => ((global::System.Collections.Generic.ICollection<object>)instance).Add(item);
+        private void VectorAdd_191_ObservableCollection(object instance, object item) => ((global::System.Collections.Generic.ICollection<object>)instance).Add(item);
+        private void VectorAdd_192_Collection(object instance, object item) => ((global::System.Collections.Generic.ICollection<object>)instance).Add(item);
+        private void VectorAdd_196_IList(object instance, object item) => ((global::System.Collections.Generic.ICollection<global::Microsoft.UI.Xaml.Controls.TreeViewNode>)instance).Add((global::Microsoft.UI.Xaml.Controls.TreeViewNode)item);
+    }
+
+    internal partial class XamlSystemBaseType : global::Microsoft.UI.Xaml.Markup.IXamlType
+    {
+        public XamlSystemBaseType(string fullName, global::System.Type underlyingType)
+        {
+            FullName = fullName;
+            UnderlyingType = underlyingType;
+        }
+
+        public string FullName { get; }
+        public global::System.Type UnderlyingType { get; }
+        public virtual global::Microsoft.UI.Xaml.Markup.IXamlType BaseType => throw new global::System.NotImplementedException();
+        public virtual global::Microsoft.UI.Xaml.Markup.IXamlType BoxedType => throw new global::System.NotImplementedException();
+        public virtual global::Microsoft.UI.Xaml.Markup.IXamlMember ContentProperty => throw new global::System.NotImplementedException();
+        public virtual bool IsArray => throw new global::System.NotImplementedException();
+        public virtual bool IsCollection => throw new global::System.NotImplementedException();
+        public virtual bool IsConstructible => throw new global::System.NotImplementedException();
+        public virtual bool IsDictionary => throw new global::System.NotImplementedException();
+        public virtual bool IsMarkupExtension => throw new global::System.NotImplementedException();
+        public virtual bool IsBindable => throw new global::System.NotImplementedException();
+        public virtual global::Microsoft.UI.Xaml.Markup.IXamlType ItemType => throw new global::System.NotImplementedException();
+        public virtual global::Microsoft.UI.Xaml.Markup.IXamlType KeyType => throw new global::System.NotImplementedException();
+        public virtual object ActivateInstance() => throw new global::System.NotImplementedException();
+        public virtual void AddToMap(object instance, object key, object item) => throw new global::System.NotImplementedException();
+        public virtual void AddToVector(object instance, object item) => throw new global::System.NotImplementedException();
+        public virtual void RunInitializer() => throw new global::System.NotImplementedException();
+        public virtual object CreateFromString(string input) => throw new global::System.NotImplementedException();
+        public virtual global::Microsoft.UI.Xaml.Markup.IXamlMember GetMember(string name) => throw new global::System.NotImplementedException();
+    }
+
+    internal partial class XamlUserType : XamlSystemBaseType
+    {
+        private readonly XamlTypeInfoProvider _provider;
+        private readonly global::Microsoft.UI.Xaml.Markup.IXamlType _baseType;
+        private global::Microsoft.UI.Xaml.Markup.IXamlType _boxedType;
+        private bool _isBindable;
+        private string _contentPropertyName;
+        private global::System.Collections.Generic.Dictionary<string, string> _memberNames;
+        private global::System.Collections.Generic.Dictionary<string, object> _enumValues;
+
+        public XamlUserType(XamlTypeInfoProvider provider, string fullName, global::System.Type fullType, global::Microsoft.UI.Xaml.Markup.IXamlType baseType)
+            : base(fullName, fullType)
+        {
+            _provider = provider;
+            _baseType = baseType;
+        }
+
+        public global::System.Func<object> Activator { get; set; }
+        public global::System.Action StaticInitializer { get; set; }
+        public global::System.Action<object, object> CollectionAdd { get; set; }
+        public global::System.Action<object, object, object> DictionaryAdd { get; set; }
+        public global::System.Func<object, object> BoxInstance { get; set; }
+        public bool IsReturnTypeStub { get; private set; }
+        public bool IsLocalType { get; private set; }
+
+        public override global::Microsoft.UI.Xaml.Markup.IXamlType BaseType => _baseType;
+        public override global::Microsoft.UI.Xaml.Markup.IXamlType BoxedType => _boxedType;
+        public override global::Microsoft.UI.Xaml.Markup.IXamlMember ContentProperty => _provider.GetMemberByLongName(_contentPropertyName);
+        public override bool IsArray => false;
+        public override bool IsCollection => CollectionAdd != null;
+        public override bool IsConstructible => Activator != null;
+        public override bool IsDictionary => DictionaryAdd != null;
+        public override bool IsMarkupExtension => false;
+        public override bool IsBindable => _isBindable;
+        public override global::Microsoft.UI.Xaml.Markup.IXamlType ItemType => null;
+        public override global::Microsoft.UI.Xaml.Markup.IXamlType KeyType => null;
+        public override object ActivateInstance() => Activator();
+        public override void AddToMap(object instance, object key, object item) => DictionaryAdd(instance, key, item);
+        public override void AddToVector(object instance, object item) => CollectionAdd(instance, item);
+        public override void RunInitializer() => StaticInitializer();
+
+        public override global::Microsoft.UI.Xaml.Markup.IXamlMember GetMember(string name) =>
+            _memberNames != null && _memberNames.TryGetValue(name, out var longName) ? _provider.GetMemberByLongName(longName) : null;
+
+        public override object CreateFromString(string input)
+        {
+            if (BoxedType != null)
+            {
+                return BoxInstance(BoxedType.CreateFromString(input));
+            }
+            if (_enumValues != null && global::System.Enum.TryParse(UnderlyingType, input, true, out var value))
+            {
+                return global::System.Convert.ChangeType(value, global::System.Enum.GetUnderlyingType(UnderlyingType));
+            }
+            throw new global::System.ArgumentException(input, FullName);
+        }
+
+        public object BoxType<T>(object instance) where T : struct => new global::System.Nullable<T>((T)instance);
+        public void SetBoxedType(global::Microsoft.UI.Xaml.Markup.IXamlType boxedType) => _boxedType = boxedType;
+        public void SetContentPropertyName(string contentPropertyName) => _contentPropertyName = contentPropertyName;
+        public void SetIsBindable() => _isBindable = true;
+        public void SetIsReturnTypeStub() => IsReturnTypeStub = true;
+        public void SetIsLocalType() => IsLocalType = true;
+
+        public void AddMemberName(string shortName)
+        {
+            _memberNames ??= new global::System.Collections.Generic.Dictionary<string, string>();
+            _memberNames.Add(shortName, FullName + "." + shortName);
+        }
+
+        public void AddEnumValue(string name, object value)
+        {
+            _enumValues ??= new global::System.Collections.Generic.Dictionary<string, object>();
+            _enumValues.Add(name, value);
+        }
+    }
+
+    internal partial class XamlMember : global::Microsoft.UI.Xaml.Markup.IXamlMember
+    {
+        private readonly XamlTypeInfoProvider _provider;
+        private readonly string _typeName;
+
+        public XamlMember(XamlTypeInfoProvider provider, string name, string typeName)
+        {
+            _provider = provider;
+            Name = name;
+            _typeName = typeName;
+        }
+
+        public string Name { get; }
+        public string TargetTypeName { get; set; }
+        public bool IsAttachable { get; set; }
+        public bool IsDependencyProperty { get; set; }
+        public bool IsReadOnly { get; set; }
+        public global::System.Func<object, object> Getter { get; set; }
+        public global::System.Action<object, object> Setter { get; set; }
+        public global::Microsoft.UI.Xaml.Markup.IXamlType Type => _provider.GetXamlTypeByName(_typeName);
+        public global::Microsoft.UI.Xaml.Markup.IXamlType TargetType => _provider.GetXamlTypeByName(TargetTypeName);
+        public object GetValue(object instance) => Getter != null ? Getter(instance) : throw new global::System.InvalidOperationException("GetValue");
+        public void SetValue(object instance, object value)
+        {
+            if (Setter == null)
+            {
+                throw new global::System.InvalidOperationException("SetValue");
+            }
+            Setter(instance, value);
         }
     }
 }

@@ -13,6 +13,7 @@ public sealed class CalculatorHistoryViewModel : INotifyPropertyChanged
     private readonly UserPreferencesService _preferencesService;
     private CalculatorSavedCalculation? _openedCalculation;
     private bool _loaded;
+    private CalculatorSavedCalculation? _draftForm;
 
     public ObservableCollection<CalculatorSavedCalculation> SavedCalculations { get; } = new();
 
@@ -91,6 +92,19 @@ public sealed class CalculatorHistoryViewModel : INotifyPropertyChanged
         OpenedCalculation = SavedCalculations.First(item => string.Equals(item.Id, entry.Id, StringComparison.Ordinal));
         SavedStatus = $"Расчёт «{entry.Name}» сохранён.";
     }
+
+    /// <summary>
+    /// The form the save dialog would store, rebuilt on each marketplace switch in the dialog.
+    /// </summary>
+    public void SetDraftForm(CalculatorSavedCalculation form) => _draftForm = form;
+
+    /// <summary>
+    /// Stores the draft form over the opened entry, keeping its Id, name and description.
+    /// </summary>
+    public Task ApplyEditorFormToOpenedAsync() =>
+        OpenedCalculation is { } opened && _draftForm is { } form
+            ? SaveAsync(form with { Id = opened.Id, Name = opened.Name, Description = opened.Description })
+            : Task.CompletedTask;
 
     public async Task DeleteAsync(CalculatorSavedCalculation entry)
     {

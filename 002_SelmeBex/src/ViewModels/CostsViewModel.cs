@@ -167,6 +167,8 @@ public sealed class CostsViewModel : INotifyPropertyChanged
         }
     }
 
+    public bool HasArticleSelection => _articleOptions.Any(option => option.IsSelected);
+
     /// <summary>
     /// Opens the article picker and restores the expense's existing selection.
     ///
@@ -393,6 +395,8 @@ public sealed class CostsViewModel : INotifyPropertyChanged
                 : $"Выбрано магазинов: {selected}";
         }
     }
+
+    public bool HasStoreSelection => _storeOptions.Any(option => option.IsSelected);
 
     /// <summary>
     /// Opens the store picker for the given expense.
@@ -1712,9 +1716,10 @@ public sealed class CostsViewModel : INotifyPropertyChanged
         foreach (var product in BarcodeProducts)
         {
             var storesSizePrices = product.StoresSizePrices;
-            // For a product that keeps size prices, every size with a positive saved unit or
-            // fulfilment cost is written. Otherwise only sizes that carry their own saved cost are
-            // written, so sizes that inherit the card price add no lines.
+            // For a product that keeps size prices, every size with a non-zero saved unit or a
+            // positive fulfilment cost is written (a negative unit cost is refused below). Otherwise
+            // only sizes that carry their own saved cost are written, so sizes that inherit the
+            // card price add no lines.
             foreach (var row in product.Barcodes.Where(row => storesSizePrices ? HasEffectiveSavedPrice(row) : row.HasOwnSavedCost))
             {
             // A non-finite saved unit cost is written as 0. A negative one throws and the whole
@@ -1773,7 +1778,7 @@ public sealed class CostsViewModel : INotifyPropertyChanged
 
     private static bool HasEffectiveSavedPrice(BarcodeUnitCostEditorRow row)
     {
-        return double.IsFinite(row.SavedUnitCost) && row.SavedUnitCost > 0
+        return double.IsFinite(row.SavedUnitCost) && row.SavedUnitCost != 0
             || double.IsFinite(row.SavedFulfillmentCost) && row.SavedFulfillmentCost > 0;
     }
 

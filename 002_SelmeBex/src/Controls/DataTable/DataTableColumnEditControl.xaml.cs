@@ -29,12 +29,18 @@ public sealed partial class DataTableColumnEditControl : UserControl
     /// <summary>Fired when the editor is dismissed (Enter or Done button).</summary>
     public event EventHandler? DoneRequested;
 
+    private string _initialTitle = string.Empty;
+
     /// <summary>The current contents of the title box, whitespace-trimmed.</summary>
     public string Title => TitleBox.Text.Trim();
+
+    /// <summary>True when a non-empty title differs from the one the editor opened with.</summary>
+    public bool RenameRequested => Title.Length > 0 && !string.Equals(Title, _initialTitle.Trim(), StringComparison.Ordinal);
 
     /// <summary>Initializes the editor's display from a pure <see cref="DataTableColumnEditState"/>.</summary>
     public void Configure(DataTableColumnEditState state)
     {
+        _initialTitle = state.Title;
         TitleBox.Text = state.Title;
         RemoveCaption.Text = state.RemoveCaption;
     }

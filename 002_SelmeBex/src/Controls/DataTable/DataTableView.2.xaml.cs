@@ -23,11 +23,6 @@ namespace SelmeBex.Controls.DataTable;
 
 public sealed partial class DataTableView : UserControl, INotifyPropertyChanged
 {
-    private Microsoft.UI.Xaml.Input.PointerEventHandler? _wheelHandler;
-    private ScrollViewer? _rowsScrollViewer;
-    private bool _syncingScrollBar;
-    private string _columnPresetScope = "";
-    private IReadOnlyList<TableColumnPreset> _columnPresets = [];
 
     // Keeps the workbench panel layout reactive without adding a second
     // configurable toolbar design. The compact toolbar collapses secondary

@@ -32,6 +32,9 @@ public sealed partial class DataTableView : INotifyPropertyChanged
     public DataTableView()
     {
         InitializeComponent();
+        ConnectLayoutEvents();
+        ConnectEmptyState(EmptyStateActionButton, EmptyStateResetButton);
+        ConnectStickyRow(StickyRowExpanderButton, StickyRowResetButton);
         InitializeColumnPresetButton();
         // The selectors live in Resources, which are only filled by InitializeComponent, so the
         // owners must be set after it.
@@ -51,6 +54,25 @@ public sealed partial class DataTableView : INotifyPropertyChanged
     private DataTableRowDetailTemplateSelector RowDetailSelector => (DataTableRowDetailTemplateSelector)Resources["DataTableRowDetailSelector"];
     internal DataTemplate DefaultCellTemplate => (DataTemplate)Resources["DataTableTextCellTemplate"];
     internal DataTemplate EmptyRowDetailTemplate => (DataTemplate)Resources["DataTableEmptyDetailTemplate"];
+
+    public static readonly DependencyProperty ModelProperty =
+        DependencyProperty.Register(nameof(Model), typeof(DataTableModel), typeof(DataTableView), new PropertyMetadata(null, OnModelChanged));
+    public static readonly DependencyProperty CellTemplateProperty =
+        DependencyProperty.Register(nameof(CellTemplate), typeof(DataTemplate), typeof(DataTableView), new PropertyMetadata(null));
+    public static readonly DependencyProperty FrozenCellTemplateProperty =
+        DependencyProperty.Register(nameof(FrozenCellTemplate), typeof(DataTemplate), typeof(DataTableView), new PropertyMetadata(null));
+    public static readonly DependencyProperty CellTemplatesProperty =
+        DependencyProperty.Register(nameof(CellTemplates), typeof(ResourceDictionary), typeof(DataTableView), new PropertyMetadata(null));
+    public static readonly DependencyProperty RowDetailTemplateProperty =
+        DependencyProperty.Register(nameof(RowDetailTemplate), typeof(DataTemplate), typeof(DataTableView), new PropertyMetadata(null));
+    public static readonly DependencyProperty EmptyStateTitleProperty =
+        DependencyProperty.Register(nameof(EmptyStateTitle), typeof(string), typeof(DataTableView), new PropertyMetadata(string.Empty));
+    public static readonly DependencyProperty EmptyStateDescriptionProperty =
+        DependencyProperty.Register(nameof(EmptyStateDescription), typeof(string), typeof(DataTableView), new PropertyMetadata(string.Empty));
+    public static readonly DependencyProperty EmptyStateActionContentProperty =
+        DependencyProperty.Register(nameof(EmptyStateActionContent), typeof(string), typeof(DataTableView), new PropertyMetadata(string.Empty, OnEmptyStateActionContentChanged));
+    public static readonly DependencyProperty ShowToolbarResetProperty =
+        DependencyProperty.Register(nameof(ShowToolbarReset), typeof(bool), typeof(DataTableView), new PropertyMetadata(true, (it, a) => ((DataTableView)it).OnPropertyChanged(nameof(ToolbarResetVisibility))));
 
     public DataTableModel? Model
     {

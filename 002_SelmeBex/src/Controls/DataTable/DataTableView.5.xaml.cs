@@ -30,8 +30,7 @@ namespace SelmeBex.Controls.DataTable
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
         [global::System.Diagnostics.DebuggerNonUserCode]
-        [global::WinRT.WinRTExposedType(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
-        private class DataTableView_obj61_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, DataTableView.IDataTableView_Bindings
+        private partial class DataTableView_obj61_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, DataTableView.IDataTableView_Bindings
         {
             private global::SelmeBex.ViewModels.DataTable.DataTableRow dataRoot;
             private bool initialized = false;
@@ -710,7 +709,6 @@ namespace SelmeBex.Controls.DataTable
 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2607")]
         [global::System.Diagnostics.DebuggerNonUserCode]
-        [global::WinRT.WinRTExposedType(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_Pages_PricePromotionPage_PricePromotionPage_obj29_BindingsWinRTTypeDetails))]
         private partial class DataTableView_obj54_Bindings: global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, DataTableView.IDataTableView_Bindings
         {
             private global::SelmeBex.ViewModels.DataTable.DataTableRow dataRoot;

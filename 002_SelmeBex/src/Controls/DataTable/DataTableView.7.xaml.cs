@@ -18,7 +18,6 @@ using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
 using SelmeBex.ViewModels.DataTable;
-using SelmeBex.Services.DataTable;
 
 namespace SelmeBex.Controls.DataTable;
 

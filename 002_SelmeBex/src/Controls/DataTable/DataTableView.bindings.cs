@@ -741,7 +741,6 @@ public sealed partial class DataTableView : global::Microsoft.UI.Xaml.Controls.U
     /// </summary>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2607")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.SelmeBexVtableClasses.SelmeBex_MainWindowWinRTTypeDetails))]
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.Markup.IComponentConnector")]
     private partial class DataTableView_obj1_Bindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, DataTableView.IDataTableView_Bindings
     {

@@ -284,7 +284,7 @@ public sealed partial class DataTableView
             {
                 if (editor.RenameRequested)
                 {
-                    await editHost.RenameColumnAsync(state.Key, editor.NewName);
+                    await editHost.RenameColumnAsync(state.Key, editor.Title);
                     // Set only after the rename succeeds, so a failed rename plays no seam
                     // animation.
                     renameApplied = true;
@@ -304,6 +304,16 @@ public sealed partial class DataTableView
                 await PlaySpreadsheetCellSeamAsync(layeredHeader);
         };
         flyout.ShowAt(anchor);
+    }
+
+    /// <summary>
+    /// Briefly dims a renamed header and brings it back, so the new title is noticed.
+    /// </summary>
+    private static async Task PlaySpreadsheetCellSeamAsync(UIElement header)
+    {
+        header.Opacity = 0.4;
+        await Task.Delay(180);
+        header.Opacity = 1;
     }
 
     private void ProductTableHeaderMenuButton_Click(object sender, RoutedEventArgs e)
@@ -473,6 +483,15 @@ public sealed partial class DataTableView
               IsVisible = column.IsVisible, IsFrozen = column.IsFrozen == true, Width = column.Width })
             .ToArray();
     }
+
+    public static readonly DependencyProperty FilterStackBreakpointProperty =
+        DependencyProperty.Register(nameof(FilterStackBreakpoint), typeof(double), typeof(DataTableView), new PropertyMetadata(0d));
+    public static readonly DependencyProperty ToolbarCompactBreakpointProperty =
+        DependencyProperty.Register(nameof(ToolbarCompactBreakpoint), typeof(double), typeof(DataTableView), new PropertyMetadata(0d));
+    public static readonly DependencyProperty StretchFilterContentProperty =
+        DependencyProperty.Register(nameof(StretchFilterContent), typeof(bool), typeof(DataTableView), new PropertyMetadata(false, OnStretchFilterContentChanged));
+    public static readonly DependencyProperty KeyboardCellNavigationEnabledProperty =
+        DependencyProperty.Register(nameof(KeyboardCellNavigationEnabled), typeof(bool), typeof(DataTableView), new PropertyMetadata(true));
 
     public double FilterStackBreakpoint
     {

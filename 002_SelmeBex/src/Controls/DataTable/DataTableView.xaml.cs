@@ -1,4 +1,3 @@
-using SelmeBex.Services.DataTable;
 using System.Runtime.CompilerServices;
 using SelmeBex.Domain.Insights;
 using SelmeBex.ViewModels.DataTable;
@@ -272,10 +271,10 @@ public sealed partial class DataTableView : UserControl, System.ComponentModel.I
     }
 
     /// <summary>
-    /// ComparisonMode defaults to YearOverYear when the screen never sets it.
+    /// ComparisonMode defaults to PreviousPeriod when the screen never sets it.
     /// </summary>
     public static readonly DependencyProperty ComparisonModeProperty =
-        DependencyProperty.Register(nameof(ComparisonMode), typeof(Domain.Insights.PeriodComparisonMode), typeof(DataTableView), new PropertyMetadata(Domain.Insights.PeriodComparisonMode.YearOverYear, OnComparisonModeChanged));
+        DependencyProperty.Register(nameof(ComparisonMode), typeof(Domain.Insights.PeriodComparisonMode), typeof(DataTableView), new PropertyMetadata(Domain.Insights.PeriodComparisonMode.PreviousPeriod, OnComparisonModeChanged));
 
     public PeriodComparisonMode ComparisonMode
     {

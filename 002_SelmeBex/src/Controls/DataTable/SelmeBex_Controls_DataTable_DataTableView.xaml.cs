@@ -26,8 +26,8 @@ public sealed partial class DataTableView : UserControl, INotifyPropertyChanged
         // Raised when an element inside the header list asks to be scrolled into view, such as a
         // header taking focus.
         ProductTableMetricHeaderList.BringIntoViewRequested += ProductTableMetricHeaderList_BringIntoViewRequested;
-        ConfigureProductTableRowsButton.Click += ConfigureProductTableRowsButton_Click;
-        ConfigureProductTableButton.Click += ConfigureProductTableButton_Click;
+        ConfigureProductTableRowsButton.Click += RowSettingsButton_Click;
+        ConfigureProductTableButton.Click += ColumnSettingsButton_Click;
         // The toolbar, empty state and sticky row all wire their reset buttons to this one
         // handler, so a reset behaves the same from any of them.
         ToolbarResetFiltersButton.Click += ResetProductTableFiltersButton_Click;

@@ -1,4 +1,5 @@
 using System;
+using SelmeBex.Domain.Marketplaces;
 
 namespace SelmeBex.Domain.UnitEconomics;
 
@@ -15,6 +16,8 @@ public sealed record CalculatorSavedCalculation
     public string Id { get; init; } = Guid.NewGuid().ToString("N");
 
     public string Name { get; init; } = "";
+
+    public string Description { get; init; } = "";
 
     public DateTimeOffset UpdatedAt { get; init; } = DateTimeOffset.Now;
 
@@ -143,6 +146,9 @@ public sealed record CalculatorSavedCalculation
     /// </summary>
     public string DisplayName =>
         $"{Name} · {UpdatedAt.ToLocalTime():dd.MM.yyyy HH:mm}";
+
+    public MarketplaceKind MarketplaceKind =>
+        ActiveMarketplaceIndex == 1 ? MarketplaceKind.Ozon : MarketplaceKind.Wildberries;
 
     public string MarketplaceText =>
         ActiveMarketplaceIndex == 1 ? "Ozon" : "Wildberries";

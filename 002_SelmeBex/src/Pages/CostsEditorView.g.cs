@@ -1316,7 +1316,8 @@ namespace SelmeBex.Pages
     public sealed partial class CostsEditorView
     {
         // Ids 72-96 belong to the compiled bindings of the keyed cell templates; 100 and up number
-        // the named elements, events and {x:Bind}s of CostsEditorView.xaml in document order.
+        // the named elements, events and {x:Bind}s of CostsEditorView.xaml in document order; a
+        // template element with an event keeps its bound id.
         private interface ICostsEditorView_Bindings
         {
             void Initialize();
@@ -1400,10 +1401,10 @@ namespace SelmeBex.Pages
                     this.XBind.Bind(target, global::SelmeBex.Controls.DataTable.DataTableView.SearchPlaceholderTextProperty, "ViewModel.SearchPlaceholderText", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     this.XBind.Bind(target, global::SelmeBex.Controls.DataTable.DataTableView.SearchTextProperty, "ViewModel.SearchText", global::Microsoft.UI.Xaml.Data.BindingMode.TwoWay);
                     break;
-                case 113:
+                case 85:
                     global::WinRT.CastExtensions.As<global::SelmeBex.Controls.InteractiveCellPanel>(target).Tapped += this.ProductTitleCell_Tapped;
                     break;
-                case 114:
+                case 87:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ProductSizesButton_Click;
                     break;
                 case 115:

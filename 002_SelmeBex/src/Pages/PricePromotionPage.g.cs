@@ -1232,8 +1232,8 @@ namespace SelmeBex.Pages
     public sealed partial class PricePromotionPage
     {
         // Ids 1-81 belong to the compiled bindings of PricePromotionPage.xaml (obj1: the page,
-        // obj60: the product option template); 90 and up number its named elements and events in
-        // document order.
+        // obj60: the product option template). Its named elements and events are bound ones too, so
+        // they keep those ids.
         private interface IPricePromotionPage_Bindings
         {
             void Initialize();
@@ -1275,19 +1275,19 @@ namespace SelmeBex.Pages
         {
             switch (connectionId)
             {
-                case 90:
+                case 78:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.OnAddButtonClick;
                     break;
-                case 91:
+                case 77:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.OnRefreshButtonClick;
                     break;
-                case 92: // PriceTable
+                case 74: // PriceTable
                     this.PriceTable = global::WinRT.CastExtensions.As<global::SelmeBex.Controls.DataTable.DataTableView>(target);
                     break;
-                case 93: // AddPriceTargetDialog
+                case 49: // AddPriceTargetDialog
                     this.AddPriceTargetDialog = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ContentDialog>(target);
                     break;
-                case 94: // AddPriceKeywordDialog
+                case 50: // AddPriceKeywordDialog
                     this.AddPriceKeywordDialog = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ContentDialog>(target);
                     break;
                 default:

@@ -9,7 +9,8 @@ namespace SelmeBex.Pages
     public sealed partial class SupplyExcelPage : global::Microsoft.UI.Xaml.Controls.Page, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
         // Ids 70-136 belong to the compiled bindings of the templates; 140 and up number the
-        // named elements, events and {x:Bind}s of SupplyExcelPage.xaml in document order.
+        // named elements, events and {x:Bind}s of SupplyExcelPage.xaml in document order; a template
+        // element with an event keeps its bound id.
         private interface ISupplyExcelPage_Bindings
         {
             void Initialize();
@@ -150,10 +151,10 @@ namespace SelmeBex.Pages
                     this.XBind.Bind(target, global::SelmeBex.Controls.DataTable.DataTableView.EmptyStateDescriptionProperty, "ViewModel.EmptyStateDescription", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     this.XBind.Bind(target, global::SelmeBex.Controls.DataTable.DataTableView.BusyMessageProperty, "ViewModel.BusyMessage", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     break;
-                case 155:
+                case 76:
                     global::WinRT.CastExtensions.As<global::SelmeBex.Controls.InteractiveCellPanel>(target).Tapped += this.ProductTitleCell_Tapped;
                     break;
-                case 156:
+                case 79:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ProductSizesButton_Click;
                     break;
                 case 157: // IncludeFulfillmentCheckBox
@@ -257,7 +258,8 @@ namespace SelmeBex.Pages
         /// </summary>
         public global::Microsoft.UI.Xaml.Markup.IComponentConnector GetBindingConnector(int connectionId, object target)
         {
-            var element = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.FrameworkElement>(target);
+            // Asked for every connected element; SupplySheetFlyout (168) is no FrameworkElement.
+            var element = target as global::Microsoft.UI.Xaml.FrameworkElement;
             switch (connectionId)
             {
                 case 70: // supply_sales

@@ -10,8 +10,8 @@ namespace SelmeBex.Controls.DataTable
     {
         // Generated part for DataTableView.xaml. Connection ids 1-114 belong to the compiled
         // bindings (DataTableView_obj1/obj54/obj61_Bindings); 120-182 number the named elements,
-        // events and {x:Bind}s of DataTableView.xaml in document order, 200-214 the parts inside its
-        // templates.
+        // events and {x:Bind}s of DataTableView.xaml in document order (183-185 added after), 200-214
+        // the parts inside its templates.
         private global::Microsoft.UI.Xaml.Controls.Grid ProductAnalyticsFilterGrid;
         private global::Microsoft.UI.Xaml.Controls.ColumnDefinition AnalyticsPeriodColumn;
         private global::Microsoft.UI.Xaml.Controls.ColumnDefinition AnalyticsFilterSlotColumn;
@@ -209,6 +209,7 @@ namespace SelmeBex.Controls.DataTable
                     break;
                 case 145: // ProductTableFrozenColumn2
                     this.ProductTableFrozenColumn2 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ColumnDefinition>(target);
+                    this.XBind.Bind(target, global::Microsoft.UI.Xaml.Controls.ColumnDefinition.WidthProperty, "FrozenPaneWidth", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     break;
                 case 146: // ExpanderHeader
                     this.ExpanderHeader = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
@@ -330,6 +331,17 @@ namespace SelmeBex.Controls.DataTable
                     break;
                 case 182: // ProductTableHorizontalScrollBar
                     this.ProductTableHorizontalScrollBar = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Primitives.ScrollBar>(target);
+                    break;
+                // Widths the markup took from {Binding Source={x:Bind ...}}; OneWay, as the view raises
+                // PropertyChanged for them once its model arrives.
+                case 183:
+                    this.XBind.Bind(target, global::Microsoft.UI.Xaml.Controls.ColumnDefinition.WidthProperty, "ExpanderChromeLength", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
+                    break;
+                case 184:
+                    this.XBind.Bind(target, global::Microsoft.UI.Xaml.Controls.Border.WidthProperty, "FrozenPaneWidth", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
+                    break;
+                case 185:
+                    this.XBind.Bind(target, global::Microsoft.UI.Xaml.Controls.Border.WidthProperty, "ScrollingPaneWidth", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     break;
                 // Elements inside the templates of the resources connect once per instance, in
                 // document order; a group is handed to its Connect* helper when its last part arrives.

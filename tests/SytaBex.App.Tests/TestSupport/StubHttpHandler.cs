@@ -4,9 +4,11 @@ using System.Text;
 namespace SytaBex.App.Tests.TestSupport;
 
 /// <summary>Answers each request with what the test's function returns, and keeps every request it saw.</summary>
-public sealed class StubHttpHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+public sealed class StubHttpHandler(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
 {
-    public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
+    public StubHttpHandler(Func<HttpRequestMessage, HttpResponseMessage> reply) : this((request, _) => reply(request)) { }
+
+    public List<Sent> Requests { get; } = [];
 
     public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
@@ -14,19 +16,14 @@ public sealed class StubHttpHandler(Func<HttpRequestMessage, HttpResponseMessage
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
-        lock (Requests) Requests.Add((request, body));
-        return answer(request);
+        lock (Requests) Requests.Add(new(request, body));
+        return answer(request, body);
     }
 }
 
-/// <summary>A temporary folder deleted when the test ends.</summary>
-public sealed class TempFolder : IDisposable
+/// <summary>A request the stub saw, with the body it carried.</summary>
+public sealed record Sent(HttpRequestMessage Request, string Body)
 {
-    public string Path { get; } = Directory.CreateTempSubdirectory("sytabex-tests-").FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(Path, true); } catch (IOException) { }
-    }
+    public Uri Uri => Request.RequestUri!;
+    public string? Authorization => Request.Headers.TryGetValues("Authorization", out var values) ? values.First() : null;
 }

@@ -15,17 +15,16 @@ namespace SytaBex.App.Tests.Jobs.Program;
 /// folder, so this runs in the collection that keeps such tests apart.
 /// </summary>
 [Collection("SytaBex data folder")]
-public sealed class AdvertisingAutomationJobTests : IDisposable
+public sealed class AdvertisingAutomationJobTests : TempFolderTest
 {
-    private readonly TempFolder _folder = new();
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public AdvertisingAutomationJobTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder.Path);
+    public AdvertisingAutomationJobTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
 
-    public void Dispose()
+    public override void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        _folder.Dispose();
+        base.Dispose();
     }
 
     /// <summary>

@@ -6,17 +6,13 @@ using SytaBex.App.Tests.TestSupport;
 
 namespace SytaBex.App.Tests.Jobs.Program;
 
-public sealed class LicenceJobTests : IDisposable
+public sealed class LicenceJobTests : TempFolderTest
 {
-    private readonly TempFolder _folder = new();
-
-    public void Dispose() => _folder.Dispose();
-
     /// <summary>Job 14: sign-in, code, trial: each refused by the licence server, and access stays closed.</summary>
     [Fact]
     public async Task Licence_EverySignInStepIsRefusedAndAccessStaysClosed()
     {
-        await using var licence = new LicenceStandIn(_folder.Path);
+        await using var licence = new LicenceStandIn(Folder);
         using var access = new LicenseAccessViewModel(licence.Access, action => action());
         var dialog = new LicenseViewModel(licence.Account, onboarding: true);
 
@@ -35,7 +31,7 @@ public sealed class LicenceJobTests : IDisposable
         Assert.True(access.IsBlocked);
         Assert.Equal(("Лицензия не подтверждена", LicenceStandIn.Refusal), (access.Heading, access.Message));
         Assert.False(licence.CanRunWork);
-        Assert.False(File.Exists(Path.Combine(_folder.Path, "license-session.dat")));
+        Assert.False(File.Exists(Path.Combine(Folder, "license-session.dat")));
         Assert.Contains(licence.Server.Requests, request => request.Request.RequestUri!.AbsolutePath == "/api/v1/auth/email/verify");
     }
 
@@ -43,7 +39,7 @@ public sealed class LicenceJobTests : IDisposable
     [Fact]
     public async Task Onboarding_StaysLockedBehindTheGateAndCompletionIsRemembered()
     {
-        var data = new DurableAppDataStore(Path.Combine(_folder.Path, "Data"));
+        var data = new DurableAppDataStore(Path.Combine(Folder, "Data"));
         await using var licence = new LicenceStandIn(data.RootDirectory);
         using var access = new LicenseAccessViewModel(licence.Access, action => action());
         await access.CheckAsync();

@@ -1,5 +1,4 @@
-using System.Net;
-using System.Text;
+using SelmeBex.Domain.Updates;
 using SelmeBex.Services;
 using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Updates;
@@ -8,15 +7,14 @@ using SytaBex.App.Tests.TestSupport;
 
 namespace SytaBex.App.Tests.Jobs.Program;
 
-public sealed class UpdateJobTests : IDisposable
+public sealed class UpdateJobTests : TempFolderTest
 {
-    private readonly TempFolder _folder = new();
     private readonly SignedReleases _releases = new();
 
-    public void Dispose()
+    public override void Dispose()
     {
         _releases.Dispose();
-        _folder.Dispose();
+        base.Dispose();
     }
 
     /// <summary>Job 1: the start hands a staged update to the updater before anything else is built, once.</summary>
@@ -24,9 +22,9 @@ public sealed class UpdateJobTests : IDisposable
     public async Task Start_HandsAStagedUpdateToTheUpdaterOnce_KeepingTheTrayLaunch()
     {
         var verifier = _releases.Verifier;
-        var paths = new UpdatePaths(Path.Combine(_folder.Path, "SytaBex"));
+        var paths = new UpdatePaths(Path.Combine(Folder, "SytaBex"));
         var images = new InstallationVerifier(verifier, "stable", "x64");
-        var app = _releases.Install(Path.Combine(_folder.Path, "app"), "1.0.0");
+        var app = _releases.Install(Path.Combine(Folder, "app"), "1.0.0");
         // An earlier run downloaded and staged 1.1.0 as the update coordinator does.
         var (package, envelope, release) = _releases.Release("1.1.0");
         var runId = Guid.NewGuid();
@@ -54,21 +52,15 @@ public sealed class UpdateJobTests : IDisposable
     public async Task Update_ViewModelStagesTheSignedReleaseAndRestartHandsItToTheUpdater()
     {
         var (package, envelope, _) = _releases.Release("1.1.0");
-        var feed = new StubHttpHandler(request => request.RequestUri!.AbsolutePath switch
-        {
-            "/api/v1/updates/manifest" => StubHttpHandler.Json("{\"signed_manifest\":" + Encoding.UTF8.GetString(envelope) + "}"),
-            "/downloads/SytaBex-1.1.0.zip" => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(package) },
-            _ => new HttpResponseMessage(HttpStatusCode.NotFound),
-        });
         var verifier = _releases.Verifier;
-        var paths = new UpdatePaths(Path.Combine(_folder.Path, "SytaBex"));
+        var paths = new UpdatePaths(Path.Combine(Folder, "SytaBex"));
         var images = new InstallationVerifier(verifier, "stable", "x64");
         var launcher = new RecordingLauncher();
-        using var http = new HttpClient(feed);
+        using var http = new HttpClient(SignedReleases.Feed(envelope, package, "1.1.0"));
         // Joined as UpdatesComposition joins them, over an installed and signed 1.0.0.
         await using var updates = new AppUpdateCoordinator(new UpdateFeedClient(http, verifier), verifier, images,
             new UpdatePackageStager(verifier, images), launcher, paths,
-            _releases.Install(Path.Combine(_folder.Path, "app"), "1.0.0"), "1.0.0", false);
+            _releases.Install(Path.Combine(Folder, "app"), "1.0.0"), "1.0.0", false);
         using var viewModel = new AppUpdateViewModel(updates, action => action());
 
         await viewModel.CheckAsync();
@@ -84,11 +76,23 @@ public sealed class UpdateJobTests : IDisposable
         Assert.False(viewModel.CanUseApplication);
 
         // The new version shows its notes once.
-        var data = new DurableAppDataStore(Path.Combine(_folder.Path, "Data"));
+        var data = new DurableAppDataStore(Path.Combine(Folder, "Data"));
         var notes = new AppReleaseNotesService(data, new Version(1, 1, 0)).GetPending()!;
         Assert.Equal("1.1.0.0", notes.Version);
         Assert.Equal(["Установлена новая версия SytaBex."], notes.Changes);
         new AppReleaseNotesService(data, new Version(1, 1, 0)).MarkShown(notes);
         Assert.Null(new AppReleaseNotesService(data, new Version(1, 1, 0)).GetPending());
+    }
+}
+
+/// <summary>Stands where UpdateLaunchService starts SytaBex.Updater.exe: records each hand-over.</summary>
+internal sealed class RecordingLauncher : IUpdateLauncher
+{
+    public List<(Guid RunId, string Version, string CurrentVersion, bool StartInTray)> Launches { get; } = [];
+
+    public Task LaunchAsync(Guid runId, SignedRelease release, string currentVersion, bool startInTray, CancellationToken cancellationToken)
+    {
+        Launches.Add((runId, release.Version, currentVersion, startInTray));
+        return Task.CompletedTask;
     }
 }

@@ -2,6 +2,7 @@ using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Advertising;
 using SelmeBex.Services.Persistence;
+using SytaBex.App.Tests.TestSupport;
 
 namespace SytaBex.App.Tests.Services.Advertising;
 

@@ -5,6 +5,8 @@ using SelmeBex.Domain.Pricing;
 using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Pricing;
 using SelmeBex.Services.SearchMonitoring;
+using SytaBex.App.Tests.TestSupport;
+using static SytaBex.App.Tests.TestSupport.StubHttpHandler;
 
 namespace SytaBex.App.Tests.Services.Advertising;
 
@@ -15,7 +17,7 @@ public sealed class PriceMonitoringServiceTests : TempFolderTest
         StoreId = "wb-1", Marketplace = MarketplaceKind.Wildberries, Mode = PriceMonitoringMode.Keyword, ProductId = 42, Keyword = "чехол айфон",
     };
 
-    private PriceMonitoringService Service(Answering wb) =>
+    private PriceMonitoringService Service(StubHttpHandler wb) =>
         new(new PriceMonitoringStore(new DurableAppDataStore(Folder)), new WbPriceSearchClient(wb), new OzonSearchClient(), new WbCardPriceClient(wb));
 
     /// <summary>
@@ -24,7 +26,7 @@ public sealed class PriceMonitoringServiceTests : TempFolderTest
     [Fact]
     public async Task Keyword_SearchResultsBecomeStoredObservation()
     {
-        var wb = new Answering((_, _) => (HttpStatusCode.OK, """
+        var wb = new StubHttpHandler(_ => Json("""
             {"products":[
               {"id":11,"name":"Чужой","sizes":[{"price":{"product":100000}}]},
               {"id":42,"name":"Свой","sizes":[{"price":{"basic":300000}},{"price":{"product":150000,"total":160000}}]},
@@ -37,8 +39,8 @@ public sealed class PriceMonitoringServiceTests : TempFolderTest
         var observation = await service.CollectAsync(target.Id);
 
         Assert.Equal((1500m, 1500m, 1500m, 3), (observation.ProductPrice, observation.AveragePrice, observation.MedianPrice, observation.ProductCount));
-        Assert.Contains("dest=-1257786", wb.Requests.Single().PathAndQuery);
-        Assert.Contains("query=" + Uri.EscapeDataString("чехол айфон"), wb.Requests.Single().PathAndQuery);
+        Assert.Contains("dest=-1257786", wb.Requests.Single().Uri.PathAndQuery);
+        Assert.Contains("query=" + Uri.EscapeDataString("чехол айфон"), wb.Requests.Single().Uri.PathAndQuery);
         var state = await service.LoadAsync();
         Assert.Equal(observation.Id, Assert.Single(state.Observations).Id);
         Assert.Equal("", state.Targets.Single().LastError);
@@ -52,7 +54,7 @@ public sealed class PriceMonitoringServiceTests : TempFolderTest
     [Fact]
     public async Task FailedCollections_RecordErrorAndKeepNoObservation()
     {
-        using var service = Service(new Answering((_, _) => (HttpStatusCode.TooManyRequests, "")));
+        using var service = Service(new StubHttpHandler(_ => Json("", HttpStatusCode.TooManyRequests)));
         await service.AddTargetAsync(Keyword);
         await service.AddTargetAsync(Keyword with { Id = "", Marketplace = MarketplaceKind.Ozon });
 
@@ -68,7 +70,7 @@ public sealed class PriceMonitoringServiceTests : TempFolderTest
     [Fact]
     public async Task Competitor_CardPricesCompared_MissingCompetitorIsAnError()
     {
-        var wb = new Answering((_, _) => (HttpStatusCode.OK, """
+        var wb = new StubHttpHandler(_ => Json("""
             {"data":{"products":[
               {"id":42,"name":"Свой","sizes":[{"price":{"product":150000}}]},
               {"id":77,"name":"Конкурент","sizes":[{"price":{"product":140000}}]}]}}
@@ -84,7 +86,7 @@ public sealed class PriceMonitoringServiceTests : TempFolderTest
         Assert.Equal((1500m, 1400m, "Конкурент"), (found.ProductPrice, found.CompetitorPrice, found.CompetitorProductName));
         Assert.Equal("Не найдена цена конкурента.", batch.Observations[1].Error);
         Assert.Equal(1, batch.SuccessfulCount);
-        Assert.Contains("nm=42;77", wb.Requests[0].PathAndQuery);
+        Assert.Contains("nm=42;77", wb.Requests[0].Uri.PathAndQuery);
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services;
@@ -6,6 +5,8 @@ using SelmeBex.Services.Advertising;
 using SelmeBex.Services.Api;
 using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Security;
+using SytaBex.App.Tests.TestSupport;
+using static SytaBex.App.Tests.TestSupport.StubHttpHandler;
 
 namespace SytaBex.App.Tests.Services.Advertising;
 
@@ -16,22 +17,22 @@ public sealed class WbAdvertisingAutomationTests : TempFolderTest
     /// <summary>
     /// WB's cluster data for product 100: statistics, the current minus phrases and the cluster lists.
     /// </summary>
-    private static Answering ClusterApi(string active) => new((path, _) => path switch
+    private static StubHttpHandler ClusterApi(string active) => new(request => Json(request.RequestUri!.PathAndQuery switch
     {
-        "/adv/v0/normquery/stats" => (HttpStatusCode.OK, """
+        "/adv/v0/normquery/stats" => """
             {"stats":[{"advert_id":5,"nm_id":100,"stats":[
               {"norm_query":"чехол дешево","views":500,"clicks":2,"orders":0},
               {"norm_query":"чехол кожа","views":500,"clicks":50,"orders":0},
               {"norm_query":"чехол редкий","views":50,"clicks":0,"orders":0},
               {"norm_query":"чехол с заказом","views":500,"clicks":1,"orders":1}]}]}
-            """),
-        "/adv/v0/normquery/get-minus" => (HttpStatusCode.OK, """{"items":[{"advert_id":5,"nm_id":100,"norm_queries":["бренд синий"]}]}"""),
-        "/adv/v0/normquery/list" => (HttpStatusCode.OK,
-            $$$"""{"items":[{"advertId":5,"nmId":100,"normQueries":{"active":[{{{active}}}],"excluded":["бренд синий"]}}]}"""),
-        _ => (HttpStatusCode.OK, "{}"),
-    });
+            """,
+        "/adv/v0/normquery/get-minus" => """{"items":[{"advert_id":5,"nm_id":100,"norm_queries":["бренд синий"]}]}""",
+        "/adv/v0/normquery/list" =>
+            $$$"""{"items":[{"advertId":5,"nmId":100,"normQueries":{"active":[{{{active}}}],"excluded":["бренд синий"]}}]}""",
+        _ => "{}",
+    }));
 
-    private static string[] SentMinus(Answering wb) => wb.Requests.Where(r => r.PathAndQuery == "/adv/v0/normquery/set-minus")
+    private static string[] SentMinus(StubHttpHandler wb) => wb.Requests.Where(r => r.Uri.PathAndQuery == "/adv/v0/normquery/set-minus")
         .Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("norm_queries").EnumerateArray().Select(q => q.GetString()!))
         .Single().ToArray();
 

@@ -5,6 +5,8 @@ using SelmeBex.Services;
 using SelmeBex.Services.Advertising;
 using SelmeBex.Services.Api;
 using SelmeBex.Services.Persistence;
+using SytaBex.App.Tests.TestSupport;
+using static SytaBex.App.Tests.TestSupport.StubHttpHandler;
 
 namespace SytaBex.App.Tests.Services.Advertising;
 
@@ -20,7 +22,7 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
         _balances = new WbAdvertisingBudgetStore(new SqliteApplicationSettingsStore(_snapshots.DatabasePath));
     }
 
-    private async Task<WbAdvertisingBudgetService> ServiceAsync(Answering wb, string? token = "wb-token")
+    private async Task<WbAdvertisingBudgetService> ServiceAsync(StubHttpHandler wb, string? token = "wb-token")
     {
         // Campaign 77 is running, 78 finished (7), 79 paused (11); the local snapshot is what the services trust.
         await _snapshots.SaveWildberriesSourceAsync(Store.Id, new WbApiRefreshSnapshot
@@ -34,15 +36,15 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
     [Fact]
     public async Task Deposit_ConfirmedByWb_SendsAmountAndStoresNewBalance()
     {
-        var wb = new Answering((_, _) => (HttpStatusCode.OK, """{"total":1500}"""));
+        var wb = new StubHttpHandler(_ => Json("""{"total":1500}"""));
         var service = await ServiceAsync(wb);
 
         var outcome = await service.DepositAsync(Store.Id, 77, 500, PromotionBudgetSource.Bonus);
 
         Assert.Equal(1500m, outcome.Balance.Amount);
         Assert.Equal("", outcome.Warning);
-        var (path, body) = Assert.Single(wb.Requests);
-        Assert.Equal("/adv/v1/budget/deposit?id=77", path);
+        var (request, body) = Assert.Single(wb.Requests);
+        Assert.Equal("/adv/v1/budget/deposit?id=77", request.RequestUri!.PathAndQuery);
         Assert.Contains("\"sum\":500", body);
         Assert.Contains("\"type\":3", body);
         Assert.Equal(1500m, (await service.ReadAsync(Store.Id))[77].Amount);
@@ -51,7 +53,7 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
     [Fact]
     public async Task Deposit_RefusedByWb_ThrowsReasonAndStoresNothing()
     {
-        var wb = new Answering((_, _) => (HttpStatusCode.BadRequest, """{"error":"Недостаточно средств на счёте"}"""));
+        var wb = new StubHttpHandler(_ => Json("""{"error":"Недостаточно средств на счёте"}""", HttpStatusCode.BadRequest));
         var service = await ServiceAsync(wb);
 
         var error = await Assert.ThrowsAsync<WbApiException>(() =>
@@ -70,7 +72,7 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
     [InlineData(HttpStatusCode.OK, "<html>")]
     public async Task Deposit_UnconfirmedOutcome_IsUncertainAndNotRetried(HttpStatusCode status, string json)
     {
-        var wb = new Answering((_, _) => (status, json));
+        var wb = new StubHttpHandler(_ => Json(json, status));
         var service = await ServiceAsync(wb);
 
         await Assert.ThrowsAsync<WbBudgetDepositUncertainException>(() =>
@@ -83,7 +85,7 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
     [Fact]
     public async Task Deposit_UnknownCampaignOrMissingToken_SendsNothing()
     {
-        var wb = new Answering((_, _) => (HttpStatusCode.OK, """{"total":1}"""));
+        var wb = new StubHttpHandler(_ => Json("""{"total":1}"""));
 
         await Assert.ThrowsAsync<InvalidOperationException>(async () =>
             await (await ServiceAsync(wb)).DepositAsync(Store.Id, 999, 500, PromotionBudgetSource.Account));
@@ -98,9 +100,9 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
     public async Task Refresh_AsksOnlyLiveCampaigns_AndKeepsLastAmountWhenWbRefuses()
     {
         var refuse = false;
-        var wb = new Answering((_, _) => refuse
-            ? (HttpStatusCode.Unauthorized, "{}")
-            : (HttpStatusCode.OK, """{"adverts":[{"advertId":77,"total":1200},{"advertId":79,"total":0}]}"""));
+        var wb = new StubHttpHandler(_ => refuse
+            ? Json("{}", HttpStatusCode.Unauthorized)
+            : Json("""{"adverts":[{"advertId":77,"total":1200},{"advertId":79,"total":0}]}"""));
         var service = await ServiceAsync(wb);
 
         await service.RefreshAsync(Store.Id);
@@ -121,9 +123,9 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
     public async Task PauseAndStart_FollowStatusAndBudget()
     {
         var total = 0;
-        var wb = new Answering((path, _) => path == "/api/advert/v2/budget"
-            ? (HttpStatusCode.OK, $$"""{"adverts":[{"advertId":79,"total":{{total}}}]}""")
-            : (HttpStatusCode.OK, ""));
+        var wb = new StubHttpHandler(request => Json(request.RequestUri!.PathAndQuery == "/api/advert/v2/budget"
+            ? $$"""{"adverts":[{"advertId":79,"total":{{total}}}]}"""
+            : ""));
         await ServiceAsync(wb);
         using var campaigns = new WbCampaignBulkOperationsService(new WbApiClient(new HttpClient(wb)), _snapshots, () => [Store], _ => "wb-token");
 
@@ -133,7 +135,7 @@ public sealed class WbAdvertisingBudgetServiceTests : TempFolderTest
         var started = await campaigns.SetCampaignPausedAsync(Store.Id, 79, false, CancellationToken.None);
 
         Assert.StartsWith("Не хватает средств для запуска", broke.Message);
-        Assert.Equal(["/api/advert/v2/budget", "/api/advert/v2/budget", "/adv/v0/start?id=79"], wb.Requests.Select(r => r.PathAndQuery));
+        Assert.Equal(["/api/advert/v2/budget", "/api/advert/v2/budget", "/adv/v0/start?id=79"], wb.Requests.Select(r => r.Uri.PathAndQuery));
         Assert.Equal((9, ""), (started.Campaign.Status, started.Warning));
         var stored = await _snapshots.LoadWildberriesSourceAsync<WbApiRefreshSnapshot>(Store.Id);
         Assert.Equal(9, stored!.AdvertisingCampaigns.Single(c => c.Id == 79).Status);

@@ -3,32 +3,14 @@ using System.Text;
 using System.Text.Json;
 using SelmeBex.Domain.Promotion;
 using SelmeBex.Services.Api;
+using SytaBex.App.Tests.TestSupport;
+using static SytaBex.App.Tests.TestSupport.StubHttpHandler;
 
 namespace SytaBex.App.Tests.Services.Api;
 
 public sealed class MarketplaceApiClientTests
 {
     private const string WbToken = "wb-test-token";
-
-    private sealed record Sent(HttpMethod Method, Uri Uri, string? Authorization, string Body, HttpRequestMessage Request);
-
-    /// <summary>Answers each request from the test's function and records what was sent.</summary>
-    private sealed class FakeHandler(Func<Sent, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<Sent> Requests { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
-            var sent = new Sent(request.Method, request.RequestUri!,
-                request.Headers.TryGetValues("Authorization", out var auth) ? auth.First() : null, body, request);
-            Requests.Add(sent);
-            return answer(sent);
-        }
-    }
-
-    private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK)
-        => new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 
     private static HttpResponseMessage Status(HttpStatusCode status, int? retryAfterSeconds = null)
     {
@@ -45,7 +27,7 @@ public sealed class MarketplaceApiClientTests
     {
         var yesterday = MoscowToday().AddDays(-1);
         var day = yesterday.ToString("yyyy-MM-dd");
-        var handler = new FakeHandler(_ => Json($$"""
+        var handler = new StubHttpHandler(_ => Json($$"""
             [{"date":"{{day}}T12:00:00","lastChangeDate":"{{day}}T12:00:00","saleId":"S1","srid":"r1","nmId":77,
               "supplierArticle":"A-1","barcode":"200","warehouseName":"Коледино","priceWithDisc":"1234.5"},
              {"date":"{{day}}T12:00:00","lastChangeDate":"{{day}}T12:00:00","saleId":"S1","nmId":77,"priceWithDisc":1},
@@ -69,7 +51,7 @@ public sealed class MarketplaceApiClientTests
     [Fact]
     public async Task WbPromotionCampaigns_ParsesSettingsBidsAndDistinctProducts()
     {
-        var handler = new FakeHandler(_ => Json("""
+        var handler = new StubHttpHandler(_ => Json("""
             {"adverts":[
               {"id":501,"bid_type":"Manual","status":9,
                "settings":{"name":" Лето ","payment_type":"CPM","placements":{"search":true,"recommendations":false}},
@@ -83,7 +65,7 @@ public sealed class MarketplaceApiClientTests
         var campaigns = await client.GetPromotionCampaignsAsync(WbToken, CancellationToken.None);
 
         var sent = Assert.Single(handler.Requests);
-        Assert.Equal(HttpMethod.Get, sent.Method);
+        Assert.Equal(HttpMethod.Get, sent.Request.Method);
         Assert.Equal("/api/advert/v2/adverts", sent.Uri.AbsolutePath);
         Assert.Equal("?statuses=4,7,9,11", sent.Uri.Query);
         var campaign = Assert.Single(campaigns);
@@ -99,7 +81,7 @@ public sealed class MarketplaceApiClientTests
     public async Task WbBudgetDeposit_PostsSumOnce_AndServerErrorIsUncertainWithoutRetry()
     {
         var status = HttpStatusCode.OK;
-        var handler = new FakeHandler(_ => Json("""{"total":1500}""", status));
+        var handler = new StubHttpHandler(_ => Json("""{"total":1500}""", status));
         using var client = new WbApiClient(new HttpClient(handler));
         var request = new PromotionBudgetDepositRequest { AmountRubles = 500, Source = PromotionBudgetSource.Bonus };
 
@@ -130,7 +112,7 @@ public sealed class MarketplaceApiClientTests
             Status(HttpStatusCode.TooManyRequests, 1), Status(HttpStatusCode.ServiceUnavailable, 1), Json("""{"adverts":[]}"""),
             Json("""{"message":"bad token"}""", HttpStatusCode.Unauthorized),
             Status(HttpStatusCode.TooManyRequests, 90)]);
-        var handler = new FakeHandler(_ => answers.Dequeue());
+        var handler = new StubHttpHandler(_ => answers.Dequeue());
         using var client = new WbApiClient(new HttpClient(handler));
 
         Assert.Empty(await client.GetPromotionCampaignsAsync(WbToken, CancellationToken.None));
@@ -153,9 +135,9 @@ public sealed class MarketplaceApiClientTests
     [Fact]
     public async Task OzonSupplyAcceptances_SendsSellerHeaders_PagesOrders_AndReadsBundleItems()
     {
-        var handler = new FakeHandler(request => request.Uri.AbsolutePath switch
+        var handler = new StubHttpHandler((request, body) => request.RequestUri!.AbsolutePath switch
             {
-                "/v2/supply-order/list" when request.Body.Contains("\"last_id\":null") => Json("""{"order_ids":[9001],"last_id":"p2"}"""),
+                "/v2/supply-order/list" when body.Contains("\"last_id\":null") => Json("""{"order_ids":[9001],"last_id":"p2"}"""),
                 "/v2/supply-order/list" => Json("""{"order_ids":[],"last_id":""}"""),
                 "/v2/supply-order/get" => Json("""
                     {"orders":[{"order_id":9001,"order_number":"N-1","state":"COMPLETED","created_date":"2024-06-01T08:00:00Z",
@@ -192,7 +174,7 @@ public sealed class MarketplaceApiClientTests
     [Fact]
     public async Task OzonPerformanceCampaigns_GetsTokenOnce_AndReadsCampaignsWithBearer()
     {
-        var handler = new FakeHandler(request => request.Uri.AbsolutePath == "/api/client/token"
+        var handler = new StubHttpHandler(request => request.RequestUri!.AbsolutePath == "/api/client/token"
             ? Json("""{"access_token":"perf-token","expires_in":1800}""")
             : Json("""
                 {"list":[{"id":"2","title":"Б","state":"CAMPAIGN_STATE_INACTIVE","weeklyBudget":"700000000"},
@@ -205,7 +187,7 @@ public sealed class MarketplaceApiClientTests
 
         Assert.Equal(3, handler.Requests.Count);
         var token = handler.Requests[0];
-        Assert.Equal(HttpMethod.Post, token.Method);
+        Assert.Equal(HttpMethod.Post, token.Request.Method);
         Assert.Equal("api-performance.ozon.ru", token.Uri.Host);
         using (var body = JsonDocument.Parse(token.Body))
         {
@@ -230,7 +212,7 @@ public sealed class MarketplaceApiClientTests
         var delays = new List<TimeSpan>();
         var answers = new Queue<HttpResponseMessage>([
             Status(HttpStatusCode.ServiceUnavailable), Status(HttpStatusCode.TooManyRequests, 30), Json("{}")]);
-        var handler = new FakeHandler(request => request.Uri.Host == "api-seller.ozon.ru" && answers.Count > 0
+        var handler = new StubHttpHandler(request => request.RequestUri!.Host == "api-seller.ozon.ru" && answers.Count > 0
             ? answers.Dequeue()
             : Status(HttpStatusCode.BadGateway));
         var retryHandler = new OzonSellerApiRetryHandler(handler, (delay, _) =>

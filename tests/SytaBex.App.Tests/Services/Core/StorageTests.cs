@@ -1,23 +1,15 @@
-using Microsoft.Data.Sqlite;
 using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Security;
+using SytaBex.App.Tests.TestSupport;
 
 namespace SytaBex.App.Tests.Services.Core;
 
-public sealed class StorageTests : IDisposable
+public sealed class StorageTests : TempFolderTest
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("sytabex-storage-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_root, true);
-    }
-
     [Fact]
     public async Task Settings_SurviveANewInstanceAndALegacyValueIsCarriedOverOnce()
     {
-        var data = Path.Combine(_root, "Data");
+        var data = Path.Combine(Folder, "Data");
         var store = new DurableAppDataStore(data);
         Assert.Equal("dark", store.GetSetting("theme", "dark"));
         Assert.Equal("dark", new DurableAppDataStore(data).GetSetting("theme", "light"));
@@ -42,8 +34,8 @@ public sealed class StorageTests : IDisposable
     [Fact]
     public void Migration_CopiesLegacyFilesOnceAndKeepsWhatTheDataFolderHolds()
     {
-        var legacy = Directory.CreateDirectory(Path.Combine(_root, "LocalState")).FullName;
-        var data = Path.Combine(_root, "Data");
+        var legacy = Directory.CreateDirectory(Path.Combine(Folder, "LocalState")).FullName;
+        var data = Path.Combine(Folder, "Data");
         File.WriteAllText(Path.Combine(legacy, "stores.json"), "legacy");
         File.WriteAllText(Path.Combine(legacy, "analytics.db"), "db");
         File.WriteAllText(Path.Combine(legacy, "stores.json.tmp"), "half");
@@ -63,13 +55,13 @@ public sealed class StorageTests : IDisposable
     [Fact]
     public void TokenVault_KeepsEachStoresKeysApartAndDeletesThemOneByOne()
     {
-        var vault = new TokenVaultService(_root);
+        var vault = new TokenVaultService(Folder);
         vault.Save("wb-1", "wb-key");
         vault.Save("ozon-1", "ozon-key");
         vault.SaveOzonPerformanceSecret("ozon-1", "perf-secret");
         vault.Save("old-key");
 
-        var reopened = new TokenVaultService(_root);
+        var reopened = new TokenVaultService(Folder);
         Assert.Equal("wb-key", reopened.Load("wb-1"));
         Assert.Equal("ozon-key", reopened.Load("ozon-1"));
         Assert.Equal("perf-secret", reopened.LoadOzonPerformanceSecret("ozon-1"));
@@ -85,9 +77,9 @@ public sealed class StorageTests : IDisposable
         Assert.Equal("wb-key", vault.Load("wb-1"));
 
         // A damaged vault file reads as empty and new keys can still be saved.
-        File.WriteAllText(Path.Combine(_root, "token-vault.dat"), "damaged");
+        File.WriteAllText(Path.Combine(Folder, "token-vault.dat"), "damaged");
         Assert.Null(vault.Load("wb-1"));
         vault.Save("wb-1", "new-key");
-        Assert.Equal("new-key", new TokenVaultService(_root).Load("wb-1"));
+        Assert.Equal("new-key", new TokenVaultService(Folder).Load("wb-1"));
     }
 }

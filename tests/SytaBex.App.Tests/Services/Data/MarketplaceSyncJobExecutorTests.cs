@@ -1,3 +1,4 @@
+using System.Net;
 using SelmeBex.Domain.Insights;
 using SelmeBex.Domain.Integrations;
 using SelmeBex.Domain.Marketplaces;
@@ -10,6 +11,7 @@ using SelmeBex.Services.Security;
 using SelmeBex.Services.Supplies;
 using SelmeBex.Services.Synchronization;
 using SelmeBex.Services.Warehouse;
+using SytaBex.App.Tests.TestSupport;
 
 namespace SytaBex.App.Tests.Services.Data;
 
@@ -25,8 +27,8 @@ public sealed class MarketplaceSyncJobExecutorTests : TempFolderTest
     /// </summary>
     private MarketplaceSyncJobExecutor CreateExecutor(MarketplaceAnalyticsStore analyticsStore)
     {
-        var data = new DurableAppDataStore(Folder.FullName);
-        var http = new HttpClient(new JsonHandler());
+        var data = new DurableAppDataStore(Folder);
+        var http = new HttpClient(new StubHttpHandler(_ => new HttpResponseMessage(HttpStatusCode.NotFound)));
         var tokens = new TokenVaultService(data.RootDirectory);
         var preferences = new UserPreferencesService(data);
         var wbApi = new WbApiClient(http);
@@ -52,7 +54,7 @@ public sealed class MarketplaceSyncJobExecutorTests : TempFolderTest
     [Fact]
     public async Task PrimaryJob_QueuesDashboardPeriodsAndRecordsStatus_ThenPrepareQueuesTheHistory()
     {
-        var analyticsStore = MarketplaceAnalyticsStore.CreateDefault(new DurableAppDataStore(Folder.FullName));
+        var analyticsStore = MarketplaceAnalyticsStore.CreateDefault(new DurableAppDataStore(Folder));
         using var executor = CreateExecutor(analyticsStore);
         executor.Attach(new SyncWorkScheduler(executor, TimeProvider.System));
 
@@ -81,7 +83,7 @@ public sealed class MarketplaceSyncJobExecutorTests : TempFolderTest
     public async Task FailedJobInScheduler_MarksEveryRequiredSourceOfTheStoreFailed()
     {
         // A folder where the database file should be: the analytics store cannot open it.
-        var blocked = Directory.CreateDirectory(Path.Combine(Folder.FullName, "blocked.db"));
+        var blocked = Directory.CreateDirectory(Path.Combine(Folder, "blocked.db"));
         using var executor = CreateExecutor(new MarketplaceAnalyticsStore(blocked.FullName));
         var scheduler = new SyncWorkScheduler(executor, TimeProvider.System);
         executor.Attach(scheduler);
@@ -101,5 +103,12 @@ public sealed class MarketplaceSyncJobExecutorTests : TempFolderTest
             Assert.NotEqual(MissingKey, status?.Message);
             Assert.NotEmpty(status!.Message);
         }
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var attempt = 0; attempt < 500 && !condition(); attempt++)
+            await Task.Delay(20);
+        Assert.True(condition(), "Условие не выполнено за 10 секунд.");
     }
 }

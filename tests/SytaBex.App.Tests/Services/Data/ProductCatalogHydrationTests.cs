@@ -1,3 +1,4 @@
+using System.Net;
 using SelmeBex.Domain.Integrations;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Domain.Operational;
@@ -11,6 +12,7 @@ using SelmeBex.Services.Persistence;
 using SelmeBex.Services.Pricing;
 using SelmeBex.Services.Security;
 using SelmeBex.Services.Synchronization;
+using SytaBex.App.Tests.TestSupport;
 
 namespace SytaBex.App.Tests.Services.Data;
 
@@ -19,8 +21,8 @@ public sealed class ProductCatalogHydrationTests : TempFolderTest
     [Fact]
     public async Task Hydrate_BuildsWbCatalogFromStoredSnapshot_AndFallsBackToSavedCards()
     {
-        var data = new DurableAppDataStore(Folder.FullName);
-        var handler = new JsonHandler();
+        var data = new DurableAppDataStore(Folder);
+        var handler = new StubHttpHandler(_ => new HttpResponseMessage(HttpStatusCode.NotFound));
         var http = new HttpClient(handler);
         var snapshots = OperationalSnapshotService.CreateDefault(data);
         var cards = MarketplaceProductCardStore.CreateDefault(data);

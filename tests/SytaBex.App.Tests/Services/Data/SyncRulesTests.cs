@@ -1,7 +1,10 @@
+using System.Net;
 using SelmeBex.Domain.Marketplaces;
 using SelmeBex.Services.Analytics;
 using SelmeBex.Services.Api;
 using SelmeBex.Services.Synchronization;
+using SytaBex.App.Tests.TestSupport;
+using static SytaBex.App.Tests.TestSupport.StubHttpHandler;
 
 namespace SytaBex.App.Tests.Services.Data;
 
@@ -18,7 +21,7 @@ public sealed class SyncRulesTests : TempFolderTest
     [Fact]
     public async Task Checkpoints_SurviveRestart_RestoreFromLocalData_AndFailuresWaitForTheRetryTime()
     {
-        var path = Path.Combine(Folder.FullName, "sytabex-analytics.db");
+        var path = Path.Combine(Folder, "sytabex-analytics.db");
         var started = new DateTimeOffset(2025, 3, 1, 9, 0, 0, TimeSpan.Zero);
         var clock = new ManualClock(started);
         var interval = TimeSpan.FromMinutes(30);
@@ -80,15 +83,20 @@ public sealed class SyncRulesTests : TempFolderTest
              {"date":"2025-02-22","giId":7,"nmId":222,"vendorCode":"B-2","size":"0","warehouse":"Казань","warehousePrice":1.5},
              {"date":"2025-03-05","giId":7,"nmId":111,"vendorCode":"A-1","size":"42","warehouse":"Коледино","warehousePrice":9}]
             """;
-        var store = new WbPaidStorageHistoryStore(Path.Combine(Folder.FullName, "sytabex-analytics.db"));
+        var store = new WbPaidStorageHistoryStore(Path.Combine(Folder, "sytabex-analytics.db"));
         var (from, to) = (new DateOnly(2025, 2, 21), new DateOnly(2025, 2, 28));
         foreach (var amount in new[] { 3.25m, 4m })
         {
-            var handler = new JsonHandler(("/download", Report(amount)), ("/status", """{"data":{"status":"done"}}"""),
-                ("paid_storage?", """{"data":{"taskId":"t-1"}}"""));
+            var handler = new StubHttpHandler(request => request.RequestUri!.ToString() switch
+            {
+                var url when url.Contains("/download") => Json(Report(amount)),
+                var url when url.Contains("/status") => Json("""{"data":{"status":"done"}}"""),
+                var url when url.Contains("paid_storage?") => Json("""{"data":{"taskId":"t-1"}}"""),
+                _ => new HttpResponseMessage(HttpStatusCode.NotFound),
+            });
             await new WbPaidStorageHistoryService(new WbApiClient(new HttpClient(handler)), store)
                 .RefreshAsync(Wb, "wb-token", from, to, CancellationToken.None);
-            Assert.Contains(handler.Requests, url => url.Contains("dateFrom=2025-02-21&dateTo=2025-02-28"));
+            Assert.Contains(handler.Requests, sent => sent.Uri.ToString().Contains("dateFrom=2025-02-21&dateTo=2025-02-28"));
         }
 
         var history = await store.LoadAsync(Wb.Id, new(2025, 1, 1), to);

@@ -1,8 +1,7 @@
 using System.Net;
 using SelmeBex.Services.Licensing;
-using SytaBex.App.Tests.TestSupport;
 
-namespace SytaBex.App.Tests.Jobs.Program;
+namespace SytaBex.App.Tests.TestSupport;
 
 /// <summary>
 /// The licence services joined as LicensingComposition joins them, against a licence server stand-in that refuses
@@ -12,17 +11,19 @@ internal sealed class LicenceStandIn : IAsyncDisposable
 {
     public const string Refusal = "Лицензия не найдена.";
 
-    public LicenceStandIn(string dataRoot)
+    public LicenceStandIn(string dataRoot) : this(new LicenseSessionStore(dataRoot)) { }
+
+    public LicenceStandIn(ILicenseSessionStore sessions, bool online = true, StubHttpHandler? server = null)
     {
+        Server = server ?? Refusing(Refusal, "license_not_found");
         Account = new LicenseAccountService(
-            new LicenseApiClient(new HttpClient(Server), "https://license.example", () => true),
-            new LicenseSessionStore(dataRoot),
+            new LicenseApiClient(new HttpClient(Server), "https://license.example", () => online),
+            sessions,
             new LicenseDevice(new string('A', 64), "Windows 10", "1.0.0", "PC"));
-        Access = new LicenseAccessCoordinator(Account, new Online());
+        Access = new LicenseAccessCoordinator(Account, new Network(online));
     }
 
-    public StubHttpHandler Server { get; } = new(_ =>
-        StubHttpHandler.Json($$"""{"error":"{{Refusal}}","code":"license_not_found"}""", HttpStatusCode.Forbidden));
+    public StubHttpHandler Server { get; }
 
     public LicenseAccountService Account { get; }
     public LicenseAccessCoordinator Access { get; }
@@ -30,11 +31,15 @@ internal sealed class LicenceStandIn : IAsyncDisposable
     /// <summary>LicensingComposition.CanRunWork without its update gate.</summary>
     public bool CanRunWork => Access.Snapshot.CanUseApplication && Account.CanUseApplication;
 
+    /// <summary>A licence server that refuses every request with this error and code.</summary>
+    public static StubHttpHandler Refusing(string error, string code) =>
+        new(_ => StubHttpHandler.Json($$"""{"error":"{{error}}","code":"{{code}}"}""", HttpStatusCode.Forbidden));
+
     public ValueTask DisposeAsync() => Access.DisposeAsync();
 
-    private sealed class Online : ILicenseNetworkMonitor
+    private sealed class Network(bool online) : ILicenseNetworkMonitor
     {
-        public bool IsInternetAvailable => true;
+        public bool IsInternetAvailable => online;
         public event EventHandler? Changed { add { } remove { } }
         public void Dispose() { }
     }

@@ -1,11 +1,12 @@
 using System.IO.Compression;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SelmeBex.Domain.Updates;
 using SelmeBex.Services.Updates;
 
-namespace SytaBex.App.Tests.Jobs.Program;
+namespace SytaBex.App.Tests.TestSupport;
 
 /// <summary>Signs installations and releases of SytaBex with a test key, as the release server does.</summary>
 internal sealed class SignedReleases : IDisposable
@@ -55,22 +56,18 @@ internal sealed class SignedReleases : IDisposable
         return (package, Sign(release), release);
     }
 
-    private byte[] Sign<T>(T payload)
+    /// <summary>The update feed: the signed manifest and the package of one version; 404 for anything else.</summary>
+    public static StubHttpHandler Feed(byte[] envelope, byte[] package, string version) => new(request => request.RequestUri!.AbsolutePath switch
+    {
+        "/api/v1/updates/manifest" => StubHttpHandler.Json("{\"signed_manifest\":" + Encoding.UTF8.GetString(envelope) + "}"),
+        var path when path == $"/downloads/SytaBex-{version}.zip" => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(package) },
+        _ => new HttpResponseMessage(HttpStatusCode.NotFound),
+    });
+
+    public byte[] Sign<T>(T payload)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(payload);
         var signature = _key.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
         return JsonSerializer.SerializeToUtf8Bytes(new SignedUpdateEnvelope(Convert.ToBase64String(bytes), Convert.ToBase64String(signature)));
-    }
-}
-
-/// <summary>Stands where UpdateLaunchService starts SytaBex.Updater.exe: records each hand-over.</summary>
-internal sealed class RecordingLauncher : IUpdateLauncher
-{
-    public List<(Guid RunId, string Version, string CurrentVersion, bool StartInTray)> Launches { get; } = [];
-
-    public Task LaunchAsync(Guid runId, SignedRelease release, string currentVersion, bool startInTray, CancellationToken cancellationToken)
-    {
-        Launches.Add((runId, release.Version, currentVersion, startInTray));
-        return Task.CompletedTask;
     }
 }

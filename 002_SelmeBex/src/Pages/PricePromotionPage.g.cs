@@ -228,6 +228,7 @@ namespace SelmeBex.Pages
             private global::Microsoft.UI.Xaml.Controls.TextBlock obj79;
             private global::Microsoft.UI.Xaml.Controls.ProgressRing obj80;
             private global::Microsoft.UI.Xaml.Controls.TextBlock obj81;
+            private global::Microsoft.UI.Xaml.Controls.TextBlock obj82;
             private PricePromotionPage dataRoot;
             private bool initialized; 
             private const int NOT_PHASED = (1 << 31);
@@ -354,6 +355,11 @@ namespace SelmeBex.Pages
                             this.obj81 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                         }
                         break;
+                    case 82:
+                        {
+                            this.obj82 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                        }
+                        break;
                     default:
                         break;
                 }
@@ -461,6 +467,7 @@ namespace SelmeBex.Pages
                         this.Update_ViewModel_CanRun(obj.CanRun, phase);
                         this.Update_ViewModel_RefreshButtonText(obj.RefreshButtonText, phase);
                         this.Update_ViewModel_LastUpdatedText(obj.LastUpdatedText, phase);
+                        this.Update_ViewModel_Status(obj.Status, phase);
 
                     }
                 }
@@ -713,6 +720,13 @@ namespace SelmeBex.Pages
                 if ((phase & (NOT_PHASED | DATA_CHANGED | (1 << 0))) != 0)
                 {
                     PricePromotionPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(this.obj81, obj, null);
+                }
+            }
+            private void Update_ViewModel_Status(string obj, int phase)
+            {
+                if ((phase & (NOT_PHASED | DATA_CHANGED | (1 << 0))) != 0)
+                {
+                    PricePromotionPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(this.obj82, obj, null);
                 }
             }
         }
@@ -1051,6 +1065,7 @@ namespace SelmeBex.Pages
                                 bindings.Update_ViewModel_CanRun(obj.CanRun, DATA_CHANGED);
                                 bindings.Update_ViewModel_RefreshButtonText(obj.RefreshButtonText, DATA_CHANGED);
                                 bindings.Update_ViewModel_LastUpdatedText(obj.LastUpdatedText, DATA_CHANGED);
+                                bindings.Update_ViewModel_Status(obj.Status, DATA_CHANGED);
                         }
                         else
                         {
@@ -1085,6 +1100,9 @@ namespace SelmeBex.Pages
                                     break;
                                 case "LastUpdatedText":
                                     bindings.Update_ViewModel_LastUpdatedText(obj.LastUpdatedText, DATA_CHANGED);
+                                    break;
+                                case "Status":
+                                    bindings.Update_ViewModel_Status(obj.Status, DATA_CHANGED);
                                     break;
                             }
                         }
@@ -1231,7 +1249,7 @@ namespace SelmeBex.Pages
 {
     public sealed partial class PricePromotionPage
     {
-        // Ids 1-81 belong to the compiled bindings of PricePromotionPage.xaml (obj1: the page,
+        // Ids 1-82 belong to the compiled bindings of PricePromotionPage.xaml (obj1: the page,
         // obj60: the product option template). Its named elements and events are bound ones too, so
         // they keep those ids.
         private interface IPricePromotionPage_Bindings

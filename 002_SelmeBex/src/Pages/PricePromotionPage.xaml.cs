@@ -2,7 +2,9 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
+using Microsoft.UI.Xaml.Markup;
 using SelmeBex.ViewModels;
+using SelmeBex.ViewModels.DataTable;
 
 namespace SelmeBex.Pages;
 
@@ -15,6 +17,18 @@ public sealed partial class PricePromotionPage : Page
     {
         ViewModel = viewModel;
         InitializeComponent();
+        // XamlReader templates find StaticResource keys only among the application's resources, so
+        // the converter that builds the cells from the factories below is put there.
+        Application.Current.Resources[CellConverterKey] = new CellConverter(this);
+        var cellTemplates = PriceTable.CellTemplates ??= new ResourceDictionary();
+        foreach (var key in new[] { "price_product", "price_current", "price_discount", "size_product", "size_current", "size_discount" })
+        {
+            cellTemplates[key] = XamlReader.Load(
+                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
+                $"<ContentPresenter Content=\"{{Binding Converter={{StaticResource {CellConverterKey}}}}}\" /></DataTemplate>");
+        }
+
+        PriceTable.Host = viewModel;
         Loaded += async (_, _) =>
         {
             // Loaded can fire again when the page comes back; the targets are loaded once.
@@ -28,6 +42,79 @@ public sealed partial class PricePromotionPage : Page
     public PriceMonitoringViewModel ViewModel { get; }
 
     private async void OnRefreshButtonClick(object sender, RoutedEventArgs e) => await ViewModel.CollectAllAsync();
+
+    private const string CellConverterKey = "PricePromotionPageCellConverter";
+
+    /// <summary>
+    /// Строит ячейку по ключу шаблона: строки товара и строки размеров; в ячейках цены до скидки и
+    /// скидки вводится новое значение для маркетплейса.
+    /// </summary>
+    private Grid? CreateCell(PriceMonitoringCell cell) => cell.TemplateKey switch
+    {
+        "price_product" => CreateProductCell(),
+        "price_current" => WithPriceEditor(CreateBasePriceCell(), value => ViewModel.SetProductBasePriceAsync(cell.Row, value)),
+        "price_discount" => WithPriceEditor(CreateDiscountPercentCell(), value => ViewModel.SetProductDiscountAsync(cell.Row, value)),
+        "size_product" => CreateTextCell("Size.Label"),
+        "size_current" => WithPriceEditor(CreateTextCell("Size.BasePriceText"), value => ViewModel.SetSizeBasePriceAsync(cell.Row, cell.Size!, value)),
+        "size_discount" => WithPriceEditor(CreateTextCell("Size.DiscountPercentText"), value => ViewModel.SetSizeDiscountAsync(cell.Row, cell.Size!, value)),
+        _ => null
+    };
+
+    /// <summary>
+    /// NumberBox commits on Enter or when it loses focus; the value is sent, then the box is
+    /// cleared (the NaN it gets then sends nothing).
+    /// </summary>
+    private static Grid WithPriceEditor(Grid cell, Func<decimal, System.Threading.Tasks.Task> send)
+    {
+        var editor = new NumberBox { PlaceholderText = "Новое", MinWidth = 72 };
+        editor.ValueChanged += async (box, args) =>
+        {
+            if (double.IsNaN(args.NewValue)) return;
+            box.Value = double.NaN;
+            await send((decimal)args.NewValue);
+        };
+        cell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        cell.ColumnDefinitions.Add(new ColumnDefinition());
+        Grid.SetColumn(editor, 1);
+        cell.Children.Add(editor);
+        return cell;
+    }
+
+    private static PriceMonitoringTargetRow RowOf(object sender)
+        => ((PriceMonitoringCell)((FrameworkElement)sender).DataContext).Row;
+
+    /// <summary>
+    /// Действия строки: обновить замер, сменить поисковый запрос, удалить отслеживание.
+    /// </summary>
+    private Button CreateRowActionsButton()
+    {
+        var refresh = new Button { Content = "Обновить цену" };
+        refresh.Click += async (sender, _) => await ViewModel.CollectAsync(RowOf(sender));
+
+        var keyword = new TextBox { Header = "Поисковый запрос" };
+        keyword.SetBinding(TextBox.TextProperty, CreateBinding("Row.Target.Keyword", BindingMode.OneTime));
+        var saveKeyword = new Button { Content = "Изменить запрос" };
+        saveKeyword.Click += async (sender, _) => await ViewModel.SetKeywordAsync(RowOf(sender), keyword.Text);
+        var keywordArea = new StackPanel { Spacing = 4 };
+        keywordArea.Children.Add(keyword);
+        keywordArea.Children.Add(saveKeyword);
+        keywordArea.SetBinding(
+            UIElement.VisibilityProperty,
+            CreateBinding("Row.IsKeywordTarget", BindingMode.OneTime, BooleanToVisibility));
+
+        var delete = new Button { Content = "Удалить отслеживание" };
+        delete.Click += async (sender, _) => await ViewModel.DeleteAsync(RowOf(sender));
+
+        var actions = new StackPanel { Spacing = 8 };
+        actions.Children.Add(refresh);
+        actions.Children.Add(keywordArea);
+        actions.Children.Add(delete);
+        return new Button
+        {
+            Content = new FontIcon { Glyph = "\uE712" },
+            Flyout = new Flyout { Content = actions },
+        };
+    }
 
     /// <summary>
     /// The converter is stateless, so one instance is shared by all cells.
@@ -64,7 +151,7 @@ public sealed partial class PricePromotionPage : Page
     /// <summary>
     /// Ячейка товара: значки маркетплейса, ссылка на карточку, размеры, изображение, обновление и ошибка.
     /// </summary>
-    private static Grid CreateProductCell()
+    private Grid CreateProductCell()
     {
         var statusArea = new Grid();
         // The refresh-status tooltip sits on the wrapper grid, so it covers every element of the
@@ -104,6 +191,7 @@ public sealed partial class PricePromotionPage : Page
         sizesButton.SetBinding(
             UIElement.VisibilityProperty,
             CreateBinding("Row.HasSizes", BindingMode.OneTime, BooleanToVisibility));
+        sizesButton.Click += (sender, _) => ViewModel.ToggleSizeRows(RowOf(sender));
 
         var productName = new TextBlock();
         productName.SetBinding(TextBlock.TextProperty, CreateBinding("Row.ProductName", BindingMode.OneTime));
@@ -145,6 +233,7 @@ public sealed partial class PricePromotionPage : Page
         content.Children.Add(productImage);
         content.Children.Add(refreshRing);
         content.Children.Add(errorButton);
+        content.Children.Add(CreateRowActionsButton());
         statusArea.Children.Add(content);
 
         var cell = new Grid();
@@ -164,6 +253,22 @@ public sealed partial class PricePromotionPage : Page
             Mode = mode,
             Converter = converter,
         };
+
+    /// <summary>
+    /// Gets the cell itself (a binding without a path) and returns the element built for it.
+    /// </summary>
+    private sealed partial class CellConverter(PricePromotionPage page) : IValueConverter
+    {
+        public object? Convert(object value, Type targetType, object parameter, string language)
+        {
+            if (value is not PriceMonitoringCell cell || page.CreateCell(cell) is not { } element) return null;
+            element.DataContext = cell;
+            return element;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, string language)
+            => throw new NotSupportedException();
+    }
 
     private sealed partial class BooleanToVisibilityConverter : IValueConverter
     {

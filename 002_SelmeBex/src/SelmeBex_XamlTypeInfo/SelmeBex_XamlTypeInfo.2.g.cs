@@ -660,6 +660,8 @@ namespace SelmeBex.SelmeBex_XamlTypeInfo
                     userTypeInfo.AddMemberName("MaxDate");
                     userTypeInfo.AddMemberName("PresetKind");
                     userTypeInfo.AddMemberName("LabelText");
+                    userTypeInfo.AddMemberName("UseInclusiveEndDate");
+                    userTypeInfo.AddMemberName("CalendarPickerMinWidth");
                     userTypeInfo.SetIsLocalType();
                     xamlType = userTypeInfo;
                 }

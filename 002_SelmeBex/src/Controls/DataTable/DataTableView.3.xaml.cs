@@ -92,12 +92,16 @@ public sealed partial class DataTableView : INotifyPropertyChanged
         if (args.OldValue is DataTableModel oldModel)
         {
             oldModel.PropertyChanged -= view.Model_PropertyChanged;
+            oldModel.ColumnSettings = null;
+            oldModel.ColumnSettingsChanged -= view.Model_ColumnSettingsChanged;
             oldModel.Columns.CollectionChanged -= view.ModelColumns_CollectionChanged;
             oldModel.Rows.CollectionChanged -= view.ModelRows_CollectionChanged;
         }
         if (args.NewValue is DataTableModel newModel)
         {
             newModel.PropertyChanged += view.Model_PropertyChanged;
+            newModel.ColumnSettings = () => view.Host?.GetColumnEditorRows();
+            newModel.ColumnSettingsChanged += view.Model_ColumnSettingsChanged;
             newModel.Columns.CollectionChanged += view.ModelColumns_CollectionChanged;
             newModel.Rows.CollectionChanged += view.ModelRows_CollectionChanged;
         }

@@ -97,6 +97,19 @@ public sealed partial class DataTableView
         catch (Exception error) { await ShowMessageAsync(ColumnSettingsTitle, error.Message); }
     }
 
+    // Rows changed by the model's SelectAllColumns («Отображать все столбцы») are saved like the
+    // column settings dialog's result.
+    private async void Model_ColumnSettingsChanged(IReadOnlyList<DataTableColumnEditorRow> rows)
+    {
+        if (Host is null) return;
+        try
+        {
+            await Host.SaveColumnLayoutAsync(rows);
+            RefreshColumnPresetCaption();
+        }
+        catch (Exception error) { await ShowMessageAsync(ColumnSettingsTitle, error.Message); }
+    }
+
     private async void RowSettingsButton_Click(object sender, RoutedEventArgs e)
     {
         if (Host is not IDataTableRowSettingsHost settingsHost) return;

@@ -101,6 +101,31 @@ public sealed class DataTableModel : INotifyPropertyChanged
         set => SetField(ref _selectionSummary, value);
     }
 
+    /// <summary>
+    /// The column settings (editor rows) of the table's owner; the view showing the table sets it.
+    /// </summary>
+    public Func<IReadOnlyList<DataTableColumnEditorRow>?>? ColumnSettings { get; set; }
+
+    /// <summary>
+    /// «Отображать все столбцы»: true when every column in the column settings is shown. Setting it
+    /// shows or hides them all; the changed rows go out through ColumnSettingsChanged to be saved,
+    /// and the owner's new columns come back through SetColumns, which raises the change.
+    /// </summary>
+    public bool SelectAllColumns
+    {
+        get => ColumnSettings?.Invoke() is { Count: > 0 } rows && rows.All(row => row.IsVisible);
+        set
+        {
+            if (ColumnSettings?.Invoke() is not { Count: > 0 } rows || rows.All(row => row.IsVisible) == value)
+                return;
+            foreach (var row in rows)
+                row.IsVisible = value;
+            ColumnSettingsChanged?.Invoke(rows);
+        }
+    }
+
+    public event Action<IReadOnlyList<DataTableColumnEditorRow>>? ColumnSettingsChanged;
+
     public void SelectCell(DataTableRow row, DataTableCell cell, bool extend)
     {
         var rowIndex = Rows.IndexOf(row);
@@ -243,6 +268,7 @@ public sealed class DataTableModel : INotifyPropertyChanged
         FitColumnsToViewport();
 
         RecalculateWidths();
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectAllColumns)));
     }
 
     public void SetRows(IEnumerable<DataTableRow> rows)

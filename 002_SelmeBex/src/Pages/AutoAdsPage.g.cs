@@ -5,6 +5,7 @@ namespace SelmeBex.Pages
     {
         private global::Microsoft.UI.Xaml.Controls.Grid AdvertisingWorkspace;
         private global::SelmeBex.Pages.WbAdvertisingCampaignsWorkspaceControl CampaignWorkspaceControl;
+        private global::SelmeBex.Pages.WbAdvertisingInsightsControl InsightsControl;
 
         private bool _contentLoaded;
 
@@ -41,6 +42,9 @@ namespace SelmeBex.Pages
                     break;
                 case 4:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.RefreshCampaignsButton_Click;
+                    break;
+                case 5: // InsightsControl
+                    this.InsightsControl = global::WinRT.CastExtensions.As<global::SelmeBex.Pages.WbAdvertisingInsightsControl>(target);
                     break;
                 default:
                     break;

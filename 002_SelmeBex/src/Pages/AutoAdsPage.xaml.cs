@@ -24,6 +24,8 @@ namespace SelmeBex.Pages
             InitializeComponent();
             DataContext = viewModel;
             CampaignWorkspaceControl.SetViewModels(ViewModel, BulkViewModel, storeSelectionViewModel);
+            CampaignWorkspaceControl.AnalyticsReloaded += async (_, _) => await RefreshInsightsAsync();
+            InsightsControl.ViewModel = insightsViewModel;
         }
 
         /// <summary>
@@ -33,6 +35,7 @@ namespace SelmeBex.Pages
         private async void Page_Loaded(object sender, RoutedEventArgs e)
         {
             await Task.Yield();
+            await ViewModel.LoadAnalyticsColumnLayoutAsync();
             await ViewModel.InitializeAsync();
             // Analytics are loaded here only when initialization did not report a successful load.
             if (!ViewModel.LastAnalyticsSucceeded)

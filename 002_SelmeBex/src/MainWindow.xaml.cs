@@ -391,12 +391,23 @@ public sealed partial class MainWindow : Window
         _ = UpdateKeyWarningsAsync();
     });
 
+    /// <summary>The refreshed snapshot goes to the view models of pages already built.</summary>
     private void WbData_Refreshed(object? sender, WbApiRefreshEventArgs e) =>
-        DispatcherQueue.TryEnqueue(() => _ = UpdateKeyWarningsAsync());
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            _ = UpdateKeyWarningsAsync();
+            if (_profitability is { } profitability) _ = profitability.ApplyAutomaticSnapshotAsync(e.Snapshot);
+            if (_pages.GetValueOrDefault("excel") is SupplyExcelPage supply) _ = supply.ViewModel.ApplyAutomaticSnapshotAsync(e.Snapshot);
+            if (_pages.GetValueOrDefault("bidder") is AutoAdsPage ads) _ = ads.ViewModel.ApplyAutomaticSnapshotAsync(e.Snapshot);
+        });
 
     private Task OzonData_Refreshed(object sender, OzonApiRefreshEventArgs e)
     {
-        DispatcherQueue.TryEnqueue(() => _ = UpdateKeyWarningsAsync());
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            _ = UpdateKeyWarningsAsync();
+            if (_profitability is { } profitability) _ = profitability.ApplyAutomaticOzonRefreshAsync(e.Snapshot.StoreId);
+        });
         return Task.CompletedTask;
     }
 

@@ -25,7 +25,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
     /// store, then requests background updates. Any failure or cancellation leaves
     /// _reportNeedsReload set so the report is loaded again later.
     /// </summary>
-    private async Task LoadAsync(bool userInitiated = true, bool requestSynchronization = true, bool forceRefresh = false, bool refreshCoveredData = false)
+    private async Task LoadAsync(bool userInitiated = true, bool requestSynchronization = true, bool forceRefresh = false, bool refreshCoveredData = false, bool clearFiltersOnSuccess = false)
     {
         // Without an active report nothing is read. The request is only remembered so the next
         // activation reloads.
@@ -232,6 +232,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
             _lastUpdatedAt = displayedAt == default ? null : displayedAt.ToLocalTime();
             LastUpdatedText = _lastUpdatedAt is { } lastUpdatedAt ? $"Обновлено {lastUpdatedAt:dd.MM.yyyy, HH:mm}" : "В SQLite пока нет данных за выбранный период";
             InitializeDashboardFilters(stores);
+            if (clearFiltersOnSuccess) ClearFiltersForPeriodChange();
             // Daily, weekly and monthly summaries are dropped only when the weekly data no longer
             // spans exactly from..to. Otherwise they are kept for the same period.
             if (_weeklySummaryData.Periods.FirstOrDefault()?.Period.From != from || _weeklySummaryData.Periods.LastOrDefault()?.Period.To != to)

@@ -434,12 +434,14 @@ public sealed partial class MarketplaceComparisonViewModel :
     }
 
     /// <summary>
-    /// A full user load that replaces the data and publishes the final state.
+    /// A full user load that replaces the data, publishes the final state, and clears filters once
+    /// it succeeds.
     /// </summary>
     public Task LoadAsync(bool forceRefresh = false) => LoadAsync(
         userInitiated: true,
         requestSynchronization: true,
-        forceRefresh: forceRefresh);
+        forceRefresh: forceRefresh,
+        clearFiltersOnSuccess: true);
 
     /// <summary>
     /// Filters are cleared even when a load is running. In that case the load is cancelled, the

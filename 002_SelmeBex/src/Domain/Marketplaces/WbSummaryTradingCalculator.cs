@@ -38,20 +38,29 @@ public static class WbSummaryTradingCalculator
             var buyouts = dayEvents.Where(row => !row.IsReturn).ToArray();
             var returns = dayEvents.Where(row => row.IsReturn).ToArray();
             var hasOperationalSales = days.Any(day => day.Sales is not null) || dayEvents.Length > 0;
+            WbSummaryTradingValues trading = new(
+                hasOrders ? days.Sum(day => day.Orders) : financeOrders.Sum(row => row.Quantity),
+                hasOrders ? days.Sum(day => day.OrderAmount) : financeOrders.Sum(row => Math.Abs(row.RetailPriceWithDisc)),
+                hasOrders || financeOrders.Length > 0,
+                days.Sum(day => day.Sales ?? 0) + buyouts.Length,
+                days.Sum(day => day.SalesAmount ?? 0m) + buyouts.Sum(row => Math.Abs(row.Revenue)),
+                days.Sum(day => day.Returns ?? 0) + returns.Length,
+                days.Sum(day => day.ReturnAmount ?? 0m) + returns.Sum(row => Math.Abs(row.Revenue)),
+                days.Sum(day => day.Cancellations ?? 0),
+                hasOperationalSales,
+                hasOperationalSales && pendingFinance,
+                !hasOrders && financeOrders.Length > 0);
+            // The product's order, buyout and cancellation figures take the trading values: orders
+            // of complete summary days, or the sale rows where the funnel does not cover the period.
+            var tradingOrders = hasOrders || trading.HasOrders && product.HasOrderData != true;
             return product with
             {
-                WbSummaryTrading = new(
-                    hasOrders ? days.Sum(day => day.Orders) : financeOrders.Sum(row => row.Quantity),
-                    hasOrders ? days.Sum(day => day.OrderAmount) : financeOrders.Sum(row => Math.Abs(row.RetailPriceWithDisc)),
-                    hasOrders || financeOrders.Length > 0,
-                    days.Sum(day => day.Sales ?? 0) + buyouts.Length,
-                    days.Sum(day => day.SalesAmount ?? 0m) + buyouts.Sum(row => Math.Abs(row.Revenue)),
-                    days.Sum(day => day.Returns ?? 0) + returns.Length,
-                    days.Sum(day => day.ReturnAmount ?? 0m) + returns.Sum(row => Math.Abs(row.Revenue)),
-                    days.Sum(day => day.Cancellations ?? 0),
-                    hasOperationalSales,
-                    hasOperationalSales && pendingFinance,
-                    !hasOrders && financeOrders.Length > 0)
+                WbSummaryTrading = trading,
+                HasOrderData = tradingOrders ? true : product.HasOrderData,
+                Orders = tradingOrders ? trading.Orders : product.Orders,
+                OrderAmount = tradingOrders ? trading.OrderAmount : product.OrderAmount,
+                Cancellations = tradingOrders ? trading.Cancellations : product.Cancellations,
+                Buyouts = trading.HasOperationalSales ? trading.Buyouts : product.Buyouts
             };
         }).ToArray();
     }

@@ -54,7 +54,8 @@ public sealed partial class MarketplaceAnalyticsStore
 
     /// <summary>
     /// Queues the period unless it is already queued, running or fresh. A finished period is queued
-    /// again when forced, or when refreshInterval has passed since it finished.
+    /// again when forced, or when refreshInterval has passed since it finished; a failed one also
+    /// when retryFailed is set (the background sync passes).
     /// </summary>
     public async Task RequestAsync(
         StoreProfile store,
@@ -63,7 +64,8 @@ public sealed partial class MarketplaceAnalyticsStore
         DateTimeOffset requestedAt,
         bool forceRefresh = false,
         TimeSpan? refreshInterval = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        bool retryFailed = false)
     {
         if (from > to) (from, to) = (to, from);
         bool queued;
@@ -77,6 +79,7 @@ public sealed partial class MarketplaceAnalyticsStore
             {
                 MarketplaceAnalyticsSyncState.Missing => true,
                 MarketplaceAnalyticsSyncState.Pending or MarketplaceAnalyticsSyncState.Running => false,
+                MarketplaceAnalyticsSyncState.Failed when retryFailed => true,
                 _ => forceRefresh || (refreshInterval is { } interval
                     && (current.CompletedAt is not { } completedAt || requestedAt - completedAt >= interval))
             };

@@ -40,7 +40,7 @@ public sealed class MarketplaceAnalyticsSynchronizationService : IDisposable
         const string source = ApiSynchronizationSources.MarketplaceAnalytics;
         var previous = DashboardStartupPeriodPolicy.Previous(currentPeriod);
         await _store.RequestAsync(store, currentPeriod.From, currentPeriod.To, started, refreshInterval: PrimaryRefreshInterval, cancellationToken: token).ConfigureAwait(false);
-        await _store.RequestAsync(store, previous.From, previous.To, started, cancellationToken: token).ConfigureAwait(false);
+        await _store.RequestAsync(store, previous.From, previous.To, started, cancellationToken: token, retryFailed: true).ConfigureAwait(false);
         if (await _store.ClaimNextAsync(started, store.Id, currentPeriod.From, currentPeriod.To, token).ConfigureAwait(false) is { } claimed)
         {
             await ExecutePeriodAsync(store, claimed, source, token, true).ConfigureAwait(false);
@@ -80,15 +80,16 @@ public sealed class MarketplaceAnalyticsSynchronizationService : IDisposable
         }
     }
 
-    /// <summary>Queues every history period that no stored period covers yet.</summary>
+    /// <summary>Queues every history period that no stored period covers yet; a failed one covers nothing.</summary>
     public async Task PrepareBackgroundAsync(StoreProfile store, DateTimeOffset started, CancellationToken token)
     {
         var covered = (await _store.ReadPeriodStatesAsync(store.Id, token).ConfigureAwait(false))
+            .Where(period => period.State != MarketplaceAnalyticsSyncState.Failed)
             .Select(period => new MarketplaceHistoryPeriod(period.From, period.To))
             .ToArray();
         var today = DateOnly.FromDateTime(started.ToOffset(TimeSpan.FromHours(3)).DateTime);
         foreach (var period in MarketplaceHistoryBackfillPlanner.Build(store, today, covered))
-            await _store.RequestAsync(store, period.From, period.To, started, cancellationToken: token).ConfigureAwait(false);
+            await _store.RequestAsync(store, period.From, period.To, started, cancellationToken: token, retryFailed: true).ConfigureAwait(false);
     }
 
     /// <summary>

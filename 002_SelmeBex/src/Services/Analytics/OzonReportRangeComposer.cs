@@ -4,7 +4,9 @@ namespace SelmeBex.Services.Analytics;
 
 /// <summary>
 /// Joins the Ozon parts of several stored snapshots into one range. The snapshots come in priority
-/// order, so for each product and month, and for each storage row, the first snapshot wins.
+/// order (an exact period first): each day of the range is taken from the first snapshot with Ozon
+/// inputs that holds it, each snapshot's inputs are scaled to the days it gives, and the parts are
+/// merged per product and month. For each storage row the first snapshot wins.
 /// </summary>
 internal static class OzonReportRangeComposer
 {
@@ -14,12 +16,27 @@ internal static class OzonReportRangeComposer
         DateOnly to,
         IReadOnlyCollection<MarketplaceAnalyticsStoredSnapshot> snapshots)
     {
-        var monthFrom = new DateOnly(from.Year, from.Month, 1);
-        var inputs = snapshots
-            .SelectMany(stored => stored.Snapshot.OzonInputs ?? [])
-            .Where(input => input is not null && input.PeriodStart >= monthFrom && input.PeriodStart <= to)
+        var withInputs = snapshots.Where(stored => (stored.Snapshot.OzonInputs ?? []).Count > 0).ToArray();
+        var owners = new Dictionary<DateOnly, MarketplaceAnalyticsStoredSnapshot>();
+        for (var day = from; day <= to; day = day.AddDays(1))
+            if (withInputs.FirstOrDefault(stored => stored.From <= day && day <= stored.To) is { } owner)
+                owners[day] = owner;
+        var inputs = withInputs
+            .SelectMany(stored => stored.Snapshot.OzonInputs
+                .Where(input => input is not null)
+                .Select(input =>
+                {
+                    // An input holds one month of its snapshot's range.
+                    var monthStart = new DateOnly(input.PeriodStart.Year, input.PeriodStart.Month, 1);
+                    var monthEnd = monthStart.AddMonths(1).AddDays(-1);
+                    var first = stored.From > monthStart ? stored.From : monthStart;
+                    var last = stored.To < monthEnd ? stored.To : monthEnd;
+                    var covered = owners.Count(pair => pair.Key >= first && pair.Key <= last && ReferenceEquals(pair.Value, stored));
+                    return covered == 0 ? null : OzonProfitabilityInputScaling.Scale(input, covered, last.DayNumber - first.DayNumber + 1);
+                }))
+            .OfType<OzonProfitabilityInput>()
             .GroupBy(input => (Product: input.ProductId.Trim().ToUpperInvariant(), input.PeriodStart.Year, input.PeriodStart.Month))
-            .Select(group => group.First() with { StoreId = store.Id })
+            .Select(group => group.Aggregate(OzonProfitabilityInputScaling.Merge) with { StoreId = store.Id })
             .ToArray();
         var storage = snapshots
             .SelectMany(stored => stored.Snapshot.OzonPaidStorage ?? [])

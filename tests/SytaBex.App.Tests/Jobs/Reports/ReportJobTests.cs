@@ -1,4 +1,6 @@
 using SelmeBex.Domain.Marketplaces;
+using SelmeBex.Domain.Operational;
+using SelmeBex.Domain.Profitability;
 using SelmeBex.Services;
 using SelmeBex.Services.Analytics;
 using SelmeBex.Services.Profitability;
@@ -14,6 +16,63 @@ namespace SytaBex.App.Tests.Jobs.Reports;
 public sealed class ReportJobTests
 {
     private static DateTimeOffset Day(DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
+
+    private static MarketplaceSummaryReportService Summary(ReportWorld world) => new(world.Analytics,
+        new OzonReportContextReader(world.Analytics, world.Cards, world.SupplyCosts), world.Snapshots, world.DailyMetrics);
+
+    /// <summary>A WB sale of one unit of nmID 222, ordered and sold on the given day.</summary>
+    private static RealizationRecord WbSale(DateOnly day, decimal price) => new()
+    {
+        RrdId = day.DayNumber, NmId = 222, VendorCode = "V-1", DocTypeName = "Продажа", SellerOperName = "Продажа", Quantity = 1,
+        RetailAmount = price, RetailPriceWithDisc = price, ForPay = price, Srid = $"s{day.DayNumber}",
+        SaleDate = $"{day:yyyy-MM-dd}", OrderDate = $"{day:yyyy-MM-dd}", DateFrom = $"{day:yyyy-MM-dd}", DateTo = $"{day:yyyy-MM-dd}"
+    };
+
+    [Fact]
+    public async Task Summary_CountsEachStoredDayOnceByWeeksAndByMonth()
+    {
+        using var world = new ReportWorld();
+        var ozon = StoreCatalogService.SaveStore("ozon-1", "Озон", null, MarketplaceKind.Ozon, clientId: "42", taxSystem: "NoTax");
+        var wb = StoreCatalogService.SaveStore("wb-1", "ВБ", null);
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var from = new DateOnly(today.Year, today.Month, 1).AddMonths(-2);
+        var to = from.AddMonths(1).AddDays(-1);
+        // Two stored Ozon weeks from Wednesday to Tuesday, so each calendar week holds parts of them.
+        var wednesday = from.AddDays(((int)DayOfWeek.Wednesday - (int)from.DayOfWeek + 7) % 7);
+        await world.SeedAsync(ozon, wednesday, wednesday.AddDays(6), ReportWorld.Kettle(from, orders: 1, units: 1, revenue: 2000, payout: 1500));
+        await world.SeedAsync(ozon, wednesday.AddDays(7), wednesday.AddDays(13), ReportWorld.Kettle(from, orders: 3, units: 3, revenue: 5900, payout: 4500));
+        await world.SeedAsync(wb, from.AddDays(2), from.AddDays(8), new() { WbFinanceRows = [WbSale(from.AddDays(3), 3300)] });
+        var context = MarketplaceProfitabilityContextFactory.Create(await world.Preferences.LoadAsync(), [ozon, wb]);
+
+        var groups = await Summary(world).LoadGroupsAsync([ozon, wb], from, to,
+            [MarketplaceSummaryGrouping.Week, MarketplaceSummaryGrouping.Month], context, false, false, DateTimeOffset.Now, CancellationToken.None);
+
+        decimal Revenue(MarketplaceSummaryGrouping grouping) =>
+            Math.Round(groups[grouping].Periods.Sum(period => period.Products.Sum(product => product.Revenue)), 2);
+        Assert.Equal((11200m, 11200m), (Revenue(MarketplaceSummaryGrouping.Week), Revenue(MarketplaceSummaryGrouping.Month)));
+    }
+
+    [Fact]
+    public async Task Dashboard_TakesWbOrdersFromSaleRowsWhenTheFunnelIsPartial()
+    {
+        using var world = new ReportWorld();
+        var wb = StoreCatalogService.SaveStore("wb-1", "ВБ", null);
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var from = new DateOnly(today.Year, today.Month, 1).AddMonths(-5);
+        var to = from.AddDays(6);
+        await world.SeedAsync(wb, from, to, new()
+        {
+            WbSalesFunnel = [new SalesFunnelProductHistory { NmId = 222, Days = [new SalesFunnelDay { Date = from, OrderCount = 1, OrderSum = 1000 }] }],
+            WbFinanceRows = [WbSale(from, 1000), WbSale(from.AddDays(2), 1500)]
+        });
+        var context = MarketplaceProfitabilityContextFactory.Create(await world.Preferences.LoadAsync(), [wb]);
+
+        var month = await Summary(world).LoadAsync([wb], from, to, MarketplaceSummaryGrouping.Month, context,
+            false, false, DateTimeOffset.Now, CancellationToken.None);
+
+        var current = MarketplaceDashboardCalculator.Calculate(month.Periods[0].Products).Current;
+        Assert.Equal((2, 2500m), (current.Orders, current.OrderAmount));
+    }
 
     [Fact]
     public async Task Dashboard_ComparesThePeriodWithThePreviousOne()

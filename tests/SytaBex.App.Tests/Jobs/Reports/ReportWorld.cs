@@ -120,7 +120,7 @@ public sealed class ReportWorld : IDisposable
         return (store, from, to);
     }
 
-    private static MarketplaceRawAnalyticsSnapshot Kettle(DateOnly month, int orders, int units, decimal revenue, decimal payout) => new()
+    public static MarketplaceRawAnalyticsSnapshot Kettle(DateOnly month, int orders, int units, decimal revenue, decimal payout) => new()
     {
         OzonInputs =
         [

@@ -80,6 +80,24 @@ public sealed class MarketplaceSyncJobExecutorTests : TempFolderTest
     }
 
     [Fact]
+    public async Task FailedPreviousPeriod_IsQueuedAgainOnTheNextPass()
+    {
+        var analyticsStore = MarketplaceAnalyticsStore.CreateDefault(new DurableAppDataStore(Folder));
+        using var executor = CreateExecutor(analyticsStore);
+        executor.Attach(new SyncWorkScheduler(executor, TimeProvider.System));
+        var previous = DashboardStartupPeriodPolicy.Previous(DashboardStartupPeriodPolicy.Create(DateOnly.FromDateTime(DateTime.Today)));
+        SyncJob Job(string key) => new(_store.Id, key, 1, DateTimeOffset.UtcNow);
+        async Task<MarketplaceAnalyticsSyncState> State() => (await analyticsStore.ReadAsync(_store, previous.From, previous.To)).State;
+
+        await executor.ExecuteAsync(Job("primary"), CancellationToken.None);
+        await executor.ExecuteAsync(Job($"period:{previous.From:yyyy-MM-dd}:{previous.To:yyyy-MM-dd}"), CancellationToken.None);
+        Assert.Equal(MarketplaceAnalyticsSyncState.Failed, await State());
+        await executor.ExecuteAsync(Job("primary"), CancellationToken.None);
+
+        Assert.Equal(MarketplaceAnalyticsSyncState.Pending, await State());
+    }
+
+    [Fact]
     public async Task FailedJobInScheduler_MarksEveryRequiredSourceOfTheStoreFailed()
     {
         // A folder where the database file should be: the analytics store cannot open it.

@@ -136,6 +136,13 @@ public sealed class WbCampaignBulkOperationsViewModel : INotifyPropertyChanged, 
     public Task RecreateSelectedAsync() => RunOperationAsync("Пересоздаю кампании…", (progress, cancellationToken) =>
         _service.RecreateAsync(_token, SelectedCampaigns(), NameTemplate, progress, cancellationToken));
 
+    /// <summary>
+    /// Pause or start of one campaign of a store, chosen in the workspace; the result carries the
+    /// campaign's new status and a warning when only the local save failed.
+    /// </summary>
+    public Task<WbCampaignStateResult> SetCampaignPausedAsync(string storeId, long campaignId, bool paused)
+        => _service.SetCampaignPausedAsync(storeId, campaignId, paused, CancellationToken.None);
+
     public void Cancel() => _cancellation?.Cancel();
 
     private PromotionCampaign[] SelectedCampaigns() =>

@@ -166,7 +166,7 @@ public sealed partial class CalculatorPage : Page, IDisposable
                     CreateSaveSnapshot(),
                     WbCategorySearch.Text,
                     OzonCategorySearch.Text);
-                // A null editingEntryId saves a new entry.
+                // A null editingEntryId saves a new entry; so does a name other than the opened entry's.
                 await History.SaveAsync(cloned with
                 {
                     Id = editingEntryId ?? cloned.Id,
@@ -174,6 +174,10 @@ public sealed partial class CalculatorPage : Page, IDisposable
                     Description = result.Description.Trim(),
                 }).ConfigureAwait(true);
             }
+
+            // The saved entry is the opened one now; the pane confirms the save.
+            UpdateHeader();
+            RootSplitView.IsPaneOpen = true;
         }
         finally
         {

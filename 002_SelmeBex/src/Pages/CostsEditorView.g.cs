@@ -1316,8 +1316,8 @@ namespace SelmeBex.Pages
     public sealed partial class CostsEditorView
     {
         // Ids 72-96 belong to the compiled bindings of the keyed cell templates; 100 and up number
-        // the named elements, events and {x:Bind}s of CostsEditorView.xaml in document order; a
-        // template element with an event keeps its bound id.
+        // the named elements, events and {x:Bind}s of CostsEditorView.xaml in document order, and
+        // 148 and up the elements joined later; a template element with an event keeps its bound id.
         private interface ICostsEditorView_Bindings
         {
             void Initialize();
@@ -1425,6 +1425,7 @@ namespace SelmeBex.Pages
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target).Tapped += this.ImportDropZone_Tapped;
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target).DragOver += this.ImportDropZone_DragOver;
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target).Drop += this.ImportDropZone_Drop;
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target).Drop += this.ImportDrop;
                     break;
                 case 120: // ImportFileNameText
                     this.ImportFileNameText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
@@ -1477,7 +1478,7 @@ namespace SelmeBex.Pages
                     break;
                 case 133: // ImportButton
                     this.ImportButton = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.OpenImportDialog;
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ImportFromExcelButton_Click;
                     this.XBind.Bind(target, global::Microsoft.UI.Xaml.Controls.Button.IsEnabledProperty, "ViewModel.CanSave", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     this.XBind.Bind(target, global::Microsoft.UI.Xaml.Controls.Button.VisibilityProperty, "ViewModel.ImportVisibility", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
                     break;
@@ -1532,6 +1533,21 @@ namespace SelmeBex.Pages
                     break;
                 case 147: // RemoveExpenseText
                     this.RemoveExpenseText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
+                    break;
+                case 148:
+                    this.XBind.Bind(target, global::Microsoft.UI.Xaml.UIElement.VisibilityProperty, "ViewModel.AddExpenseVisibility", global::Microsoft.UI.Xaml.Data.BindingMode.OneWay);
+                    break;
+                case 149:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ExpenseStoresButton_Click;
+                    break;
+                case 150:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ExpenseArticlesButton_Click;
+                    break;
+                case 151:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.RemoveExpense;
+                    break;
+                case 152:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target).Click += this.RemoveExternalExpenseButton_Click;
                     break;
                 default:
                     break;

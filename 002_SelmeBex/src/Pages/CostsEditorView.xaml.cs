@@ -37,6 +37,7 @@ public sealed partial class CostsEditorView : UserControl
         // The templates built in code join the keyed cell templates of the markup.
         var cellTemplates = CostsTable.CellTemplates ??= new ResourceDictionary();
         cellTemplates[CostsTableColumns.BarcodeBlankKey] = CreateCostCellTemplate();
+        cellTemplates[CostsTableColumns.BarcodeUnitCostKey] = CreateUnitCostCellTemplate();
         cellTemplates[CostsTableColumns.BarcodeFulfillmentKey] = CreateFulfillmentCostCellTemplate();
         cellTemplates[CostsTableColumns.ExpenseAmountKey] = AmountCellTemplate;
         cellTemplates[CostsTableColumns.ExpenseCategoryKey] = CategoryCellTemplate;
@@ -208,7 +209,7 @@ public sealed partial class CostsEditorView : UserControl
     private async Task SaveTemplateAsync()
     {
         var viewModel = RequireViewModel();
-        var file = await PickSaveFileAsync(viewModel.TemplateFileName);
+        var file = await PickTemplateFileAsync(viewModel.TemplateFileName);
         if (file is null)
             return;
 

@@ -76,6 +76,13 @@ public sealed class CalculatorHistoryViewModel : INotifyPropertyChanged
 
     public async Task SaveAsync(CalculatorSavedCalculation entry)
     {
+        // Saved under another name, an entry that is already listed stays, and the save adds a new one.
+        if (SavedCalculations.Any(item => string.Equals(item.Id, entry.Id, StringComparison.Ordinal)
+            && !string.Equals(item.Name, entry.Name, StringComparison.Ordinal)))
+        {
+            entry = entry with { Id = Guid.NewGuid().ToString("N") };
+        }
+
         // Removing any entry with the same Id before appending makes saving an insert-or-replace;
         // newest UpdatedAt comes first.
         var updated = await _preferencesService.UpdateAsync(preferences => preferences with

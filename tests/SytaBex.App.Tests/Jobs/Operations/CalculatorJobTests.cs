@@ -13,7 +13,8 @@ public sealed class CalculatorJobTests
     /// <summary>
     /// CalculatorPage's three view models as App.xaml.cs builds them, driven as the page does:
     /// categories from the synced reference data set the commissions, the calculation is saved to
-    /// the history, and opening it on a new page restores both calculators' results.
+    /// the history, a second save under another name adds an entry, and opening the first on a new
+    /// page restores both calculators' results.
     /// </summary>
     [Fact]
     public async Task CategoryCommissionsApplied_SavedCalculationReopensWithSameResults()
@@ -35,12 +36,16 @@ public sealed class CalculatorJobTests
         wb.ListPrice = 2400;
         Assert.Equal((19.5, 17, 1.5), (wb.CommissionPercent, ozon.CommissionPercent, ozon.AcquiringPercent));
         await history.SaveAsync(ozon.CaptureState(wb.CaptureState(new CalculatorSavedCalculation { Name = "Платье" })));
+        // The page saves again with the opened entry's id: under another name that is a second entry.
+        await history.SaveAsync(new CalculatorSavedCalculation { Id = history.OpenedCalculation!.Id, Name = "Пальто" });
+        Assert.Equal(["Пальто", "Платье"], history.SavedCalculations.Select(entry => entry.Name).Order());
+        Assert.Equal("Пальто", history.OpenedCalculation.Name);
 
         var (wb2, ozon2, history2) = Page(app);
         history2.CalculationApplyRequested += entry => { wb2.ApplyState(entry); ozon2.ApplyState(entry); };
         await history2.LoadAsync();
         Assert.NotEqual(wb.ProfitPerUnit, wb2.ProfitPerUnit);
-        history2.Open(Assert.Single(history2.SavedCalculations));
+        history2.Open(history2.SavedCalculations.Single(entry => entry.Name == "Платье"));
 
         Assert.Equal((wb.ProfitPerUnit, wb.Margin, wb.TotalWithholdings), (wb2.ProfitPerUnit, wb2.Margin, wb2.TotalWithholdings));
         Assert.Equal((ozon.ProfitPerUnit, ozon.Roi), (ozon2.ProfitPerUnit, ozon2.Roi));

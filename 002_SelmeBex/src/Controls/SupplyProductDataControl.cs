@@ -70,7 +70,7 @@ public sealed class SupplyProductDataControl : UserControl
         {
             if (args.PropertyName is nameof(SupplyProductDataViewModel.Status) or nameof(SupplyProductDataViewModel.SelectedSheet) or "") Refresh();
         };
-        viewModel.Sheets.CollectionChanged += (_, _) => sheets.SelectedItem = viewModel.Sheets.FirstOrDefault(tab => tab.IsSelected);
+        viewModel.Sheets.CollectionChanged += (_, _) => Refresh();
         viewModel.NoticeRaised += async (_, notice) =>
         {
             try

@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
 
         // Before the window is shown there is no XamlRoot for a dialog; the prompt then waits.
         if (RootGrid.XamlRoot is not null && _access.TryTakePaymentPrompt())
-            _ = ShowLicenseDialogAsync();
+            _ = ShowLicenseDialogAsync(paymentPrompt: true);
     }
 
     private void UpdateSyncProgress() => SyncProgress.Visibility = _initialStoreSyncProgress.Visibility;
@@ -269,10 +269,13 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task ShowLicenseDialogAsync()
+    private async Task ShowLicenseDialogAsync(bool paymentPrompt = false)
     {
         if (await ShowDialogAsync(_createLicenseDialog()))
             await _access.CheckAsync();
+        // Another dialog is open (the release notes after an update): the prompt waits for the next access update.
+        else if (paymentPrompt)
+            _access.DeferPaymentPrompt();
     }
 
     private async Task ShowUpdateDialogAsync()

@@ -22,17 +22,21 @@ public sealed class DataTableColumnSettingsControl : UserControl
 
     private readonly ObservableCollection<DataTableColumnEditorRow> _rows = [];
     private readonly ObservableCollection<DataTableColumnEditorRow> _visibleRows = [];
-    private readonly List<TableColumnPreset> _userPresets = [];
-    private readonly List<TableColumnPreset> _presets = [];
     private readonly ListView _list = new() { SelectionMode = ListViewSelectionMode.None, MaxHeight = 460 };
     private readonly TextBox _searchBox = new();
     private readonly ComboBox _filterBox = new() { MinWidth = 200 };
     private readonly ComboBox _presetBox = new() { MinWidth = 240, PlaceholderText = "Шаблон столбцов" };
     private readonly TextBox _presetNameBox = new() { PlaceholderText = "Сохранить как шаблон", MinWidth = 240 };
+    private readonly Button _savePresetButton = new() { Content = "Сохранить" };
+    private readonly Button _deletePresetButton = new() { Content = "Удалить" };
+    private readonly Button _copyPresetButton = new() { Content = "Копия" };
+    private readonly Button _renamePresetButton = new() { Content = "Переименовать" };
     private readonly TextBlock _errorText = new() { Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.IndianRed), TextWrapping = TextWrapping.Wrap };
     private readonly Button _resetButton = new();
     private IReadOnlyList<DataTableColumnEditorRow> _defaults = [];
     private TableColumnCatalog? _catalog;
+    private TableColumnPresetEditor? _editor;
+    private IReadOnlyList<ColumnPresetChoice> _choices = [];
 
     public DataTableColumnSettingsControl()
     {
@@ -44,6 +48,12 @@ public sealed class DataTableColumnSettingsControl : UserControl
         _resetButton.Click += (_, _) => ReplaceRows(_defaults);
         _presetBox.SelectionChanged += (_, _) => ApplySelectedPreset();
         _presetNameBox.TextChanged += (_, _) => PresetStateChanged?.Invoke(this, EventArgs.Empty);
+        _savePresetButton.Click += (_, _) => SaveSelectedPreset();
+        _deletePresetButton.Click += (_, _) => DeleteSelectedPreset();
+        _copyPresetButton.Click += (_, _) => _presetNameBox.Text = _editor?.SuggestCopyName() ?? "";
+        _renamePresetButton.Click += (_, _) => RenameSelectedPreset();
+        ToolTipService.SetToolTip(_copyPresetButton, "Предложить название копии выбранного шаблона");
+        ToolTipService.SetToolTip(_renamePresetButton, "Переименовать выбранный шаблон в название из поля");
     }
 
     public event EventHandler? PresetStateChanged;
@@ -56,7 +66,7 @@ public sealed class DataTableColumnSettingsControl : UserControl
 
     public Visibility FilterVisibility { get; private set; } = Visibility.Collapsed;
 
-    public string SelectedPresetId { get; private set; } = "";
+    public string SelectedPresetId => _editor?.SelectedId ?? "";
 
     /// <summary>A typed preset name turns «apply» into «save the preset and apply».</summary>
     public string ApplyButtonText => _presetNameBox.Text.Trim().Length > 0 ? "Сохранить шаблон и применить" : "Применить";
@@ -79,11 +89,10 @@ public sealed class DataTableColumnSettingsControl : UserControl
         ResetCaption = resetCaption;
         _defaults = (defaults ?? rows).Select(row => row.Copy()).ToArray();
         _catalog = presetCatalog;
-        _userPresets.Clear();
-        _userPresets.AddRange(userPresets ?? []);
-        _presets.Clear();
-        _presets.AddRange((builtInPresets ?? []).Concat(_userPresets));
-        SelectedPresetId = activePresetId;
+        // The row dialog passes no catalog and so gets no presets.
+        _editor = presetCatalog is null ? null : new TableColumnPresetEditor(presetCatalog,
+            TableColumnPresetMapper.Snapshot(rows), TableColumnPresetMapper.Snapshot(_defaults),
+            userPresets ?? [], builtInPresets ?? [], activePresetId);
 
         _searchBox.PlaceholderText = searchPlaceholder;
         FilterVisibility = filterOptions is { Count: > 0 } ? Visibility.Visible : Visibility.Collapsed;
@@ -91,11 +100,8 @@ public sealed class DataTableColumnSettingsControl : UserControl
         _filterBox.SelectedIndex = filterOptions is { Count: > 0 } ? 0 : -1;
         _filterBox.Visibility = FilterVisibility;
         _resetButton.Content = resetCaption;
-        _presetBox.ItemsSource = _presets.Select(preset => preset.Name).ToArray();
-        _presetBox.SelectedIndex = _presets.FindIndex(preset => preset.Id == activePresetId);
-        var presetVisibility = presetCatalog is null ? Visibility.Collapsed : Visibility.Visible;
-        _presetBox.Visibility = presetVisibility;
-        _presetNameBox.Visibility = presetVisibility;
+        ShowPresets();
+        var presetVisibility = _editor is null ? Visibility.Collapsed : Visibility.Visible;
 
         _rows.Clear();
         foreach (var row in rows)
@@ -112,7 +118,8 @@ public sealed class DataTableColumnSettingsControl : UserControl
             MinWidth = 560,
             Children =
             {
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _presetBox, _presetNameBox } },
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Visibility = presetVisibility, Children = { _presetBox, _savePresetButton, _deletePresetButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Visibility = presetVisibility, Children = { _presetNameBox, _copyPresetButton, _renamePresetButton } },
                 new TextBlock { Text = listCaption, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold },
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _searchBox, _filterBox, _resetButton } },
                 _list,
@@ -123,7 +130,7 @@ public sealed class DataTableColumnSettingsControl : UserControl
 
     public IReadOnlyList<DataTableColumnEditorRow> GetRows() => _rows.ToArray();
 
-    public IReadOnlyList<TableColumnPreset> GetUserPresets() => _userPresets.ToArray();
+    public IReadOnlyList<TableColumnPreset> GetUserPresets() => _editor?.GetUserPresets() ?? [];
 
     /// <summary>
     /// A typed preset name is saved as a new preset of the current rows; an invalid name keeps the
@@ -132,67 +139,85 @@ public sealed class DataTableColumnSettingsControl : UserControl
     public bool TryValidateWithInlineErrors()
     {
         _errorText.Text = "";
-        var name = _presetNameBox.Text.Trim();
-        if (name.Length == 0)
+        if (_editor is null || _presetNameBox.Text.Trim().Length == 0)
             return true;
 
-        var preset = new TableColumnPreset
+        _editor.SetColumns(TableColumnPresetMapper.Snapshot(_rows));
+        if (!_editor.TryCreate(_presetNameBox.Text, false, out var error))
         {
-            Id = Guid.NewGuid().ToString(),
-            Name = name,
-            Columns = _rows.Select((row, order) => new TableColumnLayout
-            {
-                Key = row.Key, Order = order, IsVisible = row.IsVisible, IsFrozen = row.IsFrozen, Width = row.Width,
-            }).ToArray(),
-        };
-        try
-        {
-            var validated = TableColumnPresetPolicy.Validate([.. _userPresets, preset]);
-            _userPresets.Clear();
-            _userPresets.AddRange(validated);
-            SelectedPresetId = preset.Id;
-            _presetNameBox.Text = "";
-            return true;
-        }
-        catch (ArgumentException error)
-        {
-            _errorText.Text = error.Message;
+            _errorText.Text = error;
             return false;
         }
+        _presetNameBox.Text = "";
+        return true;
     }
 
     private void ApplySelectedPreset()
     {
-        if (_presetBox.SelectedIndex < 0 || _presetBox.SelectedIndex >= _presets.Count)
+        if (_editor is null || _catalog is null || _presetBox.SelectedIndex < 0 || _presetBox.SelectedIndex >= _choices.Count)
             return;
-        var preset = _presets[_presetBox.SelectedIndex];
-        if (preset.Id == SelectedPresetId && _catalog is not null && TableColumnPresetPolicy.Matches(_catalog, CurrentLayout(), preset.Columns))
+        var id = _choices[_presetBox.SelectedIndex].Id;
+        // Relisting the presets reselects the editor's own choice, which changes nothing.
+        if (id == _editor.SelectedId)
             return;
 
-        // Preset columns come first in the preset's order; columns it does not name follow hidden.
-        var byKey = preset.Columns.ToDictionary(column => column.Key, StringComparer.Ordinal);
-        var ordered = _rows
-            .OrderBy(row => byKey.TryGetValue(row.Key, out var column) ? column.Order : int.MaxValue)
-            .ToArray();
-        foreach (var row in ordered)
-        {
-            var known = byKey.TryGetValue(row.Key, out var column);
-            row.IsVisible = known && column!.IsVisible;
-            row.IsFrozen = known && column!.IsFrozen == true;
-            if (known) row.Width = column!.Width;
-        }
-        _rows.Clear();
-        foreach (var row in ordered) _rows.Add(row);
-        SelectedPresetId = preset.Id;
-        RebuildVisibleRows();
+        // Picking a preset replaces the columns on screen, as the toolbar's preset menu does.
+        _editor.TrySelect(id, discardChanges: true);
+        var preset = new TableColumnPreset { Id = id, Name = _editor.SelectedName, Columns = _editor.Columns };
+        ReplaceRows(TableColumnPresetMapper.Apply(_rows, preset, _catalog));
+        _errorText.Text = "";
+        UpdatePresetButtons();
         PresetStateChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    private IReadOnlyList<TableColumnLayout> CurrentLayout() =>
-        _rows.Select((row, order) => new TableColumnLayout
+    private void SaveSelectedPreset()
+    {
+        if (_editor is null) return;
+        _editor.SetColumns(TableColumnPresetMapper.Snapshot(_rows));
+        _editor.SaveSelected();
+        _errorText.Text = "";
+        ShowPresets();
+    }
+
+    private void RenameSelectedPreset()
+    {
+        if (_editor is null) return;
+        if (!_editor.TryRename(_presetNameBox.Text, out var error))
         {
-            Key = row.Key, Order = order, IsVisible = row.IsVisible, IsFrozen = row.IsFrozen, Width = row.Width,
-        }).ToArray();
+            _errorText.Text = error;
+            return;
+        }
+        _errorText.Text = "";
+        _presetNameBox.Text = "";
+        ShowPresets();
+    }
+
+    private void DeleteSelectedPreset()
+    {
+        if (_editor is null) return;
+        // The columns on screen stay and become the «current setting».
+        _editor.SetColumns(TableColumnPresetMapper.Snapshot(_rows));
+        _editor.DeleteSelected();
+        _errorText.Text = "";
+        ShowPresets();
+    }
+
+    private void ShowPresets()
+    {
+        if (_editor is null) return;
+        _choices = _editor.Choices;
+        _presetBox.ItemsSource = _choices.Select(choice => choice.Name).ToArray();
+        _presetBox.SelectedIndex = _choices.Select(choice => choice.Id).ToList().IndexOf(_editor.SelectedId);
+        UpdatePresetButtons();
+    }
+
+    private void UpdatePresetButtons()
+    {
+        var canEdit = _editor?.CanEditSelected == true;
+        _savePresetButton.IsEnabled = canEdit;
+        _deletePresetButton.IsEnabled = canEdit;
+        _renamePresetButton.IsEnabled = canEdit;
+    }
 
     private void ReplaceRows(IEnumerable<DataTableColumnEditorRow> source)
     {

@@ -47,6 +47,9 @@ namespace SelmeBex.Pages
                 case 7:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ExportInsightsButton_Click;
                     break;
+                case 8:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ToggleSwitch>(target).Toggled += this.HeatmapSwitch_Toggled;
+                    break;
                 default:
                     break;
             }

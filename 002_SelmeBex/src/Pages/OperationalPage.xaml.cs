@@ -19,7 +19,9 @@ public sealed partial class OperationalPage : Page
         OperationalTable.Model = viewModel.OperationalTable;
         OperationalTable.Host = viewModel;
         OperationalTable.PeriodChanged += OperationalTable_PeriodChanged;
+        RegisterCellTemplates();
         Loaded += Page_Loaded;
+        ActualThemeChanged += (_, _) => ViewModel.ApplyHeatmapPalette(this);
     }
 
     public OperationalViewModel ViewModel { get; }
@@ -27,6 +29,7 @@ public sealed partial class OperationalPage : Page
 
     private async void Page_Loaded(object sender, RoutedEventArgs e)
     {
+        ViewModel.ApplyHeatmapPalette(this);
         await ViewModel.InitializeAsync();
         await Insights.InitializeAsync();
         Insights.RefreshFromSources();
@@ -39,6 +42,9 @@ public sealed partial class OperationalPage : Page
     private void CancelButton_Click(object sender, RoutedEventArgs e) => ViewModel.Cancel();
 
     private void ExpandAllButton_Click(object sender, RoutedEventArgs e) => ViewModel.ToggleExpandAll();
+
+    private async void HeatmapSwitch_Toggled(object sender, RoutedEventArgs e)
+        => await ViewModel.SetOperationalHeatmapEnabledAsync(((ToggleSwitch)sender).IsOn);
 
     private async void ExportInsightsButton_Click(object sender, RoutedEventArgs e) => await Insights.ExportAsync();
 }

@@ -1,6 +1,8 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
 using SelmeBex.Controls.DataTable;
+using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.ViewModels;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
@@ -13,6 +15,23 @@ namespace SelmeBex.Controls;
 /// </summary>
 public sealed class SupplyProductDataControl : UserControl
 {
+    // Cells of the sheet table, by the template key SupplyProductDataTableColumns gives each field.
+    private const string ProductCellXaml =
+        "<StackPanel><TextBlock Text=\"{Binding Row.DisplayName}\" TextTrimming=\"CharacterEllipsis\"/>" +
+        "<TextBlock Text=\"{Binding Row.ArticleText}\"/><TextBlock Text=\"{Binding Row.SizeText}\"/></StackPanel>";
+
+    private const string PhotoCellXaml =
+        "<Image Height=\"40\" Source=\"{Binding Row.PhotoUrl, Converter={StaticResource ProductPhotoImageSourceConverter}}\"/>";
+
+    private const string ReadOnlyCellXaml = "<TextBlock Text=\"{Binding DisplayText}\" VerticalAlignment=\"Center\"/>";
+
+    private const string TextCellXaml =
+        "<TextBox Text=\"{Binding Value, Mode=TwoWay}\" PlaceholderText=\"{Binding Placeholder}\"/>";
+
+    private const string FlagCellXaml =
+        "<CheckBox IsChecked=\"{Binding IsChecked, Mode=TwoWay}\" IsEnabled=\"{Binding IsFlagEditable}\" " +
+        "ToolTipService.ToolTip=\"{Binding FlagToolTip}\" Content=\"{Binding FlagText}\"/>";
+
     private readonly TextBlock _status = new() { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
 
     public SupplyProductDataControl(SupplyProductDataViewModel viewModel)
@@ -57,6 +76,15 @@ public sealed class SupplyProductDataControl : UserControl
         };
         var addColumn = new Button { Content = "Добавить столбец", Flyout = columns };
         var table = new DataTableView { Model = viewModel.Table, Host = viewModel.TableSection, ShowSearch = true };
+        table.CellTemplates = new ResourceDictionary
+        {
+            [SupplyProductDataTableColumns.ProductTemplate] = CellTemplate(ProductCellXaml),
+            [SupplyProductDataTableColumns.PhotoTemplate] = CellTemplate(PhotoCellXaml),
+            [SupplyProductDataTableColumns.ReadOnlyTemplate] = CellTemplate(ReadOnlyCellXaml),
+            [SupplyProductDataTableColumns.TextTemplate] = CellTemplate(TextCellXaml),
+            [SupplyProductDataTableColumns.PriceTemplate] = CellTemplate(TextCellXaml),
+            [SupplyProductDataTableColumns.FlagTemplate] = CellTemplate(FlagCellXaml),
+        };
 
         void Refresh()
         {
@@ -92,6 +120,9 @@ public sealed class SupplyProductDataControl : UserControl
     }
 
     public SupplyProductDataViewModel ViewModel { get; }
+
+    private static DataTemplate CellTemplate(string content) => (DataTemplate)XamlReader.Load(
+        "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Grid Width=\"{Binding Width}\">" + content + "</Grid></DataTemplate>");
 
     private Button Action(string text, Func<Task> action)
     {

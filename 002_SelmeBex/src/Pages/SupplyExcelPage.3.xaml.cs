@@ -209,19 +209,4 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
     private const string CellTemplateXmlns =
         "xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"";
 
-    private static DataTemplate CreateRecommendationCellTemplate() =>
-        LoadCellTemplate(
-            "<TextBlock Text=\"{Binding Row.RecommendationText}\" " +
-            "ToolTipService.ToolTip=\"{Binding Row.RecommendationReason}\"/>");
-
-    /// <summary>
-    /// OneTime binding means the text is read once when the cell is created and does not follow
-    /// later changes.
-    /// </summary>
-    private static DataTemplate CreateInWayFromClientCellTemplate() =>
-        LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayFromClientText, Mode=OneTime}\"/>");
-
-    private static DataTemplate CreateInWayToClientCellTemplate() =>
-        LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayToClientText, Mode=OneTime}\"/>");
-
 }

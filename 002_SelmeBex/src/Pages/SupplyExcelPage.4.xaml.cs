@@ -56,6 +56,15 @@ namespace SelmeBex.Pages
             </DataTemplate>
             """;
 
+        /// <summary>Size quantity cell: number box bound two-way to the quantity typed for one size.</summary>
+        private const string SizeQuantityCellTemplateXaml = """
+            <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
+                <Grid Width="{Binding Width}">
+                    <NumberBox Value="{Binding Row.QuantityToSupplyInput, Mode=TwoWay}" />
+                </Grid>
+            </DataTemplate>
+            """;
+
         /// <summary>
         /// Parsed at run time, so StaticResource BooleanVisibilityConverter is looked up in
         /// application-level resources when loading; if it is missing there, Load throws. The
@@ -74,5 +83,7 @@ namespace SelmeBex.Pages
         /// Group.QuantityToSupplyTotal, so the cell's data context needs Group and Width.
         /// </summary>
         private static DataTemplate CreateQuantityCellTemplate() => (DataTemplate)XamlReader.Load(QuantityCellTemplateXaml);
+
+        private static DataTemplate CreateSizeQuantityCellTemplate() => (DataTemplate)XamlReader.Load(SizeQuantityCellTemplateXaml);
     }
 }

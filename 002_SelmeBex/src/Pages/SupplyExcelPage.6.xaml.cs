@@ -46,4 +46,39 @@ public sealed partial class SupplyExcelPage : Page
     private static readonly DataTemplate StockQuantityCellTemplate = CreateGroupCellTemplate("StockQuantityText");
 
     private static readonly DataTemplate BuyoutRateCellTemplate = CreateGroupCellTemplate("BuyoutRateText", "BuyoutHintText");
+
+    /// <summary>
+    /// Each template is parsed on first use, then reused for the page's lifetime.
+    /// </summary>
+    private DataTemplate _ordersPerDayCellTemplate;
+    private DataTemplate _ordersCountCellTemplate;
+
+    private DataTemplate OrdersPerDayCellTemplate => _ordersPerDayCellTemplate ??= LoadCellTemplate(
+        "<Grid Width=\"{Binding Width}\">" +
+        "<TextBlock Text=\"{Binding Group.OrdersPerDayText}\"/>" +
+        "</Grid>");
+
+    private DataTemplate OrdersCountCellTemplate => _ordersCountCellTemplate ??= LoadCellTemplate(
+        "<Grid Width=\"{Binding Width}\">" +
+        "<TextBlock Text=\"{Binding Group.OrdersCountText}\"/>" +
+        "</Grid>");
+
+    // Size cells of the planning table: texts of the size's row.
+    private static DataTemplate CreateRecommendationCellTemplate() =>
+        LoadCellTemplate(
+            "<TextBlock Text=\"{Binding Row.RecommendationText}\" " +
+            "ToolTipService.ToolTip=\"{Binding Row.RecommendationReason}\"/>");
+
+    /// <summary>
+    /// OneTime binding means the text is read once when the cell is created and does not follow
+    /// later changes.
+    /// </summary>
+    private static DataTemplate CreateInWayFromClientCellTemplate() =>
+        LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayFromClientText, Mode=OneTime}\"/>");
+
+    private static DataTemplate CreateInWayToClientCellTemplate() =>
+        LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayToClientText, Mode=OneTime}\"/>");
+
+    private static DataTemplate CreateSupplyCostCellTemplate() =>
+        LoadCellTemplate("<TextBlock Text=\"{Binding Row.SupplyCostText}\"/>");
 }

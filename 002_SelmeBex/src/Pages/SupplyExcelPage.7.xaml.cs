@@ -10,23 +10,8 @@ namespace SelmeBex.Pages;
 
 public sealed partial class SupplyExcelPage : Page, IDisposable
 {
-    /// <summary>
-    /// Each template is parsed on first use, then reused for the page's lifetime.
-    /// </summary>
     private DataTemplate _buyoutRateCellTemplate;
-    private DataTemplate _ordersPerDayCellTemplate;
-    private DataTemplate _ordersCountCellTemplate;
     private DataTemplate _groupCellTemplate;
-
-    private DataTemplate OrdersPerDayCellTemplate => _ordersPerDayCellTemplate ??= LoadCellTemplate(
-        "<Grid Width=\"{Binding Width}\">" +
-        "<TextBlock Text=\"{Binding Group.OrdersPerDayText}\"/>" +
-        "</Grid>");
-
-    private DataTemplate OrdersCountCellTemplate => _ordersCountCellTemplate ??= LoadCellTemplate(
-        "<Grid Width=\"{Binding Width}\">" +
-        "<TextBlock Text=\"{Binding Group.OrdersCountText}\"/>" +
-        "</Grid>");
 
     private DataTemplate GroupCellTemplate => _groupCellTemplate ??= LoadCellTemplate(
         "<Grid Width=\"{Binding Width}\">" +

@@ -59,11 +59,18 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
         cellTemplates[SupplyTableColumns.DaysOfStockKey] = DaysOfStockCellTemplate;
         cellTemplates[SupplyTableColumns.StockKey] = StockQuantityCellTemplate;
         cellTemplates[SupplyTableColumns.BuyoutKey] = BuyoutRateCellTemplate;
+        cellTemplates[SupplyTableColumns.OrdersKey] = OrdersCountCellTemplate;
+        cellTemplates[SupplyTableColumns.OrdersPerDayKey] = OrdersPerDayCellTemplate;
         cellTemplates[SupplyTableColumns.SelectKey + "_size"] = CreateSelectionCellTemplate();
         cellTemplates[SupplyTableColumns.ProductKey + "_size"] = CreateSizeCellTemplate();
         cellTemplates[SupplyTableColumns.DaysOfStockKey + "_size"] = CreateDaysOfStockCellTemplate();
         cellTemplates[SupplyTableColumns.StockKey + "_size"] = CreateStockQuantityCellTemplate();
         cellTemplates[SupplyTableColumns.BuyoutKey + "_size"] = CreateBuyoutRateCellTemplate();
+        cellTemplates[SupplyTableColumns.QuantityKey + "_size"] = CreateSizeQuantityCellTemplate();
+        cellTemplates[SupplyTableColumns.SupplyCostKey + "_size"] = CreateSupplyCostCellTemplate();
+        cellTemplates[SupplyTableColumns.RecommendationKey + "_size"] = CreateRecommendationCellTemplate();
+        cellTemplates[SupplyTableColumns.InWayFromClientKey + "_size"] = CreateInWayFromClientCellTemplate();
+        cellTemplates[SupplyTableColumns.InWayToClientKey + "_size"] = CreateInWayToClientCellTemplate();
         OutsideClickCommit.Attach(this);
         ProductsTable.Host = viewModel;
         viewModel.StoreFilterChanged += ViewModel_StoreFilterChanged;

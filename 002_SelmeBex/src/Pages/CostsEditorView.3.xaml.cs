@@ -25,21 +25,23 @@ public sealed partial class CostsEditorView : UserControl
         LoadCellTemplate(
             "<Grid Width=\"{Binding Width}\" />");
 
-    //* Ячейка с затратами на фулфилмент по баркоду.
-    internal static DataTemplate CreateFulfillmentCostCellTemplate() =>
+    //* Ячейка с затратами на фулфилмент по баркоду или по товару поставки (row = "SupplyGood").
+    //* У товара поставки нет IsFulfillmentEditable: поле остаётся доступным.
+    internal static DataTemplate CreateFulfillmentCostCellTemplate(string row = "BarcodeCost") =>
         LoadCellTemplate(
             "<Grid Width=\"{Binding Width}\">" +
-            "<NumberBox IsEnabled=\"{Binding BarcodeCost.IsFulfillmentEditable}\" " +
-            "Value=\"{Binding BarcodeCost.FulfillmentCost, Mode=TwoWay}\" />" +
+            $"<NumberBox IsEnabled=\"{{Binding {row}.IsFulfillmentEditable}}\" " +
+            $"Value=\"{{Binding {row}.FulfillmentCost, Mode=TwoWay}}\" />" +
             "</Grid>");
 
-    //* Ячейка с себестоимостью единицы товара по баркоду.
-    internal static DataTemplate CreateUnitCostCellTemplate() =>
+    //* Ячейка с себестоимостью единицы товара по баркоду или по товару поставки (row = "SupplyGood").
+    //* У товара поставки нет IsEditable и подсказки: поле доступно и без подсказки.
+    internal static DataTemplate CreateUnitCostCellTemplate(string row = "BarcodeCost") =>
         LoadCellTemplate(
             "<Grid Width=\"{Binding Width}\">" +
-            "<NumberBox IsEnabled=\"{Binding BarcodeCost.IsEditable}\" " +
-            "ToolTipService.ToolTip=\"{Binding BarcodeCost.UnitCostTooltip}\" " +
-            "Value=\"{Binding BarcodeCost.UnitCost, Mode=TwoWay}\" />" +
+            $"<NumberBox IsEnabled=\"{{Binding {row}.IsEditable}}\" " +
+            $"ToolTipService.ToolTip=\"{{Binding {row}.UnitCostTooltip}}\" " +
+            $"Value=\"{{Binding {row}.UnitCost, Mode=TwoWay}}\" />" +
             "</Grid>");
 
     /// <summary>

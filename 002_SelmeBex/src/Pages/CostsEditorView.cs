@@ -45,6 +45,30 @@ public sealed partial class CostsEditorView : UserControl
         "  </Grid>" +
         "</DataTemplate>";
 
+    // Month cell: a combo box over the twelve months, writing the zero-based index back.
+    private const string MonthCellXaml =
+        "<DataTemplate " + TemplateNamespaces + ">" +
+        "  <Grid Width=\"{Binding Width}\">" +
+        "    <ComboBox SelectedIndex=\"{Binding Expense.MonthIndex, Mode=TwoWay}\">" +
+        "      <ComboBoxItem Content=\"Январь\"/><ComboBoxItem Content=\"Февраль\"/>" +
+        "      <ComboBoxItem Content=\"Март\"/><ComboBoxItem Content=\"Апрель\"/>" +
+        "      <ComboBoxItem Content=\"Май\"/><ComboBoxItem Content=\"Июнь\"/>" +
+        "      <ComboBoxItem Content=\"Июль\"/><ComboBoxItem Content=\"Август\"/>" +
+        "      <ComboBoxItem Content=\"Сентябрь\"/><ComboBoxItem Content=\"Октябрь\"/>" +
+        "      <ComboBoxItem Content=\"Ноябрь\"/><ComboBoxItem Content=\"Декабрь\"/>" +
+        "    </ComboBox>" +
+        "  </Grid>" +
+        "</DataTemplate>";
+
+    // Self-buyout units cell: a number box, enabled only for a self-buyout expense.
+    private const string SelfBuyoutUnitsCellXaml =
+        "<DataTemplate " + TemplateNamespaces + ">" +
+        "  <Grid Width=\"{Binding Width}\">" +
+        "    <NumberBox Value=\"{Binding Expense.SelfBuyoutUnits, Mode=TwoWay}\"" +
+        "               IsEnabled=\"{Binding Expense.IsSelfBuyout}\"/>" +
+        "  </Grid>" +
+        "</DataTemplate>";
+
     /// <summary>
     /// Each read parses the markup again and returns a new template, so cache the result if it is
     /// read per cell.
@@ -54,6 +78,10 @@ public sealed partial class CostsEditorView : UserControl
     internal static DataTemplate StoresCellTemplate => LoadTemplate(StoresCellXaml);
 
     internal static DataTemplate CategoryCellTemplate => LoadTemplate(CategoryCellXaml);
+
+    internal static DataTemplate MonthCellTemplate => LoadTemplate(MonthCellXaml);
+
+    internal static DataTemplate SelfBuyoutUnitsCellTemplate => LoadTemplate(SelfBuyoutUnitsCellXaml);
 
     private static DataTemplate LoadTemplate(string xaml)
     {

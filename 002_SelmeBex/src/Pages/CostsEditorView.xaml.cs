@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using System;
@@ -41,6 +42,23 @@ public sealed partial class CostsEditorView : UserControl
         cellTemplates[CostsTableColumns.BarcodeFulfillmentKey] = CreateFulfillmentCostCellTemplate();
         cellTemplates[CostsTableColumns.ExpenseAmountKey] = AmountCellTemplate;
         cellTemplates[CostsTableColumns.ExpenseCategoryKey] = CategoryCellTemplate;
+        cellTemplates[CostsTableColumns.ExpenseMonthKey] = MonthCellTemplate;
+        cellTemplates[CostsTableColumns.ExpenseSelfBuyoutUnitsKey] = SelfBuyoutUnitsCellTemplate;
+        cellTemplates[CostsTableColumns.SupplyUnitCostKey] = CreateUnitCostCellTemplate("SupplyGood");
+        cellTemplates[CostsTableColumns.SupplyFulfillmentKey] = CreateFulfillmentCostCellTemplate("SupplyGood");
+        // XamlReader templates find StaticResource keys only among the application's resources, so
+        // the converter that builds the supply goods' cells from the factories is put there.
+        Application.Current.Resources[CellConverterKey] = new CellConverter(this);
+        foreach (var key in new[]
+                 {
+                     CostsTableColumns.SupplyProductKey, CostsTableColumns.SupplySizeKey,
+                     CostsTableColumns.SupplyBarcodeKey, CostsTableColumns.SupplyQuantityKey
+                 })
+        {
+            cellTemplates[key] = XamlReader.Load(
+                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
+                $"<ContentPresenter Content=\"{{Binding Converter={{StaticResource {CellConverterKey}}}}}\" /></DataTemplate>");
+        }
         ExpenseStoresList.ItemTemplate = CreateStoreOptionTemplate();
         ExpenseArticlesList.ItemTemplate = CreateArticleOptionTemplate();
         _saveToastTimer.Tick += SaveToastTimer_Tick;

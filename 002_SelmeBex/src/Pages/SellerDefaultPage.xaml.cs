@@ -2,6 +2,7 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
+using SelmeBex.Domain.Profitability;
 using SelmeBex.Services;
 using SelmeBex.ViewModels.DataTable;
 
@@ -10,6 +11,20 @@ namespace SelmeBex.Pages;
 public sealed partial class CostsEditorView : UserControl
 {
     private const string ProductPhotoConverterKey = "ProductPhotoImageSourceConverter";
+
+    private const string CellConverterKey = "CostsEditorViewCellConverter";
+
+    /// <summary>
+    /// Builds the cells of an opened supply's goods that the factories below make from the cell.
+    /// </summary>
+    private Grid? CreateCell(CostsTableCell cell) => cell.TemplateKey switch
+    {
+        CostsTableColumns.SupplyProductKey => CreateProductCell(cell),
+        CostsTableColumns.SupplySizeKey => CreateSizeCell(cell),
+        CostsTableColumns.SupplyBarcodeKey => CreateBarcodeCell(cell),
+        CostsTableColumns.SupplyQuantityKey => CreateQuantityCell(cell),
+        _ => null
+    };
 
     private Grid CreateQuantityCell(CostsTableCell cell)
     {
@@ -87,6 +102,18 @@ public sealed partial class CostsEditorView : UserControl
             Path = new PropertyPath(path),
             Mode = mode
         };
+    }
+
+    /// <summary>
+    /// Gets the cell itself (a binding without a path) and returns the element built for it.
+    /// </summary>
+    private sealed partial class CellConverter(CostsEditorView view) : IValueConverter
+    {
+        public object? Convert(object value, Type targetType, object parameter, string language)
+            => value is CostsTableCell cell ? view.CreateCell(cell) : null;
+
+        public object ConvertBack(object value, Type targetType, object parameter, string language)
+            => throw new NotSupportedException();
     }
 
     private IValueConverter FindConverter(string key)

@@ -85,6 +85,7 @@ public sealed class AutoAdsViewModel : IDisposable, INotifyPropertyChanged, IDat
         // them to fill ChangeText.
         RefreshAnalyticsPreviousValues();
         RefreshAnalyticsRows();
+        RefreshAnalyticsChart();
     }
 
     private void RefreshAnalyticsPreviousValues()

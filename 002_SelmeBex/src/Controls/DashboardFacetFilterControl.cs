@@ -28,13 +28,22 @@ public sealed class DashboardFacetFilterControl : UserControl
     {
         _options.ItemTemplate = (DataTemplate)XamlReader.Load(OptionTemplate);
         var reset = new Button { Content = "Сбросить" };
-        reset.Click += (_, _) => Facet?.Clear();
-        _button.Flyout = new Flyout
+        reset.Click += (_, _) =>
+        {
+            Facet?.Clear();
+            ApplyFilters();
+        };
+        var flyout = new Flyout
         {
             Content = new StackPanel { Spacing = 8, MinWidth = 280, Children = { _search, _options, reset } },
         };
+        // Ticking an option only picks it; the dashboard is filtered once the checklist closes.
+        flyout.Closed += (_, _) => ApplyFilters();
+        _button.Flyout = flyout;
         Content = _button;
     }
+
+    private void ApplyFilters() => (DataContext as MarketplaceComparisonViewModel)?.ApplyDashboardFacetFilters();
 
     public DashboardFacetFilter? Facet
     {

@@ -19,6 +19,9 @@ public sealed class DashboardTrendMetricPickerControl : UserControl
             _metrics.Children.OfType<CheckBox>().Where(box => box.IsChecked == true).Select(box => (string)box.Tag));
         Content = new StackPanel { Spacing = 8, Children = { new ScrollViewer { Content = _metrics, MaxHeight = 360 }, apply } };
         DataContextChanged += (_, _) => Rebuild();
+        // The saved selection is read when the page loads, after the DataContext is set, so the
+        // boxes are ticked again each time the picker is shown.
+        Loaded += (_, _) => Rebuild();
     }
 
     private void Rebuild()

@@ -3,6 +3,13 @@ namespace SelmeBex.Pages
 {
     partial class BusinessDashboardPage : global::Microsoft.UI.Xaml.Controls.Page, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
+        private global::Microsoft.UI.Xaml.Controls.Flyout MetricSettingsFlyout;
+        private global::SelmeBex.Controls.DashboardWidgetSettingsControl MetricSettings;
+        private global::SelmeBex.Controls.DashboardTrendMetricPickerControl TrendMetricPicker;
+        private global::SelmeBex.Controls.DashboardMetricTrendChartControl TrendChart;
+        private global::Microsoft.UI.Xaml.Controls.Flyout SummaryColumnsFlyout;
+        private global::SelmeBex.Controls.DashboardWidgetSettingsControl SummaryColumnSettings;
+
         private bool _contentLoaded;
 
         /// <summary>
@@ -35,6 +42,35 @@ namespace SelmeBex.Pages
                     break;
                 case 5:
                     global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ExportButton_Click;
+                    break;
+                case 6:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.ResetFiltersButton_Click;
+                    break;
+                case 7: // MetricSettingsFlyout
+                    this.MetricSettingsFlyout = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Flyout>(target);
+                    this.MetricSettingsFlyout.Opening += this.MetricSettingsFlyout_Opening;
+                    break;
+                case 8: // MetricSettings
+                    this.MetricSettings = global::WinRT.CastExtensions.As<global::SelmeBex.Controls.DashboardWidgetSettingsControl>(target);
+                    break;
+                case 9:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.SaveMetricLayoutButton_Click;
+                    break;
+                case 10: // TrendMetricPicker
+                    this.TrendMetricPicker = global::WinRT.CastExtensions.As<global::SelmeBex.Controls.DashboardTrendMetricPickerControl>(target);
+                    break;
+                case 11: // TrendChart
+                    this.TrendChart = global::WinRT.CastExtensions.As<global::SelmeBex.Controls.DashboardMetricTrendChartControl>(target);
+                    break;
+                case 12: // SummaryColumnsFlyout
+                    this.SummaryColumnsFlyout = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Flyout>(target);
+                    this.SummaryColumnsFlyout.Opening += this.SummaryColumnsFlyout_Opening;
+                    break;
+                case 13: // SummaryColumnSettings
+                    this.SummaryColumnSettings = global::WinRT.CastExtensions.As<global::SelmeBex.Controls.DashboardWidgetSettingsControl>(target);
+                    break;
+                case 14:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.SaveSummaryColumnsButton_Click;
                     break;
                 default:
                     break;

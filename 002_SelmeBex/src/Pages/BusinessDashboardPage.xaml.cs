@@ -17,6 +17,9 @@ public sealed partial class BusinessDashboardPage : Page
         ViewModel = viewModel;
         InitializeComponent();
         DataContext = viewModel;
+        // The picker sits in a flyout; it is given the view model itself.
+        TrendMetricPicker.DataContext = viewModel;
+        TrendChart.Configure(viewModel.SalesProfitTrend, viewModel.SalesProfitTrendSeries);
         Loaded += Page_Loaded;
     }
 
@@ -59,4 +62,27 @@ public sealed partial class BusinessDashboardPage : Page
     private async void RefreshButton_Click(object sender, RoutedEventArgs e) => await ViewModel.LoadAsync(forceRefresh: true);
 
     private async void ExportButton_Click(object sender, RoutedEventArgs e) => await ViewModel.ExportDashboardAsync();
+
+    private void ResetFiltersButton_Click(object sender, RoutedEventArgs e) => ViewModel.ResetDashboardFilters();
+
+    private void MetricSettingsFlyout_Opening(object? sender, object e) =>
+        MetricSettings.Configure(ViewModel.GetMetricEditorRows(), ViewModel.GetDefaultMetricEditorRows());
+
+    private async void SaveMetricLayoutButton_Click(object sender, RoutedEventArgs e)
+    {
+        // The save orders cards by Order, while dragging only moves rows in the list.
+        for (var index = 0; index < MetricSettings.Rows.Count; index++)
+            MetricSettings.Rows[index].Order = index;
+        MetricSettingsFlyout.Hide();
+        await ViewModel.SaveMetricLayoutAsync(MetricSettings.Rows);
+    }
+
+    private void SummaryColumnsFlyout_Opening(object? sender, object e) =>
+        SummaryColumnSettings.Configure(ViewModel.GetSummaryColumnEditorRows(), ViewModel.GetDefaultSummaryColumnEditorRows());
+
+    private async void SaveSummaryColumnsButton_Click(object sender, RoutedEventArgs e)
+    {
+        SummaryColumnsFlyout.Hide();
+        await ViewModel.SaveSummaryColumnLayoutAsync(SummaryColumnSettings.Rows);
+    }
 }

@@ -220,7 +220,7 @@ public sealed partial class MarketplaceComparisonViewModel :
     private int _summaryGroupingIndex;
     private double _summaryTableWidth = 360;
     private readonly HashSet<string> _expandedSummaryRowKeys = new(StringComparer.Ordinal);
-    private const double SummaryToggleColumnWidth = 32;
+    public const double SummaryToggleColumnWidth = 32;
     private readonly SupplyWorkbookService _dashboardWorkbookService;
     private DashboardCustomizationState? _dashboardEditBackup;
     private InsightsData? _dashboardInsightsEditBackup;

@@ -8,6 +8,8 @@ namespace SelmeBex.Pages
         private global::Microsoft.UI.Xaml.Controls.Border WildberriesMarketplaceBadge;
         private global::Microsoft.UI.Xaml.Controls.Border ActiveStatusBadge;
         private global::Microsoft.UI.Xaml.Controls.Border PausedStatusBadge;
+        private global::Microsoft.UI.Xaml.Controls.ListView CampaignProductsList;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock SettingsStatusText;
 
         private bool _contentLoaded;
 
@@ -46,6 +48,21 @@ namespace SelmeBex.Pages
                     break;
                 case 6: // PausedStatusBadge
                     this.PausedStatusBadge = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Border>(target);
+                    break;
+                case 7: // CampaignProductsList
+                    this.CampaignProductsList = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ListView>(target);
+                    break;
+                case 8:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.RemoveProductButton_Click;
+                    break;
+                case 9:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.AddProductButton_Click;
+                    break;
+                case 10:
+                    global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target).Click += this.SaveSettingsButton_Click;
+                    break;
+                case 11: // SettingsStatusText
+                    this.SettingsStatusText = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.TextBlock>(target);
                     break;
                 default:
                     break;

@@ -44,4 +44,36 @@ public sealed partial class WbAdvertisingCampaignDetailsPage : Microsoft.UI.Xaml
 
         await _viewModel.SaveCampaignAdvancedRulesAsync(editor.Metrics);
     }
+
+    private void RemoveProductButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (DataContext is WbCampaignSettingsEditor editor && CampaignProductsList.SelectedItem is WbCampaignProductEditorRow row)
+        {
+            editor.RemoveProduct(row.NmId);
+        }
+    }
+
+    private void AddProductButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        (DataContext as WbCampaignSettingsEditor)?.AddSelectedProduct();
+    }
+
+    private async void SaveSettingsButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (_viewModel is null || DataContext is not WbCampaignSettingsEditor editor)
+        {
+            return;
+        }
+
+        try
+        {
+            SettingsStatusText.Text = "";
+            await _viewModel.SaveCampaignSettingsAsync(editor);
+            SettingsStatusText.Text = _viewModel.AnalyticsStatus;
+        }
+        catch (System.Exception exception)
+        {
+            SettingsStatusText.Text = exception.Message;
+        }
+    }
 }

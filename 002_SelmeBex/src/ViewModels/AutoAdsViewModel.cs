@@ -1467,6 +1467,67 @@ public Task ApplyAutomaticSnapshotAsync(WbApiRefreshSnapshot snapshot)
         finally { IsAutomationBusy = false; }
     }
 
+    /// <summary>
+    /// Saves the WB campaign settings with the store's token, then takes the saved campaign into the
+    /// editor and the table.
+    /// </summary>
+    public async Task SaveCampaignSettingsAsync(WbCampaignSettingsEditor editor)
+    {
+        ArgumentNullException.ThrowIfNull(editor);
+        if (!editor.CanSave) return;
+        editor.Commit(await SendCampaignSettingsAsync(_apiClient, _token, editor, CancellationToken.None));
+        ApplyCampaignSettingsUpdate(editor);
+        AnalyticsStatus = $"Настройки кампании {editor.Campaign.Id} сохранены в Wildberries.";
+    }
+
+    /// <summary>
+    /// Sends only what differs from the campaign: the name, the editable placements, the products
+    /// added and removed. Returns the campaign as saved; removed products leave its product bids too,
+    /// or the editor would list them again.
+    /// </summary>
+    public static async Task<PromotionCampaign> SendCampaignSettingsAsync(
+        WbApiClient apiClient, string token, WbCampaignSettingsEditor editor, CancellationToken cancellationToken)
+    {
+        var campaign = editor.Campaign;
+        var name = editor.CampaignName.Trim();
+        if (name != campaign.Name.Trim())
+            await apiClient.RenamePromotionCampaignAsync(token, campaign.Id, name, cancellationToken);
+        var placementsChanged = editor.CanEditPlacements
+            && (editor.SearchPlacement != editor.OriginalSearchPlacement
+                || editor.RecommendationsPlacement != editor.OriginalRecommendationsPlacement);
+        if (placementsChanged)
+            await apiClient.UpdatePromotionPlacementsAsync(token,
+                [new PromotionCampaignPlacementUpdate { CampaignId = campaign.Id, Search = editor.SearchPlacement, Recommendations = editor.RecommendationsPlacement }],
+                cancellationToken);
+        var products = editor.BuildProductUpdate();
+        if (products.AddNmIds.Count > 0 || products.DeleteNmIds.Count > 0)
+            await apiClient.UpdatePromotionProductsAsync(token, products, cancellationToken);
+        var current = editor.CurrentNmIds;
+        return campaign with
+        {
+            Name = name,
+            SearchPlacementEnabled = placementsChanged ? editor.SearchPlacement : campaign.SearchPlacementEnabled,
+            RecommendationsPlacementEnabled = placementsChanged ? editor.RecommendationsPlacement : campaign.RecommendationsPlacementEnabled,
+            NmIds = current,
+            ProductBids = campaign.ProductBids.Where(bid => current.Contains(bid.NmId)).ToArray(),
+        };
+    }
+
+    /// <summary>
+    /// The campaign's budget for the settings dialog; a failure is shown as the budget status.
+    /// </summary>
+    public async Task LoadCampaignBudgetAsync(WbCampaignSettingsEditor editor)
+    {
+        try
+        {
+            editor.ApplyBudget(await _apiClient.GetPromotionCampaignBudgetAsync(_token, editor.Campaign.Id, CancellationToken.None));
+        }
+        catch (Exception exception)
+        {
+            editor.SetBudgetStatus("Бюджет кампании не загружен: " + exception.Message);
+        }
+    }
+
     public string GetKeywordCleanupConfirmationText(PromotionCampaignProfitRow row)
     {
         var plan = CreateMinusPhrasePlan(row);
@@ -1898,7 +1959,12 @@ public Task ApplyAutomaticSnapshotAsync(WbApiRefreshSnapshot snapshot)
         // Only campaigns whose status is 9 or 11 get an editor. For others the method returns
         // null.
         if (campaign is null || row is null || campaign.Status is not (9 or 11)) return null;
-        _openCampaignEditor = new WbCampaignSettingsEditor(campaign, row);
+        // The products to add are the WB store's cached catalog, as the bulk panel lists them.
+        var catalog = new List<WbCampaignProductOption>();
+        foreach (var product in _catalogService.GetCached(_automationStoreId))
+            if (long.TryParse(product.ProductId, NumberStyles.None, CultureInfo.InvariantCulture, out var nmId) && nmId > 0)
+                catalog.Add(new WbCampaignProductOption(nmId, product.Name));
+        _openCampaignEditor = new WbCampaignSettingsEditor(campaign, row, catalog);
         return _openCampaignEditor;
     }
 

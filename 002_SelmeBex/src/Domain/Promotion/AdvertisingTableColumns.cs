@@ -21,7 +21,7 @@ public static class AdvertisingTableColumns
         // Keys must match Campaigns keys exactly. A misspelled key leaves that column hidden by
         // default without any error.
         var visibleByDefault = new HashSet<string>
-            { "label", "spend", "views", "clicks", "ctr", "orders", "revenue", "drr", "drr_buyout", "max_cpo", "profit", "romi" };
+            { "label", "balance", "spend", "views", "clicks", "ctr", "orders", "revenue", "drr", "drr_buyout", "max_cpo", "profit", "romi" };
         return Catalog(columns, visibleByDefault.Contains);
     }
 
@@ -50,6 +50,8 @@ public static class AdvertisingTableColumns
     /// </summary>
     public static TableColumnCatalog Campaigns { get; } = CampaignColumns(
         ("label", "Кампания", 230),
+        ("status", "Статус", 110),
+        ("balance", "Баланс", 120),
         ("spend", "Расход", 110),
         ("unallocated_spend", "Нераспр. расход", 145),
         ("views", "Показы", 90),

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using System;
@@ -46,18 +45,15 @@ public sealed partial class CostsEditorView : UserControl
         cellTemplates[CostsTableColumns.ExpenseSelfBuyoutUnitsKey] = SelfBuyoutUnitsCellTemplate;
         cellTemplates[CostsTableColumns.SupplyUnitCostKey] = CreateUnitCostCellTemplate("SupplyGood");
         cellTemplates[CostsTableColumns.SupplyFulfillmentKey] = CreateFulfillmentCostCellTemplate("SupplyGood");
-        // XamlReader templates find StaticResource keys only among the application's resources, so
-        // the converter that builds the supply goods' cells from the factories is put there.
-        Application.Current.Resources[CellConverterKey] = new CellConverter(this);
+        // The supply goods' cells are built by the factories in SellerDefaultPage.xaml.cs.
+        var supplyGoodTemplate = DataTableCellElementConverter.CreateTemplate(CellConverterKey, (cell, _) => CreateCell((CostsTableCell)cell));
         foreach (var key in new[]
                  {
                      CostsTableColumns.SupplyProductKey, CostsTableColumns.SupplySizeKey,
                      CostsTableColumns.SupplyBarcodeKey, CostsTableColumns.SupplyQuantityKey
                  })
         {
-            cellTemplates[key] = XamlReader.Load(
-                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
-                $"<ContentPresenter Content=\"{{Binding Converter={{StaticResource {CellConverterKey}}}}}\" /></DataTemplate>");
+            cellTemplates[key] = supplyGoodTemplate;
         }
         ExpenseStoresList.ItemTemplate = CreateStoreOptionTemplate();
         ExpenseArticlesList.ItemTemplate = CreateArticleOptionTemplate();

@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Markup;
+using SelmeBex.Controls.DataTable;
 using Microsoft.UI.Xaml.Media;
 using SelmeBex.Controls.Operational;
 using SelmeBex.ViewModels.DataTable;
@@ -19,21 +19,18 @@ public sealed partial class OperationalPage
     /// </summary>
     private void RegisterCellTemplates()
     {
-        // XamlReader templates find StaticResource keys only among the application's resources.
-        Application.Current.Resources[CellConverterKey] = new CellConverter(this);
+        // The parameter "frozen" marks the table's default template for the frozen columns.
+        FrameworkElement Create(DataTableCell cell, string? parameter) => CreateCell((OperationalTableCell)cell, parameter == "frozen");
+        var cellTemplate = DataTableCellElementConverter.CreateTemplate(CellConverterKey, Create);
         var cellTemplates = OperationalTable.CellTemplates ??= new ResourceDictionary();
         foreach (var key in new[] { "operational_product", "operational_comment", "operational_summary", "operational_component_name" })
         {
-            cellTemplates[key] = LoadCellTemplate("");
+            cellTemplates[key] = cellTemplate;
         }
 
-        OperationalTable.FrozenCellTemplate = LoadCellTemplate(", ConverterParameter=frozen");
-        OperationalTable.CellTemplate = LoadCellTemplate("");
+        OperationalTable.FrozenCellTemplate = DataTableCellElementConverter.CreateTemplate(CellConverterKey, Create, "frozen");
+        OperationalTable.CellTemplate = cellTemplate;
     }
-
-    private static DataTemplate LoadCellTemplate(string parameter) => (DataTemplate)XamlReader.Load(
-        "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
-        $"<ContentPresenter Content=\"{{Binding Converter={{StaticResource {CellConverterKey}}}{parameter}}}\" /></DataTemplate>");
 
     /// <summary>
     /// Ячейка без ключа в закреплённой части — название показателя с пояснением, в прокручиваемой —
@@ -207,22 +204,4 @@ public sealed partial class OperationalPage
     /// The path resolves against the cell, the DataContext the converter gives the built element.
     /// </summary>
     private static Binding CreateBinding(string path) => new() { Path = new PropertyPath(path), Mode = BindingMode.OneWay };
-
-    /// <summary>
-    /// Gets the cell itself (a binding without a path) and returns the element built for it; the
-    /// parameter "frozen" marks the table's default template for the frozen columns.
-    /// </summary>
-    private sealed partial class CellConverter(OperationalPage page) : IValueConverter
-    {
-        public object? Convert(object value, Type targetType, object parameter, string language)
-        {
-            if (value is not OperationalTableCell cell) return null;
-            var element = page.CreateCell(cell, parameter as string == "frozen");
-            element.DataContext = cell;
-            return element;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-            => throw new NotSupportedException();
-    }
 }

@@ -2,7 +2,7 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Markup;
+using SelmeBex.Controls.DataTable;
 using SelmeBex.ViewModels;
 using SelmeBex.ViewModels.DataTable;
 
@@ -17,15 +17,12 @@ public sealed partial class PricePromotionPage : Page
     {
         ViewModel = viewModel;
         InitializeComponent();
-        // XamlReader templates find StaticResource keys only among the application's resources, so
-        // the converter that builds the cells from the factories below is put there.
-        Application.Current.Resources[CellConverterKey] = new CellConverter(this);
+        // The cells are built by the factories below.
+        var cellTemplate = DataTableCellElementConverter.CreateTemplate(CellConverterKey, (cell, _) => CreateCell((PriceMonitoringCell)cell));
         var cellTemplates = PriceTable.CellTemplates ??= new ResourceDictionary();
         foreach (var key in new[] { "price_product", "price_current", "price_discount", "size_product", "size_current", "size_discount" })
         {
-            cellTemplates[key] = XamlReader.Load(
-                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
-                $"<ContentPresenter Content=\"{{Binding Converter={{StaticResource {CellConverterKey}}}}}\" /></DataTemplate>");
+            cellTemplates[key] = cellTemplate;
         }
 
         PriceTable.Host = viewModel;
@@ -253,22 +250,6 @@ public sealed partial class PricePromotionPage : Page
             Mode = mode,
             Converter = converter,
         };
-
-    /// <summary>
-    /// Gets the cell itself (a binding without a path) and returns the element built for it.
-    /// </summary>
-    private sealed partial class CellConverter(PricePromotionPage page) : IValueConverter
-    {
-        public object? Convert(object value, Type targetType, object parameter, string language)
-        {
-            if (value is not PriceMonitoringCell cell || page.CreateCell(cell) is not { } element) return null;
-            element.DataContext = cell;
-            return element;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-            => throw new NotSupportedException();
-    }
 
     private sealed partial class BooleanToVisibilityConverter : IValueConverter
     {

@@ -104,18 +104,6 @@ public sealed partial class CostsEditorView : UserControl
         };
     }
 
-    /// <summary>
-    /// Gets the cell itself (a binding without a path) and returns the element built for it.
-    /// </summary>
-    private sealed partial class CellConverter(CostsEditorView view) : IValueConverter
-    {
-        public object? Convert(object value, Type targetType, object parameter, string language)
-            => value is CostsTableCell cell ? view.CreateCell(cell) : null;
-
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-            => throw new NotSupportedException();
-    }
-
     private IValueConverter FindConverter(string key)
     {
         // Control-level resources win over an application-wide entry with the same key; the result

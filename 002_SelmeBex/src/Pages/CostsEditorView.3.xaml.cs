@@ -25,23 +25,28 @@ public sealed partial class CostsEditorView : UserControl
         LoadCellTemplate(
             "<Grid Width=\"{Binding Width}\" />");
 
-    //* Ячейка с затратами на фулфилмент по баркоду или по товару поставки (row = "SupplyGood").
-    //* У товара поставки нет IsFulfillmentEditable: поле остаётся доступным.
-    internal static DataTemplate CreateFulfillmentCostCellTemplate(string row = "BarcodeCost") =>
+    //* Ячейка с затратами на фулфилмент по баркоду.
+    internal static DataTemplate CreateFulfillmentCostCellTemplate() =>
         LoadCellTemplate(
             "<Grid Width=\"{Binding Width}\">" +
-            $"<NumberBox IsEnabled=\"{{Binding {row}.IsFulfillmentEditable}}\" " +
-            $"Value=\"{{Binding {row}.FulfillmentCost, Mode=TwoWay}}\" />" +
+            "<NumberBox IsEnabled=\"{Binding BarcodeCost.IsFulfillmentEditable}\" " +
+            "Value=\"{Binding BarcodeCost.FulfillmentCost, Mode=TwoWay}\" />" +
             "</Grid>");
 
-    //* Ячейка с себестоимостью единицы товара по баркоду или по товару поставки (row = "SupplyGood").
-    //* У товара поставки нет IsEditable и подсказки: поле доступно и без подсказки.
-    internal static DataTemplate CreateUnitCostCellTemplate(string row = "BarcodeCost") =>
+    //* Ячейка с себестоимостью единицы товара по баркоду.
+    internal static DataTemplate CreateUnitCostCellTemplate() =>
         LoadCellTemplate(
             "<Grid Width=\"{Binding Width}\">" +
-            $"<NumberBox IsEnabled=\"{{Binding {row}.IsEditable}}\" " +
-            $"ToolTipService.ToolTip=\"{{Binding {row}.UnitCostTooltip}}\" " +
-            $"Value=\"{{Binding {row}.UnitCost, Mode=TwoWay}}\" />" +
+            "<NumberBox IsEnabled=\"{Binding BarcodeCost.IsEditable}\" " +
+            "ToolTipService.ToolTip=\"{Binding BarcodeCost.UnitCostTooltip}\" " +
+            "Value=\"{Binding BarcodeCost.UnitCost, Mode=TwoWay}\" />" +
+            "</Grid>");
+
+    //* Ячейка с затратой товара поставки (costPath = "UnitCost" или "FulfillmentCost").
+    internal static DataTemplate CreateSupplyGoodCostCellTemplate(string costPath) =>
+        LoadCellTemplate(
+            "<Grid Width=\"{Binding Width}\">" +
+            $"<NumberBox Value=\"{{Binding SupplyGood.{costPath}, Mode=TwoWay}}\" />" +
             "</Grid>");
 
     /// <summary>

@@ -43,8 +43,8 @@ public sealed partial class CostsEditorView : UserControl
         cellTemplates[CostsTableColumns.ExpenseCategoryKey] = CategoryCellTemplate;
         cellTemplates[CostsTableColumns.ExpenseMonthKey] = MonthCellTemplate;
         cellTemplates[CostsTableColumns.ExpenseSelfBuyoutUnitsKey] = SelfBuyoutUnitsCellTemplate;
-        cellTemplates[CostsTableColumns.SupplyUnitCostKey] = CreateUnitCostCellTemplate("SupplyGood");
-        cellTemplates[CostsTableColumns.SupplyFulfillmentKey] = CreateFulfillmentCostCellTemplate("SupplyGood");
+        cellTemplates[CostsTableColumns.SupplyUnitCostKey] = CreateSupplyGoodCostCellTemplate(nameof(SupplyGoodEditorRow.UnitCost));
+        cellTemplates[CostsTableColumns.SupplyFulfillmentKey] = CreateSupplyGoodCostCellTemplate(nameof(SupplyGoodEditorRow.FulfillmentCost));
         // The supply goods' cells are built by the factories in SellerDefaultPage.xaml.cs.
         var supplyGoodTemplate = DataTableCellElementConverter.CreateTemplate(CellConverterKey, (cell, _) => CreateCell((CostsTableCell)cell));
         foreach (var key in new[]

@@ -63,9 +63,10 @@ public sealed partial class SupplyExcelPage : Page
         "<TextBlock Text=\"{Binding Group.OrdersCountText}\"/>" +
         "</Grid>");
 
-    // Size cells of the planning table: texts of the size's row.
+    // Size cells of the planning table: texts of the size's row, each in a Grid as wide as its
+    // column, since a size row lays its cells out one after another.
     private static DataTemplate CreateRecommendationCellTemplate() =>
-        LoadCellTemplate(
+        LoadSizeCellTemplate(
             "<TextBlock Text=\"{Binding Row.RecommendationText}\" " +
             "ToolTipService.ToolTip=\"{Binding Row.RecommendationReason}\"/>");
 
@@ -74,11 +75,14 @@ public sealed partial class SupplyExcelPage : Page
     /// later changes.
     /// </summary>
     private static DataTemplate CreateInWayFromClientCellTemplate() =>
-        LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayFromClientText, Mode=OneTime}\"/>");
+        LoadSizeCellTemplate("<TextBlock Text=\"{Binding Row.InWayFromClientText, Mode=OneTime}\"/>");
 
     private static DataTemplate CreateInWayToClientCellTemplate() =>
-        LoadCellTemplate("<TextBlock Text=\"{Binding Row.InWayToClientText, Mode=OneTime}\"/>");
+        LoadSizeCellTemplate("<TextBlock Text=\"{Binding Row.InWayToClientText, Mode=OneTime}\"/>");
 
     private static DataTemplate CreateSupplyCostCellTemplate() =>
-        LoadCellTemplate("<TextBlock Text=\"{Binding Row.SupplyCostText}\"/>");
+        LoadSizeCellTemplate("<TextBlock Text=\"{Binding Row.SupplyCostText}\"/>");
+
+    private static DataTemplate LoadSizeCellTemplate(string cellContent) =>
+        (DataTemplate)XamlReader.Load(CellTemplateStart + cellContent + CellTemplateEnd);
 }

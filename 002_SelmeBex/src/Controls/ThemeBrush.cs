@@ -104,9 +104,12 @@ public static class ThemePalette
         if (Cache.TryGetValue(cacheKey, out var cached))
             return cached;
 
-        // If no theme dictionary holds a Brush under the key, the plain app resource with that key
-        // is used.
-        var brush = TryFindThemedBrush(Application.Current.Resources, theme, key, out var found)
+        // A dark element also looks in "Default", as XAML does, since the dark dictionary may stand
+        // under that key. If no theme dictionary holds a Brush under the key, the plain app resource
+        // with that key is used.
+        var brush = TryFindThemedBrush(Application.Current.Resources, theme, key, out var found) ||
+                    element.ActualTheme == ElementTheme.Dark &&
+                    TryFindThemedBrush(Application.Current.Resources, "Default", key, out found)
             ? found
             : (Brush)Application.Current.Resources[key];
         Cache[cacheKey] = brush;

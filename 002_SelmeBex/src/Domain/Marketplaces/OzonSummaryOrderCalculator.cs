@@ -93,7 +93,10 @@ public static class OzonSummaryOrderCalculator
                     continue;
                 // Totals roll up to the first of the month, matching Key.
                 var monthKey = new DateOnly(date.Year, date.Month, 1);
-                var key = (id, monthKey);
+                var key = financialByKey.Keys.FirstOrDefault(existing => existing.PeriodStart == monthKey &&
+                    existing.ProductId.Equals(id, StringComparison.OrdinalIgnoreCase));
+                if (key.ProductId is null)
+                    key = (id, monthKey);
                 var current = financialByKey.GetValueOrDefault(key) ?? new OzonProfitabilityInput
                 {
                     StoreId = raw.StoreId, StoreName = raw.StoreName, ProductId = id, Article = id,

@@ -36,7 +36,7 @@ public static class SupplyQuantityCalculator
         // Stock is first spent on demand during the lead time, and the remainder is floored at
         // zero, so a shortfall during lead time is not added to the order. For example, 100 units
         // at 4/day over 10 days leaves 60.
-        decimal remainingInventory = Math.Max(0m, stockQuantity - leadTimeDemand);
+        decimal remainingInventory = Math.Max(0m, stockQuantity + Math.Max(0, input.IncomingSupply) - leadTimeDemand);
         // The safety percent is capped at 100, so the target is at most twice the forecast.
         decimal targetCoverMultiplier = 1m + Math.Clamp(input.SafetyStockPercent, 0m, 100m) / 100m;
         decimal targetDemand = expectedDemand * targetCoverMultiplier;

@@ -1,4 +1,5 @@
 using ClosedXML.Excel;
+using SelmeBex.Domain.SupplyExcel;
 using SelmeBex.Services;
 using SelmeBex.Services.Api;
 using SelmeBex.Services.Security;
@@ -63,6 +64,21 @@ public sealed class SupplyJobTests
         Assert.Contains("12", cells);
         Assert.Contains("Упаковать в пакет", cells);
         Assert.Contains("Товар 101", cells);
+    }
+
+    /// <summary>
+    /// One unit a day over 30 days asks for 30; 10 on hand and 10 already on the way leave 10 to
+    /// supply.
+    /// </summary>
+    [Fact]
+    public void Recommendation_CountsIncomingSupplyAsStock()
+    {
+        var recommendation = SupplyQuantityCalculator.Calculate(new SupplyRecommendationInput
+        {
+            Orders = 30, AnalysisDays = 30, AvailableDays = 30, CoverageDays = 30, StockQuantity = 10, IncomingSupply = 10
+        });
+
+        Assert.Equal(10, recommendation.SuggestedQuantity);
     }
 
     private static IReadOnlyList<string> RowOf(IXLWorksheet sheet, string barcode) => sheet.RowsUsed()

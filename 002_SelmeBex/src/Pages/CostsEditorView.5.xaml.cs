@@ -36,8 +36,6 @@ public sealed partial class CostsEditorView : UserControl
             {
                 this.RequestedTheme = requestedTheme.Value;
             }
-
-            return;
         }
 
         // Unsubscribe first: Loaded can fire more than once for the same instance, and this keeps

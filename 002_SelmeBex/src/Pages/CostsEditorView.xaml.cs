@@ -208,6 +208,11 @@ public sealed partial class CostsEditorView : UserControl
             if (!imported)
                 ShowImportStatus(viewModel.Status, true);
         }
+        catch (Exception ex)
+        {
+            args.Cancel = true;
+            ShowImportStatus(ex.Message, true);
+        }
         finally
         {
             deferral.Complete();

@@ -43,15 +43,23 @@ public sealed partial class CostsEditorView : UserControl
 
     private Grid CreateProductCell(CostsTableCell cell)
     {
-        // The grid has no rows or columns, so children overlap and later ones draw on top.
+        // The photo takes the first column, with the larger preview in its tooltip; name and vendor
+        // code are stacked in rows of the second column.
         var grid = CreateCellGrid(cell);
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var nameText = new TextBlock();
         nameText.SetBinding(TextBlock.TextProperty, CreateBinding(cell, "SupplyGood.DisplayName", BindingMode.OneTime));
+        Grid.SetColumn(nameText, 1);
         grid.Children.Add(nameText);
 
         var vendorCodeText = new TextBlock();
         vendorCodeText.SetBinding(TextBlock.TextProperty, CreateBinding(cell, "SupplyGood.VendorCodeText", BindingMode.OneTime));
+        Grid.SetColumn(vendorCodeText, 1);
+        Grid.SetRow(vendorCodeText, 1);
         grid.Children.Add(vendorCodeText);
 
         // One converter instance serves both image bindings.
@@ -63,12 +71,13 @@ public sealed partial class CostsEditorView : UserControl
         // The parameter alone tells the preview binding apart from the full-photo binding below.
         previewBinding.ConverterParameter = "preview";
         previewImage.SetBinding(Image.SourceProperty, previewBinding);
-        grid.Children.Add(previewImage);
 
-        var photoImage = new Image();
+        var photoImage = new Image { Width = 40, Height = 40 };
         var photoBinding = CreateBinding(cell, "SupplyGood.PhotoUrl", BindingMode.OneWay);
         photoBinding.Converter = converter;
         photoImage.SetBinding(Image.SourceProperty, photoBinding);
+        Grid.SetRowSpan(photoImage, 2);
+        ToolTipService.SetToolTip(photoImage, previewImage);
         grid.Children.Add(photoImage);
 
         return grid;

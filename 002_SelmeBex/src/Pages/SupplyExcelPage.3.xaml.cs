@@ -154,7 +154,7 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
     {
         KeyboardNavigation.SetIsTabStop(
             Controls.ExcelGridResizeHandle.GetKeyboardFocusElement(EditorHost),
-            KeyboardNavigationMode.Local);
+            true);
         ApplySupplyEditorNavigation();
         KeyboardNavigation.SetIsTabStop(
             Controls.ExcelGridResizeHandle.GetKeyboardFocusElement(SyncNewSuppliesBtn),

@@ -338,6 +338,7 @@ public sealed partial class SupplyExcelPage : Page, IDisposable
         }
         finally
         {
+            SetBulkQuantityApplying(false);
             deferral.Complete();
         }
     }

@@ -82,10 +82,10 @@ public sealed class OzonAdvertisingControlService(
                                                 (x.LastCheckedAt is null || now - x.LastCheckedAt >= interval))
                  .GroupBy(x => x.StoreId))
         {
-            // This is outside the try, so a store that is no longer listed ends the whole pass.
-            var store = FindStore(group.Key);
+            // A store that is no longer listed is recorded as an error on its rows.
             try
             {
+                var store = FindStore(group.Key);
                 var state = await gateway.GetSelectedProductsStateAsync(store, token);
                 foreach (var row in group)
                     await settings.UpdateAsync(store.Id, row.CampaignId, current => current with
@@ -101,7 +101,7 @@ public sealed class OzonAdvertisingControlService(
                 // On failure LastCheckedAt is still set, so the next attempt waits a full
                 // interval. The state is left as it was.
                 foreach (var row in group)
-                    await settings.UpdateAsync(store.Id, row.CampaignId, current => current with
+                    await settings.UpdateAsync(group.Key, row.CampaignId, current => current with
                     {
                         LastCheckedAt = now,
                         LastError = error.Message

@@ -102,13 +102,14 @@ public sealed class OzonAdvertisingControlServiceTests : TempFolderTest
     }
 
     /// <summary>
-    /// Only selected-product rows past their interval are checked; a failure is recorded and still
-    /// counts as a check.
+    /// Only selected-product rows past their interval are checked; a failure, also a store that is
+    /// no longer listed, is recorded on its rows and still counts as a check.
     /// </summary>
     [Fact]
     public async Task RefreshSelectedStates_ChecksDueRowsAndRecordsFailures()
     {
         var now = DateTimeOffset.UtcNow;
+        await _settings.UpdateAsync("removed", "gone", s => s with { Kind = OzonAdvertisingControlKind.SelectedOrderProducts });
         await _settings.UpdateAsync(Store.Id, "due", s => s with { Kind = OzonAdvertisingControlKind.SelectedOrderProducts, State = "CAMPAIGN_STATE_INACTIVE" });
         await _settings.UpdateAsync(Store.Id, "recent", s => s with { Kind = OzonAdvertisingControlKind.SelectedOrderProducts, LastCheckedAt = now.AddMinutes(-1) });
         await _settings.UpdateAsync(Store.Id, "clicks", s => s with { Kind = OzonAdvertisingControlKind.Clicks });
@@ -117,6 +118,7 @@ public sealed class OzonAdvertisingControlServiceTests : TempFolderTest
         Assert.Equal(("CAMPAIGN_STATE_RUNNING", now), ((await SettingAsync("due")).State, (await SettingAsync("due")).LastCheckedAt));
         Assert.Equal("", (await SettingAsync("recent")).State);
         Assert.Null((await SettingAsync("clicks")).LastCheckedAt);
+        Assert.Equal(("Магазин Ozon не найден.", now), ((await SettingAsync("gone")).LastError, (await SettingAsync("gone")).LastCheckedAt));
 
         _ozon.Failure = new HttpRequestException("Ozon недоступен");
         await _service.RefreshSelectedStatesAsync(now.AddHours(1), TimeSpan.FromMinutes(30), CancellationToken.None);

@@ -64,10 +64,15 @@ public static class OzonSnapshotRebuilder
     }
 
     /// <summary>A blank currency falls back to the snapshot's single rate currency, or to
-    /// RUB when there is none.</summary>
+    /// RUB when there is none, or to an empty code that never resolves when there are several.</summary>
     private static string CurrencyCode(MarketplaceRawAnalyticsSnapshot snapshot, string currency) =>
         string.IsNullOrWhiteSpace(currency)
-            ? snapshot.CurrencyRates.Select(rate => rate.CurrencyCode).Distinct().SingleOrDefault() ?? "RUB"
+            ? snapshot.CurrencyRates.Select(rate => rate.CurrencyCode).Distinct().Take(2).ToArray() switch
+            {
+                [] => "RUB",
+                [var single] => single,
+                _ => ""
+            }
             : currency.Trim().ToUpperInvariant();
 
     /// <summary>

@@ -52,6 +52,27 @@ public sealed class ReportJobTests
         Assert.Equal((11200m, 11200m), (Revenue(MarketplaceSummaryGrouping.Week), Revenue(MarketplaceSummaryGrouping.Month)));
     }
 
+    /// <summary>
+    /// An accrual without a currency, beside stored rates of two currencies, cannot be rebuilt, so
+    /// the snapshot is read as it was stored.
+    /// </summary>
+    [Fact]
+    public async Task StoredOzonSnapshot_BlankCurrencyWithSeveralRates_IsReadAsStored()
+    {
+        using var world = new ReportWorld();
+        var ozon = StoreCatalogService.SaveStore("ozon-1", "Озон", null, MarketplaceKind.Ozon, clientId: "42");
+        var day = DateOnly.FromDateTime(DateTime.Today).AddDays(-3);
+        await world.SeedAsync(ozon, day, day, ReportWorld.Kettle(day, orders: 1, units: 1, revenue: 2000, payout: 1500) with
+        {
+            OzonFinancePayloads = [$$"""{"accruals":[{"date":"{{day:yyyy-MM-dd}}"}]}"""],
+            CurrencyRates = [new() { CurrencyCode = "USD", Date = day, RublesPerUnit = 90 }, new() { CurrencyCode = "EUR", Date = day, RublesPerUnit = 100 }]
+        });
+
+        var period = await world.Analytics.ReadAsync(ozon, day, day);
+
+        Assert.Equal(2000m, Assert.Single(period.RawSnapshot!.OzonInputs).OrderRevenue);
+    }
+
     [Fact]
     public async Task Dashboard_TakesWbOrdersFromSaleRowsWhenTheFunnelIsPartial()
     {

@@ -145,10 +145,12 @@ public sealed partial class OzonPerformanceApiService : IDisposable
             var received = new HashSet<string>(StringComparer.Ordinal);
             void Parse(string name, string text)
             {
-                var id = ReportCampaignId(name, text, ids);
-                var parsed = ParseQueryReport(text, ids.Contains(id!, StringComparer.Ordinal) ? id : null);
-                // When neither the file name nor the first line yields a requested id, coverage is
-                // taken from the campaign ids of the parsed rows.
+                var id = ReportCampaignId(name, text, ids) ?? (ids.Count == 1 ? ids.Single() : null);
+                var parsed = id is null
+                    ? Array.Empty<PromotionKeywordDailyStatistic>()
+                    : ParseQueryReport(text, id);
+                // When neither the file name nor the first line yields a requested id, the single
+                // requested id is used; with several requested ids the file is not parsed.
                 if (ids.Contains(id!, StringComparer.Ordinal)) received.Add(id!);
                 else foreach (var row in parsed) received.Add(row.Statistic.CampaignId.ToString(CultureInfo.InvariantCulture));
                 rows.AddRange(parsed);
@@ -168,8 +170,8 @@ public sealed partial class OzonPerformanceApiService : IDisposable
             }
             else
             {
-                // A plain body has no file name, so the campaign id can only come from the first
-                // line of the text.
+                // A plain body has no file name, so the campaign id comes from the first line of
+                // the text or from the single requested id.
                 Parse("", Encoding.UTF8.GetString(content));
             }
             // Every requested id must be covered by some file or row, so a partial archive is

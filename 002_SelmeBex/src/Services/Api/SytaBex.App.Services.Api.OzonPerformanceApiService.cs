@@ -235,7 +235,7 @@ public sealed partial class OzonPerformanceApiService : IDisposable
         var body = JsonSerializer.Serialize(new
         {
             title = request.Title.Trim(),
-            dailyBudget = ToMicroRubles(request.WeeklyBudgetRubles),
+            dailyBudget = ToMicroRubles(request.WeeklyBudgetRubles / 7),
             placement = request.Placement,
             productAutopilotStrategy = request.ProductAutopilotStrategy
         });

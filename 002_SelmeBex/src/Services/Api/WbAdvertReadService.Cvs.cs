@@ -324,7 +324,7 @@ internal static class WbInventoryMetricsCsvParser
 
         if (!decimal.TryParse(
                     value,
-                    NumberStyles.Number,
+                    NumberStyles.Number & ~NumberStyles.AllowThousands,
                     CultureInfo.InvariantCulture,
                     out var number)
                 && !decimal.TryParse(
@@ -354,7 +354,7 @@ internal static class WbInventoryMetricsCsvParser
         var value = ReadText(row, headers, names).Trim();
         if (decimal.TryParse(
                 value,
-                NumberStyles.Number,
+                NumberStyles.Number & ~NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture,
                 out var result))
         {

@@ -721,7 +721,7 @@ namespace SelmeBex.Services.Api
                     var product = products[i];
                     // A product without a readable numeric nmId is skipped, and the rest of the
                     // page is still read.
-                    if (!product.TryGetProperty("product", out var detail) || !detail.TryGetProperty("nmId", out var nmIdValue) || !long.TryParse(nmIdValue.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nmId))
+                    if (!product.TryGetProperty("product", out var detail) || !detail.TryGetProperty("nmId", out var nmIdValue) || !long.TryParse(nmIdValue.ValueKind == JsonValueKind.Number ? nmIdValue.GetRawText() : nmIdValue.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nmId))
                     {
                         continue;
                     }

@@ -48,7 +48,7 @@ public static class WbWarehouseStockDetailSelector
         // Direct per-warehouse rows were added first, so when a CSV row shares the same product,
         // size and warehouse key, the direct row is kept.
         return rows
-            .GroupBy(stock => $"{stock.NmId}|{stock.ChrtId}|{FirstNotEmpty(stock.WarehouseExternalId, stock.WarehouseId.ToString(System.Globalization.CultureInfo.InvariantCulture), stock.WarehouseName).ToUpperInvariant()}",
+            .GroupBy(stock => $"{stock.NmId}|{stock.ChrtId}|{FirstNotEmpty(stock.WarehouseExternalId, stock.WarehouseId > 0 ? stock.WarehouseId.ToString(System.Globalization.CultureInfo.InvariantCulture) : "", stock.WarehouseName).ToUpperInvariant()}",
                 StringComparer.Ordinal)
             .Select(group => group.First())
             .ToArray();

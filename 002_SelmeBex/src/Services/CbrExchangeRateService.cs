@@ -52,7 +52,7 @@ public sealed class CbrExchangeRateService:IDisposable
                     return rate;
                 }
             }
-            catch(Exception exception) when(exception is HttpRequestException or TaskCanceledException or FormatException)
+            catch(Exception exception) when(!cancellationToken.IsCancellationRequested&&(exception is HttpRequestException or TaskCanceledException or FormatException))
             {
                 // A network, timeout or format failure on one day keeps only the latest error and
                 // moves on to the day before.

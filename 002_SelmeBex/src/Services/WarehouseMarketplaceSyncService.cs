@@ -61,7 +61,7 @@ public sealed class WarehouseMarketplaceSyncService
                         continue;
                     }
 
-                    if (state.SyncedAt.ToUniversalTime() < ProcessStartedAt.ToUniversalTime())
+                    if (state.SyncedAt.ToUniversalTime() >= ProcessStartedAt.ToUniversalTime())
                     {
                         continue;
                     }

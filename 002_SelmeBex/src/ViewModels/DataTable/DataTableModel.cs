@@ -300,6 +300,20 @@ public sealed class DataTableModel : INotifyPropertyChanged
             ApplyViewport(row);
             Rows.Insert(index + offset, row);
         }
+        ShiftSelection(index, rows.Count);
+    }
+
+    /// <summary>
+    /// Moves the stored anchor and focus rows at or after index by delta, so they keep pointing at
+    /// the same rows.
+    /// </summary>
+    private void ShiftSelection(int index, int delta)
+    {
+        if (_selectionAnchor is not var (anchorRow, anchorColumn)
+            || _selectionFocus is not var (focusRow, focusColumn))
+            return;
+        _selectionAnchor = (anchorRow >= index ? anchorRow + delta : anchorRow, anchorColumn);
+        _selectionFocus = (focusRow >= index ? focusRow + delta : focusRow, focusColumn);
     }
 
     public void RemoveRows(int index, int count)
@@ -307,6 +321,12 @@ public sealed class DataTableModel : INotifyPropertyChanged
         // A range that does not fit is ignored whole; nothing is partly removed.
         if (index < 0 || count <= 0 || index + count > Rows.Count)
             return;
+        if (_selectionAnchor is { } anchor && _selectionFocus is { } focus
+            && ((anchor.Row >= index && anchor.Row < index + count)
+                || (focus.Row >= index && focus.Row < index + count)))
+            ClearCellSelection();
+        else
+            ShiftSelection(index, -count);
         for (var offset = 0; offset < count; offset++)
             Rows.RemoveAt(index);
     }

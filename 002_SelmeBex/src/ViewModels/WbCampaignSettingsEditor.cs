@@ -178,7 +178,9 @@ public sealed class WbCampaignSettingsEditor : INotifyPropertyChanged
         _originalSearchPlacement = SearchPlacement;
         _originalRecommendationsPlacement = RecommendationsPlacement;
         _originalNmIds.Clear();
-        foreach (long nmId in campaign.NmIds.Where(id => id > 0))
+        foreach (long nmId in campaign.NmIds
+            .Concat(campaign.ProductBids.Select(row => row.NmId))
+            .Where(id => id > 0))
         {
             _originalNmIds.Add(nmId);
         }

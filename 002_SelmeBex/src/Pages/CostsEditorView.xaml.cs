@@ -45,7 +45,7 @@ public sealed partial class CostsEditorView : UserControl
         cellTemplates[CostsTableColumns.ExpenseSelfBuyoutUnitsKey] = SelfBuyoutUnitsCellTemplate;
         cellTemplates[CostsTableColumns.SupplyUnitCostKey] = CreateSupplyGoodCostCellTemplate(nameof(SupplyGoodEditorRow.UnitCost));
         cellTemplates[CostsTableColumns.SupplyFulfillmentKey] = CreateSupplyGoodCostCellTemplate(nameof(SupplyGoodEditorRow.FulfillmentCost));
-        // The supply goods' cells are built by the factories in SellerDefaultPage.xaml.cs.
+        // The supply goods' cells are built by the factories in CostsEditorView.SupplyGoodCells.cs.
         var supplyGoodTemplate = DataTableCellElementConverter.CreateTemplate(CellConverterKey, (cell, _) => CreateCell((CostsTableCell)cell));
         foreach (var key in new[]
                  {

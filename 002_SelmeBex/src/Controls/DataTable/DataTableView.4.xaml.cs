@@ -1,8 +1,0 @@
-using System.ComponentModel;
-using Microsoft.UI.Xaml.Controls;
-
-namespace SelmeBex.Controls.DataTable;
-
-public sealed partial class DataTableView : UserControl, INotifyPropertyChanged
-{
-}

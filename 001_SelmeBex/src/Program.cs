@@ -32,7 +32,7 @@ internal class Program
             var signed = new SignedUpdateVerifier(releaseSigningPublicKey);
             var releasePath = UpdatePaths.FileIn(run, "release.manifest.json");
             // A 4 MiB limit (4194304 bytes) is checked before the file is read into memory.
-            if (new FileInfo(releasePath).Length > 4194304L) throw new InvalidDataException("Манифест слишком большой.");
+            if (new FileInfo(releasePath).Length > UpdatePackagePolicy.MaxManifestSize) throw new InvalidDataException("Манифест слишком большой.");
             var release = signed.ReadRelease(await File.ReadAllBytesAsync(releasePath), "stable", "x64",
                 installRequest.CurrentVersion);
             // One three-minute budget covers both waiting for the old app and the installation.
@@ -55,17 +55,17 @@ internal class Program
                 // Removing an old ready file means only a report from this launch can pass the
                 // check below.
                 File.Delete(readyPath);
-                var startInfo = new ProcessStartInfo(Path.Combine(directory, "SytaBex.App.exe"))
+                var startInfo = new ProcessStartInfo(Path.Combine(directory, UpdatePackagePolicy.EntryPoint))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = directory
                 };
                 startInfo.ArgumentList.Add("--update-health=" + runId.ToString("N"));
                 if (installRequest.StartInTray) startInfo.ArgumentList.Add("--start-in-tray");
-                Process proc = Process.Start(startInfo) ?? throw new IOException("Не удалось запустить приложение.");
-                using var _ = proc;
+                Process process = Process.Start(startInfo) ?? throw new IOException("Не удалось запустить приложение.");
+                using var _ = process;
                 var readyDeadline = DateTime.UtcNow.AddSeconds(90);
-                while (DateTime.UtcNow < readyDeadline && !proc.HasExited)
+                while (DateTime.UtcNow < readyDeadline && !process.HasExited)
                 {
                     // The file may be locked or half-written while the app writes it, so the next
                     // poll retries it.
@@ -76,7 +76,7 @@ internal class Program
                             var ready = JsonSerializer.Deserialize<UpdateReady>(await File.ReadAllTextAsync(readyPath));
                             // The report counts only if the run id, the started process id and the
                             // parsed version all match.
-                            if (ready is not null && ready.RunId == runId && ready.ProcessId == proc.Id &&
+                            if (ready is not null && ready.RunId == runId && ready.ProcessId == process.Id &&
                                 UpdatePackagePolicy.ParseVersion(ready.Version) == UpdatePackagePolicy.ParseVersion(release.Version))
                                 return true;
                         }
@@ -86,10 +86,10 @@ internal class Program
                 }
 
                 // An app that never reported healthy is killed before returning false.
-                if (!proc.HasExited)
+                if (!process.HasExited)
                 {
-                    proc.Kill();
-                    await proc.WaitForExitAsync();
+                    process.Kill();
+                    await process.WaitForExitAsync();
                 }
 
                 return false;
@@ -106,15 +106,15 @@ internal class Program
             {
                 // If this check throws, the previous version is not started.
                 await verifier.VerifyAsync(paths.Current);
-                var psi = new ProcessStartInfo(Path.Combine(paths.Current, "SytaBex.App.exe"))
+                var startInfo = new ProcessStartInfo(Path.Combine(paths.Current, UpdatePackagePolicy.EntryPoint))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = paths.Current
                 };
                 // If the request was never read, request is null and the app starts without the
                 // tray option.
-                if (request?.StartInTray == true) psi.ArgumentList.Add("--start-in-tray");
-                Process.Start(psi);
+                if (request?.StartInTray == true) startInfo.ArgumentList.Add("--start-in-tray");
+                Process.Start(startInfo);
             }
             catch { }
             return 1;
@@ -130,7 +130,7 @@ internal class Program
             if (shellType is null) return;
             dynamic shell = Activator.CreateInstance(shellType)!;
             dynamic link = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SytaBex.lnk"));
-            link.TargetPath = Path.Combine(directory, "SytaBex.App.exe");
+            link.TargetPath = Path.Combine(directory, UpdatePackagePolicy.EntryPoint);
             link.WorkingDirectory = directory;
             link.Save();
             System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);

@@ -23,7 +23,7 @@ public sealed class SignedUpdateVerifier
     {
         // Caps the envelope at 4 MiB (4 × 1024 × 1024) before any parsing, so an oversized
         // download is never deserialized.
-        if (envelope.Length > 4_194_304)
+        if (envelope.Length > UpdatePackagePolicy.MaxManifestSize)
         {
             throw new InvalidDataException("Манифест обновления слишком большой.");
         }
@@ -38,7 +38,7 @@ public sealed class SignedUpdateVerifier
             using var rsa = RSA.Create();
             rsa.ImportFromPem(publicKey);
             // The payload gets the same 4 MiB cap, checked before the signature is verified.
-            if (payload.Length > 4_194_304 ||
+            if (payload.Length > UpdatePackagePolicy.MaxManifestSize ||
                 !rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             {
                 throw new InvalidDataException("Подпись обновления недействительна.");
@@ -67,7 +67,7 @@ public sealed class SignedUpdateVerifier
         // The package must be 1 byte to 768 MiB, and ReleasedAt must be set and at most one day in
         // the future.
         if (minimum > UpdatePackagePolicy.ParseVersion(release.Version) || release.PackageSize <= 0 ||
-            release.PackageSize > 805_306_368L ||
+            release.PackageSize > UpdatePackagePolicy.MaxPackageSize ||
             release.ReleasedAt == default || release.ReleasedAt > DateTimeOffset.UtcNow.AddDays(1))
         {
             throw new InvalidDataException("Некорректные параметры обновления.");
@@ -106,16 +106,16 @@ public sealed class SignedUpdateVerifier
             UpdatePackagePolicy.RequireHash(file.SHA256);
             // Each file may be at most 2 GiB, and names must be unique ignoring case.
             // installation.manifest.json is reserved and may not appear in the list.
-            if (file.Size is < 0 or > 2_147_483_648L ||
-                !names.Add(file.Path) || file.Path.Equals("installation.manifest.json", StringComparison.OrdinalIgnoreCase))
+            if (file.Size is < 0 or > UpdatePackagePolicy.MaxInstalledSize ||
+                !names.Add(file.Path) || file.Path.Equals(UpdatePackagePolicy.InventoryFile, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("Некорректный состав обновления.");
             }
             total = checked(total + file.Size);
         }
         // The 2 GiB limit applies to the combined size as well.
-        if (total > 2_147_483_648L ||
-            !names.Contains("SytaBex.App.exe") || !names.Contains("SytaBex.Updater.exe"))
+        if (total > UpdatePackagePolicy.MaxInstalledSize ||
+            !names.Contains(UpdatePackagePolicy.EntryPoint) || !names.Contains(UpdatePackagePolicy.UpdaterFile))
         {
             throw new InvalidDataException("Неполный пакет обновления.");
         }

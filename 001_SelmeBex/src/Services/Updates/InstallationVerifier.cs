@@ -8,9 +8,9 @@ public sealed class InstallationVerifier(SignedUpdateVerifier signatures, string
 {
     public async Task<InstallationInventory> ReadInventoryAsync(string directory, CancellationToken cancellationToken)
     {
-        var path = UpdatePaths.FileIn(directory, "installation.manifest.json");
+        var path = UpdatePaths.FileIn(directory, UpdatePackagePolicy.InventoryFile);
         // Caps the read at 4 MiB (4,194,304 bytes) before loading the whole file into memory.
-        if (new FileInfo(path).Length > 4 * 1024 * 1024) throw new InvalidDataException("Состав установки слишком большой.");
+        if (new FileInfo(path).Length > UpdatePackagePolicy.MaxManifestSize) throw new InvalidDataException("Состав установки слишком большой.");
         return signatures.ReadInventory(await File.ReadAllBytesAsync(path, cancellationToken), channel, arch);
     }
 
@@ -18,8 +18,8 @@ public sealed class InstallationVerifier(SignedUpdateVerifier signatures, string
         string? inventoryHash = null, CancellationToken cancellationToken = default)
     {
         UpdatePaths.RejectLinks(directory);
-        var path = UpdatePaths.FileIn(directory, "installation.manifest.json");
-        if (new FileInfo(path).Length > 4 * 1024 * 1024) throw new InvalidDataException("Состав установки слишком большой.");
+        var path = UpdatePaths.FileIn(directory, UpdatePackagePolicy.InventoryFile);
+        if (new FileInfo(path).Length > UpdatePackagePolicy.MaxManifestSize) throw new InvalidDataException("Состав установки слишком большой.");
         var bytes = await File.ReadAllBytesAsync(path, cancellationToken);
         // Comparing the raw bytes against a known hash happens before parsing, so a validly signed
         // but different inventory is still refused.
@@ -49,7 +49,7 @@ public sealed class InstallationVerifier(SignedUpdateVerifier signatures, string
             var relative = Path.GetRelativePath(directory, extra).Replace('\\', '/');
             // Any file not listed in the inventory, apart from the inventory itself, fails the
             // whole check.
-            if (relative != "installation.manifest.json" && !expected.ContainsKey(relative))
+            if (relative != UpdatePackagePolicy.InventoryFile && !expected.ContainsKey(relative))
                 throw new InvalidDataException("В установке есть посторонние файлы.");
         }
         return inventory;

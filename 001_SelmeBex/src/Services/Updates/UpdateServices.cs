@@ -21,15 +21,15 @@ public sealed class UpdateLaunchService : IUpdateLauncher
         var stage = Path.Combine(run, "stage");
         var inventory = await _verifier.VerifyAsync(
             stage, release.Version, release.InventorySHA256, cancellationToken);
-        var helper = Path.Combine(run, "SytaBex.Updater.exe");
+        var helper = Path.Combine(run, UpdatePackagePolicy.UpdaterFile);
         UpdatePaths.RejectLinks(helper);
         // The helper is copied out of the stage and the copy is hashed again, so the file that
         // runs is the one checked against the inventory.
-        File.Copy(Path.Combine(stage, "SytaBex.Updater.exe"), helper, true);
+        File.Copy(Path.Combine(stage, UpdatePackagePolicy.UpdaterFile), helper, true);
         // Single throws unless the inventory lists the helper exactly once.
         if (!await InstallationVerifier.FileHashEqualsAsync(
             helper,
-            inventory.Files.Single(f => f.Path == "SytaBex.Updater.exe").SHA256,
+            inventory.Files.Single(f => f.Path == UpdatePackagePolicy.UpdaterFile).SHA256,
             cancellationToken))
         {
             throw new InvalidDataException("Установщик повреждён.");
@@ -97,7 +97,7 @@ public sealed class PendingUpdateStore
 
             var manifestPath = UpdatePaths.FileIn(_paths.Run(reference.RunId), "release.manifest.json");
             // The manifest is capped at 4 MiB (4,194,304 bytes) before it is read into memory.
-            if (new FileInfo(manifestPath).Length > 4 * 1024 * 1024)
+            if (new FileInfo(manifestPath).Length > UpdatePackagePolicy.MaxManifestSize)
             {
                 throw new InvalidDataException("Манифест слишком большой.");
             }

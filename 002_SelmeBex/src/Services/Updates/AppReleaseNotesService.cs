@@ -24,7 +24,7 @@ public sealed class AppReleaseNotesService
 	{
 		// A missing setting never equals the version, so notes are pending until MarkShown stores
 		// this exact string.
-		if (string.Equals(_store.GetSetting("release-notes.last-shown-version"), _version, StringComparison.Ordinal))
+		if (string.Equals(_store.GetSetting(LastShownVersionKey), _version, StringComparison.Ordinal))
 		{
 			return null;
 		}
@@ -40,7 +40,7 @@ public sealed class AppReleaseNotesService
 		{
 			throw new ArgumentException("Заметка относится к другой версии.", "notes");
 		}
-		_store.SetSetting("release-notes.last-shown-version", _version);
+		_store.SetSetting(LastShownVersionKey, _version);
 	}
 
 	private static IReadOnlyList<string> ChangesFor(string version)

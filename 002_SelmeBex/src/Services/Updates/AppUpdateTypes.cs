@@ -125,10 +125,10 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 			});
 			try
 			{
-				string value = Path.Combine(_directory, "installation.manifest.json");
+				string inventoryPath = Path.Combine(_directory, UpdatePackagePolicy.InventoryFile);
 				// A developer build without a manifest skips verification but still counts as
 				// intact.
-				if (!_allowDeveloperBuild || File.Exists(value))
+				if (!_allowDeveloperBuild || File.Exists(inventoryPath))
 				{
 					await _installation.VerifyAsync(_directory, _version, null, _stop.Token);
 				}
@@ -152,20 +152,20 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 				{
 					UpdatePaths.RejectLinks(policy);
 					// This caps the file at 4 MiB before it is read into memory.
-					if (new FileInfo(policy).Length > 4194304)
+					if (new FileInfo(policy).Length > UpdatePackagePolicy.MaxManifestSize)
 					{
 						throw new InvalidDataException("Некорректная политика обновлений.");
 					}
-					byte[] array = await File.ReadAllBytesAsync(policy, _stop.Token);
-					SignedRelease signedRelease = _signatures.ReadRelease(array, "stable", "x64", _version);
+					byte[] policyBytes = await File.ReadAllBytesAsync(policy, _stop.Token);
+					SignedRelease signedRelease = _signatures.ReadRelease(policyBytes, "stable", "x64", _version);
 					// A damaged install keeps the stored policy at any version, so repair can use
 					// it. An intact one keeps it only if it is newer.
 					if (!_intact || UpdatePackagePolicy.ParseVersion(signedRelease.Version) > UpdatePackagePolicy.ParseVersion(_version))
 					{
-						_available = new AvailableUpdate(signedRelease, array);
+						_available = new AvailableUpdate(signedRelease, policyBytes);
 					}
 				}
-				catch (Exception ex2) when (ex2 is IOException || ex2 is InvalidDataException || ex2 is UnauthorizedAccessException)
+				catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)
 				{
 				}
 			}
@@ -209,7 +209,7 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 					_preparedRun = null;
 				}
 			}
-			catch (Exception ex3) when (ex3 is HttpRequestException || ex3 is IOException || ex3 is InvalidDataException || ex3 is TaskCanceledException || ex3 is UnauthorizedAccessException || ex3 is JsonException)
+			catch (Exception ex) when (ex is HttpRequestException || ex is IOException || ex is InvalidDataException || ex is TaskCanceledException || ex is UnauthorizedAccessException || ex is JsonException)
 			{
 				checkError = "Не удалось проверить обновления. Проверьте интернет и повторите.";
 			}
@@ -221,7 +221,7 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 		catch (OperationCanceledException) when (_stop.IsCancellationRequested)
 		{
 		}
-		catch (Exception ex4) when (ex4 is IOException || ex4 is InvalidDataException || ex4 is UnauthorizedAccessException || ex4 is JsonException)
+		catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException || ex is JsonException)
 		{
 			Refresh("Не удалось проверить обновления. Повторите попытку.");
 		}
@@ -291,11 +291,11 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 
 	private void Refresh(string? error = null)
 	{
-		bool flag = _available != null && UpdatePackagePolicy.IsRequired(_available.Release, _version);
+		bool required = _available != null && UpdatePackagePolicy.IsRequired(_available.Release, _version);
 		// Messages take this precedence: error, failed attempt, ready, damaged, required,
 		// available, latest.
-		string message = error ?? (_attempted ? "Обновление не установилось. Повторите попытку." : (_preparedRun.HasValue ? "Обновление готово. Установится при следующем запуске." : (!_intact ? "Файлы приложения повреждены. Восстановите установку." : (flag ? "Для продолжения установите обновление." : ((_available != null) ? "Доступна новая версия." : "Установлена последняя версия.")))));
-		Set(new AppUpdateSnapshot(_intact && !flag, Busy: false, !_intact, flag, message, _available?.Release.Version, 0.0, _preparedRun.HasValue));
+		string message = error ?? (_attempted ? "Обновление не установилось. Повторите попытку." : (_preparedRun.HasValue ? "Обновление готово. Установится при следующем запуске." : (!_intact ? "Файлы приложения повреждены. Восстановите установку." : (required ? "Для продолжения установите обновление." : ((_available != null) ? "Доступна новая версия." : "Установлена последняя версия.")))));
+		Set(new AppUpdateSnapshot(_intact && !required, Busy: false, !_intact, required, message, _available?.Release.Version, 0.0, _preparedRun.HasValue));
 	}
 
 	public async Task<bool> DownloadOrInstallAsync()
@@ -314,7 +314,7 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 			Guid? preparedRun = _preparedRun;
 			if (preparedRun.HasValue)
 			{
-				Guid value = preparedRun.GetValueOrDefault();
+				Guid runId = preparedRun.GetValueOrDefault();
 				Set(Snapshot with
 				{
 					Busy = true,
@@ -322,9 +322,9 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 				});
 				// Attempted is saved before launching, so a failed start shows as failed on the
 				// next run instead of launching again.
-				await _pending.SaveAsync(value, attempted: true, _stop.Token);
+				await _pending.SaveAsync(runId, attempted: true, _stop.Token);
 				_attempted = true;
-				await _launcher.LaunchAsync(value, _available.Release, _version, startInTray: false, _stop.Token);
+				await _launcher.LaunchAsync(runId, _available.Release, _version, startInTray: false, _stop.Token);
 				Set(Snapshot with
 				{
 					CanRunWork = false
@@ -457,10 +457,10 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 		{
 			// Cleanup errors are swallowed so they do not replace the exception that caused the
 			// discard.
-			string text = UpdatePaths.FileIn(_paths.Root, $"Updates/runs/{runId:N}");
-			if (Directory.Exists(text))
+			string runDirectory = UpdatePaths.FileIn(_paths.Root, $"Updates/runs/{runId:N}");
+			if (Directory.Exists(runDirectory))
 			{
-				RemoveDirectory(text);
+				RemoveDirectory(runDirectory);
 			}
 		}
 		catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)
@@ -476,18 +476,18 @@ public sealed class AppUpdateCoordinator : IAsyncDisposable
 		{
 			return;
 		}
-		string text = Environment.GetCommandLineArgs().FirstOrDefault((string a) => a.StartsWith("--update-health=", StringComparison.Ordinal));
+		string healthArgument = Environment.GetCommandLineArgs().FirstOrDefault((string a) => a.StartsWith("--update-health=", StringComparison.Ordinal));
 		// Only a run id in the 32-digit "N" format is accepted.
-		if (!(text == null) && Guid.TryParseExact(text.Substring("--update-health=".Length), "N", out var result))
+		if (!(healthArgument == null) && Guid.TryParseExact(healthArgument.Substring("--update-health=".Length), "N", out var runId))
 		{
 			try
 			{
-				string run = _paths.Run(result);
+				string run = _paths.Run(runId);
 				UpdatePaths.RejectLinks(run);
 				if (Directory.Exists(run))
 				{
-					UpdateReady value = new UpdateReady(result, _version, Environment.ProcessId);
-					File.WriteAllText(UpdatePaths.FileIn(run, "ready.json"), JsonSerializer.Serialize(value));
+					UpdateReady ready = new UpdateReady(runId, _version, Environment.ProcessId);
+					File.WriteAllText(UpdatePaths.FileIn(run, "ready.json"), JsonSerializer.Serialize(ready));
 				}
 			}
 			catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)

@@ -17,7 +17,7 @@ public sealed class UpdateFeedClient(HttpClient http, SignedUpdateVerifier signa
         while ((count = await input.ReadAsync(bytes, cancellationToken)) > 0)
         {
             // The check runs before each write, so the buffer never grows past 4,194,304 bytes.
-            if (buffer.Length + count > 4L * 1024 * 1024) throw new InvalidDataException("Ответ обновлений слишком большой.");
+            if (buffer.Length + count > UpdatePackagePolicy.MaxManifestSize) throw new InvalidDataException("Ответ обновлений слишком большой.");
             buffer.Write(bytes,0,count);
         }
         using var document = System.Text.Json.JsonDocument.Parse(buffer.ToArray());

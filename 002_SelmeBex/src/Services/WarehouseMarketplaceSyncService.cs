@@ -562,8 +562,7 @@ public sealed class WarehouseMarketplaceSyncService
         progress?.Report(
             $"Ozon · {store.Name}: FBO-строк {fbo.Length:N0}, " +
             $"FBS/rFBS-строк {fbs.Length:N0}.");
-        var rows = fbo.Concat(fbs).ToArray();
-        return rows;
+        return fbo.Concat(fbs).ToArray();
     }
 
     /// <summary>

@@ -105,20 +105,20 @@ public static class OzonPlacementReportPolicy
                 .OrderByDescending(item => item.CompletedAt)
                 .Select(item => (OzonPlacementStoredPeriod?)item)
                 .FirstOrDefault();
-            if (latest is not { } stored1)
+            if (latest is not { } latestExport)
             {
                 return candidate;
             }
 
-            bool coversWanted = stored1.From <= candidate.From && stored1.To >= candidate.To;
+            bool coversWanted = latestExport.From <= candidate.From && latestExport.To >= candidate.To;
             // Final when the export reaches the month's last day and finished at least SettleDays
             // later by Moscow date: for January, on 3 February or after.
-            bool closedChecked = stored1.To >= monthEnd && MoscowDate(stored1.CompletedAt) >= monthEnd.AddDays(SettleDays);
+            bool closedChecked = latestExport.To >= monthEnd && MoscowDate(latestExport.CompletedAt) >= monthEnd.AddDays(SettleDays);
             if (!coversWanted || !closedChecked)
             {
                 // A recent non-final export is left alone and the loop moves to older months, so
                 // one fresh month does not block the rest.
-                if (now - stored1.CompletedAt >= RefreshInterval)
+                if (now - latestExport.CompletedAt >= RefreshInterval)
                 {
                     return candidate;
                 }

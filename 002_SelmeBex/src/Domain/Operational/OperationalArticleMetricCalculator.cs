@@ -150,12 +150,12 @@ public static class OperationalArticleMetricCalculator
         var hasFunnelCoverage = product.HasFunnelCoverage;
         // Only days with funnel data count, so conversion is not diluted by uncovered days.
         var funnelOrders = product.Days.Count == 0 ? orders : product.Days.Where(static day => day.HasFunnel).Sum(static day => day.OrderCount);
-        // Despite its name, this holds advertising spend per forecast unit, e.g. 1000 / 8 = 125.
-        var commissionRateShare = forecastOrders == 0 ? 0m : advertisingSpend / forecastOrders;
+        // Advertising spend per forecast unit, e.g. 1000 / 8 = 125.
+        var advertisingSpendPerUnit = forecastOrders == 0 ? 0m : advertisingSpend / forecastOrders;
         // The rate must stay below 1 so the divisor stays positive. Example: (400 + 150 + 70 +
         // 62.5 + 125) / (1 - 0.2) = 1009.375.
         var breakevenPrice = hasEconomics && hasForecastData && commissionRate < 1
-            ? (additionalCost + logisticsRate + taxRate + storageRate + commissionRateShare) / (1 - commissionRate)
+            ? (additionalCost + logisticsRate + taxRate + storageRate + advertisingSpendPerUnit) / (1 - commissionRate)
             : (decimal?)null;
         // ForecastSales holds forecast units, not money. Returns, return amounts and cancellations
         // are null unless every day reports them.

@@ -463,17 +463,17 @@ public sealed class AdvertisingProfitabilityCalculator
     /// </summary>
     private static PromotionCampaignStatistics MergeStatistics(IEnumerable<PromotionCampaignStatistics> rows)
     {
-        var array = rows.ToArray();
+        var statistics = rows.ToArray();
         return new PromotionCampaignStatistics
         {
-            AdvertId = array[0].AdvertId,
-            Views = array.Sum(x => x.Views),
-            Clicks = array.Sum(x => x.Clicks),
-            Baskets = array.Sum(x => x.Baskets),
-            Orders = array.Sum(x => x.Orders),
-            Revenue = array.Sum(x => x.Revenue),
-            Spend = array.Sum(x => x.Spend),
-            Products = array.SelectMany(x => x.Products).GroupBy(x => x.NmId)
+            AdvertId = statistics[0].AdvertId,
+            Views = statistics.Sum(x => x.Views),
+            Clicks = statistics.Sum(x => x.Clicks),
+            Baskets = statistics.Sum(x => x.Baskets),
+            Orders = statistics.Sum(x => x.Orders),
+            Revenue = statistics.Sum(x => x.Revenue),
+            Spend = statistics.Sum(x => x.Spend),
+            Products = statistics.SelectMany(x => x.Products).GroupBy(x => x.NmId)
                 .Select(group => new PromotionProductStatistics
                 {
                     NmId = group.Key,
@@ -485,7 +485,7 @@ public sealed class AdvertisingProfitabilityCalculator
                     Revenue = group.Sum(x => x.Revenue),
                     Spend = group.Sum(x => x.Spend)
                 }).ToArray(),
-            DailyProducts = array.SelectMany(x => x.DailyProducts)
+            DailyProducts = statistics.SelectMany(x => x.DailyProducts)
                 .GroupBy(x => (x.Date, x.NmId))
                 .Select(group => new PromotionDailyProductStatistics
                 {
@@ -499,7 +499,7 @@ public sealed class AdvertisingProfitabilityCalculator
                     Revenue = group.Sum(x => x.Revenue),
                     Spend = group.Sum(x => x.Spend)
                 }).ToArray(),
-            Days = array.SelectMany(x => x.Days).GroupBy(x => x.Date)
+            Days = statistics.SelectMany(x => x.Days).GroupBy(x => x.Date)
                 .Select(group => new PromotionDailyStatistics
                 {
                     Date = group.Key,
@@ -510,7 +510,7 @@ public sealed class AdvertisingProfitabilityCalculator
                     Revenue = group.Sum(x => x.Revenue),
                     Spend = group.Sum(x => x.Spend)
                 }).ToArray(),
-            Platforms = array.SelectMany(x => x.Platforms).GroupBy(x => x.PlatformType)
+            Platforms = statistics.SelectMany(x => x.Platforms).GroupBy(x => x.PlatformType)
                 .Select(group => new PromotionPlatformStatistics
                 {
                     PlatformType = group.Key,
@@ -521,7 +521,7 @@ public sealed class AdvertisingProfitabilityCalculator
                     Revenue = group.Sum(x => x.Revenue),
                     Spend = group.Sum(x => x.Spend)
                 }).ToArray(),
-            Positions = array.SelectMany(x => x.Positions).ToArray()
+            Positions = statistics.SelectMany(x => x.Positions).ToArray()
         };
     }
 

@@ -29,7 +29,7 @@ public static class OzonAdvertisingReportPolicy
     /// <summary>
     /// AllSkuOrders reports need data version 3; every other kind accepts version 2.
     /// </summary>
-    public static int RequiredVersion(OzonAdvertisingReportKind kind) => kind == OzonAdvertisingReportKind.AllSkuOrders ? 3 : 2;
+    public static int RequiredVersion(OzonAdvertisingReportKind kind) => kind == OzonAdvertisingReportKind.AllSkuOrders ? DataVersion : MinimumDataVersion;
     /// <summary>
     /// Any payment type except CPO, ignoring case, counts as CPC, including an empty one.
     /// </summary>

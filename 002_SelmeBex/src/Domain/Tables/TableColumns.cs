@@ -228,13 +228,13 @@ public static class TableLayoutPolicy
             .ToDictionary(item => item.edit.Key, item => (edit: item.edit, order: item.order), StringComparer.Ordinal);
         // Columns without an edit keep their Order, and edits for unknown keys are ignored. The
         // result is neither sorted nor renumbered.
-        return columns.Select(column => edited.TryGetValue(column.Key, out var redit)
+        return columns.Select(column => edited.TryGetValue(column.Key, out var editorRow)
             ? column with
             {
-                Order = 1000 + redit.order,
-                IsVisible = redit.edit.IsVisible,
-                IsFrozen = redit.edit.IsFrozen,
-                Width = catalog.ClampWidth(column.Key, redit.edit.Width),
+                Order = 1000 + editorRow.order,
+                IsVisible = editorRow.edit.IsVisible,
+                IsFrozen = editorRow.edit.IsFrozen,
+                Width = catalog.ClampWidth(column.Key, editorRow.edit.Width),
             }
             : column).ToArray();
     }

@@ -218,8 +218,8 @@ public sealed class AdvertisingHistoryBackfillService(
     private async Task BackfillFunnelAsync(StoreProfile store,
         IReadOnlyList<PromotionCampaign> campaigns, string key, DateOnly today, DateTimeOffset now, CancellationToken token)
     {
-        WbSalesFunnelHistoryStore? store0 = analytics.SalesFunnelHistory;
-        if (store0 is null) return;
+        WbSalesFunnelHistoryStore? funnelHistory = analytics.SalesFunnelHistory;
+        if (funnelHistory is null) return;
         string chunkKey = "advertising-funnel:" + store.Id;
         DateTimeOffset? due = await history.RetryAtAsync(chunkKey, token).ConfigureAwait(false);
         if (due is { } earliest && earliest > now) return;
@@ -236,11 +236,9 @@ public sealed class AdvertisingHistoryBackfillService(
             // even if the store's earliest date is older.
             DateOnly floor = today.AddDays(-364);
             if (furthest < floor) furthest = floor;
-            // Despite its name, this is seven days before today, so the most recent week is never
-            // backfilled here.
-            DateOnly yesterday = today.AddDays(-7);
-            IReadOnlyList<SalesFunnelProductHistory> cached = await store0
-                .LoadAsync(store.Id, furthest, yesterday, token).ConfigureAwait(false);
+            DateOnly weekAgo = today.AddDays(-7);
+            IReadOnlyList<SalesFunnelProductHistory> cached = await funnelHistory
+                .LoadAsync(store.Id, furthest, weekAgo, token).ConfigureAwait(false);
             // Only days that actually carry funnel data count as covered; other stored days are
             // fetched again.
             HashSet<(long, DateOnly)> covered = cached
@@ -249,12 +247,12 @@ public sealed class AdvertisingHistoryBackfillService(
             DateOnly? target = null;
             // The scan runs from newest to oldest and stops at the first day where any product
             // lacks funnel data. Only that single day is loaded per run.
-            for (DateOnly d = yesterday; d >= furthest; d = d.AddDays(-1))
+            for (DateOnly d = weekAgo; d >= furthest; d = d.AddDays(-1))
                 if (ids.Any(id => !covered.Contains((id, d)))) { target = d; break; }
             if (target is not { } date) return;
             statuses.MarkRunning(store, "История воронки рекламы WB", now, $"Загружаю {date:dd.MM.yyyy}…");
             var rows = await wb.GetHistoricalFunnelDayAsync(key, ids, date, token).ConfigureAwait(false);
-            await store0.UpsertAsync(store.Id, rows, clock.GetUtcNow(), token).ConfigureAwait(false);
+            await funnelHistory.UpsertAsync(store.Id, rows, clock.GetUtcNow(), token).ConfigureAwait(false);
             await history.DeferAsync(chunkKey, clock.GetUtcNow().AddMinutes(1), token).ConfigureAwait(false);
             statuses.MarkSucceeded(store, "История воронки рекламы WB", clock.GetUtcNow());
             analytics.NotifyChanged(store.Id, date, date);

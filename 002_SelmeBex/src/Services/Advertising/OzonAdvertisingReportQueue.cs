@@ -105,14 +105,13 @@ public sealed class OzonAdvertisingReportQueue
                 // without downloading.
                 if (sameRequest)
                     await store.CompleteReportAsync(account, token);
-                OzonAdvertisingDailyReport cached = new OzonAdvertisingDailyReport()
+                return new OzonAdvertisingDailyReport()
                 {
                     AllSkuBidPercent = saved.OrderBy(chunk => chunk.To).LastOrDefault()?.OzonAllSkuBidPercent,
                     QueryDays = saved.SelectMany(chunk => chunk.OzonQueries).Where(sameQueries).ToArray(),
                     Products = saved.SelectMany(chunk => chunk.OzonProducts).Where(sameProducts).ToArray(),
                     CampaignDays = saved.SelectMany(chunk => chunk.OzonCampaignDays).Where(sameDays).ToArray()
                 };
-                return cached;
             }
             DateTimeOffset? deferredUntil = await store.RetryAtAsync("ozon:" + account, token);
             if (deferredUntil.HasValue)
@@ -209,7 +208,7 @@ public sealed class OzonAdvertisingReportQueue
                         OzonCampaignDays = report.CampaignDays,
                         OzonReportKind = pending.Kind,
                         OzonAllSkuBidPercent = report.AllSkuBidPercent,
-                        DataVersion = 3
+                        DataVersion = OzonAdvertisingReportPolicy.DataVersion
                     },
                     token);
                 // Clearing happens only after saving. A crash in between leaves the uuid stored,

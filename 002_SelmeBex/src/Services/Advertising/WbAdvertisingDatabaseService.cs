@@ -218,7 +218,7 @@ public sealed class WbAdvertisingDatabaseService(
             : (days.Sum(row=>row.Views),days.Sum(row=>row.Clicks),
                 days.Sum(row=>row.Baskets),days.Sum(row=>row.Orders),
                 days.Sum(row=>row.Revenue),days.Sum(row=>row.Spend));
-        var fee=source with {
+        return source with {
             Views=totals.Item1,
             Clicks=totals.Item2,
             Baskets=totals.Item3,
@@ -236,7 +236,6 @@ public sealed class WbAdvertisingDatabaseService(
                 source.DailyPlatforms.Where(row=>row.Date>=from && row.Date<=to)),
             Positions=source.Positions.Where(row=>row.Date>=from && row.Date<=to).ToArray()
         };
-        return fee;
     }
 
     private static IReadOnlyDictionary<long,IReadOnlyList<PromotionKeywordStatistic>>

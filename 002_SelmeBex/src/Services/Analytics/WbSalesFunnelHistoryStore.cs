@@ -229,13 +229,13 @@ public sealed class WbSalesFunnelHistoryStore
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
                 var nmId = reader.GetInt32(0);
-                if (!days.TryGetValue(nmId, out var list))
+                if (!days.TryGetValue(nmId, out var productDays))
                 {
-                    list = [];
-                    days[nmId] = list;
+                    productDays = [];
+                    days[nmId] = productDays;
                 }
 
-                list.Add(new SalesFunnelDay
+                productDays.Add(new SalesFunnelDay
                 {
                     Date = ParseDate(reader.GetString(1)),
                     OpenCount = reader.GetInt32(2),

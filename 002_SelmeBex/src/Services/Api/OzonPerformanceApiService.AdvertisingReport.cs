@@ -25,8 +25,7 @@ public sealed partial class OzonPerformanceApiService : IDisposable
         {
             // CampaignTotals sums spend by day without submitting a report, so it skips both the
             // queue and the account gate.
-            var report = new OzonAdvertisingDailyReport { CampaignDays = await LoadCampaignDaysAsync(account, clientSecret, campaignIds.Select(id => new OzonAdCampaign { Id = id }).ToArray(), from, to, cancellationToken).ConfigureAwait(false) };
-            return report;
+            return new OzonAdvertisingDailyReport { CampaignDays = await LoadCampaignDaysAsync(account, clientSecret, campaignIds.Select(id => new OzonAdCampaign { Id = id }).ToArray(), from, to, cancellationToken).ConfigureAwait(false) };
         }
         // The shared queue is used only when both it and a scope are given. Otherwise each account
         // is served one request at a time.

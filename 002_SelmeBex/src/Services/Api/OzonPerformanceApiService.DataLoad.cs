@@ -53,15 +53,14 @@ public sealed partial class OzonPerformanceApiService : IDisposable
             foreach (var period in SplitPeriods(from, to, windowDays))
                 foreach (var chunk in group.Chunk(10))
                 {
-                    var period0 = period;
-                    progress?.Report($"Загружаю рекламу Ozon: {period0.From:dd.MM.yyyy}–{period0.To:dd.MM.yyyy}…");
+                    progress?.Report($"Загружаю рекламу Ozon: {period.From:dd.MM.yyyy}–{period.To:dd.MM.yyyy}…");
                     var report = await LoadAdvertisingReportAsync(
-                        clientId, clientSecret, group.Key, period0.From, period0.To, chunk.Select(c => c.Id).ToArray(),
+                        clientId, clientSecret, group.Key, period.From, period.To, chunk.Select(c => c.Id).ToArray(),
                         cancellationToken, reportScope, campaigns.Count(c => c.State == "CAMPAIGN_STATE_RUNNING"), freshAfter);
                     productNow.AddRange(report.Products);
                     dayNow.AddRange(report.CampaignDays);
                     // Coverage for a chunk is added only after its report has loaded.
-                    coverage.AddRange(chunk.Select(c => new AdvertisingHistoryCoverage(c.Id, period0.From, period0.To)));
+                    coverage.AddRange(chunk.Select(c => new AdvertisingHistoryCoverage(c.Id, period.From, period.To)));
                 }
         }
 

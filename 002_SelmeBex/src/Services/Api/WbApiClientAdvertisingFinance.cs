@@ -145,12 +145,11 @@ public sealed partial class WbApiClient
 
         // Daily rows come first, so Last() keeps the weekly row whenever both share an identity.
         // The result is ordered by RrdId.
-        var result = daily.Concat(weekly)
+        return daily.Concat(weekly)
             .GroupBy(FinanceRowIdentity, StringComparer.Ordinal)
             .Select(group => group.Last())
             .OrderBy(row => row.RrdId)
             .ToArray();
-        return result;
     }
 
     /// <summary>

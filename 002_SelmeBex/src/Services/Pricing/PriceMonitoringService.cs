@@ -273,7 +273,7 @@ public sealed class PriceMonitoringService : IDisposable
 
         var browserTiming = browser.Timing;
         var handoffStarted = Stopwatch.GetTimestamp();
-        var public404 = await _wbSearch.SearchAsync(
+        var fallback = await _wbSearch.SearchAsync(
             target.Keyword,
             target.Destination,
             cancellationToken);
@@ -285,11 +285,11 @@ public sealed class PriceMonitoringService : IDisposable
             "; ",
             new[] { browserTiming, handoff.ToString() }.Where(part =>
                 !string.IsNullOrWhiteSpace(part)));
-        return public404.Error == null
-            ? public404 with { Timing = timing }
-            : public404 with
+        return fallback.Error == null
+            ? fallback with { Timing = timing }
+            : fallback with
             {
-                Error = CombineErrors(browser.Error, public404.Error),
+                Error = CombineErrors(browser.Error, fallback.Error),
                 Timing = timing,
             };
     }

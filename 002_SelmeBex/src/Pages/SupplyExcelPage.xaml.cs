@@ -17,7 +17,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using Windows.Foundation;
 using AppControls = SelmeBex.Controls;
-using SupplyExcelDomain = SelmeBex.Domain.SupplyExcel;
 
 namespace SelmeBex.Pages;
 

@@ -34,12 +34,12 @@ public sealed partial class MarketplaceComparisonViewModel : SelmeBex.ViewModels
     {
         // Keys in existing must be unique under ordinal comparison, because ToDictionary throws on
         // a duplicate key.
-        var byKey = System.Linq.Enumerable.ToDictionary(existing, (System.Func<SelmeBex.Domain.Insights.DashboardMetricLayout, string>)((SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Key), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
+        var byKey = System.Linq.Enumerable.ToDictionary(existing, (SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Key, System.StringComparer.Ordinal);
         // Current KPI cards come first in display order, then saved metrics by their old Order.
         // Distinct keeps the first occurrence, so a key in both lists takes its card position. The
         // index becomes the new dense Order. For example, cards [a, b] and saved [c(0), a(1)] give
         // a=0, b=1, c=2.
-        return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Concat((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Select((System.Collections.Generic.IEnumerable<MarketplaceKpiCard>)this.KpiCards, (System.Func<MarketplaceKpiCard, string>)((MarketplaceKpiCard card) => card.Key)), (System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy((System.Collections.Generic.IEnumerable<SelmeBex.Domain.Insights.DashboardMetricLayout>)existing, (System.Func<SelmeBex.Domain.Insights.DashboardMetricLayout, int>)((SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Order)), (System.Func<SelmeBex.Domain.Insights.DashboardMetricLayout, string>)((SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Key))), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal)), delegate(string key, int index)
+        return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Concat(System.Linq.Enumerable.Select((System.Collections.Generic.IEnumerable<MarketplaceKpiCard>)this.KpiCards, (MarketplaceKpiCard card) => card.Key), System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy((System.Collections.Generic.IEnumerable<SelmeBex.Domain.Insights.DashboardMetricLayout>)existing, (SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Order), (SelmeBex.Domain.Insights.DashboardMetricLayout metric) => metric.Key)), System.StringComparer.Ordinal)), delegate(string key, int index)
         {
             // A known key keeps its visibility, size and alert bounds. A key with no saved layout
             // is added as visible with the record's defaults.
@@ -446,11 +446,11 @@ public sealed partial class MarketplaceComparisonViewModel : SelmeBex.ViewModels
     {
         // Keys are checked against the active option view, or the full list when that view is
         // empty.
-        System.Collections.Generic.HashSet<string> availableKeys = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(this.AvailableDashboardMetrics, (System.Func<SelmeBex.ViewModels.DashboardMetricOption, string>)((SelmeBex.ViewModels.DashboardMetricOption option) => option.Key)), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
-        System.Collections.Generic.HashSet<string> selected = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Distinct((System.Collections.Generic.IEnumerable<string>)System.Linq.Enumerable.Where(metricKeys, (System.Func<string, bool>)availableKeys.Contains), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
+        System.Collections.Generic.HashSet<string> availableKeys = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(this.AvailableDashboardMetrics, (SelmeBex.ViewModels.DashboardMetricOption option) => option.Key), System.StringComparer.Ordinal);
+        System.Collections.Generic.HashSet<string> selected = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(metricKeys, (System.Func<string, bool>)availableKeys.Contains), System.StringComparer.Ordinal), System.StringComparer.Ordinal);
         // An empty or fully invalid selection falls back to the default keys, so the card set is
         // never empty.
-        this._selectedMetricKeys = ((selected.Count > 0) ? selected : System.Linq.Enumerable.ToHashSet(MarketplaceComparisonViewModel.DefaultMetricKeys, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal));
+        this._selectedMetricKeys = ((selected.Count > 0) ? selected : System.Linq.Enumerable.ToHashSet(MarketplaceComparisonViewModel.DefaultMetricKeys, System.StringComparer.Ordinal));
         try
         {
             this._dashboardCustomizationService.SaveMetricSelection(string.Join(",", this._selectedMetricKeys));
@@ -475,7 +475,7 @@ public sealed partial class MarketplaceComparisonViewModel : SelmeBex.ViewModels
         System.Collections.Generic.List<MarketplaceStoreFilterOption> items = new System.Collections.Generic.List<MarketplaceStoreFilterOption> { new MarketplaceStoreFilterOption(string.Empty, "Все магазины") };
         // Only Wildberries and Ozon stores are listed, narrowed to the chosen marketplace and
         // sorted by marketplace, then by name ignoring case in the current culture.
-        SelmeBex.Domain.Marketplaces.StoreProfile[] visibleStores = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(System.Linq.Enumerable.Where(stores, (SelmeBex.Domain.Marketplaces.StoreProfile store) => store.Marketplace is SelmeBex.Domain.Marketplaces.MarketplaceKind.Wildberries or SelmeBex.Domain.Marketplaces.MarketplaceKind.Ozon), (SelmeBex.Domain.Marketplaces.StoreProfile store) => !marketplace.HasValue || store.Marketplace == marketplace.GetValueOrDefault()), (System.Func<SelmeBex.Domain.Marketplaces.StoreProfile, SelmeBex.Domain.Marketplaces.MarketplaceKind>)((SelmeBex.Domain.Marketplaces.StoreProfile store) => store.Marketplace)), (System.Func<SelmeBex.Domain.Marketplaces.StoreProfile, string>)((SelmeBex.Domain.Marketplaces.StoreProfile store) => store.Name), (System.Collections.Generic.IComparer<string>)System.StringComparer.CurrentCultureIgnoreCase));
+        SelmeBex.Domain.Marketplaces.StoreProfile[] visibleStores = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(System.Linq.Enumerable.Where(stores, (SelmeBex.Domain.Marketplaces.StoreProfile store) => store.Marketplace is SelmeBex.Domain.Marketplaces.MarketplaceKind.Wildberries or SelmeBex.Domain.Marketplaces.MarketplaceKind.Ozon), (SelmeBex.Domain.Marketplaces.StoreProfile store) => !marketplace.HasValue || store.Marketplace == marketplace.GetValueOrDefault()), (SelmeBex.Domain.Marketplaces.StoreProfile store) => store.Marketplace), (SelmeBex.Domain.Marketplaces.StoreProfile store) => store.Name, System.StringComparer.CurrentCultureIgnoreCase));
         foreach (SelmeBex.Domain.Marketplaces.StoreProfile store in visibleStores)
         {
             items.Add(new MarketplaceStoreFilterOption(store.Id, store.DisplayName));
@@ -513,8 +513,8 @@ public sealed partial class MarketplaceComparisonViewModel : SelmeBex.ViewModels
                 return;
             }
             // Saved keys are checked against the full static option list, not the active view.
-            System.Collections.Generic.HashSet<string> availableKeys = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(MarketplaceComparisonViewModel.DashboardMetricOptions, (System.Func<SelmeBex.ViewModels.DashboardMetricOption, string>)((SelmeBex.ViewModels.DashboardMetricOption option) => option.Key)), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
-            System.Collections.Generic.HashSet<string> savedKeys = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Where(keys.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries), (System.Func<string, bool>)availableKeys.Contains), (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
+            System.Collections.Generic.HashSet<string> availableKeys = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(MarketplaceComparisonViewModel.DashboardMetricOptions, (SelmeBex.ViewModels.DashboardMetricOption option) => option.Key), System.StringComparer.Ordinal);
+            System.Collections.Generic.HashSet<string> savedKeys = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Where(keys.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries), (System.Func<string, bool>)availableKeys.Contains), System.StringComparer.Ordinal);
             // If no saved key is still valid, the current selection is kept.
             if (savedKeys.Count > 0)
             {
@@ -523,7 +523,7 @@ public sealed partial class MarketplaceComparisonViewModel : SelmeBex.ViewModels
         }
         catch (System.Exception)
         {
-            this._selectedMetricKeys = System.Linq.Enumerable.ToHashSet(MarketplaceComparisonViewModel.DefaultMetricKeys, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.Ordinal);
+            this._selectedMetricKeys = System.Linq.Enumerable.ToHashSet(MarketplaceComparisonViewModel.DefaultMetricKeys, System.StringComparer.Ordinal);
         }
     }
 

@@ -9,8 +9,6 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using SelmeBex.Domain;
 using SelmeBex.Domain.Marketplaces;
-using RowType = Microsoft.UI.Xaml.Controls.SelectorBarItem;
-using JsonPropertyNameAttribute = System.Text.Json.Serialization.JsonPropertyNameAttribute;
 using SelmeBex.Controls;
 using SelmeBex.Services.Analytics;
 

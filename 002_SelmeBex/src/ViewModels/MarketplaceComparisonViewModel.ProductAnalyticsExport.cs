@@ -3,8 +3,6 @@ using SelmeBex.Domain.Insights;
 using SelmeBex.Domain.Tables;
 using SelmeBex.Services;
 using SelmeBex.ViewModels.DataTable;
-using DataTableColumnDefinition = SelmeBex.Domain.Tables.TableColumnDefinition;
-using DataTableColumnLayout = SelmeBex.Domain.Insights.DashboardTableColumnLayout;
 using System.ComponentModel;
 using System.Globalization;
 using System.Net.Http;
@@ -358,12 +356,12 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
 
     private static object?[] ProductAnalyticsArticleWorkbookRow(
         DashboardProductExportItem item,
-        IReadOnlyList<DataTableColumnLayout> columns) =>
+        IReadOnlyList<DashboardTableColumnLayout> columns) =>
         columns.Select(column => ProductAnalyticsWorkbookExportValue(item, column.Key)).ToArray();
 
     private IEnumerable<object?[]> ProductAnalyticsSizeWorkbookRows(
         DashboardProductExportItem item,
-        IReadOnlyList<DataTableColumnLayout> columns)
+        IReadOnlyList<DashboardTableColumnLayout> columns)
     {
         // An unallocated Wildberries row has no size breakdown, so the size sheet gets exactly one
         // row for it, built from its article-level values under the size columns.
@@ -383,7 +381,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableColumnPre
     /// When no definition exists for the key on the current marketplace, the raw key is used as the
     /// header.
     /// </summary>
-    private string[] ProductAnalyticsWorkbookHeaders(IReadOnlyList<DataTableColumnLayout> columns)
+    private string[] ProductAnalyticsWorkbookHeaders(IReadOnlyList<DashboardTableColumnLayout> columns)
     {
         var marketplace = ProductAnalyticsColumnMarketplace();
         return columns.Select(column =>

@@ -157,7 +157,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableHost, IDa
         RebuildProductAnalyticsTable(Products);
     }
 
-    public void ClearProductAnalyticsTextFilter(string key)
+    public void ClearProductAnalyticsColumnFilter(string key)
     {
         if (!ProductAnalyticsFilters.IsActive(key))
             return;
@@ -318,10 +318,7 @@ public sealed partial class MarketplaceComparisonViewModel : IDataTableHost, IDa
     void IDataTableHost.ApplyNumericFilter(string columnKey, TableNumericFilter filter) =>
         ApplyProductAnalyticsNumericFilter(columnKey, filter);
 
-    /// <summary>
-    /// Clear works for numeric keys as well, despite the text-only name.
-    /// </summary>
-    void IDataTableHost.ClearColumnFilter(string columnKey) => ClearProductAnalyticsTextFilter(columnKey);
+    void IDataTableHost.ClearColumnFilter(string columnKey) => ClearProductAnalyticsColumnFilter(columnKey);
 
     void IDataTableHost.ClearAllFilters() => ClearProductAnalyticsFilters();
 

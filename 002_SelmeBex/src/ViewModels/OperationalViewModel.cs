@@ -265,7 +265,7 @@ public sealed class OperationalViewModel : IDataTableColumnPresetHost, INotifyPr
         new TableGroupingOption("category", "По категориям"),
         new TableGroupingOption("store", "По магазинам"));
     public IReadOnlyList<string> MarketplaceFilters { get; } = ["Все маркетплейсы", "Wildberries", "Ozon"];
-    public ObservableCollection<string> StoreFilters { get; } = ["Все магазины"];
+    public ObservableCollection<string> StoreFilters { get; } = [AllStoresFilter];
     public IReadOnlyList<TableGroupingOption> OperationalPeriodOptions { get; } =
     [
         new("day", "По дням"), new("week", "По неделям"), new("month", "По месяцам")
@@ -713,15 +713,14 @@ public sealed class OperationalViewModel : IDataTableColumnPresetHost, INotifyPr
         ? Visibility.Visible
         : Visibility.Collapsed;
     /// <summary>
-    /// The figures in this legend are literals. Changing a threshold elsewhere does not change this
-    /// text.
+    /// The threshold figures come from OperationalSignalPolicy.
     /// </summary>
     public string HeatmapLegend =>
         "Цвет — отклонение дня от обычного уровня строки (медианы): красный хуже, зелёный лучше, насыщенный — больше 35 %. "
-        + $"«Итого» краснеет при пороге: ДРР выше {0.15m:P0}, "
+        + $"«Итого» краснеет при пороге: ДРР выше {OperationalSignalPolicy.DrrTarget:P0}, "
         + "прогнозный вклад ниже нуля, остатка нет, "
-        + $"запас меньше {14} дней, "
-        + $"базовая маржинальность ниже {0.10m:P0}.";
+        + $"запас меньше {OperationalSignalPolicy.LowStockDays} дней, "
+        + $"базовая маржинальность ниже {OperationalSignalPolicy.ThinBaseMarginRate:P0}.";
 
     private static Microsoft.UI.Xaml.Media.Brush? Denser(FrameworkElement source, string key, double opacity)
     {

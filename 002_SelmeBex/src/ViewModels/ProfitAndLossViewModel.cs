@@ -8,7 +8,6 @@ using SelmeBex.Domain.Tables;
 using SelmeBex.Services;
 using SelmeBex.Services.Analytics;
 using Windows.UI.Text;
-using SignalColors = SelmeBex.Domain.Tables.TableValueSignal;
 
 namespace SelmeBex.ViewModels;
 
@@ -582,12 +581,12 @@ public sealed class ProfitAndLossViewModel : INotifyPropertyChanged, IDisposable
             PreviousText = value.PreviousMissing ? "нет цены" : Format(value, value.Previous),
             ChangeText = value.CurrentMissing || value.PreviousMissing ? "" : Change(value),
             ChangeSignal = value.CurrentMissing || value.PreviousMissing
-                ? SignalColors.Neutral
+                ? TableValueSignal.Neutral
                 : ProfitAndLossTrendPolicy.Assess(value) switch
                 {
-                    ProfitAndLossTrend.Improved => SignalColors.Positive,
-                    ProfitAndLossTrend.Worsened => SignalColors.Negative,
-                    _ => SignalColors.Neutral
+                    ProfitAndLossTrend.Improved => TableValueSignal.Positive,
+                    ProfitAndLossTrend.Worsened => TableValueSignal.Negative,
+                    _ => TableValueSignal.Neutral
                 },
             ShareText = value.CurrentMissing || value.CurrentShareOfSales is not { } share
                 ? "—"

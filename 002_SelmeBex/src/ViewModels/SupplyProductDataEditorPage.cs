@@ -257,13 +257,13 @@ public sealed class SupplyProductDataTableSection : IDataTableHost, IDataTableCo
       NotifyColumnsChanged();
   }
 
-  public string AddCustomColumn(string title, bool flag = false)
+  public string AddCustomColumn(string title, bool isYesNo = false)
   {
     // Custom columns and sheets need a loaded column set, so these calls throw rather than
     // silently doing nothing.
     if (_columns is null)
       throw new InvalidOperationException("Шаблоны ещё не загружены.");
-    var column = _columns.AddCustom(_sheet, title, flag);
+    var column = _columns.AddCustom(_sheet, title, isYesNo);
     NotifyColumnsChanged();
     return column.Field;
   }

@@ -172,9 +172,9 @@ public sealed class SupplyProductDataViewModel : INotifyPropertyChanged
         TableSection.AddStandardColumn(field);
     }
 
-    public string AddCustomColumn(string title, bool flag = false)
+    public string AddCustomColumn(string title, bool isYesNo = false)
     {
-        return TableSection.AddCustomColumn(title, flag);
+        return TableSection.AddCustomColumn(title, isYesNo);
     }
 
     public async Task InitializeAsync(
@@ -280,10 +280,9 @@ public sealed class SupplyProductDataViewModel : INotifyPropertyChanged
         // An empty id means all available stores. An id that is not available yields an empty
         // list.
         if (_storeId.Length == 0) return availableStores;
-        var selectedStore = availableStores
+        return availableStores
             .Where(store => string.Equals(store.Id, _storeId, StringComparison.Ordinal))
             .ToArray();
-        return selectedStore;
     }
 
     private static string MarketplaceNameOf(StoreProfile store)

@@ -394,11 +394,11 @@ public static class ProductAnalyticsWorkbookColumns
             110, visible: true),
         Percent("excel_product_tax_rate", "Налогив % от выр", "Налоги, % от выручки",
             "Доля выручки, которую составляют налоги.", 150),
-        Money("excel_product_external_expenses", "Внешние расходы", "Внешние расходы",
+        Money(ExternalExpensesKey, "Внешние расходы", "Внешние расходы",
             "Расходы бизнеса вне WB, распределённые на товар: например, реклама, "
             + "зарплата или фулфилмент.",
             160, visible: true),
-        Money("excel_product_external_total", "Всего вн. расходов",
+        Money(LegacyExternalTotalKey, "Всего вн. расходов",
             "Всего внешних расходов",
             "Общая сумма внешних расходов, учтённая для товара за период.", 175),
         Percent("excel_product_external_rate", "Внешние расходы %",
@@ -516,7 +516,7 @@ public static class ProductAnalyticsWorkbookColumns
             "excel_product_wb_deductions_rate")),
         new("Продвижение", Preset(
             "excel_product_revenue", "excel_product_wb_promotion",
-            "excel_product_wb_promotion_rate", "excel_product_external_expenses",
+            "excel_product_wb_promotion_rate", ExternalExpensesKey,
             "excel_product_external_rate", "excel_product_loyalty_total",
             "excel_product_loyalty_rate", "excel_product_roi")),
         new("Налоги", Preset(

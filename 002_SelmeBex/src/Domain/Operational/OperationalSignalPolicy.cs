@@ -3,9 +3,6 @@ namespace SelmeBex.Domain.Operational;
 /// <summary>Сигналы по товару: превышение ДРР, минус вклада, остаток, падение заказов.</summary>
 public static class OperationalSignalPolicy
 {
-    /// <summary>
-    /// Evaluate tests low stock against a literal 14 and must stay equal to this value.
-    /// </summary>
     public const int LowStockDays = 14;
 
     /// <summary>Пороги для раскраски ячеек таблицы. Округлённое на экране число делит ячейку на
@@ -61,7 +58,7 @@ public static class OperationalSignalPolicy
         // Out of stock takes priority, so a row gets at most one of the two stock signals.
         if (values.HasStockData && values.MarketplaceStock <= 0)
             result.Add(new OperationalSignal("out_of_stock", "Нет остатка"));
-        else if (values.DaysOfStock is { } days && days < 14)
+        else if (values.DaysOfStock is { } days && days < LowStockDays)
             result.Add(new OperationalSignal("low_stock", $"Остатка на {Math.Max(0, days):N0} дн."));
         if (OrdersDrop(product) is { } drop)
             result.Add(new OperationalSignal("orders_drop", $"Заказы −{drop:P0}"));

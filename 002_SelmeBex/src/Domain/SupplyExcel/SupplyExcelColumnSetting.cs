@@ -100,8 +100,8 @@ public static class SupplyWorkbookFieldKeys
     /// <summary>
     /// The prefix chosen here is what later makes IsFlag true or false for the field.
     /// </summary>
-    public static string NewCustom(bool flag = false) =>
-        (flag ? FlagPrefix : CustomPrefix) + Guid.NewGuid().ToString("N")[..12];
+    public static string NewCustom(bool isYesNo = false) =>
+        (isYesNo ? FlagPrefix : CustomPrefix) + Guid.NewGuid().ToString("N")[..12];
 }
 
 public sealed record SupplyExcelColumnSetting

@@ -213,7 +213,7 @@ public sealed class SupplyTemplateColumnSet
     }
 
     /// <summary>Добавляет в шаблон свой столбец в конец файла поставки.</summary>
-    public SupplyExcelColumnSetting AddCustom(string sheet, string title, bool flag = false)
+    public SupplyExcelColumnSetting AddCustom(string sheet, string title, bool isYesNo = false)
     {
         // Unlike Rename, a blank title throws here. The title is checked before the template.
         var value = (title ?? "").Trim();
@@ -230,7 +230,7 @@ public sealed class SupplyTemplateColumnSet
         var column = new SupplyExcelColumnSetting
         {
             Sheet = sheet,
-            Field = SupplyWorkbookFieldKeys.NewCustom(flag),
+            Field = SupplyWorkbookFieldKeys.NewCustom(isYesNo),
             Title = value,
             Order = NextOrder(sheet),
             IsEnabled = true

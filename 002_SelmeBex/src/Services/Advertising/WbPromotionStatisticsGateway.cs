@@ -33,7 +33,7 @@ public sealed class WbPromotionStatisticsGateway
             }
 
             var rows = new List<PromotionExpense>();
-            foreach (var period in PromotionHistoryPeriodSplitter.Split(from, to, 31))
+            foreach (var period in PromotionHistoryPeriodSplitter.Split(from, to, PromotionHistoryPeriodSplitter.WbMaximumDaysPerRequest))
             {
                 if (state.LastExpensesRequestAt is { } lastRequestAt)
                 {

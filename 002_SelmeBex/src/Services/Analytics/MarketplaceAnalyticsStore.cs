@@ -80,7 +80,7 @@ public sealed partial class MarketplaceAnalyticsStore
             // 3 is written whatever version was stored.
             var updated = snapshot with
             {
-                SchemaVersion = 3,
+                SchemaVersion = MarketplaceRawAnalyticsSnapshot.WarehouseOrdersSchemaVersion,
                 WbWarehouseOrders = warehouseOrders.ToArray()
             };
             await using (var update = connection.CreateCommand())
@@ -212,7 +212,7 @@ public sealed partial class MarketplaceAnalyticsStore
             // list when 4 is the current version.
             var updated = snapshot with
             {
-                SchemaVersion = 4,
+                SchemaVersion = MarketplaceRawAnalyticsSnapshot.WarehouseSalesSchemaVersion,
                 WbWarehouseSales = warehouseSales.ToArray()
             };
             await using (var update = connection.CreateCommand())

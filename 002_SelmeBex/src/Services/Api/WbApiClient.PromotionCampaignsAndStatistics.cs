@@ -240,7 +240,7 @@ public sealed partial class WbApiClient : IDisposable
 
         // Every period is checked again by GetPromotionExpensesAsync, which validates its own
         // range.
-        var periods = PromotionHistoryPeriodSplitter.Split(dateFrom, dateTo, 31);
+        var periods = PromotionHistoryPeriodSplitter.Split(dateFrom, dateTo, PromotionHistoryPeriodSplitter.WbMaximumDaysPerRequest);
         var result = new List<PromotionExpense>();
 
         for (var index = 0; index < periods.Count; index++)
@@ -344,7 +344,7 @@ public sealed partial class WbApiClient : IDisposable
     {
         ValidateToken(personalToken);
 
-        var periods = PromotionHistoryPeriodSplitter.Split(dateFrom, dateTo, 31);
+        var periods = PromotionHistoryPeriodSplitter.Split(dateFrom, dateTo, PromotionHistoryPeriodSplitter.WbMaximumDaysPerRequest);
         var result = new List<PromotionCampaignStatistics>();
 
         for (var index = 0; index < periods.Count; index++)

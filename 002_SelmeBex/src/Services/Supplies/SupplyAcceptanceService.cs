@@ -197,8 +197,8 @@ public sealed class SupplyAcceptanceService
         // Категории проверяются локально по payload токена, без запроса к WB.
         var inspection = WbTokenInspector.Inspect(token);
         // A token whose payload gives no permissions mask passes unchecked. Only a present mask
-        // without permission 10 is rejected.
-        if (inspection.PermissionsMask is { } && !inspection.HasPermission(10))
+        // without the supplies permission is rejected.
+        if (inspection.PermissionsMask is { } && !inspection.HasPermission(WbTokenInspector.SuppliesPermissionBit))
         {
             throw new InvalidOperationException(
                 $"В токене магазина «{store.Name}» нет категории «Поставки». Перевыпустите токен в кабинете WB, отметив эту категорию.");

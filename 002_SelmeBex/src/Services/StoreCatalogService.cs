@@ -32,9 +32,10 @@ public static class StoreCatalogService
 
     /// <summary>
     /// Returns every valid profile, including marketplaces that GetStores hides, so that saves
-    /// rewrite hidden profiles instead of losing them.
+    /// rewrite hidden profiles instead of losing them. A list that cannot be read counts as empty,
+    /// except when it is read to save a store, so that the save does not overwrite it.
     /// </summary>
-    private static IReadOnlyList<StoreProfile> GetAllStores()
+    private static IReadOnlyList<StoreProfile> GetAllStores(bool forSave = false)
     {
         try
         {
@@ -61,7 +62,7 @@ public static class StoreCatalogService
                 })
                 .ToArray();
         }
-        catch
+        catch when (!forSave)
         {
             return Array.Empty<StoreProfile>();
         }
@@ -107,7 +108,7 @@ public static class StoreCatalogService
         if (marketplace == MarketplaceKind.YandexMarket)
             throw new NotSupportedException("Яндекс Маркет пока отключён. Добавьте магазин Wildberries или Ozon.");
 
-        var stores = GetAllStores().ToList();
+        var stores = GetAllStores(forSave: true).ToList();
         var normalizedName = StoreNamePolicy.NormalizeUnique(name, normalizedId, stores);
 
         var savedStore = new StoreProfile

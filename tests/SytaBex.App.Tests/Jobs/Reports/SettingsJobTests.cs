@@ -52,6 +52,15 @@ public sealed class SettingsJobTests
         Assert.Equal([wb.Id], StoreCatalogService.GetStores().Select(store => store.Id));
         Assert.Equal(wb.Id, settings.SelectedStore?.Id);
 
+        // A stored list that cannot be read fails the next save instead of being overwritten by it.
+        const string unreadable = """[{"Id":"old","Name":"Старый","HistoryYears":"2"}]""";
+        world.Data.SetSetting("SytaBex.Wildberries.Stores", unreadable);
+        settings.BeginAddStore(MarketplaceKind.Ozon);
+        settings.ClientId = "43";
+        settings.Token = "ozon-key-2";
+        Assert.False(settings.SaveCurrentStore());
+        Assert.Equal(unreadable, world.Data.GetSetting("SytaBex.Wildberries.Stores"));
+
         settings.ThemeIndex = (int)AppThemePreference.Light;
         Assert.Equal(AppThemePreference.Light, AppThemeService.Current);
         var menu = new NavigationMenuSettingsViewModel(new NavigationMenuVisibilityService());
